@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Pelritor.App.Views;
+
+public partial class BackgroundWindow : Window
+{
+}

@@ -1,0 +1,26 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Pelritor.App.Services;
+
+namespace Pelritor.App.Views;
+
+public partial class GalleryExportWindow : Window
+{
+    public GalleryExportWindow()
+    {
+        InitializeComponent();
+        Motion.Track(this);
+        UiZoom.Track(this, configure: false);
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape && !e.Handled)
+        {
+            Close();
+            e.Handled = true;
+            return;
+        }
+        base.OnKeyDown(e);
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Pelritor.App.Views.Pages;
+
+public partial class FieldsPage : UserControl
+{
+    public FieldsPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Pelritor.Core.Gallery;
+
+internal abstract record ValueRule
+{
+    public bool Nullable { get; init; }
+}
