@@ -29,7 +29,9 @@ internal static class Program
 
 		// Components run helpers without a working directory. A sibling
 		// DLL in Pelritor's own folder must not win that lookup.
-		Environment.CurrentDirectory = Environment.SystemDirectory;
+		// Only Windows has a system folder; the sandbox run elsewhere keeps its working directory.
+		if (OperatingSystem.IsWindows())
+			Environment.CurrentDirectory = Environment.SystemDirectory;
 		NativeMethods.QuietErrors();
 		var options = SetupOptions.Parse(args);
 		var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "uninstall.exe");
@@ -56,8 +58,8 @@ internal static class Program
 		var texts = new SetupTexts(options.Language ?? "auto");
 		try
 		{
-			// Setup needs 64-bit Windows 10 1809 or later.
-			if (!IsSupportedWindows())
+			// Setup needs 64-bit Windows 10 1809 or later; only a sandbox run goes on elsewhere.
+			if (!IsSupportedWindows() && (OperatingSystem.IsWindows() || sandbox is null))
 			{
 				log.Error("Windows is too old or not 64-bit");
 				Tell(options, texts["installer.error.windows"], NativeMethods.MB_ICONERROR);
@@ -100,10 +102,11 @@ internal static class Program
 	private static int Install(string[] args, SetupOptions options, string exe, SetupPayload? payload,
 		SetupPaths paths, string? sandbox, SetupLog log, SetupTexts texts)
 	{
-		var requested = options.Scope;
+		// Without /ALLUSERS or /CURRENTUSER Pelritor is installed for the current user only.
+		var requested = options.Scope ?? InstallScope.User;
 		// A machine-wide install needs rights. /PORTABLE writes no registry entry
 		// and no folder outside the one next to it.
-		if (!options.Portable && sandbox is null && requested == InstallScope.System && !NativeMethods.IsElevated())
+		if (!options.Portable && sandbox is null && requested == InstallScope.Machine && !NativeMethods.IsElevated())
 		{
 			// The elevated child re-reads the payload from the same exe, so this process lets go
 			// of it before waiting; the launch file carries Pelritor's command line back here.
@@ -129,7 +132,7 @@ internal static class Program
 			log.Warn($"/DIR={asked} ignored: Pelritor is installed in {previous.Folder}, which an update keeps");
 
 		var canModernMenu = context.System.ExplorerMenuSupported
-			&& requested == InstallScope.System && !options.Portable;
+			&& requested == InstallScope.Machine && !options.Portable;
 		var defaults = previous is null
 			? SetupTasks.FromCommandLine(options.Tasks, options.MergeTasks)
 			: UpdateTasks(previous.CurrentTasks(context.Registry, context.System, paths), options);
@@ -235,7 +238,7 @@ internal static class Program
 		}
 		// Machine-wide files and registry hives need administrator rights; the
 		// sandbox needs none.
-		var needsRights = record.Scope == InstallScope.System && sandbox is null && !NativeMethods.IsElevated();
+		var needsRights = record.Scope == InstallScope.Machine && sandbox is null && !NativeMethods.IsElevated();
 
 		var exeFolder = Path.TrimEndingDirectorySeparator(Path.GetDirectoryName(exe)!);
 		if (exeFolder.Equals(folder, StringComparison.OrdinalIgnoreCase))
@@ -380,9 +383,9 @@ internal static class Program
 	private static SetupContext CreateContext(string? sandbox, SetupPaths paths, SetupLog log, bool seeOtherAccounts = false)
 	{
 		if (sandbox is null)
-			return new SetupContext(new WindowsRegistry(), new WindowsSetupSystem(log, seeOtherAccounts), paths, log, inSandbox: false);
+			return new SetupContext(new WindowsRegistry(), new WindowsSetupSystem(log, seeOtherAccounts), paths, log, Sandbox: false);
 		return new SetupContext(new MemoryRegistry(Path.Combine(sandbox, "registry.json")),
-			new SandboxSetupSystem(log, paths.SettingsFolder), paths, log, inSandbox: true);
+			new SandboxSetupSystem(log, paths.SettingsFolder), paths, log, Sandbox: true);
 	}
 
 	private static void RunWindow(SetupViewModel model, SetupTexts texts, bool silent, SetupPaths paths, SetupLog log)

@@ -19,7 +19,7 @@ public sealed class SetupTexts
     /// </summary>
     public static IReadOnlyList<(string Code, string Label)> Languages { get; } =
         AppLanguages.All.Where(l => typeof(SetupTexts).Assembly
-            .GetManifestResourceInfo("i18n." + l.Code + ".json") != null).ToList();
+            .GetManifestResourceInfo("i18n." + l.Id + ".json") != null).ToList();
 
     public string Language { get; private set; } = "en";
     public event System.EventHandler? LanguageChanged;

@@ -41,7 +41,7 @@ public sealed class Installer
         // first-install path even when a previous version exists.
         var update = previous is not null && string.Equals(previous.Folder, folder, StringComparison.OrdinalIgnoreCase);
         Log.Info($"{(update ? "Update" : choices.Portable ? "Portable copy" : "Install")} of Pelritor {payload.Manifest.Version} " +
-            $"into {folder} for {(choices.Scope == Scope.Machine ? "all users" : "this user")}; " +
+            $"into {folder} for {(choices.Scope == InstallScope.Machine ? "all users" : "this user")}; " +
             $"previous: {(previous == null ? "none" : previous.Version + " in " + previous.Folder + (previous.ByInno ? " (Inno Setup)" : ""))}; " +
             $"options: {choices.Tasks.ToInnoString()}; engines: {string.Join(',', choices.Engines)}; language: {choices.Language}");
 
@@ -370,7 +370,7 @@ public sealed class Installer
         }
         Registry.SetString(hive, key, "Pelritor Setup: Tasks", choices.Tasks.ToInnoString(), false);
         Registry.SetString(hive, key, "Pelritor Setup: Language", choices.Language, false);
-        Registry.SetString(hive, key, "Pelritor Setup: Scope", choices.Scope == Scope.Machine ? "machine" : "user", false);
+        Registry.SetString(hive, key, "Pelritor Setup: Scope", choices.Scope == InstallScope.Machine ? "machine" : "user", false);
         Log.Info($"Uninstall entry written ({(hive == Hive.LocalMachine ? "HKLM" : "HKCU")}\\{key})");
     }
 

@@ -122,6 +122,13 @@ public sealed record SetupTasks(bool ContextMenu, bool ModernMenu, bool Startup,
         return set;
     }
 
+    /// <summary>The selected task names as Inno Setup writes them, e.g. "contextmenu,startup,cli".</summary>
+    public string ToInnoString()
+    {
+        var set = ToSet();
+        return string.Join(',', Names.Where(set.Contains));
+    }
+
     /// <summary>
     /// Comparisons here stay case-insensitive because every set is built with OrdinalIgnoreCase.
     /// </summary>

@@ -146,7 +146,7 @@ public sealed class Uninstaller(SetupContext context)
         if (deleteSettings)
         {
             _context.Log.Info("Deleting the settings in " + _context.Paths.SettingsFolder);
-            FileSwap.DeleteTree(_context.Paths.SettingsFolder, _context.System, _context.Log, honorTrash: true);
+            FileSwap.DeleteTree(_context.Paths.SettingsFolder, _context.System, _context.Log, userFolder: true);
         }
 
         // The caller lets go of uninstall.exe here so it can be deleted, or queued when it is
@@ -218,7 +218,7 @@ public sealed class Uninstaller(SetupContext context)
         {
             var running = ProgramsLeftIn(folder, record);
             // For a system-wide installation, a Pelritor may run where this program cannot look.
-            var unreachable = record.Scope == InstallScope.System
+            var unreachable = record.Scope == InstallScope.Machine
                 && _context.System.RunsOutOfSight(Path.GetFileNameWithoutExtension("Pelritor.exe"));
             if (running.Count == 0 && !unreachable)
             {

@@ -15,7 +15,7 @@ public sealed record PreviousInstall(
     InstallRecord? Record)
 {
     /// <summary>Where that install's uninstall entry lives, at the scope it was installed for.</summary>
-    public static Hive HiveOf(InstallScope scope) => scope == InstallScope.AllUsers ? Hive.LocalMachine : Hive.CurrentUser;
+    public static Hive HiveOf(InstallScope scope) => scope == InstallScope.Machine ? Hive.LocalMachine : Hive.CurrentUser;
 
     public static PreviousInstall? Find(ISetupRegistry registry, InstallScope scope)
     {
@@ -75,9 +75,9 @@ public sealed record PreviousInstall(
     /// <summary>What that install set up beside its own folder, as it stands now.</summary>
     public SetupTasks CurrentTasks(ISetupRegistry registry, ISetupSystem system, SetupPaths paths) => new(
         ContextMenu: RecordedTasks?.ContextMenu ?? true,
-        ContextMenuNew: system.ExplorerMenuSupported && system.IsExplorerMenuRegistered(),
+        ModernMenu: system.ExplorerMenuSupported && system.IsExplorerMenuRegistered(),
         Startup: RecordedTasks?.Startup ?? true,
-        AddToPath: PathVariable.IsOnPath(registry, Scope, Path.Combine(Folder, "cli")),
+        Cli: PathVariable.IsOnPath(registry, Scope, Path.Combine(Folder, "cli")),
         DesktopIcon: File.Exists(Path.Combine(paths.Desktop(Scope), "BellarenConverter.lnk")));
 }
 
@@ -102,10 +102,9 @@ public static class VelopackInstall
         // pointing at removed files.
         system.UnregisterExplorerMenu();
         foreach (var file in new[] { "Update.exe", "Pelritor.exe" }) DeleteFile(Path.Combine(root, file), log);
-        // Waiting for release lets the app or the shell let go of loaded files before the trees
-        // are deleted.
-        FileSwap.DeleteTree(Path.Combine(root, "current"), system, log, waitForRelease: true);
-        FileSwap.DeleteTree(Path.Combine(root, "packages"), system, log, waitForRelease: true);
+        // Program folders: what is still in use goes at the next restart.
+        FileSwap.DeleteTree(Path.Combine(root, "current"), system, log);
+        FileSwap.DeleteTree(Path.Combine(root, "packages"), system, log);
         DeleteFile(Path.Combine(paths.UserStartMenu, "BellarenConverter.lnk"), log);
         DeleteFile(Path.Combine(paths.UserDesktop, "BellarenConverter.lnk"), log);
         // The uninstall entry is removed last, so it still points at the build if an earlier step

@@ -338,7 +338,7 @@ public sealed class SetupPayload : IDisposable
     public void Dispose() => _file.Dispose();
 
     const int TrailerLength = 72;
-    const string Marker = "PELRITOR-PAYLOAD-01";
+    const string Marker = "PELRITOR-PAYLOAD";
 
     readonly FileStream _file;
     readonly string _path;
@@ -366,6 +366,7 @@ public sealed class SetupPayload : IDisposable
         }
         public override void Flush() { }
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 
         readonly Stream _inner;

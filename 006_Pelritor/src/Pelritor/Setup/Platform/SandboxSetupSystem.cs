@@ -29,6 +29,21 @@ public sealed class SandboxSetupSystem(SetupLog log, string dataFolder) : Window
     {
     }
 
+    /// <summary>
+    /// The Shell Link object exists only on Windows; elsewhere the sandbox keeps a plain file
+    /// naming the target where the shortcut goes.
+    /// </summary>
+    public override void CreateShortcut(string path, string target, string workingFolder, string description)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            base.CreateShortcut(path, target, workingFolder, description);
+            return;
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllLines(path, [target, workingFolder, description]);
+    }
+
     public override void BroadcastEnvironmentChange()
     {
     }

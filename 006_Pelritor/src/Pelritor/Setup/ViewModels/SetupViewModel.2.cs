@@ -36,7 +36,7 @@ public sealed partial class SetupViewModel : ObservableObject {
 		IsUpdate = previous is not null && !uninstall;
 		ModernMenuSupported = modernMenuSupported;
 
-		Languages = SetupTexts.Languages.Select(l => new LanguageItem(l.Code, l.Name)).ToList();
+		Languages = SetupTexts.Languages.Select(l => new LanguageItem(l.Code, l.Label)).ToList();
 		_selectedLanguage = Languages.FirstOrDefault(l => l.Code == texts.Language) ?? Languages[0];
 
 		_folder = initial.Folder;
@@ -99,7 +99,7 @@ public sealed partial class SetupViewModel : ObservableObject {
 	public Func<string, Task<string?>>? PickFolder { get; set; }
 	public Func<string, Task>? CopyText { get; set; }
 
-	[ObservableProperty] [NotifyPropertyChangedFor("IsWelcome", nameof(IsProgress), "IsDone", "IsFailed", "IsUninstallPage", "IsUninstalled", nameof(ShowShowcase), nameof(PrimaryText))]
+	[ObservableProperty] [NotifyPropertyChangedFor(nameof(IsProgress), nameof(ShowShowcase), nameof(PrimaryText))]
 	private SetupPage _page;
 
 	[ObservableProperty] private bool _optionsOpen;

@@ -31,6 +31,11 @@ public partial class SetupWindow : Window
 
     public event EventHandler? SilentFinished;
 
+    /// <summary>For the XAML loader; a window without a model shows nothing.</summary>
+    public SetupWindow() : this(null!, false)
+    {
+    }
+
     public SetupWindow(SetupViewModel model, bool silent)
     {
         InitializeComponent();
