@@ -25,14 +25,11 @@ public sealed record InstallRecord(string Version, InstallScope Scope, IReadOnly
             using var document = JsonDocument.Parse(File.ReadAllBytes(PathIn(folder)));
             var root = document.RootElement;
             var files = root.GetProperty("files").EnumerateArray().Select(f => f.GetString()!).ToList();
-            // Every path must stay inside the folder, the same rule the payload's paths follow.
-            foreach (var file in files)
-                Payload.PayloadManifest.CheckPath(file);
             return new InstallRecord(root.GetProperty("version").GetString()!,
                 root.GetProperty("scope").GetString() == "machine" ? InstallScope.Machine : InstallScope.User, files);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException
-            or KeyNotFoundException or InvalidOperationException or InvalidDataException)
+            or KeyNotFoundException or InvalidOperationException)
         {
             return null;
         }
