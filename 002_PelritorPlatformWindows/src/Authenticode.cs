@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
-using Pelritor.Core.Internal;
 using Pelritor.Core.Platform;
 
 namespace Pelritor.Platform.Windows;

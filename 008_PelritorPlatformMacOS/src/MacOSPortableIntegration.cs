@@ -16,8 +16,8 @@ public sealed class MacOSPortableIntegration(string userLibrary)
     public static MacOSPortableIntegration Current => new(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library"));
 
-    string Agent => Path.Combine(userLibrary, "LaunchAgents", "com.pelritor.app.plist");
-    string Workflow => Path.Combine(userLibrary, "Services", "Pelritor.workflow");
+    internal string Agent => Path.Combine(userLibrary, "LaunchAgents", "com.pelritor.app.plist");
+    internal string Workflow => Path.Combine(userLibrary, "Services", "Pelritor.workflow");
 
     public bool HasOwnedEntries(string executable) => OwnsAgent(executable) || OwnsWorkflow(executable);
 
