@@ -7,7 +7,7 @@
  * with a comma, and shapes with no table form raise InvalidDataException naming the problem.
  */
 using System.Text.RegularExpressions;
-using Pelritor.Engines.Hwp.Hwpx;
+using Pelritor.Engines.Subtitles;
 using Pelritor.Engines.Office.Sheets;
 
 namespace Pelritor.Engines.Data;
@@ -22,7 +22,7 @@ internal static partial class CsvData
     /// use, so quoting and delimiters agree everywhere this file is read.
     public static List<List<string>> ReadRows(string path)
     {
-        var text = HwpxConverter.DecodeText(File.ReadAllBytes(path));
+        var text = SubtitleEncoding.Decode(File.ReadAllBytes(path));
         var rows = CsvFormat.Parse(text, CsvFormat.DetectDelimiter(text));
         // A blank first line therefore never becomes the header, and blank lines between rows
         // yield no empty records.

@@ -88,7 +88,7 @@ internal static class ICalendar
         var calendars = new List<Component>();
         var stack = new Stack<Component>();
         Dictionary<string, ZoneDefinition>? zones = null;
-        foreach (var line in Unfold(Hwp.Hwpx.DocumentReaders.DecodeText(bytes)))
+        foreach (var line in Unfold(Subtitles.SubtitleEncoding.Decode(bytes)))
         {
             var property = Parse(line);
             if (property == null) continue;

@@ -50,7 +50,7 @@ public sealed class DataConverter : IConverter
 			if (step.From == "txt" && step.To == "csv")
 			{
 				// A FreeMASTER oscilloscope export: a header and tab-separated samples.
-				var document = FreeMasterText.Read(Hwp.Hwpx.HwpxConverter.DecodeText(File.ReadAllBytes(step.InputPath)));
+				var document = FreeMasterText.Read(Subtitles.SubtitleEncoding.Decode(File.ReadAllBytes(step.InputPath)));
 				cancellationToken.ThrowIfCancellationRequested();
 				var outputPath = step.Output.Allocate("csv");
 				if (outputPath is null)
@@ -160,7 +160,7 @@ public sealed class DataConverter : IConverter
 		"xml" => XmlData.Read(path),
 		"csv" => CsvData.Read(path),
 		"plist" => PlistData.Read(path),
-		_ => ReadText(Hwp.Hwpx.HwpxConverter.DecodeText(File.ReadAllBytes(path)), format),
+		_ => ReadText(Subtitles.SubtitleEncoding.Decode(File.ReadAllBytes(path)), format),
 	};
 
 	private static object ReadText(string text, string format) => format switch

@@ -26,7 +26,7 @@ internal static partial class TomlData
         TomlTable table;
         try
         {
-            table = TomlSerializer.Deserialize<TomlTable>(text, null) ?? new TomlTable();
+            table = TomlSerializer.Deserialize<TomlTable>(text, (TomlSerializerOptions?)null) ?? new TomlTable();
         }
         catch (TomlException e)
         {

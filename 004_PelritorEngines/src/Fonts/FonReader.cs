@@ -18,6 +18,9 @@ namespace Pelritor.Engines.Fonts;
 /// </summary>
 internal static class FonReader
 {
+    /// <summary>The format id of Windows bitmap fonts.</summary>
+    public const string Format = "fon";
+
     /// <summary>Trần số điểm ảnh giải mã, tích luỹ cho cả tệp.</summary>
     internal const int MaxGlyphPixels = 4_194_304;
 

@@ -127,8 +127,8 @@ public sealed class GeoConverter : IConverter
     private static GeoDataset Read(ConversionStep step, CancellationToken cancellationToken) => step.From switch
     {
         "geojson" => GeoJsonFormat.Read(step.InputPath, cancellationToken),
-        "kml" => KmlFormat.Read(step.InputPath, kmz: false, cancellationToken),
-        "kmz" => KmlFormat.Read(step.InputPath, kmz: true, cancellationToken),
+        "kml" => KmlFormat.Read(step.InputPath, zipped: false, cancellationToken),
+        "kmz" => KmlFormat.Read(step.InputPath, zipped: true, cancellationToken),
         "gpx" => GpxFormat.Read(step.InputPath, cancellationToken),
         "shp" => ShapefileFormat.Read(step.InputPath, cancellationToken),
         "csv" => GeoCsvFormat.Read(step.InputPath, cancellationToken),
@@ -203,7 +203,7 @@ public sealed class GeoConverter : IConverter
                 break;
             case "kml":
             case "kmz":
-                KmlFormat.Write(dataset, path, kmz: step.To == "kmz", cancellationToken);
+                KmlFormat.Write(dataset, path, zipped: step.To == "kmz", cancellationToken);
                 break;
             case "gpx":
                 if (GpxFormat.Write(dataset, path, cancellationToken))
@@ -240,7 +240,7 @@ public sealed class GeoConverter : IConverter
             bool zDropped = dataset.SparseHeights
                             && points.Any(point => point.HasZ)
                             && points.Any(point => !point.HasZ);
-            var measurement = ShapefileFormat.Write(group, path, cancellationToken, zDropped: zDropped);
+            var measurement = ShapefileFormat.Write(group, path, cancellationToken, dropHeights: zDropped);
             if (zDropped)
                 notices.Add("notice.geo_heights_dropped");
             if (measurement.TextCut)

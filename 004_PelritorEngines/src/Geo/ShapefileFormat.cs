@@ -484,7 +484,7 @@ internal static class ShapefileFormat
         var rings = new List<IReadOnlyList<Coord>>();
         foreach (var polygon in polygons)
             for (var index = 0; index < polygon.Rings.Count; index++)
-                rings.Add(GeoRings.Oriented(polygon.Rings[index], anticlockwise: index > 0));
+                rings.Add(GeoRings.Oriented(polygon.Rings[index], counterClockwise: index > 0));
         return rings;
     }
 

@@ -158,7 +158,7 @@ public sealed class ModelConverter : IConverter, IImageTransformer
                 {
                     string name = SafeName(texture.Name);
                     for (int n = 2; !usedNames.Add(name); n++) name = $"{SafeName(texture.Name)}_{n}";
-                    string? target = output.Allocate(texture.Extension is { Length: > 0 } ext ? ext : "png", name: "_" + name);
+                    string? target = output.Allocate(texture.Extension is { Length: > 0 } ext ? ext : "png", "_" + name);
                     if (target is null) continue;
                     outputs.Add(target);
                     System.IO.File.WriteAllBytes(target, texture.Data);

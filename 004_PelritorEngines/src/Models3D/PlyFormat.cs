@@ -254,6 +254,181 @@ internal static class PlyFormat
 		length += 12;
 	}
 
+	/// <summary>Reads a PLY file's vertices and faces into one mesh part; a texture the header names becomes its material.</summary>
+	public static Model3D Read(string path, IProgress<double>? progress, CancellationToken cancellationToken)
+	{
+		using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536);
+		(Encoding3 encoding, List<Element> elements, string? textureFile) = ReadHeader(stream);
+		IValueReader values = encoding == Encoding3.Ascii ? new AsciiReader(stream) : new BinaryReader(stream, encoding == Encoding3.BigEndian);
+		Model3D model = new();
+		MeshPart part = new() { Name = Path.GetFileNameWithoutExtension(path) };
+		model.Parts.Add(part);
+		long total = Math.Max(1, elements.Sum(e => e.Count));
+		long done = 0;
+		foreach (Element element in elements)
+		{
+			switch (element.Name)
+			{
+				case "vertex":
+					ReadVertices(element, values, part, progress, done, total, cancellationToken);
+					break;
+				case "face":
+					ReadFaces(element, values, part, cancellationToken);
+					break;
+				default:
+					// Elements this reader has no use for (edges, materials) are read past.
+					for (long index = 0; index < element.Count; index++)
+						foreach (Property property in element.Properties)
+							Skip(values, property);
+					break;
+			}
+			done += element.Count;
+		}
+		if (textureFile is not null && ObjFormat.Resolve(Path.GetDirectoryName(Path.GetFullPath(path))!, textureFile) is { } texturePath)
+		{
+			byte[] bytes = File.ReadAllBytes(texturePath);
+			model.Materials.Add(new Material3D { Name = Path.GetFileNameWithoutExtension(texturePath), BaseColorTexture = new Texture3D(bytes, Texture3D.Sniff(bytes, Path.GetExtension(texturePath)), Path.GetFileNameWithoutExtension(texturePath)) });
+			part.Material = 0;
+		}
+		progress?.Report(1);
+		return model;
+	}
+
+	private static void Skip(IValueReader values, Property property)
+	{
+		if (property.CountType is PlyType count)
+		{
+			long n = (long)values.Read(count);
+			for (long i = 0; i < n; values.Read(property.Type), i++);
+		}
+		else
+		{
+			values.Read(property.Type);
+		}
+	}
+
+	/// <summary>Reads the faces: corner lists, with texture coordinates and colours per face where the file gives them, triangulated into <paramref name="part"/>.</summary>
+	private static void ReadFaces(Element element, IValueReader values, MeshPart part, CancellationToken cancellationToken)
+	{
+		int vertexCount = part.VertexCount;
+		Dictionary<ValueTuple<int, Vector2, Vector4>, int> split = [];
+		HashSet<int> claimed = [];
+		List<int> corners = [];
+		List<double> texcoords = [];
+		int[] channels = element.Properties.Select(p => p.CountType is null ? ColorChannel(p.Name) : -1).ToArray();
+		for (long index = 0; index < element.Count; index++)
+		{
+			if ((index & 0xFFFF) == 0)
+				cancellationToken.ThrowIfCancellationRequested();
+			corners.Clear();
+			texcoords.Clear();
+			Vector4 color = Vector4.One;
+			bool hasColor = false;
+			for (int field = 0; field < element.Properties.Count; field++)
+			{
+				Property property = element.Properties[field];
+				if (property.CountType is PlyType countType)
+				{
+					long n = (long)values.Read(countType);
+					List<double>? target = property.Name is "vertex_indices" or "vertex_index" ? null : property.Name == "texcoord" ? texcoords : [];
+					for (long i = 0; i < n; i++)
+					{
+						double value = values.Read(property.Type);
+						if (target is null)
+						{
+							if (value < 0 || value >= vertexCount)
+								throw new InvalidDataException($"A PLY face refers to vertex {value}, but the file has only {vertexCount} vertices.");
+							corners.Add((int)value);
+						}
+						else
+						{
+							target.Add(value);
+						}
+					}
+				}
+				else
+				{
+					double value = values.Read(property.Type);
+					if (channels[field] >= 0)
+					{
+						color[channels[field]] = (float)ColorValue(value, property.Type);
+						hasColor = true;
+					}
+				}
+			}
+			bool hasUv = texcoords.Count == corners.Count * 2 && corners.Count > 0;
+			if (hasUv || hasColor)
+			{
+				for (int i = 0; i < corners.Count; i++)
+				{
+					int vertex = corners[i];
+					Vector2 uv = hasUv ? new Vector2((float)texcoords[i * 2], (float)texcoords[i * 2 + 1]) : part.TexCoord(vertex);
+					corners[i] = Split(part, split, claimed, vertex, uv, hasColor ? color : part.Color(vertex), hasUv, hasColor);
+				}
+			}
+			Triangulator.AddPolygon(part, System.Runtime.InteropServices.CollectionsMarshal.AsSpan(corners));
+		}
+	}
+
+	/// <summary>Writes the model as one binary little-endian PLY: every part's vertices, then its triangles. Colours go out for every vertex or none, as in OBJ.</summary>
+	public static void Write(Model3D model, Stream output, CancellationToken cancellationToken)
+	{
+		bool normals = model.Parts.All(p => p.Normals is not null);
+		bool uvs = model.Parts.All(p => p.TexCoords is not null);
+		bool colors = model.Parts.Any(p => p.Colors is not null);
+		StringBuilder header = new();
+		header.Append("ply\nformat binary_little_endian 1.0\ncomment Written by Pelritor\n");
+		header.Append("element vertex ").Append(model.VertexCount.ToString(CultureInfo.InvariantCulture)).Append('\n');
+		header.Append("property float x\nproperty float y\nproperty float z\n");
+		if (normals) header.Append("property float nx\nproperty float ny\nproperty float nz\n");
+		if (uvs) header.Append("property float s\nproperty float t\n");
+		if (colors) header.Append("property uchar red\nproperty uchar green\nproperty uchar blue\nproperty uchar alpha\n");
+		header.Append("element face ").Append(model.TriangleCount.ToString(CultureInfo.InvariantCulture)).Append('\n');
+		header.Append("property list uchar int vertex_indices\nend_header\n");
+		using BufferedStream buffered = new(output, 1 << 20);
+		buffered.Write(Encoding.ASCII.GetBytes(header.ToString()));
+
+		Span<byte> record = stackalloc byte[40];
+		foreach (MeshPart part in model.Parts)
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+			Vector4 tint = MeshMath.LinearToSrgb(model.MaterialOf(part)?.BaseColor ?? Vector4.One);
+			for (int v = 0; v < part.VertexCount; v++)
+			{
+				int length = 0;
+				WriteVertex(record, ref length, part.Position(v));
+				if (normals) WriteVertex(record, ref length, part.Normal(v));
+				if (uvs)
+				{
+					Vector2 uv = part.TexCoord(v);
+					BinaryPrimitives.WriteSingleLittleEndian(record[length..], uv.X);
+					BinaryPrimitives.WriteSingleLittleEndian(record[(length + 4)..], uv.Y);
+					length += 8;
+				}
+				if (colors)
+				{
+					Vector4 c = part.Colors is null ? tint : part.Color(v);
+					for (int i = 0; i < 4; i++) record[length++] = MeshMath.ToByte(c[i]);
+				}
+				buffered.Write(record[..length]);
+			}
+		}
+		int first = 0;
+		foreach (MeshPart part in model.Parts)
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+			ReadOnlySpan<int> indices = part.IndexSpan;
+			for (int t = 0; t + 2 < indices.Length; t += 3)
+			{
+				record[0] = 3;
+				for (int c = 0; c < 3; c++)
+					BinaryPrimitives.WriteInt32LittleEndian(record[(1 + c * 4)..], first + indices[t + c]);
+				buffered.Write(record[..13]);
+			}
+			first += part.VertexCount;
+		}
+	}
+
 	private sealed class AsciiReader : IValueReader
 	{
 		private readonly StreamReader _reader;
