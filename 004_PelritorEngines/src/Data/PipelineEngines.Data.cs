@@ -37,7 +37,7 @@ public sealed class DataConverter : IConverter
 		trees.AddRange(Trees.Append("csv").Append("txt").Select(to => new ConversionEdge("plist", to)));
 		trees.Add(new("ics", "csv"));
 		trees.Add(new("csv", "ics"));
-		trees.Add(new("txt", "csv", OutputMayBeEmpty: true));
+		trees.Add(new("txt", "csv"));
 		Edges = trees;
 	}
 

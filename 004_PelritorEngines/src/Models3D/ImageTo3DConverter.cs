@@ -40,7 +40,7 @@ public sealed class ImageTo3DConverter : IConverter
     {
         var edges = new List<ConversionEdge>();
         edges.AddRange(InputFormats.SelectMany(source => ModelConverter.Formats,
-            (source, target) => new ConversionEdge(source, target, 25, false, false, true, false, false, false, false, false, false, false, false, false, null)));
+            (source, target) => new ConversionEdge(source, target, 25)));
         Edges = new ReadOnlyListView<ConversionEdge>(edges);
     }
 

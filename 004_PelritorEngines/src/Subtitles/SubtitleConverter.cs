@@ -14,9 +14,7 @@ public sealed class SubtitleConverter : IConverter
     public IReadOnlyList<ConversionEdge> Edges { get; } =
     [
         .. SubtitleReader.Formats
-            .SelectMany(source => SubtitleWriter.Formats, (source, target) =>
-                new ConversionEdge(source, target, 10, false, false, target == "txt",
-                    false, false, false, false, false, false, false, false, false, null)),
+            .SelectMany(source => SubtitleWriter.Formats, (source, target) => new ConversionEdge(source, target, 10)),
     ];
 
     public EngineStatus GetStatus() => EngineStatus.Available(

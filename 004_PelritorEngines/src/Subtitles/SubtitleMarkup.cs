@@ -82,9 +82,7 @@ internal static partial class SubtitleMarkup
                         tokens.Add(new(MarkupKind.Open, color ?? name));
                     continue;
                 }
-                int at = open.LastIndexOf(name);
-                if (at < 0 && name == "font")
-                    at = open.LastIndexOf("");
+                int at = name == "font" ? open.FindLastIndex(o => o is "font" or "") : open.LastIndexOf(name);
                 if (at < 0)
                     continue;
                 // Closing an outer tag closes the ones opened inside it first.

@@ -17,9 +17,7 @@ internal static class SubtitleReader
             "krc" => KrcReader.Read(bytes),
             _ => ReadText(format, SubtitleEncoding.Decode(bytes).TrimStart('\uFEFF')),
         };
-        if (document.Finish().Cues.Count == 0)
-            throw new InvalidDataException("The file has no subtitles.");
-        return document;
+        return document.Finish();
     }
 
     private static SubtitleDocument ReadText(string format, string text) => format switch
