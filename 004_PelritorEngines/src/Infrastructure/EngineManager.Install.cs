@@ -13,5 +13,11 @@ public sealed record EngineCopy(
 
 public sealed class EngineBusyException : IOException
 {
+    public EngineBusyException(string packageId, Exception? inner = null)
+        : base($"The {packageId} engine's files are in use.", inner)
+    {
+        PackageId = packageId;
+    }
+
     public string PackageId { get; }
 }
