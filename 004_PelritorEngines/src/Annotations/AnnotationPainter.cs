@@ -117,7 +117,7 @@ namespace Pelritor.Engines.Annotations
 
                     break;
 
-                case AnnotationKind.Rectangle:
+                case AnnotationKind.Box:
                     if (mark.Points.Count < 2)
                     {
                         return;
@@ -148,7 +148,7 @@ namespace Pelritor.Engines.Annotations
 
                     break;
 
-                case AnnotationKind.Tag:
+                case AnnotationKind.Text:
                     if (string.IsNullOrEmpty(mark.Text))
                     {
                         return;
@@ -214,7 +214,7 @@ namespace Pelritor.Engines.Annotations
         /// </summary>
         public static SKRect ExtentOf(Annotation mark, float width, float height)
         {
-            if (mark.Points.Count == 0 || mark.Kind == AnnotationKind.None || (mark.Kind == AnnotationKind.Tag && string.IsNullOrEmpty(mark.Text)))
+            if (mark.Points.Count == 0 || mark.Kind == AnnotationKind.None || (mark.Kind == AnnotationKind.Text && string.IsNullOrEmpty(mark.Text)))
             {
                 return SKRect.Empty;
             }
@@ -224,7 +224,7 @@ namespace Pelritor.Engines.Annotations
 
             switch (mark.Kind)
             {
-                case AnnotationKind.Tag:
+                case AnnotationKind.Text:
                     core = TagOf(mark, width, height);
 
                     reach += core.Height;

@@ -26,6 +26,59 @@ internal static class HeifFile
     private const int Primary = 1;
 
     /// <summary>
+    /// The whole file: ftyp, then meta, then one mdat holding the grid description (for a grid), every
+    /// picture and the Exif item, at the offsets iloc names.
+    /// </summary>
+    public static byte[] Write(HeifImage image)
+    {
+        if (image.Stream.Pictures.Count != (image.IsGrid ? image.Columns * image.Rows : 1))
+            throw new InvalidDataException("The HEVC stream does not hold one picture per tile.");
+        var items = new List<(int Id, byte[] Payload)>();
+        var tileIds = new List<int>();
+        if (image.IsGrid)
+        {
+            items.Add((Primary, GridDescription(image)));
+            foreach (var picture in image.Stream.Pictures)
+            {
+                tileIds.Add(items.Count + 1);
+                items.Add((items.Count + 1, picture));
+            }
+        }
+        else
+        {
+            items.Add((Primary, image.Stream.Pictures[0]));
+        }
+        var exifId = 0;
+        if (ExifPayload(image.Exif) is { } exif)
+        {
+            exifId = items.Count + 1;
+            items.Add((exifId, exif));
+        }
+
+        var ftyp = Box("ftyp", w => { w.Text("heic"); w.U32(0); w.Text("mif1"); w.Text("heic"); });
+        // The meta box is as long with any offsets, so it is measured once and then written with them.
+        var metaLength = Meta(image, items, tileIds, exifId, []).Length;
+        var offsets = new Dictionary<int, long>();
+        long at = ftyp.Length + metaLength + 8;
+        foreach (var (id, payload) in items)
+        {
+            offsets[id] = at;
+            at += payload.Length;
+        }
+        if (at > uint.MaxValue) throw new InvalidOperationException("The picture is too large for a HEIF file.");
+
+        using var file = new MemoryStream();
+        file.Write(ftyp);
+        file.Write(Meta(image, items, tileIds, exifId, offsets));
+        Span<byte> header = stackalloc byte[8];
+        BinaryPrimitives.WriteUInt32BigEndian(header, (uint)(8 + items.Sum(i => (long)i.Payload.Length)));
+        "mdat"u8.CopyTo(header[4..]);
+        file.Write(header);
+        foreach (var (_, payload) in items) file.Write(payload);
+        return file.ToArray();
+    }
+
+    /// <summary>
     /// An exifId of 0 means there is no Exif item, and any item id missing from offsets is written
     /// with offset 0.
     /// </summary>

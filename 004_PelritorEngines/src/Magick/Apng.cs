@@ -28,6 +28,43 @@ internal static class Apng
 
     private static readonly byte[] Signature = [137, 80, 78, 71, 13, 10, 26, 10];
 
+    /// <summary>Whether a PNG file is animated: an <c>acTL</c> chunk comes before its first <c>IDAT</c>.</summary>
+    public static bool IsAnimated(string path)
+    {
+        try
+        {
+            using var stream = File.OpenRead(path);
+            Span<byte> head = stackalloc byte[8];
+            if (stream.ReadAtLeast(head, 8, throwOnEndOfStream: false) < 8 || !head.SequenceEqual(Signature))
+            {
+                return false;
+            }
+
+            while (stream.ReadAtLeast(head, 8, throwOnEndOfStream: false) == 8)
+            {
+                var type = Encoding.ASCII.GetString(head[4..]);
+                if (type == "acTL")
+                {
+                    return true;
+                }
+
+                if (type is "IDAT" or "IEND")
+                {
+                    return false;
+                }
+
+                // The chunk's data and its CRC are stepped over.
+                stream.Seek(BinaryPrimitives.ReadUInt32BigEndian(head) + 4L, SeekOrigin.Current);
+            }
+
+            return false;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
+
     public static MagickImageCollection Read(string path)
     {
         var chunks = ReadChunks(File.ReadAllBytes(path));

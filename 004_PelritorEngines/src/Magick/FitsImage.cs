@@ -9,8 +9,8 @@ internal sealed class FitsImage
     public required float Min { get; init; }
     public required float Max { get; init; }
     public required bool Integral { get; init; }
-    public string? BayerPattern { get; init; }
-    public int BayerOffsetX { get; init; }
-    public int BayerOffsetY { get; init; }
-    public bool BottomUp { get; init; }
+    public string? BayerPattern { get; set; }
+    public int BayerOffsetX { get; set; }
+    public int BayerOffsetY { get; set; }
+    public bool BottomUp { get; set; }
 }

@@ -151,7 +151,7 @@ internal static class ImageJoiner
                     SizeLimit.Bytes(options.MaxSizeMb), SizeLimit.MinimumBytes(options.MinSizeMb),
                     options.MaxSizeKeepsPixels);
             if (format == "cur")
-                CursorFile.Write(outputPath, null, picture: null);
+                CursorFile.Write(outputPath, null, options: null);
             progress?.Report(1);
         }
         finally

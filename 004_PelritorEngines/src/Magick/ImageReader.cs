@@ -130,7 +130,7 @@ internal static class ImageReader
                     UseCameraWhiteBalance = true,
                     UseAutoWhiteBalance = false,
                     OutputColor = DngOutputColor.SRGB,
-                    InterpolationQuality = DngInterpolation.AHD,
+                    InterpolationQuality = DngInterpolation.Ahd,
                     DisableAutoBrightness = false,
                 });
                 break;

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
 using Pelritor.Core.Conversion;
+using Pelritor.Core.Presets;
 using ImageMagick;
 
 namespace Pelritor.Engines.Magick;
@@ -211,6 +212,121 @@ internal static class TiffWriter
     private const ushort Short = 3, Long = 4, Rational = 5;
 
     private static double Finite(float value) => float.IsFinite(value) ? value : 0f;
+
+    /// <summary>
+    /// Writes planes of samples (one for grey, three for RGB, a fourth for alpha) as a chunky TIFF in strips,
+    /// each LZW or Deflate compressed, with the resolution in dots per inch.
+    /// </summary>
+    public static void Write(string path, float[][] planes, int width, int height, TiffSampleKind kind,
+        TiffCompression compression, int dpi, CancellationToken cancellationToken)
+    {
+        var samples = planes.Length;
+        var bytesPerSample = kind switch { TiffSampleKind.UInt8 => 1, TiffSampleKind.UInt16 => 2, _ => 4 };
+        var rowBytes = (long)width * samples * bytesPerSample;
+        var rowsPerStrip = (int)Math.Clamp(StripBytes / Math.Max(1, rowBytes), 1, height);
+        var lzw = compression == TiffCompression.Lzw ? new LzwEncoder() : null;
+        var offsets = new List<uint>();
+        var counts = new List<uint>();
+
+        using var file = File.Create(path);
+        file.Write([(byte)'I', (byte)'I', 42, 0, 0, 0, 0, 0]);
+        var strip = new byte[rowsPerStrip * rowBytes];
+        for (var top = 0; top < height; top += rowsPerStrip)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var rows = Math.Min(rowsPerStrip, height - top);
+            var data = strip.AsSpan(0, (int)(rows * rowBytes));
+            var at = 0;
+            for (var i = top * (long)width; i < (top + rows) * (long)width; i++)
+            {
+                foreach (var plane in planes)
+                {
+                    var value = plane[i];
+                    switch (kind)
+                    {
+                        case TiffSampleKind.UInt8:
+                            data[at] = (byte)Math.Clamp(Math.Round(Finite(value)), 0, 255);
+                            break;
+                        case TiffSampleKind.UInt16:
+                            BinaryPrimitives.WriteUInt16LittleEndian(data[at..], (ushort)Math.Clamp(Math.Round(Finite(value)), 0, 65535));
+                            break;
+                        default:
+                            BinaryPrimitives.WriteSingleLittleEndian(data[at..], (float)Finite(value));
+                            break;
+                    }
+
+                    at += bytesPerSample;
+                }
+            }
+
+            var packed = lzw is not null ? lzw.Encode(data) : Deflate(data);
+            offsets.Add(Offset(file.Position));
+            counts.Add((uint)packed.Length);
+            file.Write(packed);
+            if ((file.Position & 1) != 0)
+            {
+                file.WriteByte(0);
+            }
+        }
+
+        var sampleBits = Enumerable.Repeat((ushort)(bytesPerSample * 8), samples).ToArray();
+        var entries = new List<(ushort Tag, ushort Type, uint Count, byte[] Value)>
+        {
+            (256, Long, 1, UInt32s((uint)width)),
+            (257, Long, 1, UInt32s((uint)height)),
+            (258, Short, (uint)samples, UInt16s(sampleBits)),
+            (259, Short, 1, UInt16s(lzw is not null ? (ushort)5 : (ushort)8)),
+            (262, Short, 1, UInt16s(samples >= 3 ? (ushort)2 : (ushort)1)),
+            (273, Long, (uint)offsets.Count, UInt32s([.. offsets])),
+            (277, Short, 1, UInt16s((ushort)samples)),
+            (278, Long, 1, UInt32s((uint)rowsPerStrip)),
+            (279, Long, (uint)counts.Count, UInt32s([.. counts])),
+            (282, Rational, 1, UInt32s((uint)Math.Max(1, dpi), 1)),
+            (283, Rational, 1, UInt32s((uint)Math.Max(1, dpi), 1)),
+            (284, Short, 1, UInt16s(1)),
+            (296, Short, 1, UInt16s(2)),
+        };
+        if (samples is 2 or 4)
+        {
+            entries.Add((338, Short, 1, UInt16s(2)));
+        }
+
+        entries.Add((339, Short, (uint)samples, UInt16s(Enumerable.Repeat(kind == TiffSampleKind.Float32 ? (ushort)3 : (ushort)1, samples).ToArray())));
+        entries.Sort((a, b) => a.Tag.CompareTo(b.Tag));
+
+        // Values longer than four bytes go after the directory, which points at them.
+        var directory = file.Position;
+        var extra = directory + 2 + (entries.Count * 12) + 4;
+        var outside = new MemoryStream();
+        var table = new MemoryStream();
+        table.Write(UInt16s((ushort)entries.Count));
+        foreach (var (tag, type, count, value) in entries)
+        {
+            table.Write(UInt16s(tag, type));
+            table.Write(UInt32s(count));
+            if (value.Length <= 4)
+            {
+                table.Write(value);
+                table.Write(new byte[4 - value.Length]);
+            }
+            else
+            {
+                table.Write(UInt32s(Offset(extra + outside.Length)));
+                outside.Write(value);
+                if ((outside.Length & 1) != 0)
+                {
+                    outside.WriteByte(0);
+                }
+            }
+        }
+
+        table.Write(UInt32s(0));
+        table.WriteTo(file);
+        outside.WriteTo(file);
+        file.Position = 4;
+        file.Write(UInt32s(Offset(directory)));
+    }
+
 
     private static byte[] Deflate(ReadOnlySpan<byte> data)
     {

@@ -1028,8 +1028,7 @@ internal static class Xcf
                 if (group.Mode.Id != PassThroughMode) continue;
 
                 var modes = children.Where(c => c.Visible).Select(c => NormalizeMode(ModeOf(c))).ToList();
-                var mode = group.Mode;
-                mode.Id = NormalMode;
+                var mode = group.Mode with { Id = NormalMode };
                 if (modes.Count > 0)
                 {
                     mode = modes[0];
@@ -1211,9 +1210,7 @@ internal static class Xcf
         internal static XcfBlend.Mode NormalizeMode(XcfBlend.Mode mode)
         {
             if (mode.Id != LegacyNormalMode) return mode;
-            var normal = mode;
-            normal.Id = NormalMode;
-            return normal;
+            return mode with { Id = NormalMode };
         }
     }
 }
