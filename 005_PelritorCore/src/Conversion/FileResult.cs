@@ -1,5 +1,3 @@
-using Pelritor.Core.Archive;
-using Pelritor.Core.Files;
 
 namespace Pelritor.Core.Conversion;
 
@@ -17,9 +15,9 @@ public sealed class FileResult
     public bool IsFolder { get; init; }
 
     /// <summary>Worker-side lifecycle of this row.</summary>
-    public FileState State { get; set; } = FileState.Idle;
+    public FileState State { get; set; } = FileState.Pending;
 
-    /// <summary>Fraction <c>[0,1]</c> driving the per-file bar while <see cref="State"/> is <see cref="FileState.Processing"/>.</summary>
+    /// <summary>Fraction <c>[0,1]</c> driving the per-file bar while <see cref="State"/> is <see cref="FileState.Running"/>.</summary>
     public double Progress { get; set; }
 
     /// <summary>Outcome stable key ("Success" / "Stopped" / "OcrNoText" / "TranslateUnreachable" or a converter tag) — a VALUE, never a db id, so it survives localization changes.</summary>

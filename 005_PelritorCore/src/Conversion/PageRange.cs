@@ -152,3 +152,6 @@ public static class PageRange
             && page >= 1;
     }
 }
+
+/// <summary>What is wrong with a page range expression.</summary>
+public enum PageRangeProblem { None, Invalid, PastTheEnd }

@@ -21,4 +21,7 @@ public sealed record FileFormat(
 {
     /// <summary>The extension output takes when something is converted into this format without the user choosing one.</summary>
     public string PrimaryExtension => Extensions[0];
+
+    /// <summary>Whether this build offers the format to the user; one it does not is taken out of presets and toolbars.</summary>
+    public bool UserVisible { get; init; } = true;
 }

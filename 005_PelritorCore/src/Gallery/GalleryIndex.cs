@@ -42,6 +42,80 @@ public sealed partial record GalleryIndex(int Version, DateTimeOffset Generated,
         return new GalleryIndex(version, Date(root, "generated"), entries);
     }
 
+    /// One entry of the register, or null when it is not one the app can show: its id, title,
+    /// preset file and digest must be there and well-formed; a picture outside its own folder or
+    /// in a language the app does not export is left out.
+    private static GalleryEntry? Entry(JsonElement item)
+    {
+        if (item.ValueKind != JsonValueKind.Object)
+            return null;
+
+        var id = Text(item, "id", 48);
+        var title = Text(item, "title", 120).Trim();
+        var install = item.TryGetProperty("install", out var i) && i.ValueKind == JsonValueKind.Object ? i : default;
+        var sha256 = Text(item, "sha256", 64);
+        if (sha256.Length == 0 && install.ValueKind == JsonValueKind.Object)
+            sha256 = Text(install, "sha256", 64);
+        var preset = InFolder(Text(item, "preset", 200), id) == "preset.json" ? Text(item, "preset", 200) : null;
+        if (id.Length == 0 || title.Length == 0 || preset is null || !Sha256Pattern().IsMatch(sha256))
+            return null;
+
+        var download = install.ValueKind == JsonValueKind.Object ? Text(install, "url", 300) : "";
+
+        // A picture only when it lies in this preset's folder and is named as a picture (or a thumbnail) is.
+        string? Picture(string path, Regex name) =>
+            InFolder(path, id) is { } file && KnownLanguage(name.Match(file)) ? path : null;
+
+        var images = List(item, "images", 4, 200).Select(p => Picture(p, ImageName())).OfType<string>().ToList();
+        var imagesByLang = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
+        if (item.TryGetProperty("imagesByLang", out var byLang) && byLang.ValueKind == JsonValueKind.Object)
+            foreach (var set in byLang.EnumerateObject().Where(set => SharedPresetFolderCheck.Languages.Contains(set.Name)))
+            {
+                var pictures = List(byLang, set.Name, 4, 200).Select(p => Picture(p, ImageName())).OfType<string>().ToList();
+                if (pictures.Count > 0)
+                    imagesByLang[set.Name] = pictures;
+            }
+
+        var thumbByLang = Texts(item, "thumbByLang", 200)
+            .Where(t => Picture(t.Value, ThumbName()) is not null)
+            .ToDictionary(t => t.Key, t => t.Value, StringComparer.Ordinal);
+
+        var language = Text(item, "language", 16);
+        var formats = item.TryGetProperty("formats", out var f) && f.ValueKind == JsonValueKind.Object ? f : default;
+        var discussion = item.TryGetProperty("discussion", out var d) && d.ValueKind == JsonValueKind.Number && d.TryGetInt32(out var number) && number > 0 ? number : (int?)null;
+        var hasStats = item.TryGetProperty("stats", out var stats) && stats.ValueKind == JsonValueKind.Object;
+
+        return new GalleryEntry
+        {
+            Id = id,
+            Title = title,
+            Description = Text(item, "description", 2000).Trim(),
+            Author = Text(item, "author", 39),
+            Tags = List(item, "tags", 12, 24),
+            Languages = List(item, "languages", SharedPresetFolderCheck.Languages.Count, 16).Where(IsLanguage).ToList(),
+            Language = IsLanguage(language) ? language : "",
+            TitleByLang = Texts(item, "titleByLang", 120),
+            DescriptionByLang = Texts(item, "descriptionByLang", 2000),
+            Kinds = List(item, "kinds", SharedPresetFolderCheck.Kinds.Count, 16),
+            FormatsFrom = formats.ValueKind == JsonValueKind.Object ? List(formats, "from", 1000, 32) : [],
+            FormatsTo = formats.ValueKind == JsonValueKind.Object ? List(formats, "to", 1000, 32) : [],
+            MinVersion = System.Version.TryParse(Text(item, "minVersion", 20), out var version) ? version : new System.Version(0, 0, 0),
+            Created = Date(item, "created"),
+            Updated = Date(item, "updated"),
+            Discussion = discussion,
+            License = Text(item, "license", 16) is { Length: > 0 } license ? license : "CC0-1.0",
+            Images = images,
+            Thumb = Picture(Text(item, "thumb", 200), ThumbName()),
+            ImagesByLang = imagesByLang,
+            ThumbByLang = thumbByLang,
+            Preset = preset,
+            Download = IsDownload(download, id) ? download : null,
+            Sha256 = sha256,
+            Stats = hasStats ? Stats(stats) : GalleryStats.None,
+            HasStats = hasStats,
+        };
+    }
+
     private static GalleryStats Stats(JsonElement stats)
     {
         var best = new Dictionary<string, double>(StringComparer.Ordinal);

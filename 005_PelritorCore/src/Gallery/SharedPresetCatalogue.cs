@@ -272,7 +272,7 @@ internal static partial class SharedText
 
     /// <summary>The problem with a preset's page range if it is not one Pelritor can make use of.</summary>
     public static string? PageRange(string text) =>
-        Conversion.PageRange.Check(text).IsValid ? null : "is not a page range like 1-3,5";
+        Conversion.PageRange.Check(text, null).IsValid ? null : "is not a page range like 1-3,5";
 
     /// <summary>One or more language codes joined by '+': lower-case 'eng', or 'chi_sim' for Tesseract's variants.</summary>
     [GeneratedRegex(@"^[a-z]{3}(_[a-z]{3,4})?(\+[a-z]{3}(_[a-z]{3,4})?){0,5}$", RegexOptions.CultureInvariant)]

@@ -44,7 +44,7 @@ public static class ClipTool
 
     private static bool WritesInOneStep(string? from, string to, RoutePlanner planner)
     {
-        var route = planner.Plan(from, to, extractMotionPhoto: false, saveEveryFrame: false);
+        var route = planner.Plan(from, to, motionPhoto: false, frames: false);
         return route is { Steps.Count: 1 }
                && (!IsSound(from) || route.Steps[0].Converter.Id == ClipEngine);
     }

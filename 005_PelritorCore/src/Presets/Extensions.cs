@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Formats;
-using Pelritor.Core.Workspace;
 
 public sealed partial class MetadataEdits
 {

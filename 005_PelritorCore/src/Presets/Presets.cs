@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Pelritor.Core.Formats;
-using Pelritor.Core.Media;
 
 namespace Pelritor.Core.Presets;
 

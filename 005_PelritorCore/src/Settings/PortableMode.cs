@@ -85,5 +85,8 @@ public static class PortableMode
 
 public sealed class PortableStorageException : IOException
 {
+    public PortableStorageException(string dataDirectory, Exception innerException)
+        : base("The portable data folder can't be written: " + dataDirectory, innerException) => DataDirectory = dataDirectory;
+
     public string DataDirectory { get; }
 }
