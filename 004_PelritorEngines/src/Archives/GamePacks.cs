@@ -3,6 +3,7 @@
  * either the given folder or the folder that ArchiveFiles.ContentRoot returns as the pack's root.
  */
 using Pelritor.Core;
+using Pelritor.Engines.Infrastructure;
 
 namespace Pelritor.Engines.Archives;
 

@@ -87,13 +87,21 @@ public static partial class ExifTool
     public static readonly IReadOnlySet<string> NotInTheFile = new HashSet<string> { "File", "JFIF", "Composite" };
 
     /// <summary>The extensions of the files ExifTool can be asked to edit.</summary>
-    private static readonly HashSet<string> WritableExtensions = [];
+    private static readonly HashSet<string> WritableExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "jpg", "jpeg", "jpe", "jxl", "png", "tif", "tiff", "webp", "gif", "heic", "heif", "avif", "psd", "pdf", "ai", "eps",
+        "mp4", "m4v", "m4a", "mov", "3gp", "3g2", "xmp", "dng", "cr2", "cr3", "crw", "nef", "nrw", "arw", "srw", "orf",
+        "rw2", "raf", "pef", "erf", "mrw", "x3f", "iiq", "dcp",
+    };
 
     /// <summary>The extensions of the files whose metadata cannot all be deleted.</summary>
-    private static readonly HashSet<string> RawExtensions = [];
+    private static readonly HashSet<string> RawExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "dng", "cr2", "cr3", "crw", "nef", "nrw", "arw", "srw", "orf", "rw2", "raf", "pef", "erf", "mrw", "x3f", "iiq",
+    };
 
     /// <summary>The extensions of TIFF files.</summary>
-    private static readonly HashSet<string> TiffExtensions = [];
+    private static readonly HashSet<string> TiffExtensions = new(StringComparer.OrdinalIgnoreCase) { "tif", "tiff" };
 
     public static bool IsLocation(MetadataField field) =>
         field.Group == "GPS" || field.Tag.StartsWith("GPS", StringComparison.OrdinalIgnoreCase) ||
@@ -127,7 +135,7 @@ public static partial class ExifTool
     /// The formats ExifTool can be told to edit, by id.
     /// </summary>
     public static IReadOnlyList<string> WritableFormats { get; } =
-        [.. PlatformCapabilities.Formats.Where(f => f.Extensions.Any(WritableExtensions.Contains)).Select(f => f.Id)];
+        [.. FormatRegistry.Known.Where(f => f.Extensions.Any(WritableExtensions.Contains)).Select(f => f.Id)];
 
     /// <summary>Whether a format id can be edited by ExifTool.</summary>
     public static bool Writes(string? formatId) => formatId is not null && WritableFormats.Contains(formatId);
@@ -160,6 +168,14 @@ public static partial class ExifTool
         EngineEnvironment.OwnProgram("exiftool", "exiftool.exe") ??
         EngineEnvironment.BundledProgram("exiftool", "exiftool.exe") ??
         EngineEnvironment.SystemProgram("exiftool", "exiftool.exe");
+
+    /// <summary>
+    /// Whether the ExifTool found is the Perl script rather than a packaged program, with no Perl to run it.
+    /// </summary>
+    public static bool NeedsPerl(string executable) =>
+        OperatingSystem.IsWindows()
+        && !Path.GetExtension(executable).Equals(".exe", StringComparison.OrdinalIgnoreCase)
+        && !OnPath("perl.exe");
 
     private static bool OnPath(string program) =>
         (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator,

@@ -17,7 +17,7 @@ public sealed class ExifToolConverter : IConverter
 
     public IReadOnlyList<ConversionEdge> Edges { get; } =
         [.. ExifTool.WritableFormats.Select(f =>
-            new ConversionEdge(f, f, 10, WritesMetadata: true))];
+            new ConversionEdge(f, f, 10) { Metadata = true })];
 
     private string? _executable;
 

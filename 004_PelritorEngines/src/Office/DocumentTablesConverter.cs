@@ -13,7 +13,7 @@ public sealed class DocumentTablesConverter : IConverter {
 	public DocumentTablesConverter() {
 		var edges = new List<ConversionEdge>();
 		edges.AddRange(Sources.SelectMany(from => new[] { "xlsx", "ods", "csv" }.Select(to =>
-			new ConversionEdge(from, to, 10, false, false, true, false, false, false, false, false, false, false))));
+			new ConversionEdge(from, to, 10))));
 		Edges = [.. edges];
 	}
 
@@ -45,7 +45,7 @@ public sealed class DocumentTablesConverter : IConverter {
 			if (!table.Rows.SelectMany(r => r.Cells).Any(c => TableSheets.Text(c).Length > 0)) continue;
 			var sheet = new Worksheet($"Table {workbook.Sheets.Count + 1}");
 			TableSheets.SetColumnWidths(sheet, table);
-			TableSheets.Place(sheet, table, 0, 0, fillGrid: false);
+			TableSheets.Place(sheet, table, 0, 0, drawn: false);
 			var header = table.Rows.TakeWhile(r => r.Header).Count();
 			if (header < table.Rows.Count) sheet.FrozenRows = header;
 			workbook.Sheets.Add(sheet);

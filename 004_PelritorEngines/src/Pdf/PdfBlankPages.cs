@@ -71,7 +71,7 @@ internal static class PdfBlankPages
     // Operators that count as painting.
     private static readonly HashSet<OpCodeName> Paint =
     [
-        OpCodeName.Tj, OpCodeName.TJ, OpCodeName.QuoteSingle, OpCodeName.QuoteDbl,
+        OpCodeName.Tj, OpCodeName.TJ, OpCodeName.QuoteSingle, OpCodeName.QuoteDouble,
         OpCodeName.S, OpCodeName.s, OpCodeName.f, OpCodeName.F, OpCodeName.fx,
         OpCodeName.B, OpCodeName.b, OpCodeName.Bx, OpCodeName.bx,
         OpCodeName.Do, OpCodeName.BI, OpCodeName.sh, OpCodeName.Tx,

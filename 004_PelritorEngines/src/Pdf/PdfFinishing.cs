@@ -82,7 +82,7 @@ internal static class PdfFinishing
         try {
             using var graphics = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
             graphics.TranslateTransform(left, top);
-            var (shownWidth, shownHeight) = ((angle % 360) + 360) % 360 switch {
+            var (shownWidth, shownHeight) = (((angle % 360) + 360) % 360) switch {
                 90 => ApplyMatrix(graphics, new XMatrix(0, -1, 1, 0, 0, height), height, width),
                 180 => ApplyMatrix(graphics, new XMatrix(-1, 0, 0, -1, width, height), width, height),
                 270 => ApplyMatrix(graphics, new XMatrix(0, 1, -1, 0, width, 0), height, width),
@@ -161,7 +161,7 @@ internal static class PdfFinishing
             ?? SKTypeface.CreateDefault();
         using var font = new SKFont(typeface, size);
         var path = new SKPath();
-        glyphs.AppendShaped(path, text, font, 0, 0);
+        glyphs.AppendShaped(path, text, font, 0, 0, SKTextAlign.Left);
         return path;
     }
 

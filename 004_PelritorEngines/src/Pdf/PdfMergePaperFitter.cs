@@ -421,7 +421,7 @@ internal sealed class PdfMergePaperFitter
 		var source = new Matrix(1, 0, 0, 1, 0, 0);
 		if (original.Elements.ContainsKey("/Matrix"))
 		{
-			if (Array(original.Elements["/Matrix"]) is not { Elements: { Count: 6 } array })
+			if (Array(original.Elements["/Matrix"]) is not { Elements.Count: 6 } array)
 				throw new OptionalGeometryException();
 			source = new(Number(array.Elements[0]), Number(array.Elements[1]), Number(array.Elements[2]),
 				Number(array.Elements[3]), Number(array.Elements[4]), Number(array.Elements[5]));

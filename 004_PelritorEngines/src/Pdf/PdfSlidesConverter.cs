@@ -169,5 +169,5 @@ public sealed class PdfSlidesConverter : IConverter
             { return null; }
     }
 
-    public IReadOnlyList<ConversionEdge> Edges { get; } = [new("pdf", "pptx", 10, false, false, true, false)];
+    public IReadOnlyList<ConversionEdge> Edges { get; } = [new("pdf", "pptx", 10)];
 }

@@ -31,9 +31,9 @@ public sealed class PdfTablesConverter : IConverter
     public string DisplayName => "PDF tables (built-in)";
 
     public IReadOnlyList<ConversionEdge> Edges { get; } = [
-        new("pdf", "xlsx", 10, CanExtract: true),
-        new("pdf", "ods", 10, CanExtract: true),
-        new("pdf", "csv", 10, CanExtract: true),
+        new("pdf", "xlsx", 10),
+        new("pdf", "ods", 10),
+        new("pdf", "csv", 10),
     ];
 
     public int MaxParallelism => 0;

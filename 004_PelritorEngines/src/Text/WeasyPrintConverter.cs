@@ -23,8 +23,7 @@ public sealed partial class WeasyPrintConverter : IConverter
 
     public IReadOnlyList<ConversionEdge> Edges { get; } =
     [
-        new("html", "pdf", PdfCost, false, false, false, false, false, false, false,
-            Sources: Sources)
+        new("html", "pdf", PdfCost) { Sources = Sources }
     ];
 
     internal static readonly string[] Sources = ["html", "md", "eml", "msg", "mhtml"];
@@ -66,7 +65,8 @@ public sealed partial class WeasyPrintConverter : IConverter
         };
 
         progress?.Report(0.02);
-        var result = await ProcessRunner.RunAsync(executable, Arguments(page, temp), MaxDuration, cancellationToken,
+        var result = await ProcessRunner.RunAsync(executable,
+            Arguments(page, temp, await RestrictsProtocols(executable, cancellationToken)), MaxDuration, cancellationToken,
             work, environment, line => ReportProgress(line, progress), StallTimeout);
 
         // A zero exit can leave no file behind.
@@ -93,15 +93,29 @@ public sealed partial class WeasyPrintConverter : IConverter
         var page = Path.Combine(work, "page.html");
         var content = File.ReadAllBytes(input);
 
-        var pictures = LinkedContent.PagePictures(input, originalSource, includeEmbedded: true);
+        var pictures = LinkedContent.PagePictures(input, originalSource, svg: true);
         File.WriteAllBytes(page, LinkedContent.StripHtml(content, pictures) ?? content);
 
         return page;
     }
 
-    internal static string[] Arguments(string page, string pdf) =>
+    /// <summary>
+    /// Whether this WeasyPrint can be told to fetch nothing but <c>data:</c> URIs; older releases, such
+    /// as the ones Linux distributions ship, lack the option and rely on the page holding no outside
+    /// address, which <see cref="PreparePage"/> sees to.
+    /// </summary>
+    private static async Task<bool> RestrictsProtocols(string executable, CancellationToken cancellationToken)
+    {
+        if (ProtocolOption.TryGetValue(executable, out var known)) return known;
+        var help = await ProcessRunner.RunAsync(executable, ["--help"], TimeSpan.FromMinutes(1), cancellationToken);
+        return ProtocolOption[executable] = help.StandardOutput.Contains("--allowed-protocols", StringComparison.Ordinal);
+    }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> ProtocolOption = new();
+
+    internal static string[] Arguments(string page, string pdf, bool restrictProtocols = true) =>
     [
-        "--allowed-protocols", "data",
+        .. restrictProtocols ? new[] { "--allowed-protocols", "data" } : [],
         // Presentational HTML attributes (align, valign, width, height, color) are
         // honoured as styles.
         "--presentational-hints",
@@ -125,8 +139,9 @@ public sealed partial class WeasyPrintConverter : IConverter
     private static string LastLines(string output) =>
         string.Join(" ", output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).TakeLast(3));
 
-    /// <summary>The engine's own program, or else the bundled one.</summary>
+    /// <summary>The engine's own program, or else the bundled one, or else the system's.</summary>
     internal static string? Locate() =>
         EngineEnvironment.OwnProgram("weasyprint", "weasyprint.exe")
-            ?? EngineEnvironment.BundledProgram("weasyprint", "weasyprint.exe");
+            ?? EngineEnvironment.BundledProgram("weasyprint", "weasyprint.exe")
+            ?? EngineEnvironment.SystemProgram("weasyprint", "weasyprint.exe");
 }
