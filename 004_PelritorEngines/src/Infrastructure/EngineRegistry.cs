@@ -1,13 +1,20 @@
 using Microsoft.Extensions.Logging;
 using Pelritor.Core.Conversion;
+using Pelritor.Engines.Archives;
 using Pelritor.Engines.Data;
+using Pelritor.Engines.Email;
 using Pelritor.Engines.Fonts;
 using Pelritor.Engines.Gcode;
 using Pelritor.Engines.Geo;
 using Pelritor.Engines.Magick;
 using Pelritor.Engines.Media;
+using Pelritor.Engines.Metadata;
 using Pelritor.Engines.Models3D;
+using Pelritor.Engines.Office;
+using Pelritor.Engines.Pdf;
+using Pelritor.Engines.Signed;
 using Pelritor.Engines.Subtitles;
+using Pelritor.Engines.Text;
 using Pelritor.Engines.Wic;
 
 namespace Pelritor.Engines.Infrastructure;
@@ -29,5 +36,16 @@ public static class EngineRegistry
         new FontConverter(),
         new SubtitleConverter(),
         new GcodeConverter(loggerFactory.CreateLogger<GcodeConverter>()),
+        new PdfSharpConverter(),
+        new PdfSlidesConverter(),
+        new PdfTablesConverter(),
+        new LibreOfficeConverter(),
+        new DocumentTablesConverter(),
+        new EmlConverter(),
+        new WeasyPrintConverter(),
+        new FolderIsoConverter(),
+        new SevenZipConverter(),
+        new ExifToolConverter(),
+        new P7mConverter(),
     ];
 }
