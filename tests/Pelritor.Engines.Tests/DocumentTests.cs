@@ -115,8 +115,11 @@ public sealed class DocumentTests : IDisposable
             "MIME-Version: 1.0\r\nContent-Type: text/html; charset=utf-8\r\n\r\n" +
             "<p onclick=\"alert(1)\">Meet at noon<script>document.write('hidden')</script></p>\r\n");
 
-        var page = (await Convert(new EmlConverter(), input, "eml", "html", new Preset { TargetFormat = "pdf" })).Single();
-        var pdf = (await Convert(new WeasyPrintConverter(), page, "html", "pdf", new Preset { TargetFormat = "pdf" })).Single();
+        var route = new RoutePlanner([new PdfSharpConverter(), new EmlConverter(), new WeasyPrintConverter()]).Plan("eml", "pdf");
+        Assert.Equal(["eml", "html"], route!.Steps.Select(step => step.From));
+        var pdf = input;
+        foreach (var step in route.Steps)
+            pdf = (await Convert(step.Converter, pdf, step.From, step.To, new Preset { TargetFormat = "pdf" })).Single();
 
         var text = PdfText(pdf);
         Assert.Contains("Lunch plans", text);

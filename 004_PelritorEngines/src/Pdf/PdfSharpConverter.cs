@@ -40,7 +40,7 @@ public sealed class PdfSharpConverter : IConverter, IFileCombiner
         if (step.From != "pdf")
         {
             var written = Path.Combine(work, "pictures.pdf");
-            WritePictures(step.InputPath, written, step.Preset.Image.Quality, cancellationToken);
+            WritePictures(step.InputPath, written, options, step.Preset.Image.Quality, cancellationToken);
             parts.Add((written, null));
         }
         else if (options.MakesSheets)
@@ -212,8 +212,11 @@ public sealed class PdfSharpConverter : IConverter, IFileCombiner
             File.Delete(output);
     }
 
-    /// <summary>One page per frame of the picture, each page the frame's size; a CMYK frame stays CMYK.</summary>
-    internal static void WritePictures(string input, string output, int quality, CancellationToken cancellationToken)
+    /// <summary>
+    /// One page per frame of the picture: the frame's own size, or the chosen paper (turned to the
+    /// picture's orientation) with the picture fitted inside its margin. A CMYK frame stays CMYK.
+    /// </summary>
+    internal static void WritePictures(string input, string output, PdfOptions options, int quality, CancellationToken cancellationToken)
     {
         using var frames = new MagickImageCollection(input);
         using var document = new PdfDocument();
@@ -224,9 +227,17 @@ public sealed class PdfSharpConverter : IConverter, IFileCombiner
             var dpi = density.X > 1 ? density.X : 96;
             var (width, height) = (frame.Width * 72 / dpi, frame.Height * 72 / (density.Y > 1 ? density.Y : dpi));
             var page = document.AddPage();
+            var box = new XRect(0, 0, width, height);
+            if (options.PageSize is PdfPageSize.A4)
+            {
+                var (paperWidth, paperHeight) = width > height ? (841.89, 595.28) : (595.28, 841.89);
+                var margin = Math.Clamp(options.MarginMm * 72 / 25.4, 0, Math.Min(paperWidth, paperHeight) / 4);
+                var scale = Math.Min((paperWidth - 2 * margin) / width, (paperHeight - 2 * margin) / height);
+                box = new XRect((paperWidth - width * scale) / 2, (paperHeight - height * scale) / 2, width * scale, height * scale);
+                (width, height) = (paperWidth, paperHeight);
+            }
             page.Width = XUnit.FromPoint(width);
             page.Height = XUnit.FromPoint(height);
-            var box = new XRect(0, 0, width, height);
             frame.AutoOrient();
             if (CmykPictures.Keeps(frame))
             {
