@@ -47,6 +47,8 @@ public sealed class MagickImageConverter : IConverter, IImageTransformer, IImage
                 }
 
                 break;
+            case ("exe", "ico") when ProgramIcon.KeptAsItIs(options):
+                return ProgramIcon.Save(step, progress);
             case ("pdn", "psd") when layered:
                 return PaintNet.SaveLayered(step, progress, cancellationToken);
             case ("pdn", "xcf") when layered:
