@@ -160,6 +160,54 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal("Harbour at dawn", fields.Single(f => f.Key == "XMP-dc:Title").Value);
     }
 
+    [Fact]
+    public async Task APdfOpenedOnlyByPasswordIsRefused()
+    {
+        var preset = new Preset { TargetFormat = "pdf" };
+        preset.Pdf.Password = "secret";
+        var locked = (await Convert(new PdfSharpConverter(), BlankPdf("locked.pdf", 2), "pdf", "pdf", preset)).Single();
+
+        var refused = await Assert.ThrowsAsync<ConversionRefusedException>(
+            () => Convert(new PdfSharpConverter(), locked, "pdf", "pdf", new Preset { TargetFormat = "pdf" }));
+        Assert.Equal("error.pdf_password", refused.ErrorKey);
+    }
+
+    [Fact]
+    public async Task APdfWithoutTablesIsRefused()
+    {
+        var input = TextPdf("prose.pdf", (72, 720, "Just one line of prose"));
+
+        var refused = await Assert.ThrowsAsync<ConversionRefusedException>(
+            () => Convert(new PdfTablesConverter(), input, "pdf", "csv", new Preset { TargetFormat = "csv" }));
+        Assert.Equal("error.pdf_no_tables", refused.ErrorKey);
+    }
+
+    [Fact]
+    public async Task AFolderPackedAndUnpackedComesBackWhole()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_folder, "pack")).FullName;
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "kept");
+
+        var zip = (await Convert(new SevenZipConverter(), folder, "folder", "zip", new Preset { TargetFormat = "zip" })).Single();
+        var unpacked = (await Convert(new SevenZipConverter(), zip, "zip", "folder", new Preset { TargetFormat = "folder" })).Single();
+
+        Assert.Equal("kept", File.ReadAllText(Path.Combine(unpacked, "notes.txt")));
+    }
+
+    [Fact]
+    public async Task AnArchiveHoldingALinkIsRefused()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_folder, "linked")).FullName;
+        File.CreateSymbolicLink(Path.Combine(folder, "passwd"), "/etc/passwd");
+        var tar = Path.Combine(_folder, "linked.tar");
+        using (var stream = File.Create(tar))
+            System.Formats.Tar.TarFile.CreateFromDirectory(folder, stream, includeBaseDirectory: false);
+
+        var refused = await Assert.ThrowsAsync<ConversionRefusedException>(
+            () => Convert(new SevenZipConverter(), tar, "tar", "folder", new Preset { TargetFormat = "folder" }));
+        Assert.Equal("error.archive_link", refused.ErrorKey);
+    }
+
     private async Task<IReadOnlyList<string>> Convert(IConverter converter, string input, string from, string to, Preset preset)
     {
         var output = Directory.CreateDirectory(Path.Combine(_folder, "out-" + Guid.NewGuid().ToString("N")[..6])).FullName;
