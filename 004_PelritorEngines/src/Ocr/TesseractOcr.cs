@@ -132,7 +132,7 @@ public sealed partial class TesseractOcr
         using var image=new MagickImage(bytes,read);
         image.AutoOrient();
         image.BackgroundColor=MagickColors.White;
-        image.Alpha(AlphaOption.Remove);
+        image.Alpha(AlphaAction.Remove);
         image.ColorSpace=ColorSpace.sRGB;
         image.Strip();
         image.Density=new Density(300);

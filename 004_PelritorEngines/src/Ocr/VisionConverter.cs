@@ -151,7 +151,7 @@ public sealed class VisionConverter : IConverter
             using (var raster = new MagickImage())
             {
                 raster.Ping(path);
-                if (raster.Orientation <= OrientationType.TopLeft)
+                if (raster.Orientation <= OrientType.TopLeft)
                 {
                     yield return new Picture(path, raster.Width, raster.Height, Dpi(raster));
                     yield break;
