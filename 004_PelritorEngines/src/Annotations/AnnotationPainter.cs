@@ -214,7 +214,7 @@ namespace Pelritor.Engines.Annotations
         /// </summary>
         public static SKRect ExtentOf(Annotation mark, float width, float height)
         {
-            if (mark.Points.Count == 0 || mark.Kind == AnnotationKind.None || (mark.Kind == AnnotationKind.Text && string.IsNullOrEmpty(mark.Text)))
+            if (mark.Points.Count == 0 || mark.Kind == AnnotationKind.Unknown || (mark.Kind == AnnotationKind.Text && string.IsNullOrEmpty(mark.Text)))
             {
                 return SKRect.Empty;
             }

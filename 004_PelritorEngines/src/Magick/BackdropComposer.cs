@@ -102,7 +102,7 @@ public static partial class BackdropComposer
     private static void Paint(SKCanvas canvas, Layout layout, BackdropOptions look, SKImage picture, Cover? behind, Shadow? shadow, SKRectI tile)
     {
         var onto = SKRect.Create(layout.Width, layout.Height);
-        if (look.Kind == BackdropKind.Solid)
+        if (look.Kind == BackdropKind.Color)
         {
             canvas.Clear(SkiaColorOf(look.Color, SKColors.White));
         }

@@ -279,11 +279,11 @@ internal static class FitsRendering
         int height,
         Core.Presets.ImageRotation rotation, Core.Presets.ImageFlip flip)
     {
-        if (rotation == Core.Presets.ImageRotation.Off && flip == Core.Presets.ImageFlip.None)
+        if (rotation == Core.Presets.ImageRotation.None && flip == Core.Presets.ImageFlip.None)
             return (plane, width, height);
 
         bool quarter = rotation is
-            Core.Presets.ImageRotation.RightQuarter or Core.Presets.ImageRotation.LeftQuarter;
+            Core.Presets.ImageRotation.Rotate90 or Core.Presets.ImageRotation.Rotate270;
         int w = quarter ? height : width;
         int h = quarter ? width : height;
 
@@ -292,14 +292,14 @@ internal static class FitsRendering
         {
             for (var x = 0; x < w; x++)
             {
-                var sx = flip == Core.Presets.ImageFlip.Mirror ? w - 1 - x : x;
-                var sy = flip == Core.Presets.ImageFlip.FlipVert ? h - 1 - y : y;
+                var sx = flip == Core.Presets.ImageFlip.Horizontal ? w - 1 - x : x;
+                var sy = flip == Core.Presets.ImageFlip.Vertical ? h - 1 - y : y;
 
                 var (srcX, srcY) = rotation switch
                 {
-                    Core.Presets.ImageRotation.RightQuarter => (sy, height - 1 - sx),
-                    Core.Presets.ImageRotation.LeftQuarter => (width - 1 - sy, sx),
-                    Core.Presets.ImageRotation.OneEighty => (width - 1 - sx, height - 1 - sy),
+                    Core.Presets.ImageRotation.Rotate90 => (sy, height - 1 - sx),
+                    Core.Presets.ImageRotation.Rotate270 => (width - 1 - sy, sx),
+                    Core.Presets.ImageRotation.Rotate180 => (width - 1 - sx, height - 1 - sy),
                     _ => (sx, sy),
                 };
                 output[y * w + x] = plane[srcY * width + srcX];

@@ -138,7 +138,7 @@ internal static class ImageJoiner
             // The options are cloned so the caller's options are left unchanged. Each picture was
             // already turned in Read, so rotation and flip are neutralised for the whole.
             var applied = options.Clone();
-            applied.Rotation = ImageRotation.Auto;
+            applied.Rotation = ImageRotation.None;
             applied.Flip = ImageFlip.None;
             ImageEncoder.ApplyOptions(merged, applied, format);
 
