@@ -27,6 +27,10 @@ public sealed class ImageOptions
     public ImageFlip Flip { get; set; } = ImageFlip.None;
     [JsonIgnore]
     public bool TurnsOrMirrors => Rotation != ImageRotation.None || Flip != ImageFlip.None;
+    /// <summary>True when the picture edit's choices change the picture: a new size, a turn, grey, trimmed or without its background.</summary>
+    [JsonIgnore]
+    public bool EditsPicture => Resize is not (ResizeMode.None or ResizeMode.Original) || CustomSize is not null
+        || ClampedMinShortEdge is not null || TurnsOrMirrors || Grayscale || TrimTransparent || RemoveBackground;
     /// <summary>True when anything changes the pixels, so the file has to be re-encoded.</summary>
     [JsonIgnore]
     public bool ReworksPixels => TurnsOrMirrors || HidesAreas || HasAnnotations || AddsBackdrop;

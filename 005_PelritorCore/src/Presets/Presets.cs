@@ -115,6 +115,9 @@ public sealed class Preset
 
 	public MetadataEdits? Metadata { get; set; }
 
+	/// <summary>The watermark stamped on the results; null stamps none.</summary>
+	public WatermarkOptions? Watermark { get; set; }
+
 	/// <summary>
 	/// True only when edits exist and are not empty, so a null Metadata and an empty one mean the
 	/// same thing.
@@ -562,6 +565,7 @@ public sealed class Preset
 			Translate = Translate.Clone(),
 			Upscale = Upscale.Clone(),
 			Metadata = ((Metadata != null) ? Metadata.Clone() : null),
+			Watermark = Watermark?.Clone(),
 			Output = Output.Clone(),
 			Icon = Icon,
 			ShortName = ShortName,
