@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Pelritor.Engines.Hwp.Hwpx;
 
 /// <summary>A root node — the radical and its index.</summary>
-internal sealed record MathRoot(MathNode Index, MathNode Body) : MathNode;
+internal sealed record MathRoot(MathNode? Index, MathNode Body) : MathNode;
 
 /// <summary>Script stacked around a base. Either script may be absent.</summary>
 internal sealed record MathScripts(MathNode Base, MathNode? Sub, MathNode? Sup) : MathNode;
@@ -16,7 +16,7 @@ internal sealed record MathBigOperator(string Command, string Glyph, MathNode? L
 }
 
 /// <summary>A limit with its lower part.</summary>
-internal sealed record MathLimit(MathNode Lower) : MathNode;
+internal sealed record MathLimit(MathNode? Lower) : MathNode;
 
 /// <summary>A matrix with its command.</summary>
 internal sealed record MathMatrix(string Command, IReadOnlyList<IReadOnlyList<MathNode>> Rows) : MathNode;
