@@ -22,14 +22,14 @@ public sealed class LibreOfficeConverter : IConverter
     private static readonly Dictionary<string, string> Filters = new()
     {
         ["pdf"] = "pdf",
-        ["docx"] = "docx:\"MS Word 2007 XML\"",
+        ["docx"] = "docx:MS Word 2007 XML",
         ["odt"] = "odt",
         ["rtf"] = "rtf",
         ["txt"] = "txt:Text (encoded):UTF8",
-        ["xlsx"] = "xlsx:\"Calc MS Excel 2007 XML\"",
+        ["xlsx"] = "xlsx:Calc MS Excel 2007 XML",
         ["ods"] = "ods",
-        ["csv"] = "csv:\"Text - txt - csv (StarCalc)\":44,34,76",
-        ["pptx"] = "pptx:\"Impress MS PowerPoint 2007 XML\"",
+        ["csv"] = "csv:Text - txt - csv (StarCalc):44,34,76",
+        ["pptx"] = "pptx:Impress MS PowerPoint 2007 XML",
         ["odp"] = "odp",
     };
 
@@ -76,8 +76,8 @@ public sealed class LibreOfficeConverter : IConverter
         var input = LinkedContent.Strip(step.InputPath, step.From, work, step.OriginalSourcePath) ?? step.InputPath;
         if (DocxNoteMarks.Reads(step.From) && DocxNoteMarks.Prepare(input, work) is { } numbered)
             input = numbered;
-        if (step.MissingFonts is not null)
-            step.MissingFonts(DocumentFonts.Missing(input));
+        if (step.MissingFonts is not null && DocumentFonts.Missing(input) is { Count: > 0 } missing)
+            step.MissingFonts(missing);
         if (OfficeMacros.IsOfficeFile(input))
             step.Notice?.Invoke("notice.macros_not_run");
 
@@ -102,6 +102,9 @@ public sealed class LibreOfficeConverter : IConverter
         }
         progress?.Report(0.9);
 
+        // Calc prints a page for every stretch of formatted but empty cells; those pages go.
+        if (step.To == "pdf" && Sheets.Contains(step.From))
+            PdfBlankPages.Remove(written);
         if (step.To == "pdf" && step.Preset.Pdf.FinishesPdf)
             PdfFinishing.Finish(written, step.Preset.Pdf, cancellationToken);
         var output = step.Output.Allocate(step.To);
