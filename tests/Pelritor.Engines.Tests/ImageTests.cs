@@ -89,6 +89,21 @@ public sealed class ImageTests : IDisposable
         Assert.NotEqual(MagickColors.White, pixels.GetPixel(14, 9).ToColor());
     }
 
+    [Fact]
+    public async Task BackdropFramesThePicture()
+    {
+        var png = Picture("framed.png", 100, 50, MagickColors.Red);
+        var options = Options();
+        options.Backdrop = new BackdropOptions { Kind = BackdropKind.Color, Color = "#00FF00", Padding = 12, Shadow = 30 };
+
+        using var result = new MagickImage(await Convert(png, "png", "png", options));
+        using var pixels = result.GetPixels();
+
+        Assert.Equal((124u, 74u), (result.Width, result.Height));
+        Assert.Equal(MagickColors.Lime, pixels.GetPixel(1, 1).ToColor());
+        Assert.Equal(MagickColors.Red, pixels.GetPixel(62, 37).ToColor());
+    }
+
     private static ImageOptions Options() => new() { MaxSizeMb = 0, MinShortEdge = null, Resize = ResizeMode.None };
 
     private string Picture(string name, uint width, uint height, MagickColor colour)

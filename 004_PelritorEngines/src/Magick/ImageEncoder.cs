@@ -237,6 +237,11 @@ public static class ImageEncoder
             image.Grayscale();
         }
 
+        if (options.Backdrop is { } backdrop)
+        {
+            BackdropComposer.Compose(image, backdrop);
+        }
+
         if (!options.KeepMetadata)
         {
             var profile = options.KeepColorProfile ? image.GetColorProfile() : null;
