@@ -12,6 +12,7 @@ using System.Globalization;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Formats;
 using Pelritor.Engines.Archives;
+using Pelritor.Engines.Infrastructure;
 
 /// <summary>
 /// Writes a video out as a frame sequence, staged in a hidden sibling of the output folder.

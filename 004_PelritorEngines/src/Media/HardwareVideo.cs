@@ -1,5 +1,4 @@
 using System.Globalization;
-using Pelritor.Core.Common;
 using Pelritor.Core.Presets;
 
 namespace Pelritor.Engines.Media;

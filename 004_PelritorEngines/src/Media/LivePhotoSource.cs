@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Xml;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Formats;
-using Pelritor.Engines.Internal;
 using Microsoft.Extensions.Logging;
 using ImageMagick;
 
@@ -110,7 +109,7 @@ internal static class LivePhotoSource
         }
         var copy = Path.Combine(workDirectory, Guid.NewGuid().ToString("N") + ".mp4");
         await using var target = File.Create(copy);
-        source.Position = video.Value.Offset;
+        source.Position = video.Value.Start;
         await MovieBoxes.CopyRangeAsync(source, target, video.Value.Length, ct);
         return copy;
     }

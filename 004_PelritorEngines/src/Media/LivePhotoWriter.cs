@@ -39,7 +39,7 @@ internal static class LivePhotoWriter
         IProgress<double>? progress, CancellationToken ct)
     {
         MediaOptions options = step.Preset.Media;
-        bool apple = options.LivePhoto == LivePhotoKind.ApplePair;
+        bool apple = options.LivePhoto == LivePhotoKind.Apple;
         string input = MediaInput.For(step.InputPath, step.From, step.WorkDirectory, step.Notice);
         MediaInfo info = await MediaInfo.ProbeAsync(ffprobe, input, ct);
         VideoStreamInfo video = info.Video ?? throw new InvalidOperationException("The file has no video stream.");
@@ -189,7 +189,7 @@ internal static class LivePhotoWriter
         else
         {
             int audioBits = options.AudioBitrateKbps > 0 ? options.AudioBitrateKbps
-                : options.Quality == MediaQuality.Best ? 96 : 160;
+                : options.Quality == MediaQuality.Small ? 96 : 160;
             arguments.AddRange(["-c:a", "aac", "-b:a", audioBits.ToString(CultureInfo.InvariantCulture) + "k",
                 "-ac", audio.Channels == 1 ? "1" : "2", "-ar", audio.SampleRate is 44100 or 48000 ? audio.SampleRate.ToString(CultureInfo.InvariantCulture) : "48000"]);
         }
@@ -287,7 +287,7 @@ internal static class LivePhotoWriter
     }
 
     private static string Choose(MediaQuality quality, int[] values) => values[
-        quality == MediaQuality.Fastest ? 0 : quality == MediaQuality.Best ? 2 : 1].ToString(CultureInfo.InvariantCulture);
+        quality == MediaQuality.High ? 0 : quality == MediaQuality.Small ? 2 : 1].ToString(CultureInfo.InvariantCulture);
 
     private static string Seconds(double seconds) => seconds.ToString("0.######", CultureInfo.InvariantCulture);
 

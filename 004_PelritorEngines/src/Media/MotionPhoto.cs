@@ -281,7 +281,7 @@ internal static class MovieBoxes
         return new(type, start, size, header);
     }
 
-    public static List<(string Type, byte[] Payload)> Children(byte[] data, int skip = 0)
+    public static List<(string Type, byte[] Content)> Children(byte[] data, int skip = 0)
     {
         using var stream = new MemoryStream(data); stream.Position = skip;
         var result = new List<(string, byte[])>();
@@ -314,18 +314,18 @@ internal static class MovieBoxes
 
     public static string? HandlerOf(byte[] trak)
     {
-        byte[]? mdia = Children(trak).FirstOrDefault(c => c.Type == "mdia").Payload;
-        byte[]? hdlr = mdia is null ? null : Children(mdia).FirstOrDefault(c => c.Type == "hdlr").Payload;
+        byte[]? mdia = Children(trak).FirstOrDefault(c => c.Type == "mdia").Content;
+        byte[]? hdlr = mdia is null ? null : Children(mdia).FirstOrDefault(c => c.Type == "hdlr").Content;
         return hdlr is { Length: >= 12 } ? Encoding.Latin1.GetString(hdlr, 8, 4) : null;
     }
 
     public static uint VideoSampleCount(byte[] moov)
     {
-        foreach (byte[] trak in Children(moov).Where(c => c.Type == "trak").Select(c => c.Payload))
+        foreach (byte[] trak in Children(moov).Where(c => c.Type == "trak").Select(c => c.Content))
         {
             if (HandlerOf(trak) != "vide") continue;
             byte[]? stbl = Descend(trak, "mdia", "minf", "stbl");
-            byte[]? stsz = stbl is null ? null : Children(stbl).FirstOrDefault(c => c.Type == "stsz").Payload;
+            byte[]? stsz = stbl is null ? null : Children(stbl).FirstOrDefault(c => c.Type == "stsz").Content;
             if (stsz is { Length: >= 12 }) return BinaryPrimitives.ReadUInt32BigEndian(stsz.AsSpan(8));
         }
         throw new InvalidDataException("The movie has no video track.");
@@ -335,7 +335,7 @@ internal static class MovieBoxes
     {
         byte[]? cursor = parent;
         foreach (string type in path)
-            cursor = cursor is null ? null : Children(cursor).FirstOrDefault(c => c.Type == type).Payload;
+            cursor = cursor is null ? null : Children(cursor).FirstOrDefault(c => c.Type == type).Content;
         return cursor;
     }
 

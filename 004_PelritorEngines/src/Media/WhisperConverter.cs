@@ -41,32 +41,11 @@ public sealed partial class WhisperConverter : IConverter
         var edges = new List<ConversionEdge>();
 
         // "Generate subtitles" — audio/video → SRT subtitles.
-        edges.AddRange(audioFormats.Select(v => new ConversionEdge(
-            v,
-            "srt",
-            10,
-            false, false, false, false, false, false, false, false,
-            true,
-            false, false, false,
-            null)));
-        edges.AddRange(videoFormats.Select(a => new ConversionEdge(
-            a,
-            "srt",
-            10,
-            false, false, false, false, false, false, false, false,
-            true,
-            false, false, false,
-            null)));
+        edges.AddRange(audioFormats.Select(v => new ConversionEdge(v, "srt", 10) { Caption = true }));
+        edges.AddRange(videoFormats.Select(a => new ConversionEdge(a, "srt", 10) { Caption = true }));
 
         // "Generate transcript" — audio/video → TXT transcription.
-        edges.AddRange(audioFormats.Concat(videoFormats).Select(m => new ConversionEdge(
-            m,
-            "txt",
-            10,
-            false, false, false, false, false, false, false, false,
-            true,
-            false, false, false,
-            null)));
+        edges.AddRange(audioFormats.Concat(videoFormats).Select(m => new ConversionEdge(m, "txt", 10) { Caption = true }));
 
         return edges;
     }
