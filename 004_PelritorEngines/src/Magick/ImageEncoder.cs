@@ -206,6 +206,11 @@ public static class ImageEncoder
         Annotator.Apply(image, options);
         Turn(image, options);
 
+        if (options.RemoveBackground)
+        {
+            RemoveBackground(image, options);
+        }
+
         if (options.TrimTransparent && image.HasAlpha)
         {
             image.Trim();
@@ -292,6 +297,32 @@ public static class ImageEncoder
                 }
 
                 break;
+        }
+    }
+
+    /// <summary>
+    /// Makes the background transparent: the colour of the top-left corner, within the tolerance, from each corner
+    /// inwards, or everywhere it appears when the enclosed background is not kept.
+    /// </summary>
+    private static void RemoveBackground(IMagickImage<byte> image, ImageOptions options)
+    {
+        image.Alpha(AlphaAction.Set);
+        image.ColorFuzz = new Percentage(Math.Clamp(options.BackgroundTolerance, 0, 100));
+        using var pixels = image.GetPixels();
+        var background = pixels.GetPixel(0, 0).ToColor()!;
+        if (!options.KeepEnclosedBackground)
+        {
+            image.Transparent(background);
+            return;
+        }
+
+        int right = (int)image.Width - 1, bottom = (int)image.Height - 1;
+        foreach (var (x, y) in new[] { (0, 0), (right, 0), (0, bottom), (right, bottom) })
+        {
+            if (pixels.GetPixel(x, y).ToColor() is { A: > 0 } corner && corner.FuzzyEquals(background, image.ColorFuzz))
+            {
+                image.FloodFill(MagickColors.Transparent, x, y);
+            }
         }
     }
 
