@@ -95,9 +95,9 @@ public sealed class DataTests : IDisposable
     [Fact]
     public async Task ConcaveFacesAreClippedNotFanned()
     {
-        // An L of three unit squares, listed from its inner corner: a fan from there covers
-        // ground outside the L.
-        var obj = Write("l.obj", "v 0 0 0\nv 2 0 0\nv 2 1 0\nv 1 1 0\nv 1 2 0\nv 0 2 0\nf 4 5 6 1 2 3\n");
+        // An L of three unit squares, listed from a corner that can't see the whole L: a fan
+        // from there folds over itself and covers ground outside it.
+        var obj = Write("l.obj", "v 0 0 0\nv 2 0 0\nv 2 1 0\nv 1 1 0\nv 1 2 0\nv 0 2 0\nf 3 4 5 6 1 2\n");
 
         var stl = File.ReadAllBytes(await Convert(new ModelConverter(), obj, "obj", "stl"));
 

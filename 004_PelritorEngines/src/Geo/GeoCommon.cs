@@ -154,6 +154,7 @@ internal static class GeoText
         bool b => b ? "true" : "false",
         long l => l.ToString(CultureInfo.InvariantCulture),
         double d => Number(d),
+        System.Text.Json.Nodes.JsonNode json => json.ToJsonString(),
         _ => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "",
     };
 
