@@ -99,7 +99,7 @@ public sealed class ImageOptions
     public bool JoinIntoOne { get; set; } = true;
     /// <summary>Which way the join runs when one input is joined: the datasets in a row (side by side) or a column (one below another).</summary>
     [JsonConverter(typeof(LenientEnumJsonConverter<ImageJoinDirection>))]
-    public ImageJoinDirection JoinDirection { get; set; } = ImageJoinDirection.Row;
+    public ImageJoinDirection JoinDirection { get; set; } = ImageJoinDirection.SideBySide;
     /// <summary>How the datasets fit together when joined: each at its own size, the strip's full width or height, or all at the smallest.</summary>
     [JsonConverter(typeof(LenientEnumJsonConverter<ImageJoinFit>))]
     public ImageJoinFit JoinFit { get; set; } = ImageJoinFit.Auto;

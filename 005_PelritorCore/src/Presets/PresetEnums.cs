@@ -1,7 +1,8 @@
 /*
  * The choices a preset's options are made of. Value 0 of each is what LenientEnumJsonConverter
  * reads a saved name it does not know as. Where the parts spell one choice two ways, the second
- * spelling is an alias of the first (same value), so both read and compare alike.
+ * spelling is an alias of the first (same value), so both read and compare alike, until every
+ * caller uses the first.
  */
 namespace Pelritor.Core.Presets;
 
@@ -11,34 +12,30 @@ public enum PresetKind { Convert, Group, Tool, CopyToFolder }
 /// <summary>How a picture is resized. Custom and Original (4 and 5) are saved as None: a custom size lives in CustomSize.</summary>
 public enum ResizeMode { None, Percent, LongEdge, Width, Custom, Original }
 
-public enum ImageRotation
-{
-	None, Rotate90, Rotate180, Rotate270,
-	Off = None, Auto = None, RightQuarter = Rotate90, OneEighty = Rotate180, LeftQuarter = Rotate270,
-}
+public enum ImageRotation { None, Rotate90, Rotate180, Rotate270 }
 
-public enum ImageFlip { None, Horizontal, Vertical, Mirror = Horizontal, FlipVert = Vertical }
+public enum ImageFlip { None, Horizontal, Vertical }
 
-public enum MediaQuality { Balanced, High, Small, Source, Standard = Balanced, Best = High, Fastest = Small }
+public enum MediaQuality { Balanced, High, Small, Source, Standard = Balanced }
 
 public enum OutputLocation { SameFolder, Subfolder, CustomFolder }
 
 /// <summary>What happens when the output's name is taken: a new name, writing over it, or no output.</summary>
 public enum ConflictPolicy { Rename, Overwrite, Skip }
 
-public enum AnnotationKind { Unknown, Pen, Arrow, Box, Highlight, Text, Number, None = Unknown, Rectangle = Box, Tag = Number }
+public enum AnnotationKind { Unknown, Pen, Arrow, Box, Highlight, Text, Number }
 
 public enum AnnotationWidth { Default, Thin, Medium, Thick }
 
 public enum HideStyle { Blur, Pixelate, Box, Pixelated = Pixelate }
 
-public enum BackdropKind { Gradient, Color, Picture, Solid = Color, Image = Picture }
+public enum BackdropKind { Gradient, Color, Picture, Image = Picture }
 
 public enum BackdropCanvas { Auto, Square, Landscape, Portrait }
 
 public enum SizeUnit { Pixels, Millimetres, Centimetres, Inches, Centimeters = Centimetres }
 
-public enum LivePhotoKind { None, Android, Apple, ApplePair = Apple }
+public enum LivePhotoKind { None, Android, Apple }
 
 public enum VideoCodec { Default, Hevc, HevcHardware, Av1 }
 
@@ -76,7 +73,7 @@ public enum CadColors { Layers }
 
 public enum WavSampleFormat { Default }
 
-public enum ImageJoinDirection { SideBySide, TopToBottom, Row = SideBySide }
+public enum ImageJoinDirection { SideBySide, TopToBottom }
 
 public enum ImageJoinFit { Auto, None, Stretch, ToFill = Stretch }
 
