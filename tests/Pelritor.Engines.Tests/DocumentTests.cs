@@ -78,6 +78,18 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public async Task EveryPdfPageBecomesASlide()
+    {
+        var input = BlankPdf("deck.pdf", 2);
+
+        var outputs = await Convert(new PdfSlidesConverter(), input, "pdf", "pptx", new Preset { TargetFormat = "pptx" });
+
+        using var deck = ZipFile.OpenRead(outputs.Single());
+        Assert.Equal(2, deck.Entries.Count(e => e.FullName.StartsWith("ppt/slides/slide", StringComparison.Ordinal)));
+        Assert.Equal(2, deck.Entries.Count(e => e.FullName.StartsWith("ppt/media/", StringComparison.Ordinal)));
+    }
+
+    [Fact]
     public async Task ADocxBecomesAPdfThroughLibreOffice()
     {
         var input = Path.Combine(_folder, "letter.docx");
