@@ -15,7 +15,7 @@ namespace Pelritor.Engines.Magick;
 /// APNG, both ways, read and written chunk by chunk; written frames hold only the area that
 /// changed since the previous frame.
 /// </summary>
-internal static class Apng
+public static class Apng
 {
     private const int TicksPerSecond = 100;
     private const int MaxChunkData = 1024 * 1024;

@@ -16,7 +16,7 @@ namespace Pelritor.Engines.Magick;
 /// Reads every picture source this application handles, including formats ImageMagick has no reader
 /// for. Many readers return a collection; <see cref="ImageEncoder"/> decides what maps onto it.
 /// </summary>
-internal static class ImageReader
+public static class ImageReader
 {
     /// <summary>
     /// The lowest density a metafile is rendered at, so that a small drawing still comes out at a
