@@ -44,7 +44,7 @@ internal sealed class PelritorFontCollection(string key = "fonts:Pelritor") : IF
 		if (familyName is not null && TryGetGlyphTypeface(familyName, fontStyle, fontWeight, fontStretch, out var glyph)
 		    && glyph.CharacterToGlyphMap.TryGetGlyph(codepoint, out _))
 		{
-			return _fonts.TryMatchCharacter(codepoint, fontStyle, fontWeight, fontStretch, familyName, null, ref typeface);
+			return _fonts.TryMatchCharacter(codepoint, fontStyle, fontWeight, fontStretch, familyName, null, out typeface);
 		}
 		return false;
 	}
@@ -80,7 +80,7 @@ internal sealed class PelritorFontCollection(string key = "fonts:Pelritor") : IF
 
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
-	public void Dispose() => _fonts.Dispose();
+	public void Dispose() => (_fonts as IDisposable)?.Dispose();
 
 	/// <summary>
 	/// The trailing hyphen keeps a shorter family such as "Space" from matching

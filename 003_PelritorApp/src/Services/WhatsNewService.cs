@@ -47,7 +47,7 @@ public sealed class WhatsNewService
     public SlideDeck? Pending { get; private set; }
 
     /// <summary>The newest deck up to the running version, whatever has been seen before.</summary>
-    public SlideDeck? Latest => SlideDeck.Newest(Decks, version: null, CurrentVersion);
+    public SlideDeck? Latest => SlideDeck.Newest(Decks, seen: null, CurrentVersion);
 
     /// <summary>What to show, if anything, and which version to record as seen, if any.</summary>
     internal readonly record struct Decision(SlideDeck? Show, Version? Remember);

@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Pelritor.App.Services;
-using Pelritor.Core;
+using Pelritor.Core.Settings;
 
 namespace Pelritor.App.Views;
 
@@ -16,7 +16,7 @@ public partial class CloseAskWindow : Window
 
     public bool DontAskAgain => DontAsk.IsChecked ?? false;
 
-    private void OnTray(object sender, RoutedEventArgs e) => Close(Settings.CloseAction.Tray);
-    private void OnQuit(object sender, RoutedEventArgs e) => Close(Settings.CloseAction.Quit);
+    private void OnTray(object sender, RoutedEventArgs e) => Close(CloseAction.Tray);
+    private void OnQuit(object sender, RoutedEventArgs e) => Close(CloseAction.Quit);
     private void OnCancel(object sender, RoutedEventArgs e) => Close(null);
 }
