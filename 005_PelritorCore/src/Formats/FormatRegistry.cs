@@ -22,7 +22,7 @@ public static class FormatRegistry
 		F("dds", Image, "DirectDraw Surface", "dds"), F("cur", Image, "Cursor", "cur"), F("xpm", Image, "X PixMap", "xpm"),
 		F("xbm", Image, "X BitMap", "xbm"), F("pam", Image, "PAM", "pam"), F("pfm", Image, "PFM", "pfm"), F("miff", Image, "MIFF", "miff"),
 		R("dcm", Image, "DICOM", "dcm", "dicom"), F("exr", Image, "OpenEXR", "exr"), F("hdr", Image, "Radiance HDR", "hdr"),
-		R("fits", Image, "FITS", "fits", "fts"), R("xcf", Image, "GIMP", "xcf"), R("kra", Image, "Krita", "kra"),
+		R("fits", Image, "FITS", "fits", "fts"), F("xcf", Image, "GIMP", "xcf"), R("kra", Image, "Krita", "kra"),
 		F("pdn", Image, "Paint.NET", "pdn"),
 		R("raw", Image, "Camera RAW", "raw", "cr2", "cr3", "nef", "arw", "dng", "orf", "rw2", "raf", "pef", "srw"),
 		F("mng", Image, "MNG", "mng"), F("pcx", Image, "PCX", "pcx"), F("wbmp", Image, "WBMP", "wbmp"), F("sgi", Image, "SGI", "sgi", "rgb"),
