@@ -6,6 +6,7 @@
  * parsed options; command lines that arrive later are applied on the UI thread.
  */
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using Avalonia;
@@ -142,8 +143,8 @@ public static class Program
             .With(new FontManagerOptions { DefaultFamilyName = "fonts:Pelritor#Noto Sans" })
             .LogToTrace();
         if (OperatingSystem.IsWindows())
-            builder = builder.With(WindowsRendering.Options(
-                WindowsRendering.Normalize(Environment.GetEnvironmentVariable("PELRITOR_RENDERING")), null));
+            builder = builder.With(WindowsRendering.Options(WindowsRendering.Choose(
+                Environment.GetEnvironmentVariable(WindowsRendering.Variable), RuntimeInformation.ProcessArchitecture), null));
         return builder;
     }
 
