@@ -33,7 +33,16 @@ public partial class App : Application
             // Closing the main window may only send it to the tray.
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             desktop.Exit += (_, _) => OnExit();
-            Dispatcher.UIThread.Post(() => _ = StartAsync(desktop, Program.Options));
+            Dispatcher.UIThread.Post(async () =>
+            {
+                try { await StartAsync(desktop, Program.Options); }
+                catch (Exception ex) when (ex is not OutOfMemoryException)
+                {
+                    // Without its services the program cannot run: say why and end.
+                    Console.Error.WriteLine(ex);
+                    desktop.Shutdown(1);
+                }
+            });
         }
 
         base.OnFrameworkInitializationCompleted();
