@@ -14,8 +14,8 @@ namespace Pelritor.Core.Settings;
 /// </summary>
 public sealed class UserDataStore
 {
-	/// <summary>The environment variable that puts the data folder somewhere else (portable mode sets it).</summary>
-	public const string DirectoryVariable = "PELRITOR_DATA_DIR";
+	// The environment variable that puts the data folder somewhere else (portable mode sets it).
+	private const string DirectoryVariable = "PELRITOR_DATA_DIR";
 
 	/// <summary>The most entries history.json keeps; older ones fall off.</summary>
 	private const int MaxHistory = 500;
@@ -38,10 +38,10 @@ public sealed class UserDataStore
 		SettingsMigrations.AddBackFaces(Presets, Profiles);
 	}
 
-	/// <summary>The folder set by <see cref="DirectoryVariable"/>, or null when it is not set.</summary>
+	/// <summary>The folder set by PELRITOR_DATA_DIR, or null when it is not set.</summary>
 	public static string? OverrideDirectory => DirectoryFrom(Environment.GetEnvironmentVariable(DirectoryVariable));
 
-	/// <summary>The data folder: the one set by <see cref="DirectoryVariable"/>, else "Pelritor" in the user's application data.</summary>
+	/// <summary>The data folder: the one set by PELRITOR_DATA_DIR, else "Pelritor" in the user's application data.</summary>
 	public static string DefaultDirectory => OverrideDirectory
 		?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Pelritor");
 

@@ -19,8 +19,8 @@ public sealed class WebDrop
 
 	public IReadOnlyList<WebDropItem> Items { get; }
 
-	/// <summary>The folder this drop's files are saved in.</summary>
-	public string WorkFolder { get; }
+	// The folder this drop's files are saved in.
+	private string WorkFolder { get; }
 
 	/// <summary>The path each item is saved to, in item order.</summary>
 	public IReadOnlyList<string> Placeholders { get; }
@@ -66,14 +66,12 @@ public sealed class WebDropItem : IDisposable
 	/// <summary>The web address it is downloaded from, for an item that is one.</summary>
 	public Uri? Address { get; }
 
-	/// <summary>Its content, for an item that came as bytes.</summary>
-	public byte[]? Bytes { get; }
+	// Its content: bytes (with the type the browser gave them), a file the browser saved, or a stream to open.
+	private byte[]? Bytes { get; }
 
-	/// <summary>The type the browser gave its content, if any.</summary>
-	public string? Mime { get; }
+	private string? Mime { get; }
 
-	/// <summary>The file the browser already saved it in, for an item that is one.</summary>
-	public string? File { get; }
+	private string? File { get; }
 
 	public static WebDropItem FromAddress(string name, Uri address) => new(name, address: address);
 
