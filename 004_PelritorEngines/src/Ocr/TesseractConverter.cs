@@ -69,14 +69,10 @@ public sealed class TesseractConverter : IConverter
     {
         List<ConversionEdge> edges = [];
 
-        edges.AddRange(ImageSources.Select(f => new ConversionEdge(f, "pdf", 10,
-            Lossless: false, Resolution: false, Page: false, PagesSpecific: false,
-            Multipage: false, AlwaysLarger: false, Base: false, ExpectsText: true)));
+        edges.AddRange(ImageSources.Select(f => new ConversionEdge(f, "pdf", 10) { Ocr = true }));
 
         // In PDFs, text is added to pages that don't already have it.
-        edges.Add(new ConversionEdge("pdf", "pdf", 10, Lossless: false, Resolution: false,
-            Page: false, PagesSpecific: false, Multipage: false, AlwaysLarger: false, Base: false,
-            ExpectsText: true));
+        edges.Add(new ConversionEdge("pdf", "pdf", 10) { Ocr = true });
 
         Edges = edges;
     }

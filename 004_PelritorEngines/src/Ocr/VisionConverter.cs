@@ -24,10 +24,8 @@ public sealed class VisionConverter : IConverter
     internal VisionConverter(ITextRecognizer? recognizer, IConverter tesseract)
     {
         Edges = [.. TesseractConverter.ImageSources
-            .Select(f => new ConversionEdge(f, "pdf", 10, false, false, false, false, false, false, false, true,
-                false, false, false, false, null)),
-            new ConversionEdge("pdf", "pdf", 10, false, false, false, false, false, false, false, true,
-                false, false, false, false, null)];
+            .Select(f => new ConversionEdge(f, "pdf", 10) { Ocr = true }),
+            new ConversionEdge("pdf", "pdf", 10) { Ocr = true }];
         _recognizer = recognizer;
         _tesseract = tesseract;
     }
@@ -151,7 +149,7 @@ public sealed class VisionConverter : IConverter
             using (var raster = new MagickImage())
             {
                 raster.Ping(path);
-                if (raster.Orientation <= OrientType.TopLeft)
+                if (raster.Orientation <= Orientation.TopLeft)
                 {
                     yield return new Picture(path, raster.Width, raster.Height, Dpi(raster));
                     yield break;

@@ -367,6 +367,9 @@ internal sealed partial class OfdReader
         int budget = MaxSealObjects;
         return FindEmbeddedImage(0, der.Length, 0);
 
+        DerElement? Element(int offset, int end) =>
+            ReadTlvHeader(der, offset, end, out var tag, out var body, out var length) ? new DerElement(tag, body, body + length) : null;
+
         // The image with the largest area.
         byte[]? FindEmbeddedImage(int offset, int end, int depth)
         {

@@ -472,8 +472,8 @@ internal sealed partial class OfdReader
         foreach (var group in Grids(JoinRules(page.Rules)).Select(g => (Grid: g, Box: Extent(g))).OrderByDescending(g => Area(g.Box)))
         {
             // A grid overlapping a table already taken is skipped
-            if (tables.Any(t => Overlap(t.Left, t.Right, group.Box.left, group.Box.right) > 1
-                && Overlap(t.Top, t.Bottom, group.Box.bottom, group.Box.top) > 1))
+            if (tables.Any(t => Overlap(t.Left, t.Right, group.Box.Left, group.Box.Right) > 1
+                && Overlap(t.Top, t.Bottom, group.Box.Bottom, group.Box.Top) > 1))
             {
                 continue;
             }

@@ -333,7 +333,7 @@ internal sealed partial class OfdReader
 				foreach (var line in lines)
 				{
 					var gap = Math.Clamp(TextTop(line) - previousTop, 0, 100);
-					layout.Blocks.Add(TextParagraph(line, left, right, Hwp(gap), restart: true));
+					layout.Blocks.Add(TextParagraph(line, left, right, Hwp(gap), exact: true));
 					previousTop += gap + TextBottom(line) - TextTop(line);
 				}
 			}
@@ -377,80 +377,15 @@ internal sealed partial class OfdReader
 	internal static double ClampMargin(double value) => value == double.MaxValue
 		? 20 : Math.Clamp(value, 3, MaxMargin);
 
-	private static void AppendTrailingSpace(ref RunBuilder state)
-	{
-		if (state.pieces.Count > 0 && state.pieces[^1].Item1 != "\t" && state.pieces[^1].Item1 != "\n"
-			&& !state.pieces[^1].Item1.EndsWith(' '))
-		{
-			state.pieces[^1] = (state.pieces[^1].Item1 + " ", state.pieces[^1].Item2);
-		}
-	}
-
-	private static byte[] FindEmbeddedImage(int start, int end, int depth, ref DerParseState state)
-	{
-		var position = start;
-		while (position < end && state.budget-- > 0)
-		{
-			if (!ReadTlvHeader(position, end, out var tag, out var body, out var length, ref state))
-			{
-				return null;
-			}
-
-			if (tag is 0x30 or >= 0xA0 and <= 0xA3)
-			{
-				if (tag == 0x30)
-				{
-					var data = ReadImageEntry(body, body + length, ref state);
-					if (data != null)
-					{
-						return data;
-					}
-				}
-
-				if (depth < 12)
-				{
-					var nested = FindEmbeddedImage(body, body + length, depth + 1, ref state);
-					if (nested != null)
-					{
-						return nested;
-					}
-				}
-			}
-
-			position = body + length;
-		}
-
-		return null;
-	}
-
-	private static byte[] ReadImageEntry(int start, int end, ref DerParseState state)
-	{
-		if (!ReadTlvHeader(start, end, out var tag, out var body, out var length, ref state)
-			|| tag is not (0x0C or 0x16 or 0x13) || length is < 2 or > 8)
-		{
-			return null;
-		}
-
-		var name = Encoding.ASCII.GetString(state.der, body, length).Trim().ToLowerInvariant();
-		if (name is not ("ofd" or "png" or "jpg" or "gif" or "bmp" or "tif" or "jpeg" or "tiff")
-			|| !ReadTlvHeader(body + length, end, out var contentTag, out var data, out var size, ref state)
-			|| contentTag != 0x04 || size == 0)
-		{
-			return null;
-		}
-
-		return state.der[data..(data + size)];
-	}
-
-	private static bool ReadTlvHeader(int pos, int end, out int tag, out int body, out int length, ref DerParseState state)
+	private static bool ReadTlvHeader(byte[] der, int pos, int end, out int tag, out int body, out int length)
 	{
 		tag = body = length = 0;
-		if (pos + 2 > end || ((tag = state.der[pos]) & 0x1F) == 0x1F)
+		if (pos + 2 > end || ((tag = der[pos]) & 0x1F) == 0x1F)
 		{
 			return false;
 		}
 
-		var first = state.der[pos + 1];
+		var first = der[pos + 1];
 		body = pos + 2;
 		if (first < 0x80)
 		{
@@ -467,7 +402,7 @@ internal sealed partial class OfdReader
 			long value = 0;
 			for (var i = 0; i < octets; i++)
 			{
-				value = (value << 8) | state.der[body + i];
+				value = (value << 8) | der[body + i];
 			}
 
 			body += octets;

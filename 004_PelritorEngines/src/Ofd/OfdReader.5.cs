@@ -54,7 +54,7 @@ internal sealed partial class OfdReader
         // RelativeTo 체인을 따라 DrawParam을 접는다. 채움은 "값을 직접 가진 첫 조상", 선색은 "Stroke를
         // 직접 가진 첫 조상"으로 본다 — 체인 상속이 무조건 덮어쓰면 조상의 검정 선에 빨강 채움 규칙이
         // 파묻힌다.
-        public (string? Fill, string? Stroke, double? Line) Draw(string? id)
+        public (string? Fill, string? Stroke, double? LineWidth) Draw(string? id)
         {
             string? fill = null;
             string? stroke = null;

@@ -11,21 +11,6 @@ internal sealed partial class OfdReader
 
     private sealed record Shade(double Left, double Top, double Right, double Bottom, string? Color);
 
-    private sealed partial record Placed
-    {
-        public HImage? Image
-        {
-            get => image;
-            init => image = value;
-        }
-
-        public double Left
-        {
-            get => left;
-            init => left = value;
-        }
-    }
-
     /// <summary>
     /// Rules whose endpoints meet, as one table.
     /// </summary>

@@ -384,6 +384,6 @@ internal sealed partial class OfdReader
     private static HParagraph Spacer() => new()
     {
         Format = new HParaFormat(null, null, null, null, 0, 0, new HLineSpacing(HLineSpacingKind.Percent, 100)),
-        MarkFormat = new HCharFormat(FontSize: 100)
+        MarkFormat = new HCharFormat(Size: 100)
     };
 }

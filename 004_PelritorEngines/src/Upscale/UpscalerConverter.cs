@@ -35,7 +35,7 @@ public sealed class UpscalerConverter : IConverter
             return format is not null && format.Category == FormatCategory.Image;
         })
         .SelectMany(source => TargetFormats, (source, target) =>
-            new ConversionEdge(source, target, priority: 900, requiresNetwork: false))
+            new ConversionEdge(source, target, 900) { Upscale = true })
         .ToList();
 
     public EngineStatus GetStatus()
