@@ -98,6 +98,21 @@ public sealed class MediaTests : IDisposable
         Assert.Equal(1.5, Seconds(cut), 1);
     }
 
+    [Fact]
+    public async Task ASizeLimitKeepsTheVideoUnderIt()
+    {
+        var noisy = Make("noisy.mp4", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=3,noise=alls=80:allf=t",
+            "-c:v", "libx264", "-crf", "10", "-pix_fmt", "yuv420p");
+        var preset = new Preset { TargetFormat = "mp4" };
+        preset.Media.Quality = MediaQuality.High;
+        preset.Media.MaxSizeMb = 0.1;
+
+        var small = (await Convert(noisy, "mp4", "mp4", preset)).Single();
+
+        Assert.True(new FileInfo(noisy).Length > 200_000);
+        Assert.InRange(new FileInfo(small).Length, 10_000, 0.1 * 1024 * 1024 * 1.05);
+    }
+
     private async Task<IReadOnlyList<string>> Convert(string input, string from, string to, Preset preset,
         bool frames = false, bool motionPhoto = false, bool livePhoto = false)
     {

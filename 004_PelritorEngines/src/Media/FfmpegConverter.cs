@@ -1,8 +1,10 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Formats;
 using Pelritor.Core.Presets;
 using Pelritor.Engines.Infrastructure;
+using Pelritor.Engines.Magick;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -142,8 +144,13 @@ public sealed partial class FfmpegConverter : IConverter, IMediaJoiner
         var temp = Path.Combine(step.WorkDirectory, $"ffmpeg-{Guid.NewGuid():N}.{FormatRegistry.Get(step.To).PrimaryExtension}");
         try
         {
-            var (arguments, length) = await ArgumentsAsync(ffmpeg, ffprobe, step, input, info, temp, cancellationToken);
-            await RunPassAsync(ffmpeg, new FfmpegPass(arguments, 1), length, progress, 0, cancellationToken);
+            var (passes, length) = await ArgumentsAsync(ffmpeg, ffprobe, step, input, info, temp, cancellationToken);
+            var done = 0.0;
+            foreach (var pass in passes)
+            {
+                await RunPassAsync(ffmpeg, pass, length, progress, done, cancellationToken);
+                done += pass.Weight;
+            }
             if (!File.Exists(temp))
                 throw new InvalidOperationException("FFmpeg did not write any output.");
             File.Move(temp, output, overwrite: true);
@@ -157,8 +164,8 @@ public sealed partial class FfmpegConverter : IConverter, IMediaJoiner
         return [output];
     }
 
-    /// <summary>The arguments of a single conversion, and how long its output runs.</summary>
-    private async Task<(List<string> Arguments, TimeSpan? Length)> ArgumentsAsync(string ffmpeg, string ffprobe,
+    /// <summary>The passes of a single conversion, and how long its output runs.</summary>
+    private async Task<(List<FfmpegPass> Passes, TimeSpan? Length)> ArgumentsAsync(string ffmpeg, string ffprobe,
         ConversionStep step, string input, MediaInfo info, string output, CancellationToken cancellationToken)
     {
         var options = step.Preset.Media;
@@ -303,7 +310,30 @@ public sealed partial class FfmpegConverter : IConverter, IMediaJoiner
         arguments.AddRange(["-sn", "-dn"]);
         arguments.AddRange(MediaEncoding.MetadataArguments(0, options.RemoveMetadata));
         arguments.AddRange(MediaEncoding.ContainerArguments(to));
-        arguments.AddRange(["-max_muxing_queue_size", "4096", "-f", spec.Muxer, "-progress", "pipe:1", output]);
-        return (arguments, length);
+        arguments.AddRange(["-max_muxing_queue_size", "4096"]);
+
+        // A size limit turns the quality setting into the bitrate that fills it: two passes where the encoder takes them.
+        var limit = SizeLimit.ForVideo(options, new FileInfo(step.InputPath).Length);
+        if (video is null || copyVideo || hardware is not null || to == "gif" || limit <= 0 || length is not { TotalSeconds: > 0 } seconds)
+            return ([new FfmpegPass([.. arguments, "-f", spec.Muxer, "-progress", "pipe:1", output], 1)], length);
+        var soundKbps = audioMap.Length == 0 ? 0
+            : MediaEncoding.AudioKbps(MediaEncoding.AudioEncoder(to, spec.AudioCodec, options), options, audio?.Channels ?? 2) ?? 0;
+        var videoKbps = Math.Max(50, (int)(limit * 8 / 1000d / seconds.TotalSeconds * 0.96) - soundKbps);
+        foreach (var control in new[] { "-crf", "-b:v" })
+        {
+            if (arguments.IndexOf(control) is var at and >= 0)
+                arguments.RemoveRange(at, 2);
+        }
+        // The rate is held within a two-second buffer, so a short clip's first frames can't overrun the file.
+        arguments.AddRange(["-b:v", videoKbps.ToString(CultureInfo.InvariantCulture) + "k",
+            "-maxrate", videoKbps.ToString(CultureInfo.InvariantCulture) + "k",
+            "-bufsize", (2 * videoKbps).ToString(CultureInfo.InvariantCulture) + "k"]);
+        if (encoder is not ("libx264" or "libvpx-vp9" or "libvpx"))
+            return ([new FfmpegPass([.. arguments, "-f", spec.Muxer, "-progress", "pipe:1", output], 1)], length);
+        var log = Path.Combine(step.WorkDirectory, $"pass-{Guid.NewGuid():N}");
+        return ([
+            new FfmpegPass([.. arguments, "-pass", "1", "-passlogfile", log, "-f", "null", "-progress", "pipe:1", "-"], 0.4),
+            new FfmpegPass([.. arguments, "-pass", "2", "-passlogfile", log, "-f", spec.Muxer, "-progress", "pipe:1", output], 0.6),
+        ], length);
     }
 }
