@@ -1,10 +1,11 @@
 using System.Text;
 using SkiaSharp;
+using SkiaSharp.HarfBuzz;
 
 namespace Pelritor.Engines.Annotations;
 
 /// <summary>
-/// Lays a line of annotation text out in glyphs: each letter in the first face that has it (the faces the
+/// Lays a line of annotation text out in shaped glyphs: each letter in the first face that has it (the faces the
 /// service hands over, then the machine's fallback, then the default face), measured exactly as it is drawn.
 /// </summary>
 internal static class LabelText
@@ -57,22 +58,15 @@ internal static class LabelText
         foreach (var (typeface, fake, run) in Runs(text))
         {
             using var font = new SKFont(typeface, size) { Subpixel = true, Embolden = fake && typeface.IsBold };
-            var glyphs = font.GetGlyphs(run);
-            var widths = font.GetGlyphWidths(glyphs);
-            if (blob is not null && glyphs.Length > 0)
+            // HarfBuzz shapes the run: kerning, joined scripts and right-to-left order.
+            using var shaper = new SKShaper(typeface);
+            var shaped = shaper.Shape(run, x + advance, y, font);
+            if (blob is not null && shaped.Codepoints.Length > 0)
             {
-                var positions = new SKPoint[glyphs.Length];
-                var at = x + advance;
-                for (var i = 0; i < glyphs.Length; i++)
-                {
-                    positions[i] = new SKPoint(at, y);
-                    at += widths[i];
-                }
-
-                blob.AddPositionedRun(glyphs, font, positions);
+                blob.AddPositionedRun([.. shaped.Codepoints.Select(glyph => (ushort)glyph)], font, shaped.Points);
             }
 
-            advance += widths.Sum();
+            advance += shaped.Width;
         }
 
         return advance;
