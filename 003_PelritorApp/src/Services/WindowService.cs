@@ -72,8 +72,11 @@ public sealed class WindowService
     /// <summary>Shows the What's new deck.</summary>
     public void ShowWhatsNew(SlideDeck deck)
     {
-        var lines = deck.Slides.Select(s => "• " + _loc[s.TitleKey]);
-        _ = MessageAsync(_main, _loc.Format("whats_new.title", deck.DisplayVersion) + "\n\n" + string.Join("\n", lines));
+        var window = new WhatsNewWindow(deck, _loc);
+        if (_main is { IsVisible: true })
+            window.Show(_main);
+        else
+            window.Show();
     }
 
     private async Task<bool> AskAsync(Window? owner, string message, string acceptText, string? cancelText, bool destructive)
