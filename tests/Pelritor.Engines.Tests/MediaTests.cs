@@ -1,8 +1,10 @@
 using System.Diagnostics;
 using System.Globalization;
+using ImageMagick;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Presets;
 using Pelritor.Engines.Media;
+using Pelritor.Engines.Watermarks;
 
 namespace Pelritor.Engines.Tests;
 
@@ -111,6 +113,21 @@ public sealed class MediaTests : IDisposable
 
         Assert.True(new FileInfo(noisy).Length > 200_000);
         Assert.InRange(new FileInfo(small).Length, 10_000, 0.1 * 1024 * 1024 * 1.05);
+    }
+
+    [Fact]
+    public async Task AWatermarkIsStampedOnAPicture()
+    {
+        var png = Path.Combine(_folder, "page.png");
+        using (var white = new MagickImage(MagickColors.White, 400, 300))
+            white.Write(png, MagickFormat.Png);
+        var options = new WatermarkOptions { Enabled = true, Text = "Draft", Opacity = 1, Color = "#000000", Rotation = 0 };
+
+        await new WatermarkPostProcessor().ProcessAsync(png, "png", options, CancellationToken.None);
+
+        using var stamped = new MagickImage(png);
+        Assert.Equal(400u, stamped.Width);
+        Assert.True(stamped.Statistics().GetChannel(PixelChannel.Red)!.Minimum < 128);
     }
 
     private async Task<IReadOnlyList<string>> Convert(string input, string from, string to, Preset preset,
