@@ -120,6 +120,18 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public async Task ATableInAWebPageBecomesASheet()
+    {
+        var input = Path.Combine(_folder, "prices.html");
+        File.WriteAllText(input, "<html><body><p>Prices</p><table><tr><th>Item</th><th>Price</th></tr>" +
+            "<tr><td>Tea</td><td>2.50</td></tr></table></body></html>");
+
+        var outputs = await Convert(new DocumentTablesConverter(), input, "html", "csv", new Preset { TargetFormat = "csv" });
+
+        Assert.Equal("Item,Price\r\nTea,2.50\r\n", File.ReadAllText(outputs.Single()).TrimStart('\uFEFF'));
+    }
+
+    [Fact]
     public async Task AnEmlBecomesAPdf()
     {
         var input = Path.Combine(_folder, "note.eml");
