@@ -94,6 +94,7 @@ public sealed class MediaTests : IDisposable
         var mp4 = Clip("long.mp4", 4);
         var preset = new Preset { TargetFormat = "mp4" };
         preset.Media.Clip = ClipEdit.Of(new ClipRange(1, 2.5));
+        preset.Media.ExactCut = true;
 
         var cut = (await Convert(mp4, "mp4", "mp4", preset)).Single();
 

@@ -201,8 +201,16 @@ public sealed partial class FfmpegConverter : IConverter, IMediaJoiner
             : cutLength is { } cut ? TimeSpan.FromSeconds(cut) : info.Duration;
 
         // The picture: copied where it can be, else the preset's encoder, on the graphics card when asked.
-        var copyVideo = video is not null && edit is null && MediaEncoding.CanCopyVideo(to, video, options);
-        var copyAudio = audio is not null && edit is null && MediaEncoding.CanCopyAudio(to, audio, options);
+        // A fast cut copies what the target takes, from the keyframe before the start; an exact one is encoded.
+        var copying = options;
+        if (options.Clip is not null && edit is null)
+        {
+            copying = options.Clone();
+            copying.Quality = options.ExactCut ? MediaQuality.Balanced : MediaQuality.Source;
+            copying.CopyAudioWhenPossible &= !options.ExactCut;
+        }
+        var copyVideo = video is not null && edit is null && MediaEncoding.CanCopyVideo(to, video, copying);
+        var copyAudio = audio is not null && edit is null && MediaEncoding.CanCopyAudio(to, audio, copying);
         HardwareEncoder? hardware = null;
         var encoder = spec.VideoCodec ?? "";
         if (video is not null && !copyVideo)
