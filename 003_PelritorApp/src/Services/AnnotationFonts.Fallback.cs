@@ -16,7 +16,9 @@ internal static partial class AnnotationFonts
         {
             if (name.StartsWith(EmbeddedPrefix, StringComparison.Ordinal) || name == "sans-serif") continue;
             var resolved = name.StartsWith(SystemPrefix, StringComparison.Ordinal) ? name[SystemPrefix.Length..] : name;
-            if (SKFontManager.Default.MatchFamily(resolved, SKFontStyle.Bold) is { } face && face.ContainsGlyph(codePoint))
+            if (SKFontManager.Default.MatchFamily(resolved, SKFontStyle.Bold) is not { } face) continue;
+            using var font = new SKFont(face);
+            if (font.ContainsGlyph(codePoint))
                 return (face, !face.IsBold);
         }
 

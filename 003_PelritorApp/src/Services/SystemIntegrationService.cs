@@ -29,10 +29,6 @@ public sealed class SystemIntegrationService
     /// <summary>Whether the integration can be changed at all (not in a portable copy).</summary>
     public bool IsAvailable => !PortableMode.IsEnabled;
 
-    public bool StartWithSystem => _store.Settings.StartWithSystem;
-
-    public bool ContextMenu => _store.Settings.ContextMenuEnabled;
-
     private static string Executable => Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Pelritor");
 
     /// <summary>Adds or removes the entry that starts Pelritor at sign-in; false when it failed.</summary>

@@ -41,17 +41,6 @@ public sealed class ThemeService
 
     public ThemeSettings Current => _store.Settings.Theme;
 
-    /// <summary>Event raised after the look changed.</summary>
-    public event EventHandler? Changed;
-
-    /// <summary>Stores new theme settings and applies them.</summary>
-    public void Save(ThemeSettings theme)
-    {
-        _store.Settings.Theme = theme;
-        _store.SaveSettings();
-        Apply();
-    }
-
     /// <summary>Applies the stored theme settings and custom colours.</summary>
     public void Apply()
     {
@@ -77,7 +66,6 @@ public sealed class ThemeService
         SoftPalette.ApplyCornerRadius(res, theme.CornerRadius);
         ApplyLanguage(_language);
         Motion.Set(theme.ReduceMotion != true);
-        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>The font stack and reading direction of <paramref name="language"/>.</summary>

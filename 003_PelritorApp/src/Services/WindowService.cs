@@ -46,9 +46,6 @@ public sealed class WindowService
         return _main;
     }
 
-    /// <summary>Hides the main window (to the tray).</summary>
-    public void HideMain() => _main?.Hide();
-
     /// <summary>Where a radial menu opens for files that came without a pointer: the main window's
     /// centre when it is shown, otherwise the primary screen's.</summary>
     public PixelPoint PointerOrCentre()

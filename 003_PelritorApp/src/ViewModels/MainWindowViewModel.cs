@@ -49,13 +49,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     [ObservableProperty] public partial bool IsWide { get; set; }
 
-    /// <summary>Shows the page with this key.</summary>
-    public void Show(string key)
-    {
-        if (Pages.FirstOrDefault(p => p.Key == key) is { } page)
-            SelectedPage = page;
-    }
-
     partial void OnSelectedPageChanged(MainPageItem value) => CurrentPage = Load(value);
 
     private Control Load(MainPageItem item)

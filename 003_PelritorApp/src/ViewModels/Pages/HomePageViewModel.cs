@@ -134,7 +134,7 @@ public sealed partial class HomePageViewModel : ObservableObject
                 next.Add(existing);
                 continue;
             }
-            var file = new StagedFileViewModel(path, FormatRegistry.Detect(path), f => _staged.Remove(f.Path), _loc);
+            var file = new StagedFileViewModel(path, FormatRegistry.Detect(path)!, f => _staged.Remove(f.Path), _loc);
             _ = file.LoadPreviewAsync();
             next.Add(file);
         }
