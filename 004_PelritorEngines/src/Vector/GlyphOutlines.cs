@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using HarfBuzzSharp;
 using SkiaSharp;
+using SkiaSharp.HarfBuzz;
 using Buffer = HarfBuzzSharp.Buffer;
 
 namespace Pelritor.Engines.Vector;
@@ -198,7 +199,7 @@ internal sealed partial class GlyphOutlines : IDisposable
         if (asset is null)
             return null;
 
-        using var blob = ToBlob(asset);
+        using var blob = asset.ToHarfBuzzBlob();
         using var face = new HarfBuzzSharp.Face(blob, index)
         {
             Index = index,

@@ -229,10 +229,10 @@ internal static class CanvasRenderer
     {
         double dx = edge.To.CenterX - edge.From.CenterX, dy = edge.To.CenterY - edge.From.CenterY;
         bool horizontal = Math.Abs(dx) >= Math.Abs(dy);
-        var from = edge.FromSide != CanvasSide.None
+        var from = edge.FromSide != CanvasSide.Auto
             ? edge.FromSide
             : horizontal ? (dx >= 0 ? CanvasSide.Right : CanvasSide.Left) : dy >= 0 ? CanvasSide.Bottom : CanvasSide.Top;
-        var to = edge.ToSide != CanvasSide.None
+        var to = edge.ToSide != CanvasSide.Auto
             ? edge.ToSide
             : horizontal ? (dx >= 0 ? CanvasSide.Left : CanvasSide.Right) : dy >= 0 ? CanvasSide.Top : CanvasSide.Bottom;
         return (from, to);
@@ -258,7 +258,7 @@ internal static class CanvasRenderer
 
     private static void Edge(CanvasSvg svg, EdgeGeometry geometry)
     {
-        double N(double v) => CanvasSvg.FormatNumber(v);
+        string N(double v) => CanvasSvg.FormatNumber(v);
         var c = geometry.Curve;
         string color = EdgeColor(geometry.Edge);
         svg.Path($"M{N(c[0].X)} {N(c[0].Y)} C{N(c[1].X)} {N(c[1].Y)} {N(c[2].X)} {N(c[2].Y)} {N(c[3].X)} {N(c[3].Y)}", null, color, EdgeWidth);

@@ -30,7 +30,7 @@ internal sealed class CanvasSvg
         Check();
     }
 
-    public void Line(double x1, double y1, double x2, double y2, string stroke, double width)
+    public void Line(double x1, double y1, double x2, double y2, string stroke, double width = 1)
     {
         _svg.Append($"<line x1=\"{FormatNumber(x1)}\" y1=\"{FormatNumber(y1)}\" x2=\"{FormatNumber(x2)}\" y2=\"{FormatNumber(y2)}\" stroke=\"{stroke}\" stroke-width=\"{FormatNumber(width)}\" stroke-linecap=\"round\"/>");
         Check();
@@ -45,7 +45,7 @@ internal sealed class CanvasSvg
         Check();
     }
 
-    public void Text(double x, double y, string text, SKTypeface face, double size, bool bold, bool italic, string fill)
+    public void Text(double x, double y, string text, SKTypeface face, double size, bool bold = false, bool italic = false, string color = "#222222")
     {
         var clean = Clean(text);
         if (clean.Length == 0) return;
@@ -53,7 +53,7 @@ internal sealed class CanvasSvg
         _svg.Append($"<text x=\"{FormatNumber(x)}\" y=\"{FormatNumber(y)}\" font-family=\"{Attribute(FamilyList(face))}\" font-size=\"{FormatNumber(size)}\" ");
         if (bold) _svg.Append("font-weight=\"bold\" ");
         if (italic) _svg.Append("font-style=\"italic\" ");
-        _svg.Append($"fill=\"{fill}\" xml:space=\"preserve\">");
+        _svg.Append($"fill=\"{color}\" xml:space=\"preserve\">");
         Escape(clean);
         _svg.Append("</text>");
         Check();

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using Pelritor.Engines.Vector.Svg;
+
 using SkiaSharp;
 
 namespace Pelritor.Engines.Vector.Gerber;
