@@ -1,19 +1,49 @@
 /*
  * Services AppHost registers whose work comes with their screens: the conversion screens (toasts,
  * the donut, preset availability), engine downloads, the spreadsheet print studio, watch folders,
- * global triggers and updates. Here they exist so the program composes and starts; each does no
- * work of its own yet.
+ * global triggers, updates and phone connect. Here they hold only what the program's start and
+ * the home page call; their issues fill the rest.
  */
 using Pelritor.Core.Web;
 using Microsoft.Extensions.Logging;
 
 namespace Pelritor.App.Services
 {
-    public sealed class ConversionService
+    public sealed class ConversionService(WebDownloader downloader)
     {
-        /// <summary>Saves the files of a browser drop; a file that fails is reported and skipped.</summary>
-        public Task<IReadOnlyList<string>> SaveBrowserFilesAsync(WebDrop web, Action<string, Exception> failed)
-            => Task.FromResult<IReadOnlyList<string>>([]);
+        /// <summary>Saves the files of a browser drop to their placeholders: an address is
+        /// downloaded, anything else copied. A file that fails is reported and skipped.</summary>
+        public async Task<IReadOnlyList<string>> SaveBrowserFilesAsync(WebDrop web, Action<string, Exception> failed)
+        {
+            var saved = new List<string>();
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.UserAgent.ParseAdd(downloader.UserAgent);
+            for (var i = 0; i < web.Items.Count; i++)
+            {
+                var (item, path) = (web.Items[i], web.Placeholders[i]);
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                    await using var source = item.Address is { } address && WebDownloader.IsWebAddress(address)
+                        ? await http.GetStreamAsync(address)
+                        : await item.OpenAsync(CancellationToken.None);
+                    await using var target = File.Create(path);
+                    await source.CopyToAsync(target);
+                    saved.Add(path);
+                }
+                catch (Exception ex) when (ex is IOException or HttpRequestException or UnauthorizedAccessException or InvalidOperationException)
+                {
+                    // A half-written file would pass for a saved one.
+                    File.Delete(path);
+                    failed(path, ex);
+                }
+                finally
+                {
+                    item.Dispose();
+                }
+            }
+            return saved;
+        }
     }
 
     public sealed class PresetAvailability;
