@@ -11,7 +11,7 @@ internal static class EbookFiles
     };
 
     /// <summary>A new, empty folder under <paramref name="parent"/> whose name starts with <paramref name="name"/>.</summary>
-    public static string NewFolder(string parent, string name)
+    public static string NewFolder(this string parent, string name)
     {
         var folder = Path.Combine(parent, name + "-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(folder);

@@ -6,15 +6,21 @@ using Pelritor.Engines.Email;
 using Pelritor.Engines.Fonts;
 using Pelritor.Engines.Gcode;
 using Pelritor.Engines.Geo;
+using Pelritor.Engines.Hwp;
 using Pelritor.Engines.Magick;
 using Pelritor.Engines.Media;
 using Pelritor.Engines.Metadata;
 using Pelritor.Engines.Models3D;
+using Pelritor.Engines.Ocr;
+using Pelritor.Engines.Ofd;
 using Pelritor.Engines.Office;
 using Pelritor.Engines.Pdf;
 using Pelritor.Engines.Signed;
 using Pelritor.Engines.Subtitles;
 using Pelritor.Engines.Text;
+using Pelritor.Engines.Vector;
+using Pelritor.Engines.Translation;
+using Pelritor.Engines.Upscale;
 using Pelritor.Engines.Wic;
 
 namespace Pelritor.Engines.Infrastructure;
@@ -36,6 +42,7 @@ public static class EngineRegistry
         new FontConverter(),
         new SubtitleConverter(),
         new GcodeConverter(loggerFactory.CreateLogger<GcodeConverter>()),
+        new VectorConverter(),
         new PdfSharpConverter(),
         new PdfSlidesConverter(),
         new PdfTablesConverter(),
@@ -47,5 +54,11 @@ public static class EngineRegistry
         new SevenZipConverter(),
         new ExifToolConverter(),
         new P7mConverter(),
+        new VisionConverter(),
+        new TesseractConverter(),
+        new UpscalerConverter(),
+        new TranslatorConverter(loggerFactory.CreateLogger<TranslatorConverter>()),
+        new HwpxConverter(),
+        new OfdConverter(),
     ];
 }

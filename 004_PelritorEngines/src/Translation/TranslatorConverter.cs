@@ -34,11 +34,11 @@ public sealed class TranslatorConverter(
     public IReadOnlyList<ConversionEdge> Edges { get; } = [
         // Documents can be written to any of the writable formats.
         .. WritableFormats.SelectMany(from => WritableFormats.Select(to => new ConversionEdge(
-            from, to, from == to ? 10 : 12))),
+            from, to, from == to ? 10 : 12) { Translate = true })),
         // Kindle formats are read, but written as epub.
-        .. KindleFormats.Select(from => new ConversionEdge(from, "epub", 12)),
+        .. KindleFormats.Select(from => new ConversionEdge(from, "epub", 12) { Translate = true }),
         // Subtitles stay in their own format.
-        .. SubtitleFormats.Select(from => new ConversionEdge(from, from, 10))
+        .. SubtitleFormats.Select(from => new ConversionEdge(from, from, 10) { Translate = true })
     ];
 
     /// <summary>One translation at a time; running several through Ollama only gets slower.</summary>
@@ -251,13 +251,13 @@ public sealed class TranslatorConverter(
             case "md":
             {
                 var doc = MarkdownReader.Read(
-                    HwpxConverter.DecodeText(File.ReadAllBytes(path)),
+                    DocumentReaders.DecodeText(File.ReadAllBytes(path)),
                     Path.GetDirectoryName(Path.GetFullPath(path)), null);
                 return (new Book(doc, new BookMetadata { Title = doc.Title }), doc);
             }
             case "txt":
             {
-                var doc = PlainText.ToDocument(HwpxConverter.DecodeText(File.ReadAllBytes(path)));
+                var doc = PlainText.ToDocument(DocumentReaders.DecodeText(File.ReadAllBytes(path)));
                 return (new Book(doc, new BookMetadata()), doc);
             }
             case "docx":
