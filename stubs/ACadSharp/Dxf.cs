@@ -153,8 +153,8 @@ namespace ACadSharp.IO
                 if (section == "HEADER")
                 {
                     if (code == 9) variable = value;
-                    else if (variable == "$INSUNITS") document.Header.InsUnits = (UnitsType)int.Parse(value, CultureInfo.InvariantCulture);
-                    else if (variable == "$MEASUREMENT") document.Header.MeasurementUnits = (MeasurementUnits)int.Parse(value, CultureInfo.InvariantCulture);
+                    else if (code == 70 && variable == "$INSUNITS") document.Header.InsUnits = (UnitsType)int.Parse(value, CultureInfo.InvariantCulture);
+                    else if (code == 70 && variable == "$MEASUREMENT") document.Header.MeasurementUnits = (MeasurementUnits)int.Parse(value, CultureInfo.InvariantCulture);
                 }
                 else if (section == "TABLES" && code == 0 && value == "LAYER")
                 {
