@@ -58,6 +58,16 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
+    public async Task ANamelessContactIsNamedAfterItsEmail()
+    {
+        var csv = Write("people.csv", "Email,Phone\r\nada@example.org (work),+44 1234\r\n");
+
+        var vcf = File.ReadAllText(await Convert(new DataConverter(), csv, "csv", "vcf"));
+
+        Assert.Contains("FN:ada@example.org\r\n", vcf);
+    }
+
+    [Fact]
     public async Task GpxTrackGoesToGeoJsonAndKml()
     {
         var gpx = Write("walk.gpx", """

@@ -11,9 +11,9 @@ internal sealed class Contact
     public string Organization { get; set; } = "";
     public string Title { get; set; } = "";
 
-    public List<(string Type, string Value)> Emails { get; } = [];
-    public List<(string Type, string Value)> Phones { get; } = [];
-    public List<(string Type, string Value)> Addresses { get; } = [];
+    public List<(string Value, string? Kind)> Emails { get; } = [];
+    public List<(string Value, string? Kind)> Phones { get; } = [];
+    public List<(string Value, string? Kind)> Addresses { get; } = [];
 
     public string Birthday { get; set; } = "";
     public List<string> Notes { get; } = [];
