@@ -9,8 +9,8 @@ namespace Pelritor.Engines.Hwp;
 /// <summary>
 /// HWP and HWPX routes. Documents the model reads (DOCX, HTML, MHTML, Markdown, text) become HWPX, and HWPX becomes
 /// DOCX, HTML, Markdown or text, through the document model. HWP/HWPX pages become PDF through the <c>rhwp</c>
-/// renderer (HWPX prepared by <see cref="RhwpInput"/>); HWP becomes Markdown or text through <c>unhwp</c>, its line
-/// breaks kept by <see cref="UnhwpLineBreaks"/>.
+/// renderer (HWPX prepared by <see cref="RhwpInput"/>); HWP, and HWPX where <c>unhwp</c> is installed, become Markdown
+/// or text through <c>unhwp</c>, an HWPX's line breaks kept by <see cref="UnhwpLineBreaks"/>.
 /// </summary>
 public sealed class HwpxConverter : IConverter
 {
@@ -48,7 +48,7 @@ public sealed class HwpxConverter : IConverter
         Directory.CreateDirectory(step.WorkDirectory);
         if (step.To == "pdf")
             await RenderAsync(step, output, cancellationToken);
-        else if (step.From == "hwp")
+        else if (step.From == "hwp" || step.From == "hwpx" && step.To is "md" or "txt" && Unhwp() is not null)
             await ExtractAsync(step.InputPath, step.To, output, step.WorkDirectory, cancellationToken);
         else
         {
