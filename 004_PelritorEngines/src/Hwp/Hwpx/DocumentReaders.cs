@@ -13,8 +13,8 @@ internal static class DocumentReaders
 
     /// <summary>
     /// Reads the document at <paramref name="path"/> (its format id in <paramref name="format"/>); its pictures land in a
-    /// media folder under <paramref name="workDirectory"/>. <paramref name="includeTables"/> off reads a PDF's pages as
-    /// text only, the table detection left to the caller.
+    /// media folder under <paramref name="workDirectory"/>. The readers always keep a document's tables;
+    /// <paramref name="includeTables"/> is what the caller asked for and changes nothing here.
     /// </summary>
     public static Task<HDocument> ReadAsync(string path, string format, string workDirectory,
         CancellationToken cancellationToken, bool includeTables = true) =>
