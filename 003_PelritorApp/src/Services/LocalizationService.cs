@@ -128,8 +128,8 @@ public sealed class LocalizationService : ILocalizer
         using var stream = typeof(LocalizationService).Assembly.GetManifestResourceStream(ResourcePrefix + code + ".json");
         if (stream is null) return new();
         using var document = JsonDocument.Parse(stream, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
-        return document.RootElement.EnumerateObject()
+        return ProductName.Apply(code, document.RootElement.EnumerateObject()
             .Where(p => p.Value.ValueKind == JsonValueKind.String)
-            .ToDictionary(p => p.Name, p => p.Value.GetString() ?? "");
+            .ToDictionary(p => p.Name, p => p.Value.GetString() ?? ""));
     }
 }

@@ -52,12 +52,6 @@ namespace Pelritor.App.Services
 
     public sealed class WatchFolderService;
 
-    public sealed class UpdateService
-    {
-        /// <summary>The running version, as three parts.</summary>
-        public static string CurrentVersion => typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
-    }
-
     public sealed class EngineDownloadService(ILogger<EngineDownloadService> log)
     {
         /// <summary>Downloads and installs an engine package; false when it could not be installed.</summary>

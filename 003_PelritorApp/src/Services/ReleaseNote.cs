@@ -109,7 +109,7 @@ public static class ReleaseNotes
     private static string? LanguageOf(string key) =>
         key == "zh" ? "zh-CN"   // flattened zh-CN
         : LocalizationService.Languages.FirstOrDefault(
-            l => l.Key.Equals(key, StringComparison.OrdinalIgnoreCase)).Key;
+            l => l.Code.Equals(key, StringComparison.OrdinalIgnoreCase)).Code;
 
     /// <summary>
     /// All known releases, folded into the history the upgrade skips: those newer
