@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Pelritor.App.Services
 {
-    public sealed class ConversionService(WebDownloader downloader)
+    public sealed partial class ConversionService(WebDownloader downloader, JobQueue queue, Pelritor.Core.Settings.UserDataStore store)
     {
         /// <summary>Saves the files of a browser drop to their placeholders: an address is
         /// downloaded, anything else copied. A file that fails is reported and skipped.</summary>
