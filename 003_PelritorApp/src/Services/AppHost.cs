@@ -59,7 +59,7 @@ public static class AppHost
             var loggerFactory = sp.GetRequiredService<ILoggerFactory>();
             return EngineRegistry.CreateAll(env, loggerFactory);
         });
-        services.AddSingleton(sp => new ConverterCatalog(sp.GetRequiredService<IReadOnlyList<IConverter>>()));
+        services.AddSingleton(sp => new ConverterCatalog(sp.GetRequiredService<IReadOnlyList<IConverter>>(), sp.GetRequiredService<UserDataStore>()));
         services.AddSingleton(sp => new JobQueue(
             sp.GetRequiredService<ConverterCatalog>(),
             ConversionJobExecutor.MaxConcurrency));
