@@ -1,0 +1,88 @@
+using ImageMagick;
+using Microsoft.Extensions.DependencyInjection;
+using Pelritor.App.Services;
+using Pelritor.Core.Conversion;
+using Pelritor.Core.Presets;
+using Pelritor.Persistence;
+
+namespace Pelritor.App.Tests;
+
+public class ConversionTests
+{
+    private static (ConversionService Service, string Data, string Files) Start()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "pelritor-conv-" + Guid.NewGuid().ToString("N"));
+        var files = Path.Combine(root, "files");
+        Directory.CreateDirectory(files);
+        var services = AppHost.Build(Path.Combine(root, "data"));
+        return (services.GetRequiredService<ConversionService>(), Path.Combine(root, "data"), files);
+    }
+
+    private static string Png(string folder, string name)
+    {
+        var path = Path.Combine(folder, name + ".png");
+        using var image = new MagickImage(MagickColors.Teal, 32, 24);
+        image.Write(path, MagickFormat.Png);
+        return path;
+    }
+
+    private static Preset ToJpeg(OutputRule? rule = null) =>
+        new() { Name = "JPEG", TargetFormat = "jpg", Output = rule ?? new OutputRule { Location = OutputLocation.Subfolder, SubfolderName = "out" } };
+
+    [Fact]
+    public async Task Two_pngs_become_jpegs_at_the_output_rules_place()
+    {
+        var (service, _, files) = Start();
+        var sources = new[] { Png(files, "a"), Png(files, "b") };
+
+        var job = await service.RunAsync(ToJpeg(), sources);
+
+        Assert.Equal(JobState.Completed, job.State);
+        foreach (var name in new[] { "a", "b" })
+        {
+            var output = Path.Combine(files, "out", name + ".jpg");
+            Assert.Contains(output, job.Outputs);
+            Assert.Equal(MagickFormat.Jpeg, new MagickImageInfo(output).Format);
+        }
+    }
+
+    [Fact]
+    public async Task A_taken_name_is_renamed_by_the_rule()
+    {
+        var (service, _, files) = Start();
+        var source = Png(files, "a");
+        var taken = Path.Combine(files, "a.jpg");
+        File.WriteAllText(taken, "mine");
+
+        var job = await service.RunAsync(ToJpeg(new OutputRule { Conflict = ConflictPolicy.Rename }), [source]);
+
+        Assert.Equal([Path.Combine(files, "a (2).jpg")], job.Outputs);
+        Assert.Equal("mine", File.ReadAllText(taken));
+    }
+
+    [Fact]
+    public async Task A_cancelled_job_leaves_no_output()
+    {
+        var (service, _, files) = Start();
+        var source = Png(files, "a");
+        using var cancel = new CancellationTokenSource();
+        service.FileChanged += (_, file) => { if (file.State == FileState.Running) cancel.Cancel(); };
+
+        var job = await service.RunAsync(ToJpeg(), [source], cancel.Token);
+
+        Assert.Equal(JobState.Cancelled, job.State);
+        Assert.False(Directory.Exists(Path.Combine(files, "out")) && Directory.EnumerateFileSystemEntries(Path.Combine(files, "out")).Any());
+    }
+
+    [Fact]
+    public async Task The_job_is_kept_across_a_restart()
+    {
+        var (service, data, files) = Start();
+        var job = await service.RunAsync(ToJpeg(), [Png(files, "a")]);
+
+        using var journal = new SqliteJobJournal(Path.Combine(data, "jobs.db"));
+        var stored = Assert.Single(journal.ReadRecent());
+        Assert.Equal(job.Id, stored.Id);
+        Assert.Contains(job.Id, File.ReadAllText(Path.Combine(data, "history.json")));
+    }
+}
