@@ -120,6 +120,9 @@ public sealed partial class UpdateService : ObservableObject
     /// <summary>Shows the progress window, downloads the offered release, checks its signature and starts it.</summary>
     public async Task InstallAsync()
     {
+        // The window closes itself while the step is Idle.
+        Step = UpdateStep.Downloading;
+        DownloadPercent = 0;
         new UpdateProgressWindow(this, _loc).Show();
         _download = new CancellationTokenSource();
         try
@@ -149,8 +152,6 @@ public sealed partial class UpdateService : ObservableObject
         var signature = _release.Assets.FirstOrDefault(a => a.Name.Equals(asset.Name + UpdateSignature.Extension, StringComparison.OrdinalIgnoreCase))
             ?? throw new UpdateVerificationException($"{asset.Name} comes without a signature");
 
-        Step = UpdateStep.Downloading;
-        DownloadPercent = 0;
         using var http = Client();
         using var response = await http.GetAsync(asset.Url, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
