@@ -72,11 +72,6 @@ namespace Pelritor.App.Services.Triggers
     }
 }
 
-namespace Pelritor.App.ViewModels
-{
-    public sealed class RadialViewModel;
-}
-
 namespace Pelritor.App.Services.Connect
 {
     /// <summary>Phone connect: the session, its web server and clients come with the connect window.</summary>

@@ -1,21 +1,29 @@
 /*
  * Opens the radial "donut" menu for files handed over from anywhere (drops, the queue, the command
- * line, triggers). Until the donut joins the program, the files are staged on the home page's
- * queue and the main window is shown, so nothing handed over is lost.
+ * line, triggers) and runs the preset picked in it over the files.
  */
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Microsoft.Extensions.Logging;
+using Pelritor.App.Controls;
+using Pelritor.App.ViewModels;
 using Pelritor.Core.Web;
 
 namespace Pelritor.App.Services;
 
 public sealed class RadialController
 {
-    private readonly StagedFiles _staged;
-    private readonly WindowService _windows;
+    private readonly RadialViewModel _radial;
+    private readonly ConversionService _conversions;
+    private readonly ILogger<RadialController> _log;
+    private Window? _open;
 
-    public RadialController(StagedFiles staged, WindowService windows)
+    public RadialController(RadialViewModel radial, ConversionService conversions, ILogger<RadialController> log)
     {
-        _staged = staged;
-        _windows = windows;
+        _radial = radial;
+        _conversions = conversions;
+        _log = log;
     }
 
     /// <summary>Offers the presets for <paramref name="paths"/> at screen point (x, y).</summary>
@@ -23,7 +31,56 @@ public sealed class RadialController
         WebDrop? web = null, bool keepOpen = false, bool fromQueue = false, Action? started = null)
     {
         if (paths.Count == 0) return;
-        _staged.Add(paths);
-        _windows.ShowMain();
+        _open?.Close();
+        _radial.Load(paths.Count);
+        var menu = new DonutMenu
+        {
+            Items = _radial.Items,
+            CenterTitle = _radial.CenterTitle,
+            OuterRadius = _radial.OuterRadius,
+            HoleRatio = _radial.HoleRatio,
+        };
+        var window = new Window
+        {
+            Title = "Pelritor",
+            WindowDecorations = WindowDecorations.None,
+            Background = Brushes.Transparent,
+            TransparencyLevelHint = [WindowTransparencyLevel.Transparent],
+            ShowInTaskbar = false,
+            Topmost = true,
+            CanResize = false,
+            SizeToContent = SizeToContent.WidthAndHeight,
+            WindowStartupLocation = WindowStartupLocation.Manual,
+            Position = new PixelPoint((int)(x - _radial.OuterRadius), (int)(y - _radial.OuterRadius)),
+            Content = menu,
+        };
+        menu.Dismissed += window.Close;
+        menu.ItemPicked += item =>
+        {
+            if (!keepOpen) window.Close();
+            if (_radial.PresetOf(item) is not { } preset) return;
+            started?.Invoke();
+            _ = RunAsync(preset, paths, web);
+        };
+        window.Closed += (_, _) => { if (_open == window) _open = null; };
+        window.Opened += (_, _) => menu.Focus();
+        _open = window;
+        window.Show();
+    }
+
+    private async Task RunAsync(Pelritor.Core.Presets.Preset preset, IReadOnlyList<string> paths, WebDrop? web)
+    {
+        try
+        {
+            // A browser drop's files are only placeholders until they are saved.
+            if (web is not null)
+                paths = await _conversions.SaveBrowserFilesAsync(web,
+                    (placeholder, ex) => _log.LogWarning(ex, "A browser file could not be saved: {Placeholder}", placeholder));
+            await _conversions.RunAsync(preset, paths);
+        }
+        catch (Exception ex)
+        {
+            _log.LogError(ex, "The preset {Preset} could not be run", preset.Name);
+        }
     }
 }
