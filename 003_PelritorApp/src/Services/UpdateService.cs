@@ -40,7 +40,10 @@ public sealed partial class UpdateService : ObservableObject
     /// <summary>The setting that points the service at another release server (e.g. the stand-in in stubs/update-server).</summary>
     public const string ServerSetting = "PELRITOR_UPDATE_SERVER";
 
-    /// <summary>The key the releases are signed with: base64 of a DER SubjectPublicKeyInfo (P-256).</summary>
+    /// <summary>The key the releases are signed with: base64 of a DER SubjectPublicKeyInfo (P-256).
+    /// The first commit held no release key: this is the public half of the TEST key in
+    /// stubs/update-server/test-key.pem, which the stand-in server signs with. Put the project's
+    /// release key here before shipping; any other key's signature is refused.</summary>
     internal const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEzi2zhDJzfXJR/NmmByilifpLIVf9eqeaTM5BvtaH9p3WNEQrvXV2VoBXDe6Xm86O4pl+lRGQHIKJmO2J4sj4Vg==";
 
     readonly ILocalizer _loc;
