@@ -109,7 +109,12 @@ public sealed partial class PresetsPageViewModel : ObservableObject
             return;
         _store.Presets.Remove(item.Preset);
         foreach (var profile in _store.Profiles)
+        {
             profile.PresetIds.Remove(item.Preset.Id);
+            profile.BackPresetIds?.Remove(item.Preset.Id);
+        }
+        foreach (var group in _store.Presets.Where(p => p.IsGroup))
+            group.SubPresetIds.Remove(item.Preset.Id);
         _store.SaveLibrary();
         SelectedItem = null;
         Refresh();
