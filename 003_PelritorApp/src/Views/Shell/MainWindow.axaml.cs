@@ -52,10 +52,10 @@ public partial class MainWindow : Window
     private static IReadOnlyList<MainPageItem> CreatePages() =>
     [
         new("home", "nav.home", "Icon.Home", () => new HomePage { DataContext = ActivatorUtilities.CreateInstance<HomePageViewModel>(AppHost.Services) }),
-        new("presets", "nav.presets", "Icon.Presets", null),
+        new("presets", "nav.presets", "Icon.Presets", () => new PresetsPage { DataContext = ActivatorUtilities.CreateInstance<PresetsPageViewModel>(AppHost.Services) }),
         new("triggers", "nav.triggers", "Icon.Trigger", null),
         new("watch", "nav.watch_folders", "Icon.Watch", null),
-        new("fields", "nav.fields", "Icon.Fields", null),
+        new("fields", "nav.fields", "Icon.Fields", () => new FieldsPage { DataContext = ActivatorUtilities.CreateInstance<FieldsPageViewModel>(AppHost.Services) }),
         new("theme", "nav.theme", "Icon.Theme", null),
         new("engines", "nav.engines", "Icon.Engine", null),
     ];
