@@ -1,6 +1,6 @@
 /*
  * Opens the radial "donut" menu for files handed over from anywhere (drops, the queue, the command
- * line, triggers) and runs the preset picked in it over the files.
+ * line, triggers) and runs the preset picked in it over the files; the toasts follow the jobs.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Microsoft.Extensions.Logging;
 using Pelritor.App.Controls;
 using Pelritor.App.ViewModels;
+using Pelritor.App.Views;
 using Pelritor.Core.Web;
 
 namespace Pelritor.App.Services;
@@ -18,6 +19,7 @@ public sealed class RadialController
     private readonly ConversionService _conversions;
     private readonly ILogger<RadialController> _log;
     private Window? _open;
+    private ToastWindow? _toasts;
 
     public RadialController(RadialViewModel radial, ConversionService conversions, ILogger<RadialController> log)
     {
@@ -76,7 +78,8 @@ public sealed class RadialController
             if (web is not null)
                 paths = await _conversions.SaveBrowserFilesAsync(web,
                     (placeholder, ex) => _log.LogWarning(ex, "A browser file could not be saved: {Placeholder}", placeholder));
-            await _conversions.RunAsync(preset, paths);
+            _toasts ??= new ToastWindow { DataContext = _conversions };
+            if (paths.Count > 0) _conversions.Start(preset, paths);
         }
         catch (Exception ex)
         {
