@@ -1,6 +1,6 @@
 /*
- * The home page: the queue of staged files (selection, order, removal) and the notices shown above
- * the drop zone. The queue mirrors StagedFiles, so files added from anywhere appear here.
+ * The home page: the queue of staged files (selection, order, removal), the notices shown above
+ * the drop zone and the history (HomePageViewModel.History.cs). The queue mirrors StagedFiles, so files added from anywhere appear here.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -9,6 +9,7 @@ using Pelritor.App.Services;
 using Pelritor.App.Services.Triggers;
 using Pelritor.Core.Formats;
 using Pelritor.Core.Localization;
+using Pelritor.Core.Settings;
 
 namespace Pelritor.App.ViewModels.Pages;
 
@@ -19,7 +20,8 @@ public sealed partial class HomePageViewModel : ObservableObject
     private readonly ElevationService _elevation;
     private readonly TriggerService _triggers;
 
-    public HomePageViewModel(StagedFiles staged, ILocalizer loc, ElevationService elevation, TriggerService triggers)
+    public HomePageViewModel(StagedFiles staged, ILocalizer loc, ElevationService elevation, TriggerService triggers,
+        UserDataStore store, ConversionService conversions)
     {
         _staged = staged;
         _loc = loc;
@@ -28,6 +30,7 @@ public sealed partial class HomePageViewModel : ObservableObject
         _staged.Changed += (_, _) => Rebuild();
         _loc.LanguageChanged += (_, _) => OnPropertyChanged(nameof(DropHint));
         Rebuild();
+        LoadHistory(store, conversions);
     }
 
     public ObservableCollection<StagedFileViewModel> Queue { get; } = new();
@@ -49,10 +52,10 @@ public sealed partial class HomePageViewModel : ObservableObject
     /// <summary>The conversion history shown under the drop zone.</summary>
     public ObservableCollection<object> Results { get; } = new();
 
-    public bool IsHistoryEmpty => Results.Count == 0;
+    public bool IsHistoryEmpty => _history.Count == 0;
 
-    /// <summary>There is history, but the search leaves none of it; the history has no search yet.</summary>
-    public bool ShowNoMatches => false;
+    /// <summary>There is history, but the search leaves none of it.</summary>
+    public bool ShowNoMatches => _history.Count > 0 && Results.Count == 0;
 
     public void AddToQueue(IEnumerable<string> paths) => _staged.Add(paths);
 
