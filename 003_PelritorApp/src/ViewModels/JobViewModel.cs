@@ -27,7 +27,16 @@ public sealed partial class JobViewModel : ObservableObject
         Paths = paths;
         FileName = paths.Count == 1 ? Path.GetFileName(paths[0]) : $"{Path.GetFileName(paths[0])} (+{paths.Count - 1})";
         UnknownExtensions = FormatRequest.UnknownExtensions(paths);
+        DismissJob = new RelayCommand(Dismiss);
+        CancelJob = new RelayCommand(_cancel.Cancel);
+        RetryJob = new RelayCommand(Retry);
+        OpenFolder = new RelayCommand(RevealOutput);
     }
+
+    public IRelayCommand DismissJob { get; }
+    public IRelayCommand CancelJob { get; }
+    public IRelayCommand RetryJob { get; }
+    public IRelayCommand OpenFolder { get; }
 
     public Preset Preset { get; }
     public IReadOnlyList<string> Paths { get; }
@@ -91,22 +100,16 @@ public sealed partial class JobViewModel : ObservableObject
         ErrorMessage = error.Message;
     }
 
-    [RelayCommand]
-    private void DismissJob() => _service.ToastJobs.Remove(this);
+    private void Dismiss() => _service.ToastJobs.Remove(this);
 
-    [RelayCommand]
-    private void CancelJob() => _cancel.Cancel();
-
-    [RelayCommand]
-    private void RetryJob()
+    private void Retry()
     {
         _service.ToastJobs.Remove(this);
         var failed = _job?.Files.Where(f => f.State == FileState.Failed).Select(f => f.SourcePath).ToList();
         _service.Start(Preset, failed is { Count: > 0 } ? failed : Paths);
     }
 
-    [RelayCommand]
-    private void OpenFolder()
+    private void RevealOutput()
     {
         if (_job?.Outputs.FirstOrDefault() is { } output)
             AppHost.Get<IPlatformServices>().RevealInFileManager(output);
