@@ -14,6 +14,10 @@ using Pelritor.Engines.Translation;
 using Pelritor.Engines.Upscale;
 using UglyToad.PdfPig;
 
+// The engines keep process-wide state (EngineEnvironment's data folder, PATH, OLLAMA_HOST) that
+// these tests set: the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Pelritor.Engines.Tests;
 
 /// <summary>Starts the Ollama stand-in (stubs/ollama) once, on a free loopback port named by OLLAMA_HOST, with one model pulled.</summary>
@@ -21,13 +25,20 @@ public sealed class OllamaStandIn : IDisposable
 {
     private readonly Process _server;
 
-    public OllamaStandIn()
+    /// <summary>OllamaEndpoint reads OLLAMA_HOST once per process, and any test may be first to ask: set it before all of them.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void ChoosePort()
     {
         var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Environment.SetEnvironmentVariable("OLLAMA_HOST", "127.0.0.1:" + port);
+    }
+
+    public OllamaStandIn()
+    {
+        var port = OllamaEndpoint.Base.Port;
         var start = new ProcessStartInfo("python3", [Path.Combine(DocsTests.Stubs, "ollama", "ollama"), "serve"]);
         start.Environment["OLLAMA_MODELS"] = Directory.CreateTempSubdirectory("pelritor-ollama-").FullName;
         _server = Process.Start(start)!;
