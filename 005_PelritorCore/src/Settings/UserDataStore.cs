@@ -89,6 +89,20 @@ public sealed class UserDataStore
 		Write("history.json", snapshot, PelritorJsonContext.Default.ListHistoryEntry);
 	}
 
+	/// <summary>The finished jobs kept, newest first.</summary>
+	public IReadOnlyList<HistoryEntry> History
+	{
+		get { lock (_gate) return [.. _history]; }
+	}
+
+	/// <summary>Forgets every finished job and writes the empty history.</summary>
+	public void ClearHistory()
+	{
+		lock (_gate)
+			_history.Clear();
+		Write("history.json", new List<HistoryEntry>(), PelritorJsonContext.Default.ListHistoryEntry);
+	}
+
 	private T? Read<T>(string name, JsonTypeInfo<T> type) where T : class
 	{
 		var path = Path.Combine(Directory, name);

@@ -1,9 +1,8 @@
 /*
  * The home page's history: the jobs the store kept, newest first, one card per job with its first
- * source and output, a failed file's error under it; the search filters by file or preset name.
+ * source and output, a failed file's error under it; the search filters by file or preset name;
+ * the history can be cleared.
  */
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -19,15 +18,8 @@ public sealed record HistoryRow(string InputFileName, string InputPath, string? 
 
 public sealed partial class HomePageViewModel
 {
-    // history.json as the store writes it.
-    private static readonly JsonSerializerOptions HistoryJson = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new JsonStringEnumConverter() },
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true,
-    };
-
     private readonly List<HistoryEntry> _history = [];
+    private UserDataStore? _store;
 
     [ObservableProperty] private string _historySearchTerm = "";
 
@@ -35,16 +27,8 @@ public sealed partial class HomePageViewModel
 
     private void LoadHistory(UserDataStore store, ConversionService conversions)
     {
-        var path = Path.Combine(store.Directory, "history.json");
-        try
-        {
-            if (File.Exists(path))
-                _history.AddRange(JsonSerializer.Deserialize<List<HistoryEntry>>(File.ReadAllText(path), HistoryJson) ?? []);
-        }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-        {
-            // The store keeps a copy of a broken history and starts it afresh; so does the page.
-        }
+        _store = store;
+        _history.AddRange(store.History);
         conversions.JobEnded += job => Dispatcher.UIThread.Post(() =>
         {
             if (!store.Settings.KeepHistory) return;
@@ -72,6 +56,14 @@ public sealed partial class HomePageViewModel
         }
         OnPropertyChanged(nameof(IsHistoryEmpty));
         OnPropertyChanged(nameof(ShowNoMatches));
+    }
+
+    [RelayCommand]
+    private void ClearHistory()
+    {
+        _store?.ClearHistory();
+        _history.Clear();
+        ShowHistory();
     }
 
     [RelayCommand]
