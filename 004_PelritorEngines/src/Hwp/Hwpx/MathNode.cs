@@ -31,6 +31,3 @@ internal sealed record MathFunction(string Name) : MathNode;
 
 /// <summary>A fraction; without a bar it is a binomial-style stack.</summary>
 internal sealed record MathFraction(MathNode Numerator, MathNode Denominator, bool Bar) : MathNode;
-
-/// <summary>An alignment tab inside a row.</summary>
-internal sealed record MathTab : MathNode;
