@@ -4,8 +4,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using Pelritor.App.Shared;
-using Pelritor.App.Shared.Vault;
 
 namespace Pelritor.App.Views
 {
