@@ -122,11 +122,7 @@ public partial class App : Application
         if (options.ContextMenu is { } menu)
             integration.SetContextMenu(menu);
         if (options.InstallEngines is { Count: > 0 } engines)
-        {
-            var downloads = AppHost.Get<EngineDownloadService>();
-            foreach (var id in engines)
-                _ = downloads.InstallAsync(id);
-        }
+            _ = AppHost.Get<EngineDownloadService>().InstallAsync(engines);
     }
 
     /// <summary>A command line handed over by a later launch.</summary>

@@ -1,6 +1,6 @@
 /*
  * Services AppHost registers whose work comes with their screens: the conversion screens (toasts,
- * the donut, preset availability), engine downloads, the spreadsheet print studio, watch folders,
+ * the donut, preset availability), the spreadsheet print studio, watch folders,
  * global triggers, updates and phone connect. Here they hold only what the program's start and
  * the home page call; their issues fill the rest.
  */
@@ -51,16 +51,6 @@ namespace Pelritor.App.Services
     public sealed class SpreadsheetPrintService;
 
     public sealed class WatchFolderService;
-
-    public sealed class EngineDownloadService(ILogger<EngineDownloadService> log)
-    {
-        /// <summary>Downloads and installs an engine package; false when it could not be installed.</summary>
-        public Task<bool> InstallAsync(string id)
-        {
-            log.LogWarning("No engine package named {Id} is known", id);
-            return Task.FromResult(false);
-        }
-    }
 }
 
 namespace Pelritor.App.Services.Triggers

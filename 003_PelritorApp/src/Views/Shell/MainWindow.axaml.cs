@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         new("watch", "nav.watch_folders", "Icon.Watch", null),
         new("fields", "nav.fields", "Icon.Fields", () => new FieldsPage { DataContext = ActivatorUtilities.CreateInstance<FieldsPageViewModel>(AppHost.Services) }),
         new("theme", "nav.theme", "Icon.Theme", null),
-        new("engines", "nav.engines", "Icon.Engine", null),
+        new("engines", "nav.engines", "Icon.Engine", () => new EnginesPage { DataContext = ActivatorUtilities.CreateInstance<EnginesPageViewModel>(AppHost.Services) }),
     ];
 
     private async void OnClosing(object? sender, WindowClosingEventArgs e)
