@@ -15,6 +15,12 @@ using Microsoft.Extensions.Logging;
 
 namespace Pelritor.App.Services;
 
+/// <summary>How a crop turned out.</summary>
+public enum CropStatus { Success, SkippedExists, Failed }
+
+/// <summary>A crop's outcome: where it was written, or the error key and detail of why not.</summary>
+public sealed record CropResult(CropStatus Status, string? OutputPath, string? ErrorKey = null, string? ErrorDetail = null);
+
 /// <summary>
 /// Loads a preview with the source resolution and crops a single local file, writing the result through the preset's output rules.
 /// </summary>
@@ -151,10 +157,10 @@ public static class CropService
 					PdfPageTools.CropAll(
 						inputPath,
 						outputPath,
-						cropLeft: x / pageWidth,
-						cropTop: y / pageHeight,
-						cropWidth: width / pageWidth,
-						cropHeight: height / pageHeight);
+						x: x / pageWidth,
+						y: y / pageHeight,
+						width: width / pageWidth,
+						height: height / pageHeight);
 
 					PreserveDates(inputPath, outputPath, resolved, store, log);
 

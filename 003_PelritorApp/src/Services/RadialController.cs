@@ -79,7 +79,9 @@ public sealed class RadialController
                 paths = await _conversions.SaveBrowserFilesAsync(web,
                     (placeholder, ex) => _log.LogWarning(ex, "A browser file could not be saved: {Placeholder}", placeholder));
             _toasts ??= new ToastWindow { DataContext = _conversions };
-            if (paths.Count > 0) _conversions.Start(preset, paths);
+            // A picture tool opens its window first; what is saved there runs as a conversion.
+            if (paths.Count > 0 && !(preset.IsTool && PictureToolWindows.TryOpen(preset, paths, _conversions)))
+                _conversions.Start(preset, paths);
         }
         catch (Exception ex)
         {

@@ -5,3 +5,10 @@ public sealed record Choice<T>(T Value, string Label, string? Detail = null) : I
 {
     public override string ToString() => Label;
 }
+
+/// <summary>What a picker's row shows of any choice: its label and the detail beside it.</summary>
+public interface IChoice
+{
+    string Label { get; }
+    string? Detail { get; }
+}

@@ -217,7 +217,7 @@ public sealed partial class CropOverlayViewModel : ObservableObject, IDisposable
         try
         {
             var r = await CropService.CropFileAsync(path, px, py, pw, ph, _preset, _store, _loc, _log, OriginalWidth, OriginalHeight, IsPerspectiveOn ? CurrentCorners : null);
-            if (r.Status == CropStatus.Done && r.OutputPath is not null)
+            if (r.Status == CropStatus.Success && r.OutputPath is not null)
             {
                 _outputs.Add(r.OutputPath);
                 item.State = CropItemState.Done;

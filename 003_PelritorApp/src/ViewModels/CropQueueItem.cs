@@ -17,6 +17,9 @@ using System.Globalization;
 
 namespace Pelritor.App.ViewModels;
 
+/// <summary>Where a file of a tool window's queue stands.</summary>
+public enum CropItemState { Waiting, Current, Done, Skipped, Failed }
+
 /// <summary>One row of the batch crop queue. The badge is a third encoding of the
 /// state, never the only one: the status line always makes it legible on its own.</summary>
 public sealed partial class CropQueueItem : ObservableObject, IDisposable

@@ -6,8 +6,6 @@ namespace Pelritor.App.Views;
 /// <summary>The Background/Presets window.</summary>
 public partial class BackgroundWindow : Window
 {
-    public BackgroundWindow() => InitializeComponent();
-
     /// <summary>Attaches the view model.</summary>
     public void Wire(BackgroundViewModel vm)
     {

@@ -1,12 +1,14 @@
 /*
- * One view model is shared as the data context of the canvas, footer, toolbar and dial. Its
- * request callbacks drive the canvas and focus. The canvas's crop and corner streams feed sizes
- * and corner positions back into it, and closing the window disposes it.
+ * One view model is shared as the data context of the canvas, footer and toolbar. Its request
+ * events drive the canvas and focus. The canvas's crop and corner streams feed sizes and corner
+ * positions back into it, and closing the window disposes it.
  */
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Reactive;
 using Avalonia.Threading;
 using Pelritor.App.Controls;
+using Pelritor.App.Services;
 using Pelritor.App.ViewModels;
 using System.Linq;
 
@@ -14,37 +16,47 @@ namespace Pelritor.App.Views;
 
 public partial class CropOverlayWindow : Window
 {
-    public CropOverlayWindow()
+    public CropOverlayWindow() => InitializeComponent();
+
+    public CropOverlayWindow(CropOverlayViewModel vm) : this()
     {
-        InitializeComponent();
-        var vm = new CropOverlayViewModel();
+        Motion.Track(this);
+        UiZoom.Track(this);
         Canvas.DataContext = vm;
         FooterButtons.DataContext = vm;
         Toolbar.DataContext = vm;
-        Dial.DataContext = vm;
-        vm.StartCaptureRequested = frame => Canvas.ResetCrop(frame);
-        vm.SetRatioOnCanvasRequested = ratio => Canvas.SetAspectRatio(ratio);
+        DataContext = vm;
+        Aspects.ItemsSource = CropMath.AspectModes;
+        vm.ResetRequested += frame => Canvas.ResetCrop(frame);
+        vm.AspectRatioChanged += ratio => Canvas.SetAspectRatio(ratio);
+        vm.CornersResetRequested += Canvas.ResetCorners;
         // Posting at Input priority defers the focus change until the dispatcher runs queued work
         // at that priority.
-        vm.FocusDialRequested = () => Dispatcher.UIThread.Post(() => CornerTopLeft.Focus(NavigationMethod.Tab), DispatcherPriority.Input);
-        Canvas.CropChanged.Subscribe(rect => vm.UpdateDimensions(rect));
-        Canvas.CornersChanged.Subscribe(corners => {
+        vm.PerspectiveTurnedOn += () => Dispatcher.UIThread.Post(() => CornerTopLeft.Focus(NavigationMethod.Tab), DispatcherPriority.Input);
+        vm.CloseRequested += Close;
+        Canvas.CropChanged.Subscribe(new AnonymousObserver<Avalonia.Rect>(rect => vm.UpdateDimensions(rect)));
+        Canvas.CornersChanged.Subscribe(new AnonymousObserver<CropQuad>(corners => {
             vm.UpdateCorners(corners);
             PlaceCorners();
-        });
+        }));
+        Canvas.SizeChanged += (_, _) => PlaceCorners();
+        HookCorners();
         Closed += (_, _) => vm.Dispose();
     }
 
-    private void FocusDial(bool byKeyboard)
+    /// <summary>The perspective corner marks, in CropQuad's order.</summary>
+    private Control[] Corners => [CornerTopLeft, CornerTopRight, CornerBottomRight, CornerBottomLeft];
+
+    /// <summary>Puts each corner mark over its corner of the quad on the drawn picture.</summary>
+    private void PlaceCorners()
     {
-        Dispatcher.UIThread.Post(() =>
+        var picture = Canvas.PictureBounds();
+        for (int i = 0; i < Corners.Length; i++)
         {
-            // With no selected segment, the first segment is used; an empty dial leaves focus
-            // unchanged.
-            RingSegment? selected = Dial.Segments.FirstOrDefault(s => s.IsSelected) ?? Dial.Segments.FirstOrDefault();
-            if (selected is null) return;
-            selected.Focus(byKeyboard ? NavigationMethod.Tab : NavigationMethod.Pointer);
-        });
+            var at = CropCanvas.OnScreen(Canvas.Quad[i], picture);
+            Avalonia.Controls.Canvas.SetLeft(Corners[i], at.X - 7);
+            Avalonia.Controls.Canvas.SetTop(Corners[i], at.Y - 7);
+        }
     }
 
     private void FocusCorner(int corner) => Corners[corner].Focus(NavigationMethod.Pointer);

@@ -11,7 +11,7 @@ namespace Pelritor.Engines.Magick;
 /// with and without alpha, whether the reader swaps is measured once by reading a one-pixel red
 /// file; every other layout is left alone.
 /// </remarks>
-internal static class DdsChannelOrder
+public static class DdsChannelOrder
 {
     private const int HeaderLength = 128;
     private const uint RgbFlag = 0x40;
