@@ -49,7 +49,7 @@ public sealed class JobQueue
         Interlocked.Increment(ref _running);
         try
         {
-            var executor = new ConversionJobExecutor(Catalog.Planner(), DefaultWorkRoot, [new WatermarkPostProcessor()], keepDates);
+            var executor = new ConversionJobExecutor(Catalog.Planner(), DefaultWorkRoot, [new WatermarkPostProcessor()], keepDates, Catalog.Ordered);
             await executor.RunAsync(job, changed, cancellationToken);
         }
         finally
@@ -66,7 +66,7 @@ public sealed class JobQueue
 /// job's work folder, the last one staged there too and moved to the place the output rule gives
 /// once the post-processors ran), and sets each row's state.
 /// </summary>
-public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot, IReadOnlyList<IOutputPostProcessor> postProcessors, bool keepDates)
+public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot, IReadOnlyList<IOutputPostProcessor> postProcessors, bool keepDates, IReadOnlyList<IConverter>? converters = null)
 {
     /// <summary>How many jobs run side by side.</summary>
     public static int MaxConcurrency { get; } = Math.Clamp(Environment.ProcessorCount / 2, 1, 4);
@@ -83,9 +83,12 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
         var started = DateTime.Now;
         try
         {
-            await Parallel.ForEachAsync(job.Files.Select((file, index) => (file, index)),
-                new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount },
-                async (item, _) => await RunFileAsync(job, item.file, item.index, started, Path.Combine(jobFolder, item.index.ToString()), changed, cancellationToken));
+            if (job.Files.Count > 1 && Joins(job.Preset))
+                await JoinAsync(job, started, Path.Combine(jobFolder, "join"), changed, cancellationToken);
+            else
+                await Parallel.ForEachAsync(job.Files.Select((file, index) => (file, index)),
+                    new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount },
+                    async (item, _) => await RunFileAsync(job, item.file, item.index, started, Path.Combine(jobFolder, item.index.ToString()), changed, cancellationToken));
         }
         finally
         {
@@ -179,6 +182,69 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
             file.FailedRoute = request;
         }
         changed?.Invoke(file);
+    }
+
+    private static bool Joins(Preset preset) =>
+        preset.JoinsImages || preset.JoinsIntoOneMedia || preset.TargetFormat == "pdf" && preset.Pdf.MergeIntoSingle;
+
+    /// <summary>Joins all the job's files, in their order, into one output (pictures, a PDF or a video),
+    /// kept on the first row.</summary>
+    private async Task JoinAsync(ConversionJob job, DateTime started, string workFolder, Action<FileResult>? changed, CancellationToken cancellationToken)
+    {
+        var preset = job.Preset;
+        var first = job.Files[0];
+        var to = preset.TargetFormat == "*" ? Core.Formats.FormatRegistry.ExtensionOf(first.SourcePath) : preset.TargetFormat;
+        var final = new RuleOutput(this, preset.Output, new OutputPathResolver.Tokens(first.SourcePath, job.PresetDisplayName, 1, started), Path.Combine(workFolder, "out"));
+        var progress = new Progress<double>(p =>
+        {
+            foreach (var file in job.Files) { file.Progress = p; changed?.Invoke(file); }
+        });
+        foreach (var file in job.Files) { file.State = FileState.Running; changed?.Invoke(file); }
+        try
+        {
+            Directory.CreateDirectory(workFolder);
+            var inputs = job.Files.Select(f => f.SourcePath).ToList();
+            var staged = final.Allocate(to);
+            if (staged is not null)
+            {
+                var all = converters ?? [];
+                if (preset.JoinsImages)
+                    await (all.OfType<IImageJoiner>().FirstOrDefault(j => j.CanWrite(to) && inputs.All(i => j.CanRead(Core.Formats.FormatRegistry.ExtensionOf(i))))
+                        ?? throw new ConversionRefusedException("NoRoute", to))
+                        .JoinAsync([.. inputs.Select(i => (Path.GetFileName(i), i))], staged, to, preset.Image, progress, cancellationToken);
+                else if (preset.JoinsIntoOneMedia)
+                    await (all.OfType<IMediaJoiner>().FirstOrDefault() ?? throw new ConversionRefusedException("NoRoute", to))
+                        .JoinAsync(inputs, staged, to, preset, workFolder, progress, cancellationToken);
+                else
+                    await (all.OfType<IFileCombiner>().FirstOrDefault(c => c.CanCombineInto(to)) ?? throw new ConversionRefusedException("NoRoute", to))
+                        .CombineAsync(inputs, staged, to, preset, workFolder, progress, cancellationToken);
+                var target = final.TargetOf(staged);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Move(staged, target, true);
+                first.Outputs.Add(target);
+            }
+            foreach (var file in job.Files)
+            {
+                file.Saved = staged is not null;
+                file.State = staged is not null ? FileState.Done : FileState.Skipped;
+                file.ErrorKey = "Success";
+                file.Progress = 1;
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            foreach (var file in job.Files)
+            {
+                file.State = FileState.Failed;
+                file.ErrorKey = ex is ConversionRefusedException refused ? refused.ErrorKey : "ConversionFailed";
+                file.ErrorDetail = ex is ConversionRefusedException r ? r.Detail : ex.Message;
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            foreach (var file in job.Files) { file.State = FileState.Cancelled; file.ErrorKey = "Stopped"; }
+        }
+        foreach (var file in job.Files) changed?.Invoke(file);
     }
 
     private static async Task<IReadOnlyList<string>> RunStepAsync(IConverter converter, ConversionStep step, IProgress<double> progress, CancellationToken cancellationToken)

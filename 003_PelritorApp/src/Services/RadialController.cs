@@ -78,6 +78,12 @@ public sealed class RadialController
             if (web is not null)
                 paths = await _conversions.SaveBrowserFilesAsync(web,
                     (placeholder, ex) => _log.LogWarning(ex, "A browser file could not be saved: {Placeholder}", placeholder));
+            // A merge first shows the files to be put in order.
+            if (paths.Count > 1 && MergeOrderWindow.Merges(preset))
+            {
+                if (await MergeOrderWindow.AskAsync(preset, paths) is not { } merge) return;
+                (preset, paths) = merge;
+            }
             _toasts ??= new ToastWindow { DataContext = _conversions };
             // A picture tool opens its window first; what is saved there runs as a conversion.
             if (paths.Count > 0 && !(preset.IsTool && PictureToolWindows.TryOpen(preset, paths, _conversions)))

@@ -23,7 +23,7 @@ public sealed partial class MergeOrderViewModel : ObservableObject, IDisposable 
 	public MergeOrderViewModel(IReadOnlyList<string> files, ImageOptions? images = null, bool keepOrder = false, ILocalizer? loc = null, MediaOptions? videos = null) {
 		_loc = loc;
 		IEnumerable<MergeSource> sources = files.Select(file => new MergeSource(file, RemoveFile, loc));
-		Files = new ObservableCollection<MergeSource>(keepOrder ? sources : FileSorter.Sort(sources, file => file.Stamp));
+		Files = new ObservableCollection<MergeSource>(keepOrder ? sources : FileSorter.Sort(sources, file => file.Stamp, FileSortOrder.NameAscending));
 		if (keepOrder)
 			SortIndex = CustomSortIndex;
 		Files.CollectionChanged += (_, _) => {

@@ -42,7 +42,7 @@ public sealed partial class MergeSource : ObservableObject, IDisposable
     public FileFormat? Format { get; }
 
     /// <summary>Whether it's a music file.</summary>
-    public bool IsMusic => Format?.Category == FormatCategory.Music;
+    public bool IsMusic => Format?.Category == FormatCategory.Audio;
 
     /// <summary>A short type label: the extension in capitals.</summary>
     public string FormatBadge => Format is null ? "" : Format.PrimaryExtension.TrimStart('.').ToUpperInvariant();

@@ -175,13 +175,13 @@ public partial class MergeOrderWindow : Window
         var orderHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
         orderHint.Classes.Add("caption");
         BindResource(orderHint, TextBlock.TextProperty, "merge.order_hint");
-        orderHint.Bind(Visual.IsVisibleProperty, new Binding("!IsImageMerge"));
+        orderHint.Bind(Visual.IsVisibleProperty, new Binding("!MergesImages"));
         header.Children.Add(orderHint);
 
         var imagesHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
         imagesHint.Classes.Add("caption");
         BindResource(imagesHint, TextBlock.TextProperty, "merge.images_hint");
-        imagesHint.Bind(Visual.IsVisibleProperty, new Binding("IsImageMerge"));
+        imagesHint.Bind(Visual.IsVisibleProperty, new Binding("MergesImages"));
         header.Children.Add(imagesHint);
 
         var sortRow = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -224,7 +224,7 @@ public partial class MergeOrderWindow : Window
         }, "MergeMusic");
         DockPanel.SetDock(mergeMusic, Dock.Bottom);
         BindResource(mergeMusic, Border.BackgroundProperty, "SurfaceAltBrush");
-        mergeMusic.Bind(Visual.IsVisibleProperty, new Binding("ShowMusic"));
+        mergeMusic.Bind(Visual.IsVisibleProperty, new Binding("MergesVideos"));
         main.Children.Add(mergeMusic);
 
         var musicPanel = new StackPanel { Spacing = 8 };
@@ -260,7 +260,7 @@ public partial class MergeOrderWindow : Window
         }, "MergeLayout");
         DockPanel.SetDock(mergeLayout, Dock.Bottom);
         BindResource(mergeLayout, Border.BackgroundProperty, "SurfaceAltBrush");
-        mergeLayout.Bind(Visual.IsVisibleProperty, new Binding("IsImageMerge"));
+        mergeLayout.Bind(Visual.IsVisibleProperty, new Binding("MergesImages"));
         main.Children.Add(mergeLayout);
 
         var layoutGrid = new Grid
@@ -286,14 +286,14 @@ public partial class MergeOrderWindow : Window
 
         var topToBottom = Named(new RadioButton { GroupName = "MergeDirection" }, "TopToBottom");
         topToBottom.Classes.Add("direction");
-        topToBottom.Bind(ToggleButton.IsCheckedProperty, new Binding("IsVertical"));
+        topToBottom.Bind(ToggleButton.IsCheckedProperty, new Binding("TopToBottom"));
         BindResource(topToBottom, ContentControl.ContentProperty, "merge.vertical");
         BindResource(topToBottom, AutomationProperties.NameProperty, "merge.vertical");
         directionButtons.Children.Add(topToBottom);
 
         var sideBySide = Named(new RadioButton { GroupName = "MergeDirection" }, "SideBySide");
         sideBySide.Classes.Add("direction");
-        sideBySide.Bind(ToggleButton.IsCheckedProperty, new Binding("IsHorizontal"));
+        sideBySide.Bind(ToggleButton.IsCheckedProperty, new Binding("SideBySide"));
         BindResource(sideBySide, ContentControl.ContentProperty, "merge.horizontal");
         BindResource(sideBySide, AutomationProperties.NameProperty, "merge.horizontal");
         directionButtons.Children.Add(sideBySide);
@@ -304,14 +304,14 @@ public partial class MergeOrderWindow : Window
         var sameWidth = Named(new CheckBox(), "SameWidth");
         BindResource(sameWidth, ContentControl.ContentProperty, "merge.same_width");
         sameWidth.Bind(ToggleButton.IsCheckedProperty, new Binding("SameSize"));
-        sameWidth.Bind(Visual.IsVisibleProperty, new Binding("IsVertical"));
+        sameWidth.Bind(Visual.IsVisibleProperty, new Binding("TopToBottom"));
         BindResource(sameWidth, ToolTip.TipProperty, "merge.same_size_tip");
         sameSizePanel.Children.Add(sameWidth);
 
         var sameHeight = Named(new CheckBox(), "SameHeight");
         BindResource(sameHeight, ContentControl.ContentProperty, "merge.same_height");
         sameHeight.Bind(ToggleButton.IsCheckedProperty, new Binding("SameSize"));
-        sameHeight.Bind(Visual.IsVisibleProperty, new Binding("IsHorizontal"));
+        sameHeight.Bind(Visual.IsVisibleProperty, new Binding("SideBySide"));
         BindResource(sameHeight, ToolTip.TipProperty, "merge.same_size_tip");
         sameSizePanel.Children.Add(sameHeight);
 
@@ -356,7 +356,7 @@ public partial class MergeOrderWindow : Window
         layoutGrid.Children.Add(backgroundRow);
 
         var colorPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        colorPanel.Bind(InputElement.IsEnabledProperty, new Binding("CanPickBackground"));
+        colorPanel.Bind(InputElement.IsEnabledProperty, new Binding("PicksColor"));
         backgroundRow.Children.Add(colorPanel);
 
         var backgroundPicker = Named(new ColorPicker(), "BackgroundPicker");
@@ -389,8 +389,8 @@ public partial class MergeOrderWindow : Window
 
         // File list
         var fileOrder = Named(new ListBox(), "FileOrder");
-        fileOrder.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sources"));
-        fileOrder.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSource"));
+        fileOrder.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files"));
+        fileOrder.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedFile"));
         ScrollViewer.SetHorizontalScrollBarVisibility(fileOrder, ScrollBarVisibility.Disabled);
         fileOrder.ItemsPanel = new FuncTemplate<Panel?>(BuildFileOrderPanel);
 
@@ -436,7 +436,7 @@ public partial class MergeOrderWindow : Window
             }
         });
 
-        fileOrder.ItemTemplate = new FuncDataTemplate<MergeSource>((source, scope) => BuildSourceCard(source, scope));
+        fileOrder.ItemTemplate = rootObject.CreateMergeCardTemplate();
         main.Children.Add(fileOrder);
 
         NameScope.SetNameScope(rootObject, nameScope);

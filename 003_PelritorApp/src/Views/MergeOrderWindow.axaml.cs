@@ -2,12 +2,20 @@ using System;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Pelritor.App.Services;
+using Pelritor.App.ViewModels;
+using Pelritor.Core.Localization;
+using Pelritor.Core.Presets;
 
 namespace Pelritor.App.Views;
 
@@ -16,6 +24,68 @@ namespace Pelritor.App.Views;
 /// </summary>
 public partial class MergeOrderWindow : Window
 {
+    private bool _merged;
+
+    public MergeOrderWindow() => InitializeComponent(null, this);
+
+    /// <summary>Whether <paramref name="preset"/> joins the files it is given into one.</summary>
+    public static bool Merges(Preset preset) =>
+        preset.JoinsImages || preset.JoinsIntoOneMedia || preset.TargetFormat == "pdf" && preset.Pdf.MergeIntoSingle;
+
+    /// <summary>Shows <paramref name="paths"/> to be put in order for a merging preset: the preset with the join
+    /// options picked and the files in the chosen order, or null when the merge was cancelled.</summary>
+    public static async Task<(Preset Preset, IReadOnlyList<string> Files)?> AskAsync(Preset preset, IReadOnlyList<string> paths)
+    {
+        var images = preset.JoinsImages ? preset.Image : null;
+        var videos = preset.JoinsIntoOneMedia ? preset.Media : null;
+        using var vm = new MergeOrderViewModel(paths, images, loc: AppHost.Get<ILocalizer>(), videos: videos);
+        var window = new MergeOrderWindow { DataContext = vm };
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Show();
+        await closed.Task;
+        if (!window._merged) return null;
+        var chosen = preset.Clone();
+        if (images is not null) vm.ApplyTo(chosen.Image);
+        if (videos is not null) vm.ApplyTo(chosen.Media);
+        return (chosen, vm.OrderedFiles);
+    }
+
+    private void OnCancel(object? sender, RoutedEventArgs e) => Close();
+
+    private void OnMerge(object? sender, RoutedEventArgs e)
+    {
+        _merged = true;
+        Close();
+    }
+
+    private async void OnAddMusic(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MergeOrderViewModel vm) return;
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = vm.MusicPickerTitle,
+            AllowMultiple = true,
+            FileTypeFilter = [new FilePickerFileType(vm.MusicFilesName) { Patterns = MergeOrderViewModel.MusicPatterns }],
+        });
+        vm.AddMusic(files.Select(f => f.TryGetLocalPath()).OfType<string>());
+    }
+
+    /// <summary>A direction pill: the content on the button's own background.</summary>
+    private static IControlTemplate BuildDirectionTemplate() => new FuncControlTemplate<RadioButton>((button, _) =>
+    {
+        var border = new Border { CornerRadius = new CornerRadius(999), Padding = new Thickness(14, 5) };
+        border.Bind(Border.BackgroundProperty, button.GetObservable(TemplatedControl.BackgroundProperty));
+        var content = new ContentPresenter { Name = "PART_ContentPresenter" };
+        content.Bind(ContentPresenter.ContentProperty, button.GetObservable(ContentControl.ContentProperty));
+        content.Bind(ContentPresenter.ForegroundProperty, button.GetObservable(TemplatedControl.ForegroundProperty));
+        border.Child = content;
+        return border;
+    });
+
+    /// <summary>The cards wrap, row after row, in join order.</summary>
+    private static Panel BuildFileOrderPanel() => new WrapPanel();
+
     internal IDataTemplate CreateMergeCardTemplate() =>
         new FuncDataTemplate<object>((_, _) => BuildMergeCard());
 
@@ -29,7 +99,7 @@ public partial class MergeOrderWindow : Window
         };
         card.Classes.Add("merge-card");
         BindResource(card, Border.BackgroundProperty, "SurfaceBrush");
-        card.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+        card.Bind(ToolTip.TipProperty, new Binding("Tip"));
         card.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
         var content = new StackPanel { Spacing = 6 };
@@ -61,7 +131,7 @@ public partial class MergeOrderWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        extension.Bind(TextBlock.TextProperty, new Binding("ExtensionLabel"));
+        extension.Bind(TextBlock.TextProperty, new Binding("FormatBadge"));
         BindResource(extension, TextBlock.ForegroundProperty, "TextPrimaryBrush");
         extension.Bind(Visual.IsVisibleProperty, new Binding("!HasThumbnail"));
         previewContent.Children.Add(extension);
@@ -85,7 +155,7 @@ public partial class MergeOrderWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        position.Bind(TextBlock.TextProperty, new Binding("OrderLabel"));
+        position.Bind(TextBlock.TextProperty, new Binding("Position"));
         BindResource(position, TextBlock.ForegroundProperty, "OnAccentBrush");
         badge.Child = position;
 
@@ -104,7 +174,7 @@ public partial class MergeOrderWindow : Window
         BindResource(remove, Button.BorderBrushProperty, "SubtleBorderBrush");
         remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
         BindResource(remove, ToolTip.TipProperty, "home.queue_remove");
-        remove.Bind(AutomationProperties.NameProperty, new Binding("RemoveAccessibleName"));
+        remove.Bind(AutomationProperties.NameProperty, new Binding("RemoveName"));
         remove.Content = new PathIcon
         {
             Width = 10,
@@ -119,7 +189,7 @@ public partial class MergeOrderWindow : Window
             TextAlignment = TextAlignment.Center,
         };
         fileName.Classes.Add("caption");
-        fileName.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        fileName.Bind(TextBlock.TextProperty, new Binding("Name"));
         content.Children.Add(fileName);
 
         var details = new TextBlock
@@ -129,8 +199,8 @@ public partial class MergeOrderWindow : Window
             Margin = new Thickness(0, -4, 0, 0),
         };
         details.Classes.Add("caption");
-        details.Bind(TextBlock.TextProperty, new Binding("Details"));
-        details.Bind(Visual.IsVisibleProperty, new Binding("Details") { Converter = StringConverters.IsNotNullOrEmpty });
+        details.Bind(TextBlock.TextProperty, new Binding("Day"));
+        details.Bind(Visual.IsVisibleProperty, new Binding("Day") { Converter = StringConverters.IsNotNullOrEmpty });
         content.Children.Add(details);
 
         return card;

@@ -95,8 +95,8 @@ public sealed class ImageOptions
     public TiffCompression TiffCompression { get; set; } = TiffCompression.Lzw;
     public bool MultiPageTiff { get; set; } = true;
     public bool WebpLossless { get; set; }
-    /// <summary>Combine the datasets of a multi-dataset input (TIFF stack, Z/time stack, scene set).</summary>
-    public bool JoinIntoOne { get; set; } = true;
+    /// <summary>Join the pictures handed over into one picture (see <see cref="Preset.JoinsImages"/>).</summary>
+    public bool JoinIntoOne { get; set; }
     /// <summary>Which way the join runs when one input is joined: the datasets in a row (side by side) or a column (one below another).</summary>
     [JsonConverter(typeof(LenientEnumJsonConverter<ImageJoinDirection>))]
     public ImageJoinDirection JoinDirection { get; set; } = ImageJoinDirection.SideBySide;
