@@ -95,6 +95,9 @@ public sealed class UserDataStore
 		get { lock (_gate) return [.. _history]; }
 	}
 
+	/// <summary>Writes the history after a kept entry changed (an undo).</summary>
+	public void SaveHistory() => Write("history.json", History.ToList(), PelritorJsonContext.Default.ListHistoryEntry);
+
 	/// <summary>Forgets every finished job and writes the empty history.</summary>
 	public void ClearHistory()
 	{

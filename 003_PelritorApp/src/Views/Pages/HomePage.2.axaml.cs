@@ -16,17 +16,17 @@ public partial class HomePage : UserControl
     {
         var card = new Border();
         card.Classes.Add("queue-card");
-        card.BindClass("selected", new Binding("Selected"), null);
+        card.BindClass("selected", new Binding("IsSelected"), null);
         card.Width = 128.0;
         card.Margin = new Thickness(0.0, 0.0, 12.0, 12.0);
         card.Padding = new Thickness(6.0);
         card.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("SoftRadius"));
         card.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SurfaceBrush"));
         card.Cursor = new Cursor(StandardCursorType.SizeAll);
-        card.Bind(ToolTip.TipProperty, new Binding("FileName"));
+        card.Bind(ToolTip.TipProperty, new Binding("Name"));
         card.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
-        card.Bind(AutomationProperties.PositionInSetProperty, new Binding("DisplayIndex"));
-        card.Bind(AutomationProperties.SizeOfSetProperty, new Binding("TotalPages"));
+        card.Bind(AutomationProperties.PositionInSetProperty, new Binding("Position"));
+        card.Bind(AutomationProperties.SizeOfSetProperty, new Binding("SetSize"));
 
         var content = new StackPanel { Spacing = 6.0 };
         card.Child = content;
@@ -45,13 +45,13 @@ public partial class HomePage : UserControl
 
         var thumbnail = new Image();
         thumbPanel.Children.Add(thumbnail);
-        thumbnail.Bind(Image.SourceProperty, new Binding("ThumbnailBitmap"));
+        thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail"));
         thumbnail.Stretch = Stretch.Uniform;
         thumbnail.Bind(Visual.IsVisibleProperty, new Binding("HasThumbnail"));
 
         var pageText = new TextBlock();
         thumbPanel.Children.Add(pageText);
-        pageText.Bind(TextBlock.TextProperty, new Binding("Page"));
+        pageText.Bind(TextBlock.TextProperty, new Binding("FormatBadge"));
         pageText.FontSize = 14.0;
         pageText.FontWeight = FontWeight.Bold;
         pageText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextPrimaryBrush"));
@@ -71,7 +71,7 @@ public partial class HomePage : UserControl
 
         var badgeText = new TextBlock();
         badge.Child = badgeText;
-        badgeText.Bind(TextBlock.TextProperty, new Binding("DisplayIndex"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Position"));
         badgeText.FontSize = 12.0;
         badgeText.FontWeight = FontWeight.Bold;
         badgeText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("OnAccentBrush"));
@@ -92,7 +92,7 @@ public partial class HomePage : UserControl
         removeButton.VerticalAlignment = VerticalAlignment.Top;
         removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
         removeButton.Bind(ToolTip.TipProperty, new DynamicResourceExtension("home.queue_remove"));
-        removeButton.Bind(AutomationProperties.NameProperty, new Binding("TooltipText"));
+        removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveName"));
 
         var closeIcon = new PathIcon();
         removeButton.Content = closeIcon;
@@ -108,7 +108,7 @@ public partial class HomePage : UserControl
         var caption = new TextBlock();
         content.Children.Add(caption);
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Name"));
         caption.TextTrimming = TextTrimming.CharacterEllipsis;
         caption.HorizontalAlignment = HorizontalAlignment.Center;
 

@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
@@ -17,185 +18,6 @@ namespace Pelritor.App.Views.Pages;
 
 public partial class HomePage : UserControl
 {
-    private const double TopRadiusThreshold = 8;
-    private const double BottomRadiusThreshold = 42;
-    private const double MaxBlurRadius = 22;
-
-    private MainWindowViewModel? _vm;
-
-    public HomePage()
-    {
-        InitializeComponent();
-
-        AddHandler(DragDrop.DragOverEvent, OnDragOver);
-        AddHandler(DragDrop.DropEvent, OnDrop);
-
-        FileList.AddHandler(Button.TappedEvent, (_, e) =>
-        {
-            if (e.Source is Control { DataContext: FileItemViewModel fi })
-                _vm?.SelectFileItemCommand.Execute(fi);
-        }, handledEventsToo: false);
-        DirList.AddHandler(Button.TappedEvent, (_, e) =>
-        {
-            if (e.Source is Control { DataContext: FileItemViewModel fi })
-                _vm?.SelectFileItemCommand.Execute(fi);
-        }, handledEventsToo: false);
-
-        PaneTop.EffectiveViewportChanged  += (_, _) => UpdateScrollEdge();
-        PaneBottom.EffectiveViewportChanged += (_, _) => UpdateScrollEdge();
-        PaneTop.ScrollChanged             += (_, _) => UpdateScrollEdge();
-        PaneBottom.ScrollChanged          += (_, _) => UpdateScrollEdge();
-
-        DataContextChanged += (_, _) =>
-        {
-            if (_vm != null)
-                ((INotifyCollectionChanged)_vm.BreadcrumbItems).CollectionChanged -= OnBreadcrumbsChanged;
-
-            _vm = DataContext as MainWindowViewModel;
-
-            if (_vm != null)
-            {
-                ((INotifyCollectionChanged)_vm.BreadcrumbItems).CollectionChanged += OnBreadcrumbsChanged;
-                DispatcherTimer.RunOnce(() => ScrollToCurrent(animate: false), TimeSpan.FromMilliseconds(200));
-            }
-        };
-    }
-
-    private void UpdateScrollEdge()
-    {
-        UpdateStickyEdge(PaneTop);
-        UpdateStickyEdge(PaneBottom);
-        UpdateHeaderBlur(PaneTop);
-        UpdateHeaderBlur(PaneBottom);
-    }
-
-    private void UpdateStickyEdge(UserControl host)
-    {
-        if (host.FindControl<Border>("HeaderEdgeBorder")    is not { } edge) return;
-        if (host.FindControl<ScrollViewer>("FileScroller") is not { } scroller) return;
-        if (host.FindControl<Border>("PaneHeader")         is not { } header) return;
-
-        var p = scroller.TranslatePoint(new Avalonia.Point(0, 0), this);
-        if (p is null) return;
-
-        bool overlaps = p.Value.Y + header.Bounds.Height < edge.Bounds.Bottom;
-        edge.Opacity = overlaps ? 1 : 0;
-    }
-
-    private void UpdateHeaderBlur(UserControl host)
-    {
-        if (host.FindControl<Border>("HeaderBlurOverlay") is not { } overlay) return;
-        if (host.FindControl<ScrollViewer>("FileScroller") is not { } scroller) return;
-
-        var offset        = scroller.Offset.Y;
-        var verticalRange = Math.Max(0, scroller.Extent.Height - scroller.Viewport.Height);
-        var anchoredToBottom = host == PaneBottom;
-
-        var atEnd = anchoredToBottom
-            ? verticalRange - offset <= BottomRadiusThreshold
-            : offset <= TopRadiusThreshold;
-
-        if (atEnd)
-        {
-            overlay.Opacity    = 0;
-            overlay.Background = null;
-            overlay.Effect     = null;
-            return;
-        }
-
-        var blurRange     = 82.0;
-        var overlayHeight = Math.Max(1, blurRange);
-
-        overlay.Height        = overlayHeight;
-        overlay.VerticalAlignment = anchoredToBottom
-            ? Avalonia.Layout.VerticalAlignment.Top
-            : Avalonia.Layout.VerticalAlignment.Bottom;
-
-        if (anchoredToBottom)
-        {
-            overlay.Opacity              = 1;
-            overlay.Background = new LinearGradientBrush
-            {
-                StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
-                EndPoint   = new RelativePoint(0, 1, RelativeUnit.Relative),
-                GradientStops =
-                {
-                    new GradientStop(Avalonia.Media.Color.Parse("#66FFFFFF"), 0),
-                    new GradientStop(Avalonia.Media.Color.Parse("#4DFFFFFF"), 0.18),
-                    new GradientStop(Avalonia.Media.Color.Parse("#29FFFFFF"), 0.52),
-                    new GradientStop(Avalonia.Media.Color.Parse("#0AFFFFFF"), 0.88),
-                    new GradientStop(Avalonia.Media.Color.Parse("#00FFFFFF"), 1),
-                },
-            };
-            overlay.Effect = new Avalonia.Media.Effects.BlurEffect
-            {
-                Radius      = MaxBlurRadius,
-                KernelType  = Avalonia.Media.Effects.KernelType.Gaussian,
-            };
-            return;
-        }
-
-        var bottomDistance  = verticalRange - offset;
-        var distanceIntoBlurZone = bottomDistance - BottomRadiusThreshold;
-        var t = Math.Clamp(distanceIntoBlurZone / blurRange, 0, 1);
-        var strength = t * t * (3 - 2 * t);
-
-        var fadeBoost = bottomDistance <= BottomRadiusThreshold + 8
-            ? 1 - ((bottomDistance - BottomRadiusThreshold) / 8.0)
-            : 0;
-
-        var cutoffBoostStart = BottomRadiusThreshold + 8;
-        var cutoffBoostEnd   = BottomRadiusThreshold + 26;
-        var cutoffBoost = bottomDistance <= cutoffBoostEnd
-            ? Math.Max(0, (cutoffBoostStart - bottomDistance) / cutoffBoostEnd)
-            : 0;
-
-        var killedByBoosts = 1 - Math.Min(1, fadeBoost) - Math.Min(1, cutoffBoost);
-        var effectiveStrength = strength * Math.Max(0, killedByBoosts);
-
-        overlay.Opacity              = effectiveStrength;
-        overlay.Background = new LinearGradientBrush
-        {
-            StartPoint = new RelativePoint(0, 1, RelativeUnit.Relative),
-            EndPoint   = new RelativePoint(0, 0, RelativeUnit.Relative),
-            GradientStops =
-            {
-                new GradientStop(Avalonia.Media.Color.Parse("#66FFFFFF"), 0),
-                new GradientStop(Avalonia.Media.Color.Parse("#4DFFFFFF"), 0.14),
-                new GradientStop(Avalonia.Media.Color.Parse("#29FFFFFF"), 0.44),
-                new GradientStop(Avalonia.Media.Color.Parse("#0AFFFFFF"), 0.84),
-                new GradientStop(Avalonia.Media.Color.Parse("#00FFFFFF"), 1),
-            },
-        };
-        overlay.Effect = new Avalonia.Media.Effects.BlurEffect
-        {
-            Radius                = MaxBlurRadius,
-            KernelType  = Avalonia.Media.Effects.KernelType.Gaussian,
-        };
-    }
-
-    private void OnBreadcrumbsChanged(object? sender, NotifyCollectionChangedEventArgs e) =>
-        ScrollToCurrent(animate: false);
-
-    private void ScrollToCurrent(bool animate)
-    {
-        if (_vm?.CurrentBreadcrumb is not { } current) return;
-        var paneHasTargetFile = (PaneTop.IsVisible && PaneTop.DataContext == current)
-                             || (PaneBottom.IsVisible && PaneBottom.DataContext == current);
-        _vm.ConsumePendingSelection(paneHasTargetFile);
-    }
-
-    private void OnDragOver(object? sender, DragEventArgs e)
-    {
-        e.DragEffects = _vm is not null ? DragDropEffects.Copy : DragDropEffects.None;
-        e.Handled = true;
-    }
-
-    private async void OnDrop(object? sender, DragEventArgs e)
-    {
-        if (_vm is not null) await _vm.HandleDroppedItemsAsync(e);
-    }
-
     private Control BuildHistoryCard()
     {
         var card = new Border { Padding = new Thickness(14, 10, 14, 10) };
@@ -380,8 +202,8 @@ public partial class HomePage : UserControl
         var failures = new ItemsControl
         {
             Margin = new Thickness(60, 0, 0, 2),
-            ItemsPanel = new FuncTemplate<Panel?>(() => BuildFailuresPanel()),
-            ItemTemplate = new FuncDataTemplate<FailureItem>((_, _) => BuildFailureItem()),
+            ItemsPanel = CreateItemsPanelTemplate(),
+            ItemTemplate = CreateItemTemplate(),
         };
         failures.Bind(ItemsControl.ItemsSourceProperty, new Binding("Failures"));
         failures.Bind(Visual.IsVisibleProperty, new Binding("IsFailuresExpanded"));

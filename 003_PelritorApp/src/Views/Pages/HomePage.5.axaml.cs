@@ -8,12 +8,6 @@ namespace Pelritor.App.Views.Pages;
 
 public partial class HomePage : UserControl
 {
-    public HomePage()
-    {
-        InitializeComponent();
-        DataContext = new HomePageViewModel();
-    }
-
     private static ITemplate<Panel?> CreateItemsPanelTemplate()
     {
         return new FuncTemplate<Panel?>(() => new StackPanel
@@ -32,13 +26,13 @@ public partial class HomePage : UserControl
                 {
                     Classes = { "caption" },
                     FontWeight = FontWeight.SemiBold,
-                    [!TextBlock.TextProperty] = new Binding("Title"),
+                    [!TextBlock.TextProperty] = new Binding("Name"),
                     TextWrapping = TextWrapping.Wrap
                 },
                 new SelectableTextBlock
                 {
                     Classes = { "caption", "danger" },
-                    [!TextBlock.TextProperty] = new Binding("Error"),
+                    [!TextBlock.TextProperty] = new Binding("Reason"),
                     TextWrapping = TextWrapping.Wrap
                 }
             }

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -26,6 +27,8 @@ namespace Pelritor.App.Views.Pages
         public HomePage()
         {
             InitializeComponent();
+            QueueList.ItemTemplate = new FuncDataTemplate<StagedFileViewModel>((_, _) => BuildQueueCard());
+            HistoryList.ItemTemplate = new FuncDataTemplate<HistoryItemViewModel>((_, _) => BuildHistoryCard());
             DropZone.DoubleTapped += OnDropZoneDoubleTapped;
             DragDrop.AddDragEnterHandler(DropZone, (_, e) =>
             {
