@@ -21,8 +21,9 @@ public sealed partial class ConversionService
     /// <summary>Raised once a job ended, after it was written to the history.</summary>
     public event Action<ConversionJob>? JobEnded;
 
-    /// <summary>Runs <paramref name="preset"/> over <paramref name="paths"/> and returns the ended job.</summary>
-    public async Task<ConversionJob> RunAsync(Preset preset, IReadOnlyList<string> paths, CancellationToken cancellationToken = default)
+    /// <summary>Runs <paramref name="preset"/> over <paramref name="paths"/> and returns the ended job;
+    /// <paramref name="watchRuleId"/> names the watch rule it ran for in the history.</summary>
+    public async Task<ConversionJob> RunAsync(Preset preset, IReadOnlyList<string> paths, CancellationToken cancellationToken = default, string? watchRuleId = null)
     {
         var settings = store.Settings;
         var job = new ConversionJob
@@ -35,7 +36,9 @@ public sealed partial class ConversionService
         Journal.Upsert(job);
         await queue.RunAsync(job, settings.KeepFileDates, file => FileChanged?.Invoke(job, file), cancellationToken);
         Journal.Upsert(job);
-        store.AddHistory(HistoryEntry.From(job));
+        var entry = HistoryEntry.From(job);
+        entry.WatchRuleId = watchRuleId;
+        store.AddHistory(entry);
         JobEnded?.Invoke(job);
         return job;
     }

@@ -1,6 +1,6 @@
 /*
  * Services AppHost registers whose work comes with their screens: the conversion screens (toasts,
- * the donut, preset availability), the spreadsheet print studio, watch folders,
+ * the donut, preset availability), the spreadsheet print studio,
  * global triggers, updates and phone connect. Here they hold only what the program's start and
  * the home page call; their issues fill the rest.
  */
@@ -49,8 +49,6 @@ namespace Pelritor.App.Services
     public sealed class PresetAvailability;
 
     public sealed class SpreadsheetPrintService;
-
-    public sealed class WatchFolderService;
 }
 
 namespace Pelritor.App.Services.Triggers
