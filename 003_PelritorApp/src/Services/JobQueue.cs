@@ -105,7 +105,8 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
     {
         var preset = job.Preset;
         var from = Core.Formats.FormatRegistry.ExtensionOf(file.SourcePath);
-        var to = preset.TargetFormat;
+        // "*" keeps each file's own format.
+        var to = preset.TargetFormat == "*" ? from : preset.TargetFormat;
         var request = new RouteRequest(from, to, preset.SavesFramesOf(from), false, preset.ExtractsMotionOf(from),
             preset.MakesLivePhotoOf(from), preset.RecognizesTextOf(from), preset.TranslatesDocument(from));
         var route = planner.Plan(from, to, request.Frames, false, request.MotionPhoto, request.LivePhoto, request.Ocr,
