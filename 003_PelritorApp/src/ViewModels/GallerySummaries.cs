@@ -39,7 +39,7 @@ internal static class GallerySummaries
         var format = FormatRegistry.FindById(preset.TargetFormat);
         // An unregistered target id gives a null format, so only "*" or IsTool can then enable the
         // picture options.
-        var picture = format?.Category == FormatCategory.Picture || preset.TargetFormat == "*" || preset.IsTool;
+        var picture = format?.Category == FormatCategory.Image || preset.TargetFormat == "*" || preset.IsTool;
         var image = preset.Image;
         if (picture)
         {
@@ -121,6 +121,20 @@ internal static class GallerySummaries
         // An empty pattern or the plain "{name}" pattern counts as the default and adds nothing.
         if (pattern is { Length: > 0 } && pattern != "{name}")
             yield return loc.Format("gallery.option.file_name", pattern);
+    }
+
+    /// <summary>A preset of a shared bundle as the gallery lists it: its name, what it does (the
+    /// presets a group runs, the tool, or the target format) and its options that differ from the
+    /// defaults, at most <see cref="MaxOptions"/>.</summary>
+    public static PresetGallerySummary Describe(Preset preset, IReadOnlyList<Preset> bundle, ILocalizer loc)
+    {
+        var what = preset.IsGroup
+            ? string.Join(" → ", preset.SubPresetIds.Select(id => bundle.FirstOrDefault(p => p.Id == id)).OfType<Preset>().Select(loc.DisplayName))
+            : ToolNames.TryGetValue(preset.TargetFormat, out var tool) ? loc[tool]
+            : "→ " + FormatLabels.NameOf(loc, preset.TargetFormat);
+        var options = Options(preset, loc).ToList();
+        var shown = string.Join(" · ", options.Take(MaxOptions)) + (options.Count > MaxOptions ? " …" : "");
+        return new PresetGallerySummary(loc.DisplayName(preset), what, shown);
     }
 
     private static string LanguageName(string code)

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Pelritor.App.Localization;
 using Pelritor.App.Services;
 using Pelritor.Core.Gallery;
 using Pelritor.Core.Localization;
@@ -113,23 +112,27 @@ public sealed partial class PresetGalleryDetailViewModel : ObservableObject, IDi
     private async Task InstallAsync()
     {
         InstallState = GalleryInstallState.Installing;
-        GalleryInstallOutcome outcome = await new GalleryInstaller(_client, _store, _loc)
-            .InstallAsync(Entry, overwrite: false, acceptWarnings: WarningsAccepted, _cancel.Token);
+        byte[] bytes;
+        try { bytes = await _client.GetPresetAsync(Entry, _cancel.Token); }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException or InvalidDataException)
+        {
+            InstallState = GalleryInstallState.Ready;
+            InstallMessage = _loc["gallery.download_failed"];
+            return;
+        }
 
-        if (outcome.Result is GalleryInstallResult installed)
+        // The installer checks the bytes against the register's SHA-256 before anything is saved.
+        GalleryInstallResult installed = GalleryInstaller.Install(_store, bytes, Entry.Sha256, _loc.DisplayName, _loc.DisplayName);
+        if (installed.Ok)
         {
             InstallState = GalleryInstallState.Done;
-            InstallMessage = installed.Renamed is { Length: > 0 }
-                ? _loc.Format("gallery.installed.renamed", installed.BundleName, installed.Renamed)
-                : _loc.Format("gallery.installed", installed.BundleName);
+            InstallMessage = _loc.Format("gallery.installed", installed.Presets.Count);
             _installed(installed);
         }
         else
         {
-            InstallState = outcome.Error == GalleryInstallError.Incoherent
-                ? GalleryInstallState.Failed
-                : GalleryInstallState.Ready;
-            InstallMessage = Describe(outcome);
+            InstallState = GalleryInstallState.Failed;
+            InstallMessage = _loc.Format("gallery.not_installable", installed.Errors[0].ToString());
         }
     }
 
@@ -258,3 +261,5 @@ public sealed partial class PresetGalleryDetailViewModel : ObservableObject, IDi
         foreach (PresetGalleryImageViewModel image in Images) { image.Bitmap?.Dispose(); image.Bitmap = null; }
     }
 }
+
+public enum GalleryInstallState { Ready, Installing, Done, Failed }

@@ -213,3 +213,8 @@ public sealed partial class PresetGalleryViewModel : ObservableObject, IDisposab
         _closing.Dispose();
     }
 }
+
+public enum GalleryState { Loading, Failed, Ready }
+
+/// <summary>The gallery's orders: by what is popular now, by the best of a period, by the newest.</summary>
+public enum GallerySort { Hot, Best, New }

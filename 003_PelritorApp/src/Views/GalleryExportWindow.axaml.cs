@@ -10,7 +10,7 @@ public partial class GalleryExportWindow : Window
     {
         InitializeComponent();
         Motion.Track(this);
-        UiZoom.Track(this, configure: false);
+        UiZoom.Track(this, false);
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

@@ -15,11 +15,6 @@ namespace Pelritor.App.Views;
 
 public partial class PresetGalleryWindow : Window
 {
-    public PresetGalleryWindow()
-    {
-        InitializeComponent();
-    }
-
     private Control BuildPresetCard()
     {
         var card = new Border { Width = 210 };
@@ -31,7 +26,7 @@ public partial class PresetGalleryWindow : Window
         var picture = new Border { Height = 118 };
         picture.Classes.Add("picture");
         var image = new Image { Stretch = Stretch.UniformToFill };
-        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        image.Bind(Image.SourceProperty, new Binding("Thumb"));
         picture.Child = image;
         content.Children.Add(picture);
 
@@ -48,22 +43,22 @@ public partial class PresetGalleryWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
-        title.Bind(Visual.FlowDirectionProperty, new Binding("Language.FlowDirection"));
+        title.Bind(Visual.FlowDirectionProperty, new Binding("Text.Direction"));
         details.Children.Add(title);
 
         var language = new Border();
         language.Classes.Add("language");
-        language.Bind(Visual.IsVisibleProperty, new Binding("Language.IsKnown"));
-        language.Bind(ToolTip.TipProperty, new Binding("Language.DisplayName"));
-        language.Bind(AutomationProperties.NameProperty, new Binding("Language.DisplayName"));
+        language.Bind(Visual.IsVisibleProperty, new Binding("Text.HasBadge"));
+        language.Bind(ToolTip.TipProperty, new Binding("Text.BadgeText"));
+        language.Bind(AutomationProperties.NameProperty, new Binding("Text.BadgeText"));
         var languageCode = new TextBlock();
-        languageCode.Bind(TextBlock.TextProperty, new Binding("Language.Code"));
+        languageCode.Bind(TextBlock.TextProperty, new Binding("Text.Badge"));
         language.Child = languageCode;
         details.Children.Add(language);
 
         var caption = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Author"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Byline"));
         details.Children.Add(caption);
 
         var stats = new StackPanel
@@ -73,15 +68,15 @@ public partial class PresetGalleryWindow : Window
             Margin = new Thickness(0, 2, 0, 0)
         };
         stats.Bind(Visual.IsVisibleProperty, new Binding("HasStats"));
-        stats.Children.Add(BuildStat("Icon.Heart", "LikesText"));
-        stats.Children.Add(BuildStat("Icon.Download", "DownloadsText"));
+        stats.Children.Add(BuildStat("Icon.Heart", "Likes"));
+        stats.Children.Add(BuildStat("Icon.Download", "Downloads"));
         details.Children.Add(stats);
 
         var tags = new ItemsControl
         {
             Margin = new Thickness(0, 4, 0, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(BuildTagsPanel),
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildTagItem())
+            ItemsPanel = TagPanelTemplate,
+            ItemTemplate = TagTemplate
         };
         tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
         details.Children.Add(tags);

@@ -29,6 +29,14 @@ public partial class PresetGalleryWindow : Window
     {
         InitializeComponent();
         Loaded += (_, _) => SearchBox.Focus();
+        KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape)
+            {
+                Close();
+                e.Handled = true;
+            }
+        };
     }
 
     private void InitializeComponent()
@@ -76,21 +84,21 @@ public partial class PresetGalleryWindow : Window
             InnerLeftContent = searchIcon
         };
         names.Register("SearchBox", SearchBox);
-        SearchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        SearchBox.Bind(TextBox.TextProperty, new Binding("Search"));
         BindResource(SearchBox, TextBox.PlaceholderTextProperty, "common.search");
         BindResource(SearchBox, AutomationProperties.NameProperty, "common.search");
 
-        var sort = CreateFilter("SortOptions", "SelectedSort", 110, "gallery.sort");
+        var sort = CreateFilter("Sorts", "Sort", 110, "gallery.sort");
 
-        var period = CreateFilter("PeriodOptions", "SelectedPeriod", 130, "gallery.period");
-        period.Bind(IsVisibleProperty, new Binding("IsPeriodVisible"));
+        var period = CreateFilter("Periods", "Period", 130, "gallery.period");
+        period.Bind(IsVisibleProperty, new Binding("ShowPeriods"));
 
-        var kind = CreateFilter("KindOptions", "SelectedKind", 130, "gallery.filter.kind");
+        var kind = CreateFilter("Kinds", "Kind", 130, "gallery.filter.kind");
 
-        var format = CreateFilter("FormatOptions", "SelectedFormat", 130, "gallery.filter.format");
+        var format = CreateFilter("Formats", "Format", 130, "gallery.filter.format");
         format.MaxDropDownHeight = 360;
 
-        var tag = CreateFilter("TagOptions", "SelectedTag", 120, "gallery.filter.tag");
+        var tag = CreateFilter("Tags", "Tag", 120, "gallery.filter.tag");
         tag.MaxDropDownHeight = 360;
 
         OnlyMyLanguage = new CheckBox
@@ -118,8 +126,8 @@ public partial class PresetGalleryWindow : Window
             Margin = new Thickness(0, 8, 0, 0)
         };
         DockPanel.SetDock(status, Dock.Bottom);
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        status.Bind(IsVisibleProperty, new Binding("StatusText") { Converter = ObjectConverters.IsNotNull });
+        status.Bind(TextBlock.TextProperty, new Binding("NewerText"));
+        status.Bind(IsVisibleProperty, new Binding("NewerText") { Converter = ObjectConverters.IsNotNull });
 
         // Loading state
         var loadingText = new TextBlock
@@ -158,7 +166,7 @@ public partial class PresetGalleryWindow : Window
         };
         names.Register("RetryButton", RetryButton);
         BindResource(RetryButton, ContentControl.ContentProperty, "common.retry");
-        RetryButton.Bind(Button.CommandProperty, new Binding("RetryCommand"));
+        RetryButton.Bind(Button.CommandProperty, new Binding("LoadCommand"));
 
         var failed = new StackPanel
         {
@@ -168,7 +176,7 @@ public partial class PresetGalleryWindow : Window
             MaxWidth = 420,
             Children = { failedText, RetryButton }
         };
-        failed.Bind(IsVisibleProperty, new Binding("HasError"));
+        failed.Bind(IsVisibleProperty, new Binding("IsFailed"));
 
         // Empty state
         var empty = new TextBlock
@@ -186,13 +194,13 @@ public partial class PresetGalleryWindow : Window
         {
             Name = "CardList",
             Classes = { "gallery" },
-            ItemsPanel = new FuncTemplate<Panel?>(CreateCardPanel),
-            ItemTemplate = new FuncDataTemplate<PresetGalleryCardViewModel>((_, _) => BuildCardView())
+            ItemsPanel = GalleryItemsPanel,
+            ItemTemplate = new FuncDataTemplate<PresetGalleryCardViewModel>((_, _) => BuildPresetCard())
         };
         names.Register("CardList", CardList);
         CardList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Cards"));
-        CardList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedCard"));
-        CardList.Bind(IsVisibleProperty, new Binding("HasCards"));
+        CardList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selected"));
+        CardList.Bind(IsVisibleProperty, new Binding("IsReady"));
         BindResource(CardList, AutomationProperties.NameProperty, "gallery.title");
         ScrollViewer.SetHorizontalScrollBarVisibility(CardList, ScrollBarVisibility.Disabled);
 
@@ -209,16 +217,16 @@ public partial class PresetGalleryWindow : Window
             TextWrapping = TextWrapping.Wrap
         };
         BindResource(selectHint, TextBlock.TextProperty, "gallery.select");
-        selectHint.Bind(IsVisibleProperty, new Binding("HasDetail") { Converter = BoolConverters.Not });
+        selectHint.Bind(IsVisibleProperty, new Binding("HasSelection") { Converter = BoolConverters.Not });
 
         DetailView = new ContentControl
         {
             Name = "DetailView",
-            ContentTemplate = new FuncDataTemplate<PresetGalleryDetailViewModel>((_, _) => BuildDetailView())
+            ContentTemplate = new FuncDataTemplate<PresetGalleryDetailViewModel>((_, scope) => BuildPresetDetail(scope))
         };
         names.Register("DetailView", DetailView);
         DetailView.Bind(ContentControl.ContentProperty, new Binding("Detail"));
-        DetailView.Bind(IsVisibleProperty, new Binding("HasDetail"));
+        DetailView.Bind(IsVisibleProperty, new Binding("HasSelection"));
 
         var detailCard = new Border
         {

@@ -55,4 +55,7 @@ public static class GalleryExport
 		var json = JsonSerializer.SerializeToUtf8Bytes(bundle, PelritorJsonContext.Default.PresetBundle);
 		return new GalleryExportFile(json, presets, SharedBundleCheck.Check(json));
 	}
+
+	/// <summary>Writes the built file to <paramref name="path"/>.</summary>
+	public static void Save(string path, GalleryExportFile file) => File.WriteAllBytes(path, file.Json);
 }

@@ -4,8 +4,12 @@
  * copy that Save validates and writes back, and Revert throws away.
  */
 using System.Collections.ObjectModel;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Pelritor.App.Services;
+using Pelritor.App.Views;
 using Pelritor.Core.Formats;
 using Pelritor.Core.Localization;
 using Pelritor.Core.Presets;
@@ -120,14 +124,48 @@ public sealed partial class PresetsPageViewModel : ObservableObject
         Refresh();
     }
 
-    /// <summary>The gallery window is not part of this build; the button stays disabled.</summary>
-    [RelayCommand(CanExecute = nameof(HasGallery))]
-    private void OpenGallery() { }
+    /// <summary>Opens the shared preset gallery; what it installs shows in the list at once.</summary>
+    [RelayCommand]
+    private void OpenGallery()
+    {
+        var model = new PresetGalleryViewModel(new PresetGalleryClient(), _store, _loc, PresetGalleryViewModel.CurrentVersion,
+            OpenUriAsync, _ => Refresh());
+        var window = new PresetGalleryWindow { DataContext = model };
+        window.Closed += (_, _) => model.Dispose();
+        Show(window);
+        _ = model.LoadAsync();
+    }
 
-    [RelayCommand(CanExecute = nameof(HasGallery))]
-    private void ExportToGallery() { }
+    /// <summary>Opens the export of presets for the gallery, the selected preset checked.</summary>
+    [RelayCommand]
+    private void ExportToGallery()
+    {
+        var window = new GalleryExportWindow();
+        window.DataContext = new GalleryExportViewModel(_store, _loc, SelectedItem?.Preset, OpenUriAsync, async () =>
+        {
+            var file = await window.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+            {
+                SuggestedFileName = "preset.json",
+                DefaultExtension = "json",
+            });
+            return file?.TryGetLocalPath() ?? "";
+        });
+        Show(window);
+    }
 
-    private static bool HasGallery() => false;
+    private static void Show(Window window)
+    {
+        if (AppHost.Get<WindowService>().Main is { } main)
+            window.Show(main);
+        else
+            window.Show();
+    }
+
+    private static async Task OpenUriAsync(Uri uri)
+    {
+        if (AppHost.Get<WindowService>().Main is { } main)
+            await main.Launcher.LaunchUriAsync(uri);
+    }
 
     [RelayCommand]
     private void Save()
