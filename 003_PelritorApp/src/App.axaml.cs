@@ -12,7 +12,9 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Pelritor.App.Services;
 using Pelritor.App.Services.Triggers;
+using Pelritor.App.ViewModels;
 using Pelritor.App.Views;
+using Pelritor.Core.Localization;
 using Pelritor.Core.Settings;
 using Microsoft.Extensions.Logging;
 
@@ -122,7 +124,12 @@ public partial class App : Application
         if (options.ContextMenu is { } menu)
             integration.SetContextMenu(menu);
         if (options.InstallEngines is { Count: > 0 } engines)
-            _ = AppHost.Get<EngineDownloadService>().InstallAsync(engines);
+        {
+            // The engines picked in the setup download in a window that shows their progress.
+            var setup = new EngineSetupViewModel(AppHost.Get<EngineDownloadService>(), AppHost.Get<ILocalizer>(), engines);
+            new EngineSetupWindow { DataContext = setup }.Show();
+            setup.InstallCommand.Execute(null);
+        }
     }
 
     /// <summary>A command line handed over by a later launch.</summary>

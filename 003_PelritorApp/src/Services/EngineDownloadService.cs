@@ -133,11 +133,6 @@ public sealed class EngineDownloadService
         }
     }
 
-    /// <summary>Installs the packages of these ids (the setup's --install-engines); unknown ids are skipped.</summary>
-    public Task InstallAsync(IEnumerable<string> ids) =>
-        Task.WhenAll(ids.Select(id => Packages.FirstOrDefault(p => p.Package.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
-            .OfType<EnginePackageState>().Where(p => !p.IsReady).Select(p => InstallAsync(p, null)));
-
     public void Cancel(EnginePackageState package) => package.Cancellation?.Cancel();
 
     /// <summary>Stops using the user's own copy when one is set, else removes the downloaded copy; says what was done.</summary>

@@ -18,7 +18,7 @@ public partial class EngineSetupWindow : Window
     {
         InitializeComponent();
         Motion.Track(this);
-        UiZoom.Track(this, applyImmediately: true);
+        UiZoom.Track(this, fitsItself: true);
 
         DataContextChanged += (_, _) =>
         {

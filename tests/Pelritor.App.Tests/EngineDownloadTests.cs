@@ -1,0 +1,65 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.DependencyInjection;
+using Pelritor.App.Services;
+using Pelritor.Engines.Infrastructure;
+
+namespace Pelritor.App.Tests;
+
+public class EngineDownloadTests
+{
+    [Fact]
+    public async Task A_package_is_installed_only_when_its_checksum_matches_and_its_engine_then_runs_it()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "pelritor-engines-" + Guid.NewGuid().ToString("N"));
+        var repo = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(repo, "stubs", "engine-server")))
+            repo = Path.GetDirectoryName(repo)!;
+        var package = File.ReadAllBytes(Path.Combine(repo, "stubs", "engine-server", "packages", "upscayl-bin.zip"));
+        var wrong = true;
+
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                var body = package.ToArray();
+                if (wrong)
+                    body[^1] ^= 0xFF;
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, $"http://127.0.0.1:{port}");
+        try
+        {
+            var services = AppHost.Build(data);
+            var downloads = services.GetRequiredService<EngineDownloadService>();
+            var catalog = services.GetRequiredService<ConverterCatalog>();
+            var upscaler = catalog.All.Single(c => c.Id == "upscaler");
+            var state = downloads.Packages.Single(p => p.Package.Id == "upscayl-bin");
+            var installed = Path.Combine(data, "engines", "upscayl-bin", "upscayl-bin");
+
+            await downloads.InstallAsync(state, null);
+            Assert.Contains("checksum", state.Error);
+            Assert.False(state.IsReady);
+            Assert.False(File.Exists(installed));
+
+            wrong = false;
+            await downloads.InstallAsync(state, null);
+            Assert.Null(state.Error);
+            Assert.True(state.IsReady);
+            Assert.Equal(installed, catalog.StatusOf(upscaler).Detail);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, null);
+        }
+    }
+}
