@@ -109,8 +109,25 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
         var to = preset.TargetFormat == "*" ? from : preset.TargetFormat;
         var request = new RouteRequest(from, to, preset.SavesFramesOf(from), false, preset.ExtractsMotionOf(from),
             preset.MakesLivePhotoOf(from), preset.RecognizesTextOf(from), preset.TranslatesDocument(from));
-        var route = planner.Plan(from, to, request.Frames, false, request.MotionPhoto, request.LivePhoto, request.Ocr,
-            preset.CaptionsVideo(from), request.Translate);
+        Route? route;
+        try
+        {
+            // An envelope (a signed .p7m) is read through as the format inside it, then converted from there.
+            var inner = converters?.OfType<IEnvelopeOpener>().FirstOrDefault(o => o.Opens(from))?.InnerFormat(file.SourcePath, from);
+            route = inner is not null && inner != from
+                ? planner.PlanThrough(from, inner, to, request.Frames, false, request.MotionPhoto, request.LivePhoto, request.Ocr,
+                    preset.CaptionsVideo(from), request.Translate)
+                : planner.Plan(from, to, request.Frames, false, request.MotionPhoto, request.LivePhoto, request.Ocr,
+                    preset.CaptionsVideo(from), request.Translate);
+        }
+        catch (Exception ex) when (ex is ConversionRefusedException or IOException)
+        {
+            file.State = FileState.Failed;
+            file.ErrorKey = ex is ConversionRefusedException refused ? refused.ErrorKey : "ConversionFailed";
+            file.ErrorDetail = ex is ConversionRefusedException r ? r.Detail : ex.Message;
+            changed?.Invoke(file);
+            return;
+        }
         if (route is null)
         {
             file.State = FileState.Failed;
@@ -119,6 +136,9 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
             changed?.Invoke(file);
             return;
         }
+        // The picture is edited once, by the route's first step that transforms it.
+        var editAt = route.FirstTransformStep();
+        var unedited = editAt < 0 || !(preset.Image.EditsPicture || preset.Image.ReworksPixels) ? preset : WithoutEdits(preset);
 
         file.State = FileState.Running;
         changed?.Invoke(file);
@@ -137,7 +157,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
                 foreach (var input in inputs)
                 {
                     IOutputAllocator allocator = last ? final : new FolderOutput(stepFolder, Path.GetFileNameWithoutExtension(input));
-                    var step = new ConversionStep(input, routeStep.From, routeStep.To, preset, allocator, stepFolder,
+                    var step = new ConversionStep(input, routeStep.From, routeStep.To, s == editAt ? preset : unedited, allocator, stepFolder,
                         routeStep.FrameSequence, MotionPhoto: routeStep.MotionPhoto, LivePhoto: routeStep.LivePhoto,
                         MissingFonts: fonts => file.MissingFonts = fonts,
                         OriginalSourcePath: input == file.SourcePath ? null : file.SourcePath,
@@ -246,6 +266,18 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
             foreach (var file in job.Files) { file.State = FileState.Cancelled; file.ErrorKey = "Stopped"; }
         }
         foreach (var file in job.Files) changed?.Invoke(file);
+    }
+
+    /// <summary>The preset with the picture left as it is, for the steps other than the one that edits it.</summary>
+    private static Preset WithoutEdits(Preset preset)
+    {
+        var plain = preset.Clone();
+        var image = plain.Image;
+        (image.Resize, image.CustomSize, image.MinShortEdge) = (ResizeMode.Original, null, null);
+        (image.Rotation, image.Flip) = (ImageRotation.None, ImageFlip.None);
+        image.Grayscale = image.TrimTransparent = image.RemoveBackground = false;
+        (image.HiddenAreas, image.Annotations, image.Backdrop) = (null, null, null);
+        return plain;
     }
 
     private static async Task<IReadOnlyList<string>> RunStepAsync(IConverter converter, ConversionStep step, IProgress<double> progress, CancellationToken cancellationToken)

@@ -46,8 +46,6 @@ namespace Pelritor.App.Services
         }
     }
 
-    public sealed class PresetAvailability;
-
     public sealed class SpreadsheetPrintService;
 }
 
