@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
+using Pelritor.App.ViewModels.Pages;
+using Pelritor.Core.Settings;
 using Pelritor.Engines.Infrastructure;
 
 namespace Pelritor.App.Tests;
@@ -61,5 +64,28 @@ public class EngineDownloadTests
         {
             Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, null);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task The_engines_page_ranks_engines_and_points_one_at_the_users_own_copy()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "pelritor-engines-" + Guid.NewGuid().ToString("N"));
+        var repo = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(repo, "stubs", "upscayl-bin")))
+            repo = Path.GetDirectoryName(repo)!;
+        var services = AppHost.Build(data);
+        var catalog = services.GetRequiredService<ConverterCatalog>();
+        var page = ActivatorUtilities.CreateInstance<EnginesPageViewModel>(services);
+        var second = page.Engines[1];
+
+        page.MoveUpCommand.Execute(second);
+        Assert.Equal(second.Converter.Id, services.GetRequiredService<UserDataStore>().Settings.EnginePriority[0]);
+        Assert.Same(second.Converter, catalog.Ordered[0]);
+
+        var upscayl = page.Packages.Single(p => p.Package.Id == "upscayl-bin");
+        await page.UseOtherCopyAsync(upscayl, Path.Combine(repo, "stubs"));
+        Assert.True(upscayl.IsReady);
+        Assert.Equal(Path.Combine(repo, "stubs", "upscayl-bin", "upscayl-bin"),
+            catalog.StatusOf(catalog.All.Single(c => c.Id == "upscaler")).Detail);
     }
 }
