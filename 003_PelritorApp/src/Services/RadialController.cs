@@ -9,6 +9,8 @@ using Microsoft.Extensions.Logging;
 using Pelritor.App.Controls;
 using Pelritor.App.ViewModels;
 using Pelritor.App.Views;
+using Pelritor.Core.Presets;
+using Pelritor.Core.Settings;
 using Pelritor.Core.Web;
 
 namespace Pelritor.App.Services;
@@ -85,6 +87,19 @@ public sealed class RadialController
                 (preset, paths) = merge;
             }
             _toasts ??= new ToastWindow { DataContext = _conversions };
+            // A preset that asks how much to compress asks before it runs; each group of files runs as the answer says.
+            if (AskedCompression.Asks(preset) && AskedCompression.KindsOf(preset, paths).Count > 0)
+            {
+                if (await AskCompressionWindow.AskAsync(preset, paths) is not { } answer) return;
+                if (answer.Remember && AppHost.Get<UserDataStore>() is var store && store.Presets.IndexOf(preset) is var at and >= 0)
+                {
+                    store.Presets[at] = AskedCompression.Apply(preset, answer.Choice);
+                    store.SaveLibrary();
+                }
+                foreach (var (files, asked) in AskedCompression.Runs(preset, answer.Choice, paths))
+                    _conversions.Start(asked, files);
+                return;
+            }
             // A picture tool opens its window first; what is saved there runs as a conversion.
             if (paths.Count > 0 && !(preset.IsTool && PictureToolWindows.TryOpen(preset, paths, _conversions)))
                 _conversions.Start(preset, paths);

@@ -1,6 +1,7 @@
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelritor.Core.Localization;
+using Pelritor.App.ViewModels.Pages;
 using Pelritor.Core.Presets;
 
 namespace Pelritor.App.ViewModels;
