@@ -36,7 +36,7 @@ public sealed class RadialController
     {
         if (paths.Count == 0) return;
         _open?.Close();
-        _radial.Load(paths.Count);
+        _radial.Load(paths);
         var menu = new DonutMenu
         {
             Items = _radial.Items,
@@ -61,6 +61,13 @@ public sealed class RadialController
         menu.Dismissed += window.Close;
         menu.ItemPicked += item =>
         {
+            // A group opens its members in the ring.
+            if (item.CanExpand)
+            {
+                menu.Items = item.Children!;
+                menu.CenterTitle = item.Label;
+                return;
+            }
             if (!keepOpen) window.Close();
             if (_radial.PresetOf(item) is not { } preset) return;
             started?.Invoke();

@@ -4,6 +4,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelritor.App.Controls;
 using Pelritor.Core.Presets;
+using Pelritor.Core.Profiles;
 using Pelritor.Core.Settings;
 
 namespace Pelritor.App.ViewModels;
@@ -15,12 +16,22 @@ public sealed partial class RadialViewModel(UserDataStore store) : ObservableObj
     [ObservableProperty] private double _outerRadius = 150;
     [ObservableProperty] private double _holeRatio = 0.38;
 
-    /// <summary>Fills the slices with the user's presets for <paramref name="fileCount"/> files.</summary>
-    public void Load(int fileCount)
+    /// <summary>Fills the slices with the presets of the toolbar profile the files belong to (all the
+    /// user's presets while there is no profile); a group's slice holds its members.</summary>
+    public void Load(IReadOnlyList<string> paths)
     {
-        Items = store.Presets.Select(p => new DonutItem { Id = p.Id, Label = p.Name, Caption = p.TargetFormat.ToUpperInvariant(), FullName = p.Name }).ToList();
-        CenterTitle = fileCount == 1 ? "1 file" : $"{fileCount} files";
+        var presets = ProfileSelector.Select(store.Profiles, paths) is { } profile
+            ? profile.PresetIds.Select(store.FindPreset).OfType<Preset>()
+            : store.Presets;
+        Items = presets.Select(Slice).ToList();
+        CenterTitle = paths.Count == 1 ? "1 file" : $"{paths.Count} files";
     }
+
+    private DonutItem Slice(Preset p) => new()
+    {
+        Id = p.Id, Label = p.Name, Caption = p.IsGroup ? null : p.TargetFormat.ToUpperInvariant(), FullName = p.Name,
+        Children = p.IsGroup ? p.SubPresetIds.Select(store.FindPreset).OfType<Preset>().Select(Slice).ToList() : null,
+    };
 
     public Preset? PresetOf(DonutItem item) => store.Presets.FirstOrDefault(p => p.Id == item.Id);
 }

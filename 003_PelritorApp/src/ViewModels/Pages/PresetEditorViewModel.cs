@@ -1,12 +1,13 @@
 /*
  * The editor for one preset. It works on a copy of the stored preset: the name, the target format,
- * the quality of its kind and where the results go. Validate names the first error; Result hands
+ * the quality of its kind, where the results go and its slice's label (SliceLabelFields). Validate names the first error; Result hands
  * back the edited copy for the page to store.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pelritor.Core.Formats;
 using Pelritor.Core.Localization;
 using Pelritor.Core.Presets;
+using Pelritor.App.ViewModels;
 
 namespace Pelritor.App.ViewModels.Pages;
 
@@ -26,7 +27,11 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         TargetFormat = Formats.FirstOrDefault(f => f.Id == _preset.TargetFormat);
         Quality = _preset.Image.Quality;
         OutputFolder = _preset.Output.Location == OutputLocation.CustomFolder ? _preset.Output.CustomFolder ?? "" : "";
+        Labels = new SliceLabelFields(_preset, loc);
     }
+
+    /// <summary>How the preset's slice is labelled on the donut: icon, short name, show, direction.</summary>
+    public SliceLabelFields Labels { get; }
 
     /// <summary>The formats a preset can make.</summary>
     public IReadOnlyList<FileFormat> Formats { get; } = FormatRegistry.Known.Where(f => f.Writable && f.UserVisible).ToList();
@@ -37,6 +42,8 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     /// <summary>Empty keeps the results beside their sources.</summary>
     [ObservableProperty] public partial string OutputFolder { get; set; }
     [ObservableProperty] public partial string? NameError { get; private set; }
+
+    partial void OnNameChanged(string value) => Labels?.NameChanged(value);
 
     /// <summary>The first error in the edits, or null when they can be saved.</summary>
     public string? Validate()
@@ -53,6 +60,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         if (TargetFormat is not null)
             result.TargetFormat = TargetFormat.Id;
         result.Image.Quality = Math.Clamp(Quality, 1, 100);
+        Labels.Apply(result);
         if (string.IsNullOrWhiteSpace(OutputFolder))
         {
             if (result.Output.Location == OutputLocation.CustomFolder)

@@ -38,6 +38,9 @@ public sealed partial class ProfileItemViewModel(ToolbarProfile profile, ILocali
     /// <summary>Whether this is the read-only Mixed row; tied to the profile's fallback flag.</summary>
     public bool IsMixed => Profile.IsFallback;
 
+    /// <summary>The profile's extensions as bubbles.</summary>
+    public IReadOnlyList<TermLook> TagLooks => Profile.Extensions.Select(e => new TermLook("." + e, App.AccentTie.Tie)).ToList();
+
     /// <summary>Re-words the row under a freshly swapped <paramref name="l"/>.</summary>
     public void Refresh(ILocalizer l)
     {
@@ -46,5 +49,6 @@ public sealed partial class ProfileItemViewModel(ToolbarProfile profile, ILocali
         OnPropertyChanged(nameof(Count));
         OnPropertyChanged(nameof(CountTip));
         OnPropertyChanged(nameof(IsMixed));
+        OnPropertyChanged(nameof(TagLooks));
     }
 }

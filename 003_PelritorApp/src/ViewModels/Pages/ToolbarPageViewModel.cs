@@ -13,7 +13,7 @@ namespace Pelritor.App.ViewModels.Pages;
 /// </summary>
 public partial class ToolbarPageViewModel : PageViewModel
 {
-    public override string Title => Strings.ToolbarTitle;
+    public override string Title => _loc["toolbar.title"];
 
     /// <summary>One named ring, shown in the group picker.</summary>
     public sealed record RingGroupChoice(string Name, string Group, string Text);

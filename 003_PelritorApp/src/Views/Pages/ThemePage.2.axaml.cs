@@ -16,12 +16,7 @@ namespace Pelritor.App.Views.Pages;
 
 public partial class ThemePage : UserControl
 {
-    public ThemePage()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    internal static IControlTemplate SelectionRingTemplate { get; } = new FuncControlTemplate<ContentControl>((owner, scope) =>
+    public static IControlTemplate SelectionRingTemplate { get; } = new FuncControlTemplate<ContentControl>((owner, scope) =>
     {
         var ring = new Border { Name = "SelectionRing" };
         ring.SetValue(Border.CornerRadiusProperty, new CornerRadius(999), BindingPriority.Template);
@@ -37,9 +32,9 @@ public partial class ThemePage : UserControl
         return ring.RegisterInNameScope(scope);
     });
 
-    internal static ITemplate<Panel?> SwatchPanelTemplate { get; } = new FuncTemplate<Panel?>(() => new WrapPanel());
+    public static ITemplate<Panel?> SwatchPanelTemplate { get; } = new FuncTemplate<Panel?>(() => new WrapPanel());
 
-    internal static IDataTemplate SwatchTemplate { get; } = new FuncDataTemplate<Color>((_, _) =>
+    public static IDataTemplate SwatchTemplate { get; } = new FuncDataTemplate<Color>((_, _) =>
     {
         var swatch = new Border
         {
@@ -50,9 +45,7 @@ public partial class ThemePage : UserControl
         swatch.Bind(ToolTip.TipProperty, new Binding());
         swatch.Bind(AutomationProperties.NameProperty, new Binding());
 
-        var fill = new SolidColorBrush();
-        fill.Bind(SolidColorBrush.ColorProperty, new Binding());
-        swatch.Background = fill;
+        swatch.Bind(Border.BackgroundProperty, new Binding { Converter = ThemeConverters.Fill });
 
         var check = new PathIcon
         {
@@ -73,7 +66,7 @@ public partial class ThemePage : UserControl
         return swatch;
     });
 
-    internal static ITemplate<Panel?> PresetPanelTemplate { get; } = new FuncTemplate<Panel?>(() =>
+    public static ITemplate<Panel?> PresetPanelTemplate { get; } = new FuncTemplate<Panel?>(() =>
     {
         var grid = new UniformGrid();
         grid.Classes.Add("presets");
@@ -84,7 +77,7 @@ public partial class ThemePage : UserControl
         return grid;
     });
 
-    internal static IDataTemplate PresetTemplate { get; } = new FuncDataTemplate<object>((_, _) =>
+    public static IDataTemplate PresetTemplate { get; } = new FuncDataTemplate<object>((_, _) =>
     {
         var button = new Button
         {
@@ -109,9 +102,7 @@ public partial class ThemePage : UserControl
         };
         DockPanel.SetDock(dot, Dock.Left);
         dot.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("SubtleBorderBrush"));
-        var dotFill = new SolidColorBrush();
-        dotFill.Bind(SolidColorBrush.ColorProperty, new Binding("Color"));
-        dot.Background = dotFill;
+        dot.Bind(Border.BackgroundProperty, new Binding("Color") { Converter = ThemeConverters.Fill });
         row.Children.Add(dot);
 
         var label = new TextBlock
