@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         new("presets", "nav.presets", "Icon.Presets", () => new PresetsPage { DataContext = ActivatorUtilities.CreateInstance<PresetsPageViewModel>(AppHost.Services) }),
         new("toolbar", "nav.toolbar", "Icon.Donut", () => new ToolbarPage { DataContext = ActivatorUtilities.CreateInstance<ToolbarPageViewModel>(AppHost.Services) }),
         new("triggers", "nav.triggers", "Icon.Trigger", null),
-        new("watch", "nav.watch_folders", "Icon.Watch", null),
+        new("watch", "nav.watch_folders", "Icon.Watch", () => new WatchFoldersPage { DataContext = ActivatorUtilities.CreateInstance<WatchFoldersViewModel>(AppHost.Services) }),
         new("fields", "nav.fields", "Icon.Fields", () => new FieldsPage { DataContext = ActivatorUtilities.CreateInstance<FieldsPageViewModel>(AppHost.Services) }),
         new("theme", "nav.theme", "Icon.Theme", () => new ThemePage { DataContext = ActivatorUtilities.CreateInstance<ThemePageViewModel>(AppHost.Services) }),
         new("engines", "nav.engines", "Icon.Engine", () => new EnginesPage { DataContext = ActivatorUtilities.CreateInstance<EnginesPageViewModel>(AppHost.Services) }),
