@@ -24,7 +24,7 @@ public static class GestureText
     {
         var modifiers = Modifiers(gesture.Modifiers);
         if (gesture.Kind != TriggerKind.KeyChord)
-            return $"{modifiers} + {gesture.Button}";
+            return gesture.Modifiers == ModifierKeys.None ? gesture.Button.ToString() : $"{modifiers} + {gesture.Button}";
         return gesture.Modifiers == ModifierKeys.None
             ? gesture.Key ?? "—"
             : modifiers + " + " + (gesture.Key ?? "?");

@@ -1,7 +1,7 @@
 /*
  * Services AppHost registers whose work comes with their screens: the conversion screens (toasts,
  * the donut, preset availability), the spreadsheet print studio,
- * global triggers, updates and phone connect. Here they hold only what the program's start and
+ * updates and phone connect. Here they hold only what the program's start and
  * the home page call; their issues fill the rest.
  */
 using Pelritor.Core.Web;
@@ -47,15 +47,6 @@ namespace Pelritor.App.Services
     }
 
     public sealed class SpreadsheetPrintService;
-}
-
-namespace Pelritor.App.Services.Triggers
-{
-    public sealed class TriggerService
-    {
-        /// <summary>Whether the hook waits for the system's accessibility permission; no hook runs yet.</summary>
-        public bool NeedsAccessibilityPermission => false;
-    }
 }
 
 namespace Pelritor.App.Services.Connect

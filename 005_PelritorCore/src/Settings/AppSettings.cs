@@ -34,6 +34,9 @@ public sealed class AppSettings
 
 	public List<TriggerGesture> Triggers { get; set; } = [];
 
+	/// <summary>The programs (process names) under the pointer where triggers stay quiet.</summary>
+	public List<string> TriggerExcludedApps { get; set; } = [];
+
 	public List<WatchRule> WatchRules { get; set; } = [];
 
 	/// <summary>The format fields (see FormatFields) the user turned off.</summary>

@@ -41,4 +41,15 @@ public sealed class TriggerGesture
 
 	/// <summary>The face of the donut the trigger opens.</summary>
 	public DonutFace Face { get; set; }
+
+	public bool IsEnabled { get; set; } = true;
+
+	/// <summary>How long a mouse button is held before the menu opens; a shorter click stays a click.</summary>
+	public int HoldMs { get; set; } = 400;
+
+	/// <summary>How far, in pixels, the pointer may move while the button is held; further is a drag.</summary>
+	public int Threshold { get; set; } = 8;
+
+	/// <summary>Take the files on the clipboard when no files are selected.</summary>
+	public bool ShareClipboard { get; set; } = true;
 }

@@ -118,3 +118,6 @@ internal sealed class GnomePointerBridge : IDisposable
         _reader!.ContinueWith(_ => _stop.Dispose(), TaskScheduler.Default);
     }
 }
+
+/// <summary>The state of the link to the GNOME extension.</summary>
+internal enum GnomeBridgeStatus { Connected, Disconnected, VersionMismatch }

@@ -5,6 +5,9 @@ using Pelritor.Core.Settings;
 
 namespace Pelritor.App.Services.Triggers;
 
+/// <summary>What a line from the GNOME extension turned out to be.</summary>
+internal enum GnomePointerParse { Valid, Invalid, OtherVersion }
+
 internal sealed record GnomePointerState(int Version, int X, int Y, int Modifiers, int Buttons, string Process, bool Desktop, bool Blocked)
 {
     public const int ProtocolVersion = 1;

@@ -13,26 +13,12 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Pelritor.App.Services;
 using Pelritor.App.ViewModels.Pages;
-using Pelritor.Core.Input.Triggers;
 
 namespace Pelritor.App.Views.Pages;
 
 public partial class TriggersPage : UserControl
 {
     public static readonly FuncDataTemplate<object> TriggerItemTemplate = new((_, _) => BuildTriggerItem());
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        if (DataContext is TriggersPageViewModel vm)
-            vm.FaceBackHandler = BackFromFace;
-    }
-
-    private void BackFromFace()
-    {
-        _face = FaceMode.None;
-        LoadFace();
-    }
 
     private static Control BuildTriggerItem()
     {
@@ -301,11 +287,6 @@ public partial class TriggersPage : UserControl
         var toggle = new ToggleButton { Content = content, Margin = new Thickness(0, 0, 6, 6) };
         toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(path));
         return toggle;
-    }
-
-    private static void BindResource(Control control, AvaloniaProperty property, string key)
-    {
-        control.Bind(property, control.GetResourceObservable(key));
     }
 
     private static Geometry? FindGeometry(string key)

@@ -92,8 +92,8 @@ public partial class TriggersPage : UserControl
 		ItemsControl gestures = new ItemsControl();
 		root.Children.Add(gestures);
 		BindPath(gestures, ItemsControl.ItemsSourceProperty, "Gestures");
-		gestures.ItemsPanel = new FuncTemplate<Panel>(CreateGesturesPanel);
-		gestures.ItemTemplate = new FuncDataTemplate<TriggerGestureViewModel>((_, _) => CreateGestureItem());
+		gestures.ItemsPanel = TriggerListPanel;
+		gestures.ItemTemplate = new FuncDataTemplate<TriggerGestureViewModel>((_, _) => BuildTriggerItem());
 
 		// Flip card
 		Border flipCard = new Border { Name = "FlipCard" };
@@ -130,7 +130,7 @@ public partial class TriggersPage : UserControl
 		keyBadge.Padding = new Thickness(12.0, 6.0, 12.0, 6.0);
 		TextBlock keyText = new TextBlock();
 		keyBadge.Child = keyText;
-		BindPath(keyText, TextBlock.TextProperty, "KeyLabel");
+		BindPath(keyText, TextBlock.TextProperty, "KeyText");
 		keyText.FontWeight = FontWeight.SemiBold;
 
 		ToggleButton flipRecorder = new ToggleButton { Name = "FlipRecorder" };
@@ -150,14 +150,14 @@ public partial class TriggersPage : UserControl
 		keyRow.Children.Add(resetButton);
 		resetButton.Classes.Add("ghost");
 		BindResource(resetButton, ContentControl.ContentProperty, "triggers.flip_reset");
-		BindPath(resetButton, Button.CommandProperty, "ResetCommand");
+		BindPath(resetButton, Button.CommandProperty, "ResetKeyCommand");
 
 		Button clearButton = new Button();
 		keyRow.Children.Add(clearButton);
 		clearButton.Classes.Add("ghost");
 		clearButton.Classes.Add("danger");
 		BindResource(clearButton, ContentControl.ContentProperty, "triggers.clear");
-		BindPath(clearButton, Button.CommandProperty, "ClearCommand");
+		BindPath(clearButton, Button.CommandProperty, "ClearKeyCommand");
 
 		TextBlock flipError = new TextBlock { TextWrapping = TextWrapping.Wrap };
 		flipPanel.Children.Add(flipError);
@@ -178,7 +178,7 @@ public partial class TriggersPage : UserControl
 		flipWheel.MinWidth = 0.0;
 		flipWheel.Margin = new Thickness(12.0, 0.0, 0.0, 0.0);
 		flipWheel.VerticalAlignment = VerticalAlignment.Center;
-		BindPath(flipWheel, ToggleButton.IsCheckedProperty, "UseWheel");
+		BindPath(flipWheel, ToggleButton.IsCheckedProperty, "FlipWithWheel");
 		BindResource(flipWheel, AutomationProperties.NameProperty, "triggers.flip_wheel");
 
 		TextBlock wheelText = new TextBlock();
@@ -262,6 +262,21 @@ public partial class TriggersPage : UserControl
 
 		NameScope.SetNameScope(target, nameScope);
 		nameScope.Complete();
+	}
+
+	private void InitializeComponent() => BuildLayout(this);
+
+	private static Control CreateRunningAppItem()
+	{
+		Button item = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+		item.Classes.Add("ghost");
+		BindPath(item, ContentControl.ContentProperty, ".");
+		item.Bind(Button.CommandProperty, new Binding("DataContext.AddCommand")
+		{
+			RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+		});
+		BindPath(item, Button.CommandParameterProperty, ".");
+		return item;
 	}
 
 	private static void BindResource(Control control, AvaloniaProperty property, string key)

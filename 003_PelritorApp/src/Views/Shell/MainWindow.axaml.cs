@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         new("home", "nav.home", "Icon.Home", () => new HomePage { DataContext = ActivatorUtilities.CreateInstance<HomePageViewModel>(AppHost.Services) }),
         new("presets", "nav.presets", "Icon.Presets", () => new PresetsPage { DataContext = ActivatorUtilities.CreateInstance<PresetsPageViewModel>(AppHost.Services) }),
         new("toolbar", "nav.toolbar", "Icon.Donut", () => new ToolbarPage { DataContext = ActivatorUtilities.CreateInstance<ToolbarPageViewModel>(AppHost.Services) }),
-        new("triggers", "nav.triggers", "Icon.Trigger", null),
+        new("triggers", "nav.triggers", "Icon.Trigger", () => new TriggersPage { DataContext = ActivatorUtilities.CreateInstance<TriggersPageViewModel>(AppHost.Services) }),
         new("watch", "nav.watch_folders", "Icon.Watch", () => new WatchFoldersPage { DataContext = ActivatorUtilities.CreateInstance<WatchFoldersViewModel>(AppHost.Services) }),
         new("fields", "nav.fields", "Icon.Fields", () => new FieldsPage { DataContext = ActivatorUtilities.CreateInstance<FieldsPageViewModel>(AppHost.Services) }),
         new("theme", "nav.theme", "Icon.Theme", () => new ThemePage { DataContext = ActivatorUtilities.CreateInstance<ThemePageViewModel>(AppHost.Services) }),
