@@ -94,6 +94,14 @@ public sealed class RadialController
                 (preset, paths) = merge;
             }
             _toasts ??= new ToastWindow { DataContext = _conversions };
+            // A preset that asks for PDF pages asks for each PDF before it runs.
+            if (AskedPages.Asks(preset) && paths.Any(AskedPages.IsPdf))
+            {
+                if (await AskPagesWindow.AskAsync(preset, paths) is not { } runs) return;
+                foreach (var (files, asked) in runs)
+                    _conversions.Start(asked, files);
+                return;
+            }
             // A preset that asks how much to compress asks before it runs; each group of files runs as the answer says.
             if (AskedCompression.Asks(preset) && AskedCompression.KindsOf(preset, paths).Count > 0)
             {

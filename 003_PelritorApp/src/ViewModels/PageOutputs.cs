@@ -12,6 +12,12 @@ public sealed record PageChoice(
     string Range, bool SplitPages,
     int SplitEvery = 0, int SplitParts = 0);
 
+/// <summary>What the PDF becomes: one document, one per page, or groups of pages.</summary>
+public enum PageOutput { OnePdf, EachPage, Groups }
+
+/// <summary>How the groups are formed: so many pages per file, or so many equal parts.</summary>
+public enum PageGroupKind { PagesPerFile, EqualParts }
+
 /// <summary>
 /// The bridge between the dialog and the stored settings.
 /// On the one hand there is the three way choice, on the other there are
