@@ -42,4 +42,33 @@ public class ToolWindowTests
         Assert.Equal([MagickColors.Blue.ToHexString(), MagickColors.Red.ToHexString(), MagickColors.Lime.ToHexString()],
             new[] { 5, 25, 45 }.Select(x => pixels.GetPixel(x, 5).ToColor()!.ToHexString()));
     }
+
+    [AvaloniaFact]
+    public async Task Removing_the_location_writes_a_copy_without_the_gps_fields()
+    {
+        var (services, files) = Start();
+        var photo = Path.Combine(files, "photo.jpg");
+        using (var image = new MagickImage(MagickColors.Orange, 20, 10))
+        {
+            var exif = new ExifProfile();
+            exif.SetValue(ExifTag.GPSLatitude, [new Rational(48, 1), new Rational(51, 1), new Rational(0, 1)]);
+            exif.SetValue(ExifTag.GPSLatitudeRef, "N");
+            image.SetProfile(exif);
+            image.Write(photo, MagickFormat.Jpeg);
+        }
+        var conversions = services.GetRequiredService<ConversionService>();
+        Task<Pelritor.Core.Conversion.ConversionJob>? written = null;
+        var tool = new Preset { Kind = PresetKind.Tool, Tool = Preset.MetadataTool, TargetFormat = "*" };
+        using var metadata = new MetadataViewModel([photo], tool, services.GetRequiredService<Pelritor.Core.Localization.ILocalizer>(),
+            services.GetRequiredService<Pelritor.Core.Settings.UserDataStore>(), new MetadataEngines(),
+            (path, conversion) => written = conversions.RunAsync(conversion, [path]));
+        while (metadata.IsBusy) await Task.Delay(50);
+
+        metadata.RemoveLocationCommand.Execute(null);
+        await metadata.SaveCommand.ExecuteAsync(null);
+
+        var output = Assert.Single((await written!).Outputs);
+        var left = await Pelritor.Engines.Metadata.ExifTool.ReadAsync(Pelritor.Engines.Metadata.ExifTool.Locate()!, output);
+        Assert.DoesNotContain(left, field => field.Group == "GPS");
+    }
 }

@@ -108,7 +108,8 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
         // "*" keeps each file's own format.
         var to = preset.TargetFormat == "*" ? from : preset.TargetFormat;
         var request = new RouteRequest(from, to, preset.SavesFramesOf(from), false, preset.ExtractsMotionOf(from),
-            preset.MakesLivePhotoOf(from), preset.RecognizesTextOf(from), preset.TranslatesDocument(from));
+            preset.MakesLivePhotoOf(from), preset.RecognizesTextOf(from), preset.TranslatesDocument(from),
+            preset.EditsMetadata, preset.Upscale.Enabled && UpscaleTool.CanUpscale(from));
         Route? route;
         try
         {
@@ -118,7 +119,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
                 ? planner.PlanThrough(from, inner, to, request.Frames, false, request.MotionPhoto, request.LivePhoto, request.Ocr,
                     preset.CaptionsVideo(from), request.Translate)
                 : planner.Plan(from, to, request.Frames, false, request.MotionPhoto, request.LivePhoto, request.Ocr,
-                    preset.CaptionsVideo(from), request.Translate);
+                    preset.CaptionsVideo(from), request.Translate, request.Metadata, request.Upscale);
         }
         catch (Exception ex) when (ex is ConversionRefusedException or IOException)
         {

@@ -58,7 +58,7 @@ public static class PictureToolWindows
     }
 
     /// <summary>A picture's size as read from its header, or null when it can't be read.</summary>
-    private static (int, int)? SizeOf(string path)
+    internal static (int, int)? SizeOf(string path)
     {
         try
         {

@@ -7,6 +7,7 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pelritor.App.Services;
+using Pelritor.Core.Formats;
 using Pelritor.Core.Localization;
 using Pelritor.Core.Presets;
 using Pelritor.Core.Settings;
@@ -210,6 +211,69 @@ public sealed partial class MetadataViewModel :
             _loc.Format("metadata.fields", _rows.Count(r => !r.IsAdded)),
         ];
         Details = string.Join(" · ", parts.Where(part => part.Length > 0));
+    }
+
+    /// <summary>
+    /// Shows the file at <paramref name="index"/>: its fields as ExifTool reads them, editable where
+    /// the file can be written; past the last file the run is finished.
+    /// </summary>
+    private async Task LoadFileAsync(int index)
+    {
+        if (_closed)
+            return;
+        if (index >= _files.Count)
+        {
+            Finish();
+            return;
+        }
+        string path = _files[index];
+        FileFormat? format = FormatRegistry.Detect(path);
+        CurrentIndex = index;
+        CurrentFileName = Path.GetFileName(path);
+        CounterText = _loc.Format("crop.page_counter", index + 1, _files.Count);
+        OnPropertyChanged(nameof(SaveText));
+        _formatId = format?.Id;
+        IsPdf = _formatId == "pdf";
+        _isVideo = format?.Category == FormatCategory.Video;
+        _removeLocationAsked = _removeAllAsked = false;
+        _rows = [];
+        Groups.Clear();
+        SearchText = "";
+        IsBusy = true;
+        try
+        {
+            string? exifTool = _engines.Locate();
+            LacksPerl = exifTool is not null && _engines.NeedsPerl(exifTool);
+            NeedsExifTool = exifTool is null || LacksPerl;
+            IsUnwritable = !ExifTool.WritesFile(path);
+            CanEdit = !NeedsExifTool && !IsUnwritable;
+            IReadOnlyList<MetadataField> fields = NeedsExifTool ? [] : await _engines.Read(exifTool!, path, _closing.Token);
+            _holdsMore = ExifTool.HoldsMore(fields);
+            _outOfReach = ExifTool.LocationOutOfReach(fields);
+            _cutShort = ExifTool.CutShortLists(fields);
+            _rows = [.. fields.Take(FieldLimit).Select(RowOf)];
+            EmbeddedNotice = _holdsMore ? _loc.Format("metadata.embedded", _loc["preset.remove_metadata"]) : "";
+            ShowLocationNotice();
+            ShowDetails();
+            Arrange();
+            Recount();
+            RemoveLocationCommand.NotifyCanExecuteChanged();
+            RemoveAllCommand.NotifyCanExecuteChanged();
+            Thumbnail = format is null || FilePreviews.IsTooLarge(path, format) ? null : await FilePreviews.RenderAsync(path, format, _closing.Token);
+        }
+        catch (OperationCanceledException) when (_closed)
+        {
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            _log?.LogWarning(ex, "Could not read the metadata of {File}", CurrentFileName);
+            CanEdit = false;
+            AddProblem(index, "error.conversion_failed");
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     /// <summary>Puts spaces between the words of a tag name ("GPSLatitude" → "GPS Latitude").</summary>

@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Pelritor.App.ViewModels;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -9,6 +11,65 @@ namespace Pelritor.App.Views;
 
 public partial class MetadataWindow : Window
 {
+    // ── group builder ────────────────────────────────────────────────────
+
+    /// <summary>
+    /// A group of fields: its title and where it is written, its warning, its rows and the
+    /// button that adds one of the fields it can be given.
+    /// </summary>
+    private Control GroupCard()
+    {
+        var group = new StackPanel { Spacing = 2, Margin = new Avalonia.Thickness(0, 0, 0, 14) };
+
+        var header = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+        var title = new TextBlock { FontWeight = Avalonia.Media.FontWeight.SemiBold };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        header.Children.Add(title);
+        var origin = new TextBlock { Classes = { "caption" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        origin.Bind(TextBlock.TextProperty, new Binding("Origin"));
+        header.Children.Add(origin);
+        group.Children.Add(header);
+
+        var warning = new TextBlock { Classes = { "caption", "warning" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        warning.Bind(TextBlock.TextProperty, new Binding("Warning"));
+        warning.Bind(TextBlock.IsVisibleProperty, new Binding("HasWarning"));
+        group.Children.Add(warning);
+
+        var rows = new ItemsControl { ItemTemplate = new FuncDataTemplate<MetadataRowViewModel>((_, _) => ValueRow()) };
+        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+        group.Children.Add(rows);
+
+        var add = new Button
+        {
+            Classes = { "ghost" },
+            Padding = new Avalonia.Thickness(6, 3),
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
+            Margin = new Avalonia.Thickness(164, 2, 0, 0),
+            Content = new StackPanel
+            {
+                Orientation = Avalonia.Layout.Orientation.Horizontal,
+                Spacing = 6,
+                Children =
+                {
+                    new PathIcon { Width = 11, Height = 11, Data = this.FindResource("Meta.Plus") as Avalonia.Media.Geometry },
+                    new TextBlock { FontSize = 12, [!TextBlock.TextProperty] = Resource("metadata.add_field") },
+                },
+            },
+        };
+        add.Bind(Button.IsVisibleProperty, new Binding("CanAdd"));
+        add[!Avalonia.Automation.AutomationProperties.NameProperty] = Resource("metadata.add_field");
+        add.Click += (_, _) =>
+        {
+            if (add.DataContext is not MetadataGroupViewModel owner) return;
+            var menu = new MenuFlyout();
+            foreach (string tag in owner.Addable)
+                menu.Items.Add(new MenuItem { Header = MetadataViewModel.LabelOf(tag), Command = owner.AddCommand, CommandParameter = tag });
+            menu.ShowAt(add);
+        };
+        group.Children.Add(add);
+        return group;
+    }
+
     // ── row builder ──────────────────────────────────────────────────────
 
     /// <summary>
@@ -35,7 +96,7 @@ public partial class MetadataWindow : Window
             Margin        = new Avalonia.Thickness(0, 0, 12, 0),
         };
         captionBlock.Bind(TextBlock.TextProperty, new Binding("Label"));
-        captionBlock.Bind(ToolTip.TipProperty, new Binding("Field.Description"));
+        captionBlock.Bind(ToolTip.TipProperty, new Binding("Field.Key"));
         Grid.SetColumn(captionBlock, 0);
         row.Children.Add(captionBlock);
 
@@ -47,14 +108,14 @@ public partial class MetadataWindow : Window
         valueButton.BindClass("changed", new Binding("IsChanged"), null);
         valueButton.Bind(Button.CommandProperty, new Binding("EditCommand"));
         valueButton.Bind(Avalonia.Automation.AutomationProperties.NameProperty,
-            new Binding("ValueName"));
+            new Binding("SpokenValue"));
         valueButton.Bind(Button.IsVisibleProperty, new MultiBinding
         {
             Converter = Avalonia.Data.Converters.BoolConverters.And,
             Bindings  =
             {
-                new Binding("HasNoRevealedItem"),
-                new Binding("CanModify"),
+                new Binding("ShowsValue"),
+                new Binding("CanType"),
             },
         });
 
@@ -63,7 +124,7 @@ public partial class MetadataWindow : Window
             TextWrapping  = Avalonia.Media.TextWrapping.Wrap,
             MaxLines      = 6,
         };
-        valueButtonText.Bind(TextBlock.TextProperty, new Binding("DisplayValue"));
+        valueButtonText.Bind(TextBlock.TextProperty, new Binding("ShownValue"));
         valueButton.Content = valueButtonText;
 
         Grid.SetColumn(valueButton, 1);
@@ -77,12 +138,12 @@ public partial class MetadataWindow : Window
             MaxLines       = 6,
             Margin         = new Avalonia.Thickness(9, 4, 9, 4),
         };
-        value.Bind(TextBlock.TextProperty, new Binding("DisplayValue"));
+        value.Bind(TextBlock.TextProperty, new Binding("ShownValue"));
         value.Bind(TextBlock.IsVisibleProperty,
-            new Binding("!HasNoRevealedItem"));
+            new Binding("!CanType"));
         value.Bind(Avalonia.Automation.AutomationProperties.NameProperty,
-            new Binding("ValueName"));
-        value.Bind(ToolTip.TipProperty, new Binding("ValueToolTip"));
+            new Binding("SpokenValue"));
+        value.Bind(ToolTip.TipProperty, new Binding("Note"));
         Grid.SetColumn(value, 1);
         row.Children.Add(value);
 
@@ -105,7 +166,7 @@ public partial class MetadataWindow : Window
             TextWrapping  = Avalonia.Media.TextWrapping.Wrap,
             MaxHeight     = 160,
         };
-        editBox.Bind(TextBox.TextProperty, new Binding("EditText"));
+        editBox.Bind(TextBox.TextProperty, new Binding("Value"));
         editBox.Bind(TextBox.BorderBrushProperty,
             editBox.GetResourceObservable("AccentBrush"));
         editBox.AddHandler(InputElement.LostFocusEvent, OnEditorLostFocus);
@@ -116,7 +177,7 @@ public partial class MetadataWindow : Window
         var onePerLineHint = new TextBlock { Classes = { "caption" } };
         onePerLineHint.Bind(TextBlock.TextProperty,
             onePerLineHint.GetResourceObservable("metadata.one_per_line"));
-        onePerLineHint.Bind(TextBlock.IsVisibleProperty, new Binding("IsMultiValue"));
+        onePerLineHint.Bind(TextBlock.IsVisibleProperty, new Binding("IsList"));
         editor.Children.Add(onePerLineHint);
         row.Children.Add(editor);
 
@@ -139,7 +200,7 @@ public partial class MetadataWindow : Window
         };
         lockIcon.Bind(PathIcon.ForegroundProperty,
             lockIcon.GetResourceObservable("TextSecondaryBrush"));
-        lockIcon.Bind(PathIcon.IsVisibleProperty, new Binding("IsReadOnly"));
+        lockIcon.Bind(PathIcon.IsVisibleProperty, new Binding("ShowsLock"));
         lockIcon.Bind(ToolTip.TipProperty,
             lockIcon.GetResourceObservable("metadata.read_only"));
         actions.Children.Add(lockIcon);
@@ -161,7 +222,7 @@ public partial class MetadataWindow : Window
         removeButton.Bind(ToolTip.TipProperty,
             removeButton.GetResourceObservable("metadata.remove_field"));
         removeButton.Bind(Avalonia.Automation.AutomationProperties.NameProperty,
-            new Binding("RemoveLabel"));
+            new Binding("RemoveName"));
         removeButton.AddHandler(Button.ClickEvent, OnRemoveClick);
         actions.Children.Add(removeButton);
 
@@ -177,12 +238,12 @@ public partial class MetadataWindow : Window
                 Data   = this.FindResource("Meta.Undo") as Avalonia.Media.Geometry,
             },
         };
-        undoButton.Bind(Button.CommandProperty, new Binding("RestoreOriginalCommand"));
-        undoButton.Bind(Button.IsVisibleProperty, new Binding("RestoreVisible"));
+        undoButton.Bind(Button.CommandProperty, new Binding("UndoCommand"));
+        undoButton.Bind(Button.IsVisibleProperty, new Binding("CanUndo"));
         undoButton.Bind(ToolTip.TipProperty,
             undoButton.GetResourceObservable("metadata.undo"));
         undoButton.Bind(Avalonia.Automation.AutomationProperties.NameProperty,
-            new Binding("UndoLabel"));
+            new Binding("UndoName"));
         undoButton.AddHandler(Button.ClickEvent, OnUndoClick);
         actions.Children.Add(undoButton);
 

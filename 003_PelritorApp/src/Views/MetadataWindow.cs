@@ -20,7 +20,15 @@ namespace Pelritor.App.Views;
 
 public partial class MetadataWindow
 {
-    private static void BuildLayout(IServiceProvider serviceProvider, MetadataWindow window)
+    private TextBox Search = null!;
+
+    private void InitializeComponent()
+    {
+        BuildLayout(this);
+        Search = this.Get<TextBox>("Search");
+    }
+
+    private static void BuildLayout(MetadataWindow window)
     {
         var nameScope = new NameScope();
 
@@ -31,10 +39,10 @@ public partial class MetadataWindow
         window.MinWidth = 520;
         window.MinHeight = 420;
 
-        window.Resources.AddDeferred("Meta.Lock", sp => XamlClosure_20.Build_1(sp!));
-        window.Resources.AddDeferred("Meta.Undo", sp => XamlClosure_20.Build_2(sp!));
-        window.Resources.AddDeferred("Meta.Plus", sp => XamlClosure_20.Build_3(sp!));
-        window.Resources.AddDeferred("Meta.Search", sp => XamlClosure_20.Build_4(sp!));
+        window.Resources["Meta.Lock"] = Geometry.Parse("M6 10V7a6 6 0 0 1 12 0v3h1v12H5V10Zm2 0h8V7a4 4 0 0 0-8 0Z");
+        window.Resources["Meta.Undo"] = Geometry.Parse("M9 5 3 10l6 5v-4h6a4 4 0 0 1 0 8h-3v2h3a6 6 0 0 0 0-12H9Z");
+        window.Resources["Meta.Plus"] = Geometry.Parse("M11 4h2v7h7v2h-7v7h-2v-7H4v-2h7Z");
+        window.Resources["Meta.Search"] = Geometry.Parse("M10 3a7 7 0 0 1 5.6 11.2l5.1 5.1-1.4 1.4-5.1-5.1A7 7 0 1 1 10 3m0 2a5 5 0 1 0 0 10 5 5 0 0 0 0-10");
 
         var transparent = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
@@ -105,7 +113,7 @@ public partial class MetadataWindow
         window.Content = root;
 
         var editor = new DockPanel();
-        editor.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
+        editor.Bind(Visual.IsVisibleProperty, new Binding("IsEditing"));
         root.Children.Add(editor);
 
         // Footer with notes, removal options and the main actions
@@ -123,9 +131,9 @@ public partial class MetadataWindow
         footer.Child = footerStack;
 
         var errorText = new TextBlock { Classes = { "caption", "danger" }, TextWrapping = TextWrapping.Wrap };
-        errorText.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("ReadOnlyNotice"));
         AutomationProperties.SetLiveSetting(errorText, AutomationLiveSetting.Polite);
-        errorText.Bind(Visual.IsVisibleProperty, new Binding("ErrorText") { Converter = StringConverters.IsNotNullOrEmpty });
+        errorText.Bind(Visual.IsVisibleProperty, new Binding("ReadOnlyNotice") { Converter = StringConverters.IsNotNullOrEmpty });
         footerStack.Children.Add(errorText);
 
         var pdfNote = new TextBlock { Classes = { "caption" }, TextWrapping = TextWrapping.Wrap };
@@ -135,24 +143,24 @@ public partial class MetadataWindow
             Converter = BoolConverters.And,
             Bindings =
             {
-                new Binding("IsPdfWithoutBackup"),
-                new Binding("HasEntries")
+                new Binding("IsPdf"),
+                new Binding("CanEdit")
             }
         });
         footerStack.Children.Add(pdfNote);
 
         var pendingNotice = new TextBlock { Classes = { "caption", "warning" }, TextWrapping = TextWrapping.Wrap };
-        pendingNotice.Bind(TextBlock.TextProperty, new Binding("PendingNotice"));
-        pendingNotice.Bind(Visual.IsVisibleProperty, new Binding("PendingNotice") { Converter = StringConverters.IsNotNullOrEmpty });
+        pendingNotice.Bind(TextBlock.TextProperty, new Binding("LocationNotice"));
+        pendingNotice.Bind(Visual.IsVisibleProperty, new Binding("LocationNotice") { Converter = StringConverters.IsNotNullOrEmpty });
         footerStack.Children.Add(pendingNotice);
 
         var statusText = new TextBlock { Classes = { "caption", "warning" }, TextWrapping = TextWrapping.Wrap };
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        statusText.Bind(Visual.IsVisibleProperty, new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusNotice"));
+        statusText.Bind(Visual.IsVisibleProperty, new Binding("StatusNotice") { Converter = StringConverters.IsNotNullOrEmpty });
         footerStack.Children.Add(statusText);
 
         var removalRow = new DockPanel();
-        removalRow.Bind(Visual.IsVisibleProperty, new Binding("HasEntries"));
+        removalRow.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
         footerStack.Children.Add(removalRow);
 
         var replaceBox = new CheckBox
@@ -192,20 +200,20 @@ public partial class MetadataWindow
         var skipButton = new Button();
         skipButton[!ContentControl.ContentProperty] = Resource("crop.skip");
         skipButton.Bind(Button.CommandProperty, new Binding("SkipCommand"));
-        skipButton.Bind(Visual.IsVisibleProperty, new Binding("IsBatch"));
+        skipButton.Bind(Visual.IsVisibleProperty, new Binding("HasMultipleFiles"));
         actionButtons.Children.Add(skipButton);
 
         var closeButton = new Button { Name = "CloseButton" };
         nameScope.Register("CloseButton", closeButton);
         closeButton[!ContentControl.ContentProperty] = Resource("common.close");
-        closeButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
+        closeButton.Bind(Button.CommandProperty, new Binding("CloseCommand"));
         actionButtons.Children.Add(closeButton);
 
         var saveButton = new Button { Name = "SaveButton", Classes = { "accent" } };
         nameScope.Register("SaveButton", saveButton);
-        saveButton.Bind(ContentControl.ContentProperty, new Binding("ApplyText"));
-        saveButton.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
-        saveButton.Bind(Visual.IsVisibleProperty, new Binding("HasEntries"));
+        saveButton.Bind(ContentControl.ContentProperty, new Binding("SaveText"));
+        saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
+        saveButton.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
         actionButtons.Children.Add(saveButton);
 
         var noticePill = new Border
@@ -216,17 +224,17 @@ public partial class MetadataWindow
             HorizontalAlignment = HorizontalAlignment.Left
         };
         noticePill[!Border.BackgroundProperty] = Resource("AccentSoftBrush");
-        noticePill.Bind(Visual.IsVisibleProperty, new Binding("HasNotice"));
+        noticePill.Bind(Visual.IsVisibleProperty, new Binding("HasChanges"));
         actionRow.Children.Add(noticePill);
 
         var noticeText = new TextBlock { FontSize = 12 };
-        noticeText.Bind(TextBlock.TextProperty, new Binding("NoticeText"));
+        noticeText.Bind(TextBlock.TextProperty, new Binding("ChangesText"));
         AutomationProperties.SetLiveSetting(noticeText, AutomationLiveSetting.Polite);
         noticePill.Child = noticeText;
 
         var keysCaption = new TextBlock { Classes = { "caption" }, TextWrapping = TextWrapping.Wrap };
         keysCaption[!TextBlock.TextProperty] = Resource("metadata.keys");
-        keysCaption.Bind(Visual.IsVisibleProperty, new Binding("HasEntries"));
+        keysCaption.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
         footerStack.Children.Add(keysCaption);
 
         // Body with file header, install hint, search box and field list
@@ -273,7 +281,7 @@ public partial class MetadataWindow
         headerInfo.Children.Add(titleRow);
 
         var fileName = new TextBlock { Classes = { "h2" }, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 460 };
-        fileName.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        fileName.Bind(TextBlock.TextProperty, new Binding("CurrentFileName"));
         titleRow.Children.Add(fileName);
 
         var batchBadge = new Border
@@ -283,15 +291,15 @@ public partial class MetadataWindow
             VerticalAlignment = VerticalAlignment.Center
         };
         batchBadge[!Border.BackgroundProperty] = Resource("SurfaceAltBrush");
-        batchBadge.Bind(Visual.IsVisibleProperty, new Binding("IsBatch"));
+        batchBadge.Bind(Visual.IsVisibleProperty, new Binding("HasMultipleFiles"));
         titleRow.Children.Add(batchBadge);
 
         var batchPosition = new TextBlock { Classes = { "caption" } };
-        batchPosition.Bind(TextBlock.TextProperty, new Binding("BatchPosition"));
+        batchPosition.Bind(TextBlock.TextProperty, new Binding("CounterText"));
         batchBadge.Child = batchPosition;
 
         var fileDetails = new TextBlock { Classes = { "caption" } };
-        fileDetails.Bind(TextBlock.TextProperty, new Binding("FileDetails"));
+        fileDetails.Bind(TextBlock.TextProperty, new Binding("Details"));
         headerInfo.Children.Add(fileDetails);
 
         var installHint = new Border
@@ -302,7 +310,7 @@ public partial class MetadataWindow
         };
         DockPanel.SetDock(installHint, Dock.Top);
         installHint[!Border.BackgroundProperty] = Resource("SurfaceAltBrush");
-        installHint.Bind(Visual.IsVisibleProperty, new Binding("ShowInstallHint"));
+        installHint.Bind(Visual.IsVisibleProperty, new Binding("NeedsExifTool"));
         body.Children.Add(installHint);
 
         var installRow = new DockPanel();
@@ -321,7 +329,7 @@ public partial class MetadataWindow
         installRow.Children.Add(installButton);
 
         var installText = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
-        installText.Bind(TextBlock.TextProperty, new Binding("InstallHintText"));
+        installText.Bind(TextBlock.TextProperty, new Binding("ReadOnlyNotice"));
         AutomationProperties.SetLiveSetting(installText, AutomationLiveSetting.Polite);
         installRow.Children.Add(installText);
 
@@ -367,7 +375,7 @@ public partial class MetadataWindow
 
         var groups = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<MetadataGroupViewModel>((_, _) => (Control)XamlClosure_20.Build_5(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<MetadataGroupViewModel>((_, _) => window.GroupCard())
         };
         groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("Groups"));
         fields.Content = groups;
@@ -382,27 +390,14 @@ public partial class MetadataWindow
             Margin = new Thickness(24),
             Padding = new Thickness(26, 24, 26, 24)
         };
-        summaryCard.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
+        summaryCard.Bind(Visual.IsVisibleProperty, new Binding("IsFinished"));
         root.Children.Add(summaryCard);
 
         var summaryStack = new StackPanel { Spacing = 14 };
         summaryCard.Child = summaryStack;
 
-        var ring = new CropSummaryRing
-        {
-            Width = 112,
-            Height = 112,
-            HorizontalAlignment = HorizontalAlignment.Center
-        };
-        ring.Bind(CropSummaryRing.DoneProperty, new Binding("Done"));
-        ring.Bind(CropSummaryRing.SkippedProperty, new Binding("Skipped"));
-        ring.Bind(CropSummaryRing.FailedProperty, new Binding("Failed"));
-        ring[!CropSummaryRing.AccentBrushProperty] = Resource("AccentBrush");
-        ring[!CropSummaryRing.MutedBrushProperty] = Resource("TextSecondaryBrush");
-        ring[!CropSummaryRing.DangerBrushProperty] = Resource("DangerBrush");
-        ring[!CropSummaryRing.HubBrushProperty] = Resource("SurfaceBrush");
-        ring[!CropSummaryRing.ForegroundProperty] = Resource("TextPrimaryBrush");
-        summaryStack.Children.Add(ring);
+        // The crop window's summary ring (CropSummaryRing) stands here once its drawing (AspectDial,
+        // RingSegment) is in the build; until then the title and the problems say how it went.
 
         var summaryTitle = new TextBlock
         {
@@ -411,7 +406,7 @@ public partial class MetadataWindow
             TextAlignment = TextAlignment.Center,
             TextWrapping = TextWrapping.Wrap
         };
-        summaryTitle.Bind(TextBlock.TextProperty, new Binding("SummaryTitle"));
+        summaryTitle.Bind(TextBlock.TextProperty, new Binding("Summary"));
         summaryTitle[!TextBlock.ForegroundProperty] = Resource("TextPrimaryBrush");
         summaryStack.Children.Add(summaryTitle);
 
@@ -425,9 +420,9 @@ public partial class MetadataWindow
 
         var summaryLines = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_20.Build_7(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<string>((line, _) => new TextBlock { Text = line, TextWrapping = TextWrapping.Wrap })
         };
-        summaryLines.Bind(ItemsControl.ItemsSourceProperty, new Binding("Summary"));
+        summaryLines.Bind(ItemsControl.ItemsSourceProperty, new Binding("Problems"));
         summaryScroll.Content = summaryLines;
 
         var closeSummaryButton = new Button
@@ -440,14 +435,14 @@ public partial class MetadataWindow
         };
         nameScope.Register("CloseSummaryButton", closeSummaryButton);
         closeSummaryButton[!ContentControl.ContentProperty] = Resource("common.close");
-        closeSummaryButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
+        closeSummaryButton.Bind(Button.CommandProperty, new Binding("CloseCommand"));
         summaryStack.Children.Add(closeSummaryButton);
 
         NameScope.SetNameScope(window, nameScope);
         nameScope.Complete();
     }
 
-    private static IBinding Resource(string key) => new DynamicResourceExtension(key);
+    private static BindingBase Resource(string key) => new DynamicResourceExtension(key);
 
     private static object? FindStaticResource(MetadataWindow window, string key) =>
         window.TryFindResource(key, out var value) ? value : Application.Current?.FindResource(key);

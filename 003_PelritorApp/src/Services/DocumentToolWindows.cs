@@ -1,0 +1,46 @@
+/*
+ * Opens the window of a document or media tool preset (metadata, upscale, clip) over the files
+ * handed over, before anything runs: what the window saves runs as an ordinary conversion of the
+ * tool; a window closed without saving runs nothing.
+ */
+using Avalonia.Controls;
+using Microsoft.Extensions.Logging;
+using Pelritor.App.ViewModels;
+using Pelritor.App.Views;
+using Pelritor.Core.Localization;
+using Pelritor.Core.Presets;
+using Pelritor.Core.Settings;
+
+namespace Pelritor.App.Services;
+
+public static class DocumentToolWindows
+{
+    /// <summary>Opens the tool's window for <paramref name="paths"/>; false when <paramref name="tool"/> is none of these tools.</summary>
+    public static bool TryOpen(Preset tool, IReadOnlyList<string> paths, ConversionService conversions)
+    {
+        var loc = AppHost.Get<ILocalizer>();
+        var store = AppHost.Get<UserDataStore>();
+        var logs = AppHost.Get<ILoggerFactory>();
+
+        Window? window = null;
+        if (tool.IsMetadataTool)
+        {
+            window = new MetadataWindow
+            {
+                DataContext = new MetadataViewModel(paths, tool, loc, store, new MetadataEngines(),
+                    (path, conversion) => conversions.Start(conversion, [path]), logs.CreateLogger<MetadataViewModel>()),
+            };
+        }
+        else if (tool.IsUpscaleTool)
+        {
+            window = new UpscaleWindow
+            {
+                DataContext = new UpscaleViewModel(paths, tool, loc, store, PictureToolWindows.SizeOf,
+                    (files, conversion) => conversions.Start(conversion, files), logs.CreateLogger<UpscaleViewModel>()),
+            };
+        }
+        if (window is null) return false;
+        window.Show();
+        return true;
+    }
+}
