@@ -83,8 +83,7 @@ public partial class App : Application
         ApplyLanguage();
         loc.LanguageChanged += (_, _) => ApplyLanguage();
         theme.Apply();
-        // AppSettings has no field for the zoom yet: it holds for this run only.
-        UiZoom.Configure(UiZoom.Scale, static _ => { });
+        UiZoom.Configure(settings.Settings.UiZoom, scale => { settings.Settings.UiZoom = scale; settings.SaveSettings(); });
 
         // Nobody else asks for these; each starts its own work when created.
         AppHost.Get<MemoryTrimmer>();

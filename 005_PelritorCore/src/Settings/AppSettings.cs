@@ -29,6 +29,9 @@ public sealed class AppSettings
 
 	public WindowBounds? Window { get; set; }
 
+	/// <summary>The zoom of every window (the theme page's window size, Ctrl + wheel).</summary>
+	public double UiZoom { get; set; } = 1;
+
 	/// <summary>What closing the main window does; null asks.</summary>
 	public CloseAction? CloseAction { get; set; }
 
