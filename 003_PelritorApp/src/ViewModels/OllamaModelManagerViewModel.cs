@@ -486,7 +486,9 @@ public sealed partial class OllamaModelManagerViewModel : ObservableObject
             await Task.Delay(500);
             await CheckServerAndLoadModelsAsync();
 
-            var pulledItem = Models.FirstOrDefault(m => string.Equals(m.Name, model, StringComparison.OrdinalIgnoreCase));
+            // Ollama lists a name pulled without a tag under ":latest".
+            var pulledName = model.Contains(':') ? model : model + ":latest";
+            var pulledItem = Models.FirstOrDefault(m => string.Equals(m.Name, pulledName, StringComparison.OrdinalIgnoreCase));
             if (pulledItem is not null)
                 await UseModelAsync(pulledItem);
         }

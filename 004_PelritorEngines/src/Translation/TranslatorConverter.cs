@@ -52,7 +52,7 @@ public sealed class TranslatorConverter(
     private static readonly TimeSpan FirstCheckLimit = TimeSpan.FromMilliseconds(250);
     /// <summary>How long a background check may run before it is abandoned. A localhost TCP
     /// handshake that has not completed in this time means there is no engine, not a fast one.</summary>
-    internal static readonly TimeSpan CheckLimit = TimeSpan.FromSeconds(2);
+    public static readonly TimeSpan CheckLimit = TimeSpan.FromSeconds(2);
 
     // Shared and built for this one probe, so a check costs a connect() instead
     // of a SocketsHttpHandler (and its dozens of HttpConnections) per call.

@@ -12,6 +12,8 @@ public sealed class EngineItemViewModel(IConverter converter, EngineStatus statu
     public IConverter Converter { get; } = converter;
     public string Name => Converter.DisplayName;
     public bool IsAvailable => status.IsAvailable;
+    /// <summary>The translator runs Ollama's models, managed from this row.</summary>
+    public bool RunsOllama => Converter is Pelritor.Engines.Translation.TranslatorConverter;
 
     public string Status => status.IsAvailable
         ? loc["engines.available"]

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Pelritor.App.Services;
+using Pelritor.App.ViewModels;
 using Pelritor.App.ViewModels.Pages;
 
 namespace Pelritor.App.Views.Pages;
@@ -16,6 +17,13 @@ public partial class EnginesPage : UserControl
     {
         if (DataContext is EnginesPageViewModel page && (sender as Control)?.DataContext is EnginePackageState package)
             MessageText.Text = page.Remove(package);
+    }
+
+    private void OnOllamaModels(object? sender, RoutedEventArgs e)
+    {
+        var window = new OllamaModelManagerWindow(new OllamaModelManagerViewModel());
+        if (TopLevel.GetTopLevel(this) is Window owner) window.Show(owner);
+        else window.Show();
     }
 
     private async void OnUseOwnCopy(object? sender, RoutedEventArgs e)
