@@ -17,8 +17,8 @@ namespace Pelritor.App.Services;
 
 public static class PictureToolWindows
 {
-    /// <summary>Opens the tool's window for <paramref name="paths"/>; false when <paramref name="tool"/> is no picture tool.</summary>
-    public static bool TryOpen(Preset tool, IReadOnlyList<string> paths, ConversionService conversions)
+    /// <summary>Opens the tool's window for <paramref name="paths"/>; null when <paramref name="tool"/> is no picture tool.</summary>
+    public static Window? Open(Preset tool, IReadOnlyList<string> paths, ConversionService conversions)
     {
         var loc = AppHost.Get<ILocalizer>();
         var store = AppHost.Get<UserDataStore>();
@@ -52,9 +52,8 @@ public static class PictureToolWindows
                 (path, chosen) => ImageEditTool.TargetFor(FormatRegistry.Detect(path)?.Id ?? "", chosen, planner),
                 (files, conversion) => conversions.Start(conversion, files), SizeOf, log));
         }
-        if (window is null) return false;
-        window.Show();
-        return true;
+        window?.Show();
+        return window;
     }
 
     /// <summary>A picture's size as read from its header, or null when it can't be read.</summary>

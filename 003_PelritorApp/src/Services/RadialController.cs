@@ -116,7 +116,7 @@ public sealed class RadialController
                 return;
             }
             // A picture, document or media tool opens its window first; what is saved there runs as a conversion.
-            if (paths.Count > 0 && !(preset.IsTool && (PictureToolWindows.TryOpen(preset, paths, _conversions) || DocumentToolWindows.TryOpen(preset, paths, _conversions))))
+            if (paths.Count > 0 && !(preset.IsTool && (PictureToolWindows.Open(preset, paths, _conversions) is not null || DocumentToolWindows.TryOpen(preset, paths, _conversions))))
                 _conversions.Start(preset, paths);
         }
         catch (Exception ex)
