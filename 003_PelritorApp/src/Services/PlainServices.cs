@@ -1,7 +1,6 @@
 /*
  * Services AppHost registers whose work comes with their screens: the conversion screens (toasts,
- * the donut, preset availability), the spreadsheet print studio,
- * updates and phone connect. Here they hold only what the program's start and
+ * the donut, preset availability), the spreadsheet print studio and updates. Here they hold only what the program's start and
  * the home page call; their issues fill the rest.
  */
 using Pelritor.Core.Web;
@@ -47,13 +46,4 @@ namespace Pelritor.App.Services
     }
 
     public sealed class SpreadsheetPrintService;
-}
-
-namespace Pelritor.App.Services.Connect
-{
-    /// <summary>Phone connect: the session, its web server and clients come with the connect window.</summary>
-    public sealed class PelritorConnectService;
-
-    /// <summary>The folder shared with a phone.</summary>
-    public sealed class SharedFolderManager;
 }

@@ -1,6 +1,6 @@
 /*
- * The icon in the notification area: a click shows the main window, its menu shows the window or
- * quits. Closing the main window can send Pelritor here (Settings.CloseAction.Tray).
+ * The icon in the notification area: a click shows the main window, its menu shows the window,
+ * opens phone connect or quits. Closing the main window can send Pelritor here (Settings.CloseAction.Tray).
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -18,6 +18,7 @@ public sealed class TrayService : IDisposable
     private readonly WindowService _windows;
     private readonly TrayIcon? _icon;
     private readonly NativeMenuItem _show = new();
+    private readonly NativeMenuItem _connect = new();
     private readonly NativeMenuItem _quit = new();
 
     public TrayService(ILocalizer loc, WindowService windows, ILogger<TrayService> log)
@@ -28,12 +29,13 @@ public sealed class TrayService : IDisposable
         {
             using var stream = AssetLoader.Open(IconSource);
             _show.Click += (_, _) => _windows.ShowMain();
+            _connect.Click += async (_, _) => await _windows.ShowConnectAsync();
             _quit.Click += (_, _) => App.Quit();
             _icon = new TrayIcon
             {
                 Icon = new WindowIcon(new Bitmap(stream)),
                 ToolTipText = "Pelritor",
-                Menu = new NativeMenu { Items = { _show, new NativeMenuItemSeparator(), _quit } },
+                Menu = new NativeMenu { Items = { _show, _connect, new NativeMenuItemSeparator(), _quit } },
             };
             _icon.Clicked += (_, _) => _windows.ShowMain();
             ShowTexts();
@@ -57,6 +59,7 @@ public sealed class TrayService : IDisposable
     private void ShowTexts()
     {
         _show.Header = _loc["tray.show"];
+        _connect.Header = _loc["tray.connect"];
         _quit.Header = _loc["tray.quit"];
     }
 

@@ -1,6 +1,7 @@
 /*
  * The program's windows: the main window (created once, shown again from the tray or a second
- * launch), small message and confirmation dialogs over any window, and the What's new deck.
+ * launch), small message and confirmation dialogs over any window, the What's new deck and the
+ * phone connect window.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -9,8 +10,11 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Pelritor.App.Controls;
+using Pelritor.App.Services.Connect;
+using Pelritor.App.ViewModels;
 using Pelritor.App.Views;
 using Pelritor.Core.Localization;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Pelritor.App.Services;
 
@@ -18,6 +22,7 @@ public sealed class WindowService
 {
     private readonly ILocalizer _loc;
     private MainWindow? _main;
+    private PelritorConnectWindow? _connect;
 
     public WindowService(ILocalizer loc) => _loc = loc;
 
@@ -74,6 +79,34 @@ public sealed class WindowService
             window.Show(_main);
         else
             window.Show();
+    }
+
+    /// <summary>Starts a phone connect session (a running one goes on) and shows its window.
+    /// Closing the window leaves the session running; its End session button ends it.</summary>
+    public async Task ShowConnectAsync()
+    {
+        if (_connect is not null)
+        {
+            _connect.Activate();
+            return;
+        }
+        try
+        {
+            await AppHost.Get<PelritorConnectService>().StartSessionAsync();
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Net.Sockets.SocketException)
+        {
+            await MessageAsync(_main, ex.Message);
+            return;
+        }
+        var model = ActivatorUtilities.CreateInstance<PelritorConnectViewModel>(AppHost.Services);
+        _connect = new PelritorConnectWindow { DataContext = model };
+        _connect.Closed += (_, _) =>
+        {
+            model.Dispose();
+            _connect = null;
+        };
+        _connect.Show();
     }
 
     private async Task<bool> AskAsync(Window? owner, string message, string acceptText, string? cancelText, bool destructive)

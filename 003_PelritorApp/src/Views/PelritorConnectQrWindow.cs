@@ -4,15 +4,10 @@ using Avalonia.Markup.Xaml;
 
 namespace Pelritor.App.Views;
 
-public class PelritorConnectQrWindow : Window
+public partial class PelritorConnectQrWindow : Window
 {
     public PelritorConnectQrWindow()
     {
         InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
     }
 }

@@ -47,7 +47,7 @@ public partial class PelritorConnectWindow : Window
     {
         var bubble = new Border();
         bubble.Classes.Add("message-bubble");
-        bubble.BindClass("message-bubble-mine", new Binding("IsMine"), null);
+        bubble.BindClass("message-bubble-mine", new Binding("IsFromPc"), null);
 
         var layout = new DockPanel { LastChildFill = true };
         bubble.Child = layout;
@@ -74,7 +74,7 @@ public partial class PelritorConnectWindow : Window
             FontWeight = FontWeight.Bold,
             FontSize = 12
         };
-        number.Bind(TextBlock.TextProperty, new Binding("MessageNo"));
+        number.Bind(TextBlock.TextProperty, new Binding("SenderLabel"));
         number.Bind(TextBlock.ForegroundProperty, number.GetResourceObservable("TextPrimaryBrush"));
         meta.Children.Add(number);
 
@@ -83,7 +83,7 @@ public partial class PelritorConnectWindow : Window
         meta.Children.Add(separator);
 
         var date = new TextBlock { FontSize = 11.5 };
-        date.Bind(TextBlock.TextProperty, new Binding("DateDisplay"));
+        date.Bind(TextBlock.TextProperty, new Binding("TimeText"));
         date.Classes.Add("caption");
         meta.Children.Add(date);
 
@@ -96,7 +96,7 @@ public partial class PelritorConnectWindow : Window
         DockPanel.SetDock(action, Dock.Right);
         action.Bind(Button.CommandProperty, new Binding("CopyCommand"));
         action.Classes.Add("icon");
-        action.Bind(ContentControl.ContentProperty, new Binding("CopyLabel"));
+        action.Bind(ContentControl.ContentProperty, new Binding("CopyButtonText"));
         header.Children.Add(action);
 
         var message = new SelectableTextBlock
@@ -105,10 +105,67 @@ public partial class PelritorConnectWindow : Window
             FontSize = 13.5,
             LineHeight = 19
         };
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        message.Bind(TextBlock.TextProperty, new Binding("Text"));
         message.Bind(TextBlock.ForegroundProperty, message.GetResourceObservable("TextPrimaryBrush"));
         layout.Children.Add(message);
 
         return bubble;
+    }
+    /// <summary>A row of the shared folder: icon, name, size and sender, and its actions.</summary>
+    private static Control CreateFileItemView()
+    {
+        var row = new Border();
+        row.Classes.Add("file-item-row");
+
+        var layout = new DockPanel { LastChildFill = true };
+        row.Child = layout;
+
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(actions, Dock.Right);
+        layout.Children.Add(actions);
+
+        var open = new Button { Padding = new Thickness(8, 4) };
+        open.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+        open.Bind(ContentControl.ContentProperty, open.GetResourceObservable("connect.view"));
+        actions.Children.Add(open);
+
+        var save = new Button { Padding = new Thickness(8, 4) };
+        save.Bind(Button.CommandProperty, new Binding("SaveAsCommand"));
+        save.Bind(ContentControl.ContentProperty, save.GetResourceObservable("connect.save_as"));
+        save.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        actions.Children.Add(save);
+
+        var delete = new Button { Padding = new Thickness(8, 4) };
+        delete.Classes.Add("danger");
+        delete.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
+        delete.Bind(ContentControl.ContentProperty, delete.GetResourceObservable("common.delete"));
+        actions.Children.Add(delete);
+
+        var icon = new PathIcon { Width = 18, Height = 18, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+        icon.Bind(PathIcon.DataProperty, icon.GetResourceObservable("Icon.File"));
+        icon.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        var folderIcon = new PathIcon { Width = 18, Height = 18, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+        folderIcon.Bind(PathIcon.DataProperty, folderIcon.GetResourceObservable("Icon.Folder"));
+        folderIcon.Bind(Visual.IsVisibleProperty, new Binding("IsFolder"));
+        DockPanel.SetDock(icon, Dock.Left);
+        DockPanel.SetDock(folderIcon, Dock.Left);
+        layout.Children.Add(icon);
+        layout.Children.Add(folderIcon);
+
+        var name = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        var size = new TextBlock();
+        size.Classes.Add("caption");
+        size.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+        var sender = new TextBlock();
+        sender.Classes.Add("caption");
+        sender.Bind(TextBlock.TextProperty, new Binding("SenderText"));
+        layout.Children.Add(new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Children = { name, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { size, sender } } }
+        });
+
+        return row;
     }
 }

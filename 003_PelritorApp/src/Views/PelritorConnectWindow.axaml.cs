@@ -14,7 +14,7 @@ namespace Pelritor.App.Views
     {
         public PelritorConnectWindow()
         {
-            InitializeComponent();
+            BuildLayout();
         }
 
         protected override void OnDataContextChanged(System.EventArgs e)
@@ -23,35 +23,8 @@ namespace Pelritor.App.Views
             if (DataContext is PelritorConnectViewModel vm)
             {
                 // Wire close after View exists to avoid circular dependency
-                vm.RequestClose += () => Close();
-                vm.SetSaveAsHandler(async (item) =>
-                {
-                    try
-                    {
-                        var resolvedPath = vm.ConnectService.FolderManager.GetFullPath(item.Id);
-                        if (string.IsNullOrEmpty(resolvedPath) || !File.Exists(resolvedPath)) return;
-
-                        var ext = Path.GetExtension(item.Name)?.TrimStart('.');
-                        var topLevel = GetTopLevel(this)!;
-                        var saveFile = await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-                        {
-                            Title = vm.Localizer["connect.save_as"] ?? "Save as…",
-                            SuggestedFileName = item.Name,
-                            DefaultExtension = string.IsNullOrEmpty(ext) ? null : ext
-                        });
-                        if (saveFile is not null)
-                        {
-                            var targetPath = saveFile.TryGetLocalPath();
-                            if (!string.IsNullOrEmpty(targetPath))
-                                File.Copy(resolvedPath, targetPath, overwrite: true);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        var win = AppHost.Get<WindowService>();
-                        await win.MessageAsync(this, ex.Message);
-                    }
-                });
+                vm.RequestClose += OnCloseRequested;
+                vm.SetSaveAsHandler(item => OnSaveFileRequested(vm, item));
             }
         }
 

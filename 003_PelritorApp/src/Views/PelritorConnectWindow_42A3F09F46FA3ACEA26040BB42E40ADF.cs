@@ -155,12 +155,12 @@ namespace Pelritor.App.Views
                                             {
                                                 Width = 9,
                                                 Height = 9,
-                                                [!Shape.FillProperty] = new Binding("ConnectionStatusBrush"),
+                                                [!Shape.FillProperty] = new Binding("StatusColorBrush"),
                                                 VerticalAlignment = VerticalAlignment.Center
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("ConnectionStatusDisplay"),
+                                                [!TextBlock.TextProperty] = new Binding("ConnectedDeviceTitle"),
                                                 FontSize = 12.5,
                                                 FontWeight = FontWeight.SemiBold,
                                                 [!TextBlock.ForegroundProperty] = Resource("TextPrimaryBrush"),
@@ -173,9 +173,9 @@ namespace Pelritor.App.Views
                                 {
                                     Classes = { "danger", "icon" },
                                     [!ContentControl.ContentProperty] = Resource("connect.disconnect_device"),
-                                    [!Button.CommandProperty] = new Binding("CreateInboundQrOfferCommand"),
-                                    [!Button.CommandParameterProperty] = new Binding("MainWindow.Content"),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsDeviceConnected"),
+                                    [!Button.CommandProperty] = new Binding("DisconnectDeviceCommand"),
+                                    [!Button.CommandParameterProperty] = new Binding("PairedDevices[0].Id"),
+                                    [!Visual.IsVisibleProperty] = new Binding("IsMobileConnected"),
                                     Padding = new Thickness(10, 5, 10, 5),
                                     FontSize = 12,
                                     FontWeight = FontWeight.SemiBold
@@ -184,8 +184,8 @@ namespace Pelritor.App.Views
                                 {
                                     Classes = { "accent" },
                                     [!ContentControl.ContentProperty] = Resource("connect.connect_again"),
-                                    [!Button.CommandProperty] = new Binding("RetryInboundConnectCommand"),
-                                    [!Visual.IsVisibleProperty] = new Binding("!IsDeviceConnected"),
+                                    [!Button.CommandProperty] = new Binding("ToggleQrOverlayCommand"),
+                                    [!Visual.IsVisibleProperty] = new Binding("!IsMobileConnected"),
                                     Padding = new Thickness(10, 5, 10, 5),
                                     FontSize = 12,
                                     FontWeight = FontWeight.SemiBold
@@ -254,14 +254,14 @@ namespace Pelritor.App.Views
                                         {
                                             Docked(new Button
                                             {
-                                                [!Button.CommandProperty] = new Binding("PasteClipboardFromWindowCommand"),
+                                                [!Button.CommandProperty] = new Binding("PasteClipboardCommand"),
                                                 [!ContentControl.ContentProperty] = Resource("connect.paste_clipboard"),
                                                 Padding = new Thickness(12, 7, 12, 7)
                                             }, Dock.Left),
                                             Docked(new Button
                                             {
                                                 Classes = { "accent" },
-                                                [!Button.CommandProperty] = new Binding("SubmitCommand"),
+                                                [!Button.CommandProperty] = new Binding("SendCommand"),
                                                 [!ContentControl.ContentProperty] = Resource("connect.send"),
                                                 Padding = new Thickness(20, 7, 20, 7),
                                                 FontWeight = FontWeight.SemiBold
@@ -293,7 +293,7 @@ namespace Pelritor.App.Views
                                         Content = new ItemsControl
                                         {
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("Messages"),
-                                            ItemTemplate = new FuncDataTemplate<ConnectMessageItemViewModel>((_, _) => CreateMessageItemView())
+                                            ItemTemplate = new FuncDataTemplate<ConnectMessageItemViewModel>((_, _) => BuildMessageBubble())
                                         }
                                     }
                                 }
@@ -350,7 +350,7 @@ namespace Pelritor.App.Views
                                             new Button
                                             {
                                                 [!ContentControl.ContentProperty] = Resource("connect.tab_shared_folder"),
-                                                [!Button.CommandProperty] = new Binding("NavigateToSharedRootCommand"),
+                                                [!Button.CommandProperty] = new Binding("NavigateRootCommand"),
                                                 Padding = new Thickness(6, 3, 6, 3),
                                                 FontWeight = FontWeight.SemiBold,
                                                 Classes = { "link" }
@@ -360,21 +360,21 @@ namespace Pelritor.App.Views
                                                 Text = "/",
                                                 Classes = { "caption" },
                                                 VerticalAlignment = VerticalAlignment.Center,
-                                                [!Visual.IsVisibleProperty] = new Binding("IsSharedNavigationBusy")
+                                                [!Visual.IsVisibleProperty] = new Binding("IsInSubfolder")
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("SharedNavigationRemotePath"),
+                                                [!TextBlock.TextProperty] = new Binding("CurrentPath"),
                                                 FontWeight = FontWeight.SemiBold,
                                                 VerticalAlignment = VerticalAlignment.Center,
-                                                [!Visual.IsVisibleProperty] = new Binding("IsSharedNavigationBusy")
+                                                [!Visual.IsVisibleProperty] = new Binding("IsInSubfolder")
                                             },
                                             new Button
                                             {
                                                 [!ContentControl.ContentProperty] = Resource("connect.navigate_up"),
-                                                [!Button.CommandProperty] = new Binding("NavigateSharedUpCommand"),
+                                                [!Button.CommandProperty] = new Binding("NavigateUpCommand"),
                                                 Padding = new Thickness(6, 3, 6, 3),
-                                                [!Visual.IsVisibleProperty] = new Binding("IsSharedNavigationBusy"),
+                                                [!Visual.IsVisibleProperty] = new Binding("IsInSubfolder"),
                                                 Margin = new Thickness(6, 0, 0, 0)
                                             }
                                         }
@@ -395,7 +395,7 @@ namespace Pelritor.App.Views
                                                 Padding = new Thickness(8, 3, 8, 3),
                                                 Child = new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("SharedFileCountDisplay"),
+                                                    [!TextBlock.TextProperty] = new Binding("ItemCountText"),
                                                     FontSize = 12,
                                                     [!TextBlock.ForegroundProperty] = Resource("TextSecondaryBrush")
                                                 }
@@ -405,13 +405,13 @@ namespace Pelritor.App.Views
                                             new Button
                                             {
                                                 [!ContentControl.ContentProperty] = Resource("connect.refresh"),
-                                                [!Button.CommandProperty] = new Binding("RefreshSharedFilesCommand"),
+                                                [!Button.CommandProperty] = new Binding("RefreshFilesCommand"),
                                                 Padding = new Thickness(8, 5, 8, 5)
                                             },
                                             new Button
                                             {
                                                 [!ContentControl.ContentProperty] = Resource("connect.open_folder"),
-                                                [!Button.CommandProperty] = new Binding("OpenSharedFolderCommand"),
+                                                [!Button.CommandProperty] = new Binding("OpenFolderCommand"),
                                                 Padding = new Thickness(8, 5, 8, 5)
                                             }
                                         }
@@ -450,7 +450,7 @@ namespace Pelritor.App.Views
                                 {
                                     Docked(new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("SharedFolderStatusDisplay"),
+                                        [!TextBlock.TextProperty] = new Binding("StorageUsageText"),
                                         Classes = { "caption" }
                                     }, Dock.Left),
                                     Docked(new TextBlock
@@ -470,7 +470,7 @@ namespace Pelritor.App.Views
         {
             return new Border
             {
-                [!Visual.IsVisibleProperty] = new Binding("IsViewerLoading"),
+                [!Visual.IsVisibleProperty] = new Binding("IsQrOverlayVisible"),
                 Background = new ImmutableSolidColorBrush(0x99000000),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch,
@@ -499,7 +499,7 @@ namespace Pelritor.App.Views
                                     Docked(new Button
                                     {
                                         Classes = { "quiet" },
-                                        [!Button.CommandProperty] = new Binding("ClosePinDialogCommand"),
+                                        [!Button.CommandProperty] = new Binding("CloseQrOverlayCommand"),
                                         Padding = new Thickness(8, 4, 8, 4),
                                         FontSize = 16,
                                         Content = "✕",
@@ -554,7 +554,7 @@ namespace Pelritor.App.Views
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("DisplayedPin"),
+                                                    [!TextBlock.TextProperty] = new Binding("PinCodeText"),
                                                     FontSize = 20,
                                                     FontWeight = FontWeight.Bold,
                                                     LetterSpacing = 2,
@@ -572,7 +572,7 @@ namespace Pelritor.App.Views
                                         },
                                         new TextBlock
                                         {
-                                            [!TextBlock.TextProperty] = new Binding("QrExpiryDisplay"),
+                                            [!TextBlock.TextProperty] = new Binding("PinRefreshHintText"),
                                             Classes = { "caption" },
                                             FontSize = 11,
                                             VerticalAlignment = VerticalAlignment.Center
@@ -605,7 +605,7 @@ namespace Pelritor.App.Views
                                         },
                                         new TextBlock
                                         {
-                                            [!TextBlock.TextProperty] = new Binding("ManualUrlDisplay"),
+                                            [!TextBlock.TextProperty] = new Binding("ManualUrl"),
                                             FontFamily = new FontFamily("Consolas,Menlo,Monospace"),
                                             FontSize = 12.5,
                                             [!TextBlock.ForegroundProperty] = Resource("AccentBrush"),

@@ -15,8 +15,11 @@ using System.Security.Cryptography;
 
 namespace Pelritor.App.Services.Connect;
 
-public sealed class PelritorConnectService : IAsyncDisposable
+public sealed class PelritorConnectService : IAsyncDisposable, IDisposable
 {
+    /// <summary>The variable naming the address a session listens on instead of the machine's LAN address.</summary>
+    public const string AddressSetting = "PELRITOR_CONNECT_ADDRESS";
+
     private readonly ILogger<PelritorConnectService> _log;
     private readonly SharedFolderManager _folderManager;
     private LocalWebServer? _server;
@@ -63,9 +66,9 @@ public sealed class PelritorConnectService : IAsyncDisposable
         {
             if (_isRunning) return;
 
-            var ip = GetLocalLanIp();
+            var ip = IPAddress.TryParse(Environment.GetEnvironmentVariable(AddressSetting), out var set) ? set : GetLocalLanIp();
             // Check if the network is up before trying to access FolderManager or PinPairSemaphore
-            if (IPAddress.IsLoopback(ip) && !allowLoopback)
+            if (IPAddress.IsLoopback(ip) && !allowLoopback && set is null)
             {
                 throw new InvalidOperationException("No active private Wi-Fi or Ethernet network connection found.");
             }
@@ -868,4 +871,7 @@ public sealed class PelritorConnectService : IAsyncDisposable
     {
         await StopSessionAsync();
     }
+
+    /// <summary>The program's services are disposed at exit without waiting: the session ends there.</summary>
+    public void Dispose() => Task.Run(StopSessionAsync).GetAwaiter().GetResult();
 }

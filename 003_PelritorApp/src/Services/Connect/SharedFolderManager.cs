@@ -207,7 +207,7 @@ public sealed class SharedFolderManager
                 Sender: sender,
                 MimeType: mimeType ?? GuessMimeType(fileNameOnly),
                 CreatedAt: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                StoredFileName: storedFileName,
+                DiskName: storedFileName,
                 DiskPath: dest);
 
             var metaJson = JsonSerializer.Serialize(item.ToMetadata(), new JsonSerializerOptions { WriteIndented = true });
