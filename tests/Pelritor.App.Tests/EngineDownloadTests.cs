@@ -15,10 +15,8 @@ public class EngineDownloadTests
     public async Task A_package_is_installed_only_when_its_checksum_matches_and_its_engine_then_runs_it()
     {
         var data = Path.Combine(Path.GetTempPath(), "pelritor-engines-" + Guid.NewGuid().ToString("N"));
-        var repo = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "stubs", "engine-server")))
-            repo = Path.GetDirectoryName(repo)!;
-        var package = File.ReadAllBytes(Path.Combine(repo, "stubs", "engine-server", "packages", "upscayl-bin.zip"));
+        var stubs = TestApp.Stubs();
+        var package = File.ReadAllBytes(Path.Combine(stubs, "engine-server", "packages", "upscayl-bin.zip"));
         var wrong = true;
 
         var free = new TcpListener(IPAddress.Loopback, 0);
@@ -70,9 +68,7 @@ public class EngineDownloadTests
     public async Task The_engines_page_ranks_engines_and_points_one_at_the_users_own_copy()
     {
         var data = Path.Combine(Path.GetTempPath(), "pelritor-engines-" + Guid.NewGuid().ToString("N"));
-        var repo = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "stubs", "upscayl-bin")))
-            repo = Path.GetDirectoryName(repo)!;
+        var stubs = TestApp.Stubs();
         var services = AppHost.Build(data);
         var catalog = services.GetRequiredService<ConverterCatalog>();
         var page = ActivatorUtilities.CreateInstance<EnginesPageViewModel>(services);
@@ -83,9 +79,9 @@ public class EngineDownloadTests
         Assert.Same(second.Converter, catalog.Ordered[0]);
 
         var upscayl = page.Packages.Single(p => p.Package.Id == "upscayl-bin");
-        await page.UseOtherCopyAsync(upscayl, Path.Combine(repo, "stubs"));
+        await page.UseOtherCopyAsync(upscayl, stubs);
         Assert.True(upscayl.IsReady);
-        Assert.Equal(Path.Combine(repo, "stubs", "upscayl-bin", "upscayl-bin"),
+        Assert.Equal(Path.Combine(stubs, "upscayl-bin", "upscayl-bin"),
             catalog.StatusOf(catalog.All.Single(c => c.Id == "upscaler")).Detail);
     }
 }

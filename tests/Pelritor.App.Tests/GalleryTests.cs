@@ -14,7 +14,7 @@ public class GalleryTests
     /// <summary>Answers every request with the file of the gallery stand-in's site at that path.</summary>
     private sealed class SiteHandler : HttpMessageHandler
     {
-        private static readonly string Site = FindSite();
+        private static readonly string Site = Path.Combine(TestApp.Stubs(), "gallery-server", "site");
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
@@ -22,14 +22,6 @@ public class GalleryTests
             return Task.FromResult(File.Exists(file)
                 ? new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(File.ReadAllBytes(file)) }
                 : new HttpResponseMessage(System.Net.HttpStatusCode.NotFound));
-        }
-
-        private static string FindSite()
-        {
-            for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
-                if (Directory.Exists(Path.Combine(folder.FullName, "stubs", "gallery-server", "site")))
-                    return Path.Combine(folder.FullName, "stubs", "gallery-server", "site");
-            throw new DirectoryNotFoundException("stubs/gallery-server/site");
         }
     }
 

@@ -15,13 +15,6 @@ namespace Pelritor.App.Tests;
 /// <summary>The picture tool windows, through the view models and services they run.</summary>
 public class PictureToolTests
 {
-    private static (IServiceProvider Services, string Files) Start()
-    {
-        var root = Path.Combine(Path.GetTempPath(), "pelritor-pictools-" + Guid.NewGuid().ToString("N"));
-        var files = Directory.CreateDirectory(Path.Combine(root, "files")).FullName;
-        return (AppHost.Build(Path.Combine(root, "data")), files);
-    }
-
     /// <summary>A 40 × 20 picture: red on the left half, blue on the right.</summary>
     private static string RedBlue(string folder)
     {
@@ -47,7 +40,7 @@ public class PictureToolTests
     [Fact]
     public async Task A_crop_writes_the_chosen_rectangle()
     {
-        var (services, files) = Start();
+        var (services, files) = TestApp.StartServices();
         var source = RedBlue(files);
         var tool = new Preset { Name = "Crop", Kind = PresetKind.Tool, Tool = "crop", Output = { Location = OutputLocation.Subfolder, SubfolderName = "out" } };
 
@@ -66,7 +59,7 @@ public class PictureToolTests
     [Fact]
     public async Task A_perspective_crop_straightens_the_quad_to_its_size()
     {
-        var (services, files) = Start();
+        var (services, files) = TestApp.StartServices();
         var source = RedBlue(files);
         var tool = new Preset { Name = "Crop", Kind = PresetKind.Tool, Tool = "crop" };
         // The right half, its top corners pulled in: a tilted quad over blue only.
@@ -101,7 +94,7 @@ public class PictureToolTests
     [AvaloniaFact]
     public async Task Hidden_areas_are_written_boxed_and_blurred()
     {
-        var (services, files) = Start();
+        var (services, files) = TestApp.StartServices();
         var source = RedBlue(files);
         var tool = new Preset { Name = "Hide", Kind = PresetKind.Tool, Tool = "hide", Output = { Location = OutputLocation.Subfolder, SubfolderName = "out" } };
         Preset? sent = null;
@@ -125,7 +118,7 @@ public class PictureToolTests
     [AvaloniaFact]
     public void The_preview_covers_pixelate_the_picture_and_leave_it_whole()
     {
-        using var preview = new MagickImage(RedBlue(Start().Files));
+        using var preview = new MagickImage(RedBlue(TestApp.StartServices().Files));
 
         using var cover = HideService.Cover(preview, HideStyle.Pixelate, 8);
         var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(40 * 20 * 4);
@@ -151,7 +144,7 @@ public class PictureToolTests
     [AvaloniaFact]
     public async Task A_hide_tool_preset_opens_its_window_and_cancel_writes_nothing()
     {
-        var (services, files) = Start();
+        var (services, files) = TestApp.StartServices();
         var source = RedBlue(files);
         var tool = new Preset { Name = "Hide", Kind = PresetKind.Tool, Tool = "hide" };
 

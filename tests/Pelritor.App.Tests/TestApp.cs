@@ -16,4 +16,21 @@ public static class TestApp
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .ConfigureFonts(fonts => fonts.AddFontCollection(new PelritorFontCollection()))
             .With(new FontManagerOptions { DefaultFamilyName = "fonts:Pelritor#Noto Sans" });
+
+    /// <summary>The repository's stubs/ folder, found above the tests' output folder.</summary>
+    public static string Stubs()
+    {
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
+            if (Directory.Exists(Path.Combine(folder.FullName, "stubs")))
+                return Path.Combine(folder.FullName, "stubs");
+        throw new DirectoryNotFoundException("stubs");
+    }
+
+    /// <summary>The program's services on a fresh data folder, and a folder for the files a test makes.</summary>
+    public static (IServiceProvider Services, string Files) StartServices()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "pelritor-tools-" + Guid.NewGuid().ToString("N"));
+        var files = Directory.CreateDirectory(Path.Combine(root, "files")).FullName;
+        return (Pelritor.App.Services.AppHost.Build(Path.Combine(root, "data")), files);
+    }
 }

@@ -10,13 +10,6 @@ namespace Pelritor.App.Tests;
 /// <summary>The document and media tool windows, through the view models and services they run.</summary>
 public class ToolWindowTests
 {
-    private static (IServiceProvider Services, string Files) Start()
-    {
-        var root = Path.Combine(Path.GetTempPath(), "pelritor-tools-" + Guid.NewGuid().ToString("N"));
-        var files = Directory.CreateDirectory(Path.Combine(root, "files")).FullName;
-        return (AppHost.Build(Path.Combine(root, "data")), files);
-    }
-
     private static string Picture(string folder, string name, MagickColor colour)
     {
         var path = Path.Combine(folder, name + ".png");
@@ -28,7 +21,7 @@ public class ToolWindowTests
     [AvaloniaFact]
     public async Task A_merge_joins_the_pictures_in_the_order_chosen()
     {
-        var (services, files) = Start();
+        var (services, files) = TestApp.StartServices();
         string[] paths = [Picture(files, "a", MagickColors.Red), Picture(files, "b", MagickColors.Lime), Picture(files, "c", MagickColors.Blue)];
         var preset = new Preset { Name = "Join", TargetFormat = "png", Image = { JoinIntoOne = true } };
         using var order = new MergeOrderViewModel(paths, preset.Image);
@@ -46,7 +39,7 @@ public class ToolWindowTests
     [AvaloniaFact]
     public async Task Removing_the_location_writes_a_copy_without_the_gps_fields()
     {
-        var (services, files) = Start();
+        var (services, files) = TestApp.StartServices();
         var photo = Path.Combine(files, "photo.jpg");
         using (var image = new MagickImage(MagickColors.Orange, 20, 10))
         {
