@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using ImageMagick;
 using Microsoft.Extensions.DependencyInjection;
@@ -63,5 +64,35 @@ public class ToolWindowTests
         var output = Assert.Single((await written!).Outputs);
         var left = await Pelritor.Engines.Metadata.ExifTool.ReadAsync(Pelritor.Engines.Metadata.ExifTool.Locate()!, output);
         Assert.DoesNotContain(left, field => field.Group == "GPS");
+    }
+
+    [AvaloniaFact]
+    public async Task A_clip_set_in_the_clip_window_is_saved_trimmed()
+    {
+        var (services, files) = TestApp.StartServices();
+        var video = Path.Combine(files, "clip.mp4");
+        var make = new System.Diagnostics.ProcessStartInfo(Pelritor.Engines.Media.FfmpegConverter.Locate()!.Value.Ffmpeg,
+            ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=6", "-pix_fmt", "yuv420p", video]);
+        await System.Diagnostics.Process.Start(make)!.WaitForExitAsync(TestContext.Current.CancellationToken);
+        var conversions = services.GetRequiredService<ConversionService>();
+        Task<Pelritor.Core.Conversion.ConversionJob>? written = null;
+        var tool = new Preset { Name = "Trim", Kind = PresetKind.Tool, Tool = Preset.ClipTool, TargetFormat = "*", Media = { ExactCut = true } };
+        var planner = services.GetRequiredService<JobQueue>().Catalog.Planner();
+        var clip = new ClipWindowViewModel([video], tool, services.GetRequiredService<Pelritor.Core.Localization.ILocalizer>(),
+            services.GetRequiredService<Pelritor.Core.Settings.UserDataStore>(), new FfmpegFrameSource(),
+            path => ClipTool.TargetFor(Pelritor.Core.Formats.FormatRegistry.Detect(path)?.Id, planner),
+            (path, conversion) => written = conversions.RunAsync(conversion, [path]));
+        var window = new Views.ClipWindow(clip);
+        window.Show();
+        while (clip.IsLoading || clip.Duration == 0) await Task.Delay(50);
+
+        window.FindControl<Slider>("StartSlider")!.Value = 1;
+        window.FindControl<Slider>("EndSlider")!.Value = 4;
+        await clip.SaveCommand.ExecuteAsync(null);
+
+        Assert.False(window.IsVisible);
+        var output = Assert.Single((await written!).Outputs);
+        var trimmed = await Pelritor.Engines.Media.VideoFrames.ProbeAsync(output, TestContext.Current.CancellationToken);
+        Assert.InRange(trimmed.Duration, 2.9, 3.1);
     }
 }

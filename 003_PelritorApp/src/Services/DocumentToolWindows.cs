@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Microsoft.Extensions.Logging;
 using Pelritor.App.ViewModels;
 using Pelritor.App.Views;
+using Pelritor.Core.Formats;
 using Pelritor.Core.Localization;
 using Pelritor.Core.Presets;
 using Pelritor.Core.Settings;
@@ -38,6 +39,13 @@ public static class DocumentToolWindows
                 DataContext = new UpscaleViewModel(paths, tool, loc, store, PictureToolWindows.SizeOf,
                     (files, conversion) => conversions.Start(conversion, files), logs.CreateLogger<UpscaleViewModel>()),
             };
+        }
+        else if (tool.IsClipTool)
+        {
+            var planner = AppHost.Get<JobQueue>().Catalog.Planner();
+            window = new ClipWindow(new ClipWindowViewModel(paths, tool, loc, store, new FfmpegFrameSource(),
+                path => ClipTool.TargetFor(FormatRegistry.Detect(path)?.Id, planner),
+                (path, conversion) => conversions.Start(conversion, [path]), logs.CreateLogger<ClipWindowViewModel>()));
         }
         if (window is null) return false;
         window.Show();
