@@ -66,22 +66,26 @@ public class ToolWindowTests
         Assert.DoesNotContain(left, field => field.Group == "GPS");
     }
 
-    [AvaloniaFact]
-    public async Task A_clip_set_in_the_clip_window_is_saved_trimmed()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task A_clip_or_a_ringtone_part_set_in_the_clip_window_is_saved_trimmed(bool ringtone)
     {
         var (services, files) = TestApp.StartServices();
         var video = Path.Combine(files, "clip.mp4");
         var make = new System.Diagnostics.ProcessStartInfo(Pelritor.Engines.Media.FfmpegConverter.Locate()!.Value.Ffmpeg,
-            ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=6", "-pix_fmt", "yuv420p", video]);
+            ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=6", "-f", "lavfi", "-i", "sine=duration=6", "-pix_fmt", "yuv420p", video]);
         await System.Diagnostics.Process.Start(make)!.WaitForExitAsync(TestContext.Current.CancellationToken);
         var conversions = services.GetRequiredService<ConversionService>();
         Task<Pelritor.Core.Conversion.ConversionJob>? written = null;
-        var tool = new Preset { Name = "Trim", Kind = PresetKind.Tool, Tool = Preset.ClipTool, TargetFormat = "*", Media = { ExactCut = true } };
+        var tool = ringtone
+            ? new Preset { Name = "Ringtone", TargetFormat = "m4r", Media = { AskRingtonePart = true } }
+            : new Preset { Name = "Trim", Kind = PresetKind.Tool, Tool = Preset.ClipTool, TargetFormat = "*", Media = { ExactCut = true } };
         var planner = services.GetRequiredService<JobQueue>().Catalog.Planner();
         var clip = new ClipWindowViewModel([video], tool, services.GetRequiredService<Pelritor.Core.Localization.ILocalizer>(),
             services.GetRequiredService<Pelritor.Core.Settings.UserDataStore>(), new FfmpegFrameSource(),
             path => ClipTool.TargetFor(Pelritor.Core.Formats.FormatRegistry.Detect(path)?.Id, planner),
-            (path, conversion) => written = conversions.RunAsync(conversion, [path]));
+            (path, conversion) => written = conversions.RunAsync(conversion, [path]), ringtone: ringtone);
         var window = new Views.ClipWindow(clip);
         window.Show();
         while (clip.IsLoading || clip.Duration == 0) await Task.Delay(50);

@@ -1,7 +1,8 @@
 /*
  * Opens the window of a document or media tool preset (metadata, upscale, clip) over the files
  * handed over, before anything runs: what the window saves runs as an ordinary conversion of the
- * tool; a window closed without saving runs nothing.
+ * tool; a window closed without saving runs nothing. A ringtone preset that asks for its part
+ * opens the clip window too, cut to what the phone keeps.
  */
 using Avalonia.Controls;
 using Microsoft.Extensions.Logging;
@@ -40,12 +41,14 @@ public static class DocumentToolWindows
                     (files, conversion) => conversions.Start(conversion, files), logs.CreateLogger<UpscaleViewModel>()),
             };
         }
-        else if (tool.IsClipTool)
+        else if (tool.IsClipTool || AskedRingtone.Asks(tool))
         {
+            // A ringtone that asks for its part is cut in the same window, to the part the phone keeps.
             var planner = AppHost.Get<JobQueue>().Catalog.Planner();
             window = new ClipWindow(new ClipWindowViewModel(paths, tool, loc, store, new FfmpegFrameSource(),
                 path => ClipTool.TargetFor(FormatRegistry.Detect(path)?.Id, planner),
-                (path, conversion) => conversions.Start(conversion, [path]), logs.CreateLogger<ClipWindowViewModel>()));
+                (path, conversion) => conversions.Start(conversion, [path]), logs.CreateLogger<ClipWindowViewModel>(),
+                ringtone: !tool.IsClipTool));
         }
         if (window is null) return false;
         window.Show();

@@ -115,8 +115,8 @@ public sealed class RadialController
                     _conversions.Start(asked, files);
                 return;
             }
-            // A picture, document or media tool opens its window first; what is saved there runs as a conversion.
-            if (paths.Count > 0 && !(preset.IsTool && (PictureToolWindows.Open(preset, paths, _conversions) is not null || DocumentToolWindows.TryOpen(preset, paths, _conversions))))
+            // A picture, document or media tool (or a ringtone asking for its part) opens its window first; what is saved there runs as a conversion.
+            if (paths.Count > 0 && !((preset.IsTool || AskedRingtone.Asks(preset)) && (PictureToolWindows.Open(preset, paths, _conversions) is not null || DocumentToolWindows.TryOpen(preset, paths, _conversions))))
                 _conversions.Start(preset, paths);
         }
         catch (Exception ex)
