@@ -96,7 +96,7 @@ internal sealed partial class SliceLabelLayout
 
     private static double[] Sideways { get; } = [.15, -.15, .3, -.3, .45, -.45];
 
-    private static IEqualityComparer<(string Name, LabelShow Show)> NameComparer { get; } = EqualityComparer<(string, LabelShow)>.Create(
+    private static IEqualityComparer<(string Name, LabelShow Show)> NameComparer { get; } = EqualityComparer<(string Name, LabelShow Show)>.Create(
         (a, b) => a.Show == b.Show && string.Equals(a.Name, b.Name, StringComparison.OrdinalIgnoreCase),
         k => HashCode.Combine(StringComparer.OrdinalIgnoreCase.GetHashCode(k.Name), k.Show));
 

@@ -43,6 +43,14 @@ public sealed class RadialController
             CenterTitle = _radial.CenterTitle,
             OuterRadius = _radial.OuterRadius,
             HoleRatio = _radial.HoleRatio,
+            Opacity = _radial.SliceOpacity,
+            ShowCaptions = _radial.ShowCaptions,
+            LabelScale = _radial.LabelScale,
+            DefaultShow = _radial.DefaultShow,
+            CenterSubtitle = _radial.CenterSubtitle,
+            CanFlip = _radial.CanFlip,
+            FlipKey = _radial.FlipKey,
+            FlipWithWheel = _radial.FlipWithWheel,
         };
         var window = new Window
         {
@@ -59,6 +67,13 @@ public sealed class RadialController
             Content = menu,
         };
         menu.Dismissed += window.Close;
+        menu.FaceSwapping += (_, _) =>
+        {
+            _radial.ToggleFace();
+            menu.Items = _radial.Items;
+            menu.CenterTitle = _radial.CenterTitle;
+            menu.CenterSubtitle = _radial.CenterSubtitle;
+        };
         menu.ItemPicked += item =>
         {
             // A group opens its members in the ring.
