@@ -99,4 +99,34 @@ public class ToolWindowTests
         var trimmed = await Pelritor.Engines.Media.VideoFrames.ProbeAsync(output, TestContext.Current.CancellationToken);
         Assert.InRange(trimmed.Duration, 2.9, 3.1);
     }
+
+    [AvaloniaFact]
+    public async Task The_pdf_pages_window_saves_the_pages_reordered_without_the_one_deleted()
+    {
+        var (services, files) = TestApp.StartServices();
+        var pdf = Path.Combine(files, "three.pdf");
+        using (var document = new PdfSharp.Pdf.PdfDocument())
+        {
+            foreach (var width in new[] { 100, 200, 300 })
+                document.AddPage().Width = PdfSharp.Drawing.XUnit.FromPoint(width);
+            document.Save(pdf);
+        }
+        var store = services.GetRequiredService<Pelritor.Core.Settings.UserDataStore>();
+        var tool = new Preset { Kind = PresetKind.Tool, Tool = Preset.PdfEditorTool, TargetFormat = "pdf" };
+        var editor = new PdfPageEditorViewModel([pdf], tool, services.GetRequiredService<Pelritor.Core.Localization.ILocalizer>(), store);
+        var window = new Pelritor.App.Views.PdfPageEditorWindow { DataContext = editor };
+        window.Show();
+        await editor.LoadThumbnailsAsync();
+
+        editor.SelectOnly(editor.Pages[2]);
+        editor.MoveUpCommand.Execute(null);
+        editor.MoveUpCommand.Execute(null);
+        editor.SelectOnly(editor.Pages[2]);
+        editor.DeleteCommand.Execute(null);
+        Assert.True(await editor.SaveAsync());
+
+        using var saved = PdfSharp.Pdf.IO.PdfReader.Open(Assert.Single(store.History[0].Outputs), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        Assert.Equal([300.0, 100.0], saved.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(page => page.Width.Point));
+        window.Close();
+    }
 }

@@ -1,8 +1,8 @@
 /*
- * Opens the window of a document or media tool preset (metadata, upscale, clip) over the files
+ * Opens the window of a document or media tool preset (metadata, upscale, clip, PDF pages) over the files
  * handed over, before anything runs: what the window saves runs as an ordinary conversion of the
- * tool; a window closed without saving runs nothing. A ringtone preset that asks for its part
- * opens the clip window too, cut to what the phone keeps.
+ * tool (the PDF pages window writes its PDF itself); a window closed without saving runs nothing.
+ * A ringtone preset that asks for its part opens the clip window too, cut to what the phone keeps.
  */
 using Avalonia.Controls;
 using Microsoft.Extensions.Logging;
@@ -49,6 +49,13 @@ public static class DocumentToolWindows
                 path => ClipTool.TargetFor(FormatRegistry.Detect(path)?.Id, planner),
                 (path, conversion) => conversions.Start(conversion, [path]), logs.CreateLogger<ClipWindowViewModel>(),
                 ringtone: !tool.IsClipTool));
+        }
+        else if (tool.IsPdfEditorTool)
+        {
+            window = new PdfPageEditorWindow
+            {
+                DataContext = new PdfPageEditorViewModel(paths, tool, loc, store, logs.CreateLogger<PdfPageEditorViewModel>()),
+            };
         }
         if (window is null) return false;
         window.Show();

@@ -335,6 +335,8 @@ public sealed class Preset
 
 	public const string UpscaleTool = "upscale";
 
+	public const string PdfEditorTool = "pdf-editor";
+
 	[JsonIgnore]
 	public bool IsCropTool
 	{
@@ -442,6 +444,19 @@ public sealed class Preset
 			if (IsTool)
 			{
 				return Tool == "upscale";
+			}
+			return false;
+		}
+	}
+
+	[JsonIgnore]
+	public bool IsPdfEditorTool
+	{
+		get
+		{
+			if (IsTool)
+			{
+				return Tool == "pdf-editor";
 			}
 			return false;
 		}
