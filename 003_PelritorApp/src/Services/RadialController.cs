@@ -89,7 +89,7 @@ public sealed class RadialController
             _ = RunAsync(preset, paths, web);
         };
         window.Closed += (_, _) => { if (_open == window) _open = null; };
-        window.Opened += (_, _) => menu.Focus();
+        window.Opened += (_, _) => { window.Activate(); menu.Focus(); };
         _open = window;
         window.Show();
     }
