@@ -219,3 +219,6 @@ public sealed partial class PresetFormatTip : ObservableObject
 	private PresetFormatTipRow Row(FormatCategory category, IReadOnlyList<FileFormat> formats, int count)
 		=> new(_loc.Format("toolbar.chip_tip.kind", FormatLabels.Category(_loc, category), formats.Count), Names(formats, count));
 }
+
+/// One line of the tip: a kind of file with its count, and the names of its formats.
+public sealed record PresetFormatTipRow(string Kind, string Names);

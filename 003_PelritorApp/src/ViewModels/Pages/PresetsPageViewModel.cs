@@ -63,7 +63,7 @@ public sealed partial class PresetsPageViewModel : ObservableObject
     {
         SaveError = null;
         SaveResult = null;
-        Editor = value is null ? null : new PresetEditorViewModel(value.Preset, _loc);
+        Editor = value is null ? null : new PresetEditorViewModel(value.Preset, _loc, AppHost.Get<PresetAvailability>(), AppHost.Get<ConverterCatalog>());
     }
 
     private void Refresh(Preset? select = null)
