@@ -27,11 +27,14 @@ public static class DocumentToolWindows
         Window? window = null;
         if (tool.IsMetadataTool)
         {
-            window = new MetadataWindow
+            var metadata = new MetadataViewModel(paths, tool, loc, store, new MetadataEngines(),
+                (path, conversion) => conversions.Start(conversion, [path]), logs.CreateLogger<MetadataViewModel>());
+            // Its Install button downloads ExifTool in the engine setup window.
+            metadata.InstallRequested += () => new EngineSetupWindow
             {
-                DataContext = new MetadataViewModel(paths, tool, loc, store, new MetadataEngines(),
-                    (path, conversion) => conversions.Start(conversion, [path]), logs.CreateLogger<MetadataViewModel>()),
-            };
+                DataContext = new EngineSetupViewModel(AppHost.Get<EngineDownloadService>(), loc, ["exiftool"]),
+            }.Show();
+            window = new MetadataWindow { DataContext = metadata };
         }
         else if (tool.IsUpscaleTool)
         {
