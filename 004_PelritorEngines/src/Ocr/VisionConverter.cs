@@ -60,7 +60,12 @@ public sealed class VisionConverter : IConverter
         ConversionStep step, IProgress<double>? progress, CancellationToken cancellationToken)
     {
         if (_recognizer is not { IsAvailable: true } recognizer)
+        {
+            // Off macOS (or without Vision) Tesseract reads the pages, as it does for a language Vision lacks.
+            if (_tesseract.GetStatus().IsAvailable)
+                return await _tesseract.ConvertAsync(step, progress, cancellationToken);
             throw new PlatformNotSupportedException("Apple Vision text recognition runs on macOS only.");
+        }
 
         var languages = OcrLanguages.Parse(step.Preset.Pdf.OcrLanguage);
         var vision = VisionLanguages.For([.. languages.Select(l => l.Code)], recognizer.Languages);
