@@ -129,4 +129,24 @@ public class ToolWindowTests
         Assert.Equal([300.0, 100.0], saved.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(page => page.Width.Point));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task A_spreadsheet_exports_to_pdf_only_its_print_region()
+    {
+        var (services, files) = TestApp.StartServices();
+        var csv = Path.Combine(files, "book.csv");
+        File.WriteAllLines(csv, Enumerable.Range(1, 30).Select(row => string.Join(',', Enumerable.Range(1, 8).Select(column => $"r{row}c{column}"))));
+        var book = Assert.Single((await services.GetRequiredService<ConversionService>().RunAsync(new Preset { Name = "Excel", TargetFormat = "xlsx" }, [csv])).Outputs);
+        using var studio = new SpreadsheetPrintStudioViewModel(book, services.GetRequiredService<SpreadsheetPrintService>(),
+            services.GetRequiredService<Pelritor.Core.Localization.ILocalizer>(), services.GetRequiredService<Pelritor.Core.Settings.UserDataStore>());
+        await studio.Initialization;
+
+        studio.SelectedSheet!.Range = "B2:C4";
+        await studio.ExportAsync(Path.Combine(files, "region.pdf"));
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(files, "region.pdf"));
+        // The sheet's name above and its page number below are the workbook's own header and footer.
+        var cells = pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text).Where(text => text.StartsWith('r'));
+        Assert.Equal(["r2c2", "r2c3", "r3c2", "r3c3", "r4c2", "r4c3"], cells.Order());
+    }
 }

@@ -3,6 +3,7 @@
  * handed over, before anything runs: what the window saves runs as an ordinary conversion of the
  * tool (the PDF pages window writes its PDF itself); a window closed without saving runs nothing.
  * A ringtone preset that asks for its part opens the clip window too, cut to what the phone keeps.
+ * The spreadsheet print studio (the preset "tool-sheet-studio") prints its PDFs itself.
  */
 using Avalonia.Controls;
 using Microsoft.Extensions.Logging;
@@ -59,6 +60,16 @@ public static class DocumentToolWindows
             {
                 DataContext = new PdfPageEditorViewModel(paths, tool, loc, store, logs.CreateLogger<PdfPageEditorViewModel>()),
             };
+        }
+        else if (tool.Id == SpreadsheetPrintStudioViewModel.PresetId)
+        {
+            foreach (var path in paths)
+                new SpreadsheetPrintStudioWindow
+                {
+                    DataContext = new SpreadsheetPrintStudioViewModel(path, AppHost.Get<SpreadsheetPrintService>(), loc, store,
+                        logs.CreateLogger<SpreadsheetPrintStudioViewModel>()),
+                }.Show();
+            return true;
         }
         if (window is null) return false;
         window.Show();

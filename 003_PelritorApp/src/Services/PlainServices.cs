@@ -1,7 +1,6 @@
 /*
- * Services AppHost registers whose work comes with their screens: the conversion screens (toasts,
- * the donut, preset availability), the spreadsheet print studio and updates. Here they hold only what the program's start and
- * the home page call; their issues fill the rest.
+ * Once the plain placeholders of services AppHost registers; their issues have brought the real
+ * ones. Left here: the part of ConversionService that saves a browser drop's files.
  */
 using Pelritor.Core.Web;
 using Microsoft.Extensions.Logging;
@@ -44,6 +43,4 @@ namespace Pelritor.App.Services
             return saved;
         }
     }
-
-    public sealed class SpreadsheetPrintService;
 }

@@ -27,7 +27,7 @@ public sealed partial class SpreadsheetPrintStudioViewModel : ObservableObject, 
     private CancellationTokenSource? _exportCancellation;
     private SpreadsheetRenderedRegion? _rendered;
     private bool _closed;
-    private const string PresetId = "tool-sheet-studio";
+    internal const string PresetId = "tool-sheet-studio";
 
     public ObservableCollection<SpreadsheetSheetPlan> Sheets { get; } = [];
     public ObservableCollection<SpreadsheetPreviewPage> Pages { get; } = [];
@@ -65,19 +65,19 @@ public sealed partial class SpreadsheetPrintStudioViewModel : ObservableObject, 
             paper == SpreadsheetPaper.Source ? loc["sheet_studio.from_workbook"] : paper.Name)).ToArray();
         Orientations =
         [
-            new SpreadsheetChoice<SpreadsheetPageOrientation>(SpreadsheetPageOrientation.Workbook, loc["sheet_studio.from_workbook"]),
+            new SpreadsheetChoice<SpreadsheetPageOrientation>(SpreadsheetPageOrientation.Source, loc["sheet_studio.from_workbook"]),
             new SpreadsheetChoice<SpreadsheetPageOrientation>(SpreadsheetPageOrientation.Portrait, loc["sheet_studio.portrait"]),
             new SpreadsheetChoice<SpreadsheetPageOrientation>(SpreadsheetPageOrientation.Landscape, loc["sheet_studio.landscape"])
         ];
         ScaleModes =
         [
-            new SpreadsheetChoice<SpreadsheetScaleMode>(SpreadsheetScaleMode.Workbook, loc["sheet_studio.from_workbook"]),
-            new SpreadsheetChoice<SpreadsheetScaleMode>(SpreadsheetScaleMode.FitPages, loc["sheet_studio.fit_pages"]),
-            new SpreadsheetChoice<SpreadsheetScaleMode>(SpreadsheetScaleMode.Exact, loc["sheet_studio.exact_scale"])
+            new SpreadsheetChoice<SpreadsheetScaleMode>(SpreadsheetScaleMode.Source, loc["sheet_studio.from_workbook"]),
+            new SpreadsheetChoice<SpreadsheetScaleMode>(SpreadsheetScaleMode.FitToPages, loc["sheet_studio.fit_pages"]),
+            new SpreadsheetChoice<SpreadsheetScaleMode>(SpreadsheetScaleMode.Percent, loc["sheet_studio.exact_scale"])
         ];
         PageOrders =
         [
-            new SpreadsheetChoice<SpreadsheetPageOrder>(SpreadsheetPageOrder.Workbook, loc["sheet_studio.from_workbook"]),
+            new SpreadsheetChoice<SpreadsheetPageOrder>(SpreadsheetPageOrder.Source, loc["sheet_studio.from_workbook"]),
             new SpreadsheetChoice<SpreadsheetPageOrder>(SpreadsheetPageOrder.DownThenOver, loc["sheet_studio.down_over"]),
             new SpreadsheetChoice<SpreadsheetPageOrder>(SpreadsheetPageOrder.OverThenDown, loc["sheet_studio.over_down"])
         ];
@@ -133,7 +133,7 @@ public sealed partial class SpreadsheetPrintStudioViewModel : ObservableObject, 
             return;
         }
         sheet.SetRangeExplicitly(sheet.Sheet.UsedRange);
-        sheet.ScaleMode = SpreadsheetScaleMode.FitPages;
+        sheet.ScaleMode = SpreadsheetScaleMode.FitToPages;
         sheet.FitWidth = sheet.Sheet.UsedColumns > 60 ? 2 : 1;
         sheet.FitHeight = 0;
         if (sheet.Sheet.UsedColumns > 20)
@@ -158,7 +158,7 @@ public sealed partial class SpreadsheetPrintStudioViewModel : ObservableObject, 
         }
         var sequence = Sheets.Count(item => item.Sheet.Index == selected.Sheet.Index) + 1;
         var added = new SpreadsheetSheetPlan(selected.Sheet, _loc, SchedulePreview, selected.ToRegion(),
-            _loc.Format("sheet_studio.region_name", selected.Sheet.Name, sequence), addedRegion: true);
+            _loc.Format("sheet_studio.region_name", selected.Sheet.Name, sequence), isAddedRegion: true);
         var index = Sheets.IndexOf(selected) + 1;
         Sheets.Insert(index, added);
         SelectedSheet = added;

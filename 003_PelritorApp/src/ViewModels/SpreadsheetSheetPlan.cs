@@ -67,7 +67,7 @@ public sealed partial class SpreadsheetSheetPlan : ObservableObject
     public string Name { get; }
     public bool IsAddedRegion { get; }
     public string SourceSummary => $"{Sheet.UsedRange} · {Sheet.UsedRows} × {Sheet.UsedColumns}";
-    public bool HasWarning => ScaleMode == SpreadsheetScaleMode.Fit
+    public bool HasWarning => ScaleMode == SpreadsheetScaleMode.Source
         && (Sheet.HasSuspiciousScale || Sheet.HasWideUnboundedRange);
 
     public string Warning

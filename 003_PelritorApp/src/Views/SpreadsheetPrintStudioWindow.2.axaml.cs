@@ -20,11 +20,6 @@ namespace Pelritor.App.Views
     /// <summary>Dedicated spreadsheet page-setup window.</summary>
     public partial class SpreadsheetPrintStudioWindow : Window
     {
-        public SpreadsheetPrintStudioWindow()
-        {
-            InitializeComponent();
-        }
-
         private void InitializeComponent()
         {
             WithResource(this, TitleProperty, "sheet_studio.title");
@@ -49,7 +44,7 @@ namespace Pelritor.App.Views
             titles.Children.Add(WithBinding(
                 new TextBlock { Classes = { "caption" }, TextTrimming = TextTrimming.CharacterEllipsis },
                 TextBlock.TextProperty,
-                "Subtitle"));
+                "FileName"));
 
             var header = new Border
             {
@@ -93,24 +88,24 @@ namespace Pelritor.App.Views
 
             var moveUp = new Button { Content = "↑" };
             Grid.SetColumn(moveUp, 0);
-            WithBinding(moveUp, Button.CommandProperty, "MoveSheetUpCommand");
+            WithBinding(moveUp, Button.CommandProperty, "MoveRegionUpCommand");
             WithResource(moveUp, ToolTip.TipProperty, "group.move_up");
             WithResource(moveUp, AutomationProperties.NameProperty, "group.move_up");
             arrange.Children.Add(moveUp);
 
             var moveDown = new Button { Content = "↓" };
             Grid.SetColumn(moveDown, 1);
-            WithBinding(moveDown, Button.CommandProperty, "MoveSheetDownCommand");
+            WithBinding(moveDown, Button.CommandProperty, "MoveRegionDownCommand");
             WithResource(moveDown, ToolTip.TipProperty, "group.move_down");
             WithResource(moveDown, AutomationProperties.NameProperty, "group.move_down");
             arrange.Children.Add(moveDown);
 
             var remove = new Button { Content = "×" };
             Grid.SetColumn(remove, 2);
-            WithBinding(remove, Button.CommandProperty, "RemoveSheetCommand");
+            WithBinding(remove, Button.CommandProperty, "RemoveRegionCommand");
             WithResource(remove, ToolTip.TipProperty, "common.delete");
             WithResource(remove, AutomationProperties.NameProperty, "common.delete");
-            WithBinding(remove, IsEnabledProperty, "CanRemoveSheet");
+            WithBinding(remove, IsEnabledProperty, "CanRemoveSelectedRegion");
             arrange.Children.Add(remove);
 
             actions.Children.Add(arrange);
@@ -171,7 +166,7 @@ namespace Pelritor.App.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Spacing = 10,
             };
-            WithBinding(rendering, IsVisibleProperty, "IsRendering");
+            WithBinding(rendering, IsVisibleProperty, "IsBusy");
             rendering.Children.Add(new ProgressBar { IsIndeterminate = true, Width = 180 });
             rendering.Children.Add(WithResource(new TextBlock(), TextBlock.TextProperty, "sheet_studio.rendering"));
             stage.Children.Add(rendering);
@@ -179,8 +174,8 @@ namespace Pelritor.App.Views
             preview.Children.Add(stage);
 
             var pages = new ListBox();
-            WithBinding(pages, ItemsControl.ItemsSourceProperty, "PreviewPages");
-            WithBinding(pages, SelectingItemsControl.SelectedItemProperty, "SelectedPreviewPage");
+            WithBinding(pages, ItemsControl.ItemsSourceProperty, "Pages");
+            WithBinding(pages, SelectingItemsControl.SelectedItemProperty, "SelectedPage");
             ScrollViewer.SetHorizontalScrollBarVisibility(pages, ScrollBarVisibility.Auto);
             ScrollViewer.SetVerticalScrollBarVisibility(pages, ScrollBarVisibility.Disabled);
             pages.ItemsPanel = new FuncTemplate<Panel?>(() => BuildPreviewItemsPanel());
@@ -211,7 +206,7 @@ namespace Pelritor.App.Views
 
             var applyFix = new Button { HorizontalAlignment = HorizontalAlignment.Left, Classes = { "accent" } };
             WithResource(applyFix, ContentControl.ContentProperty, "sheet_studio.apply_fix");
-            WithBinding(applyFix, Button.CommandProperty, "ApplyFixCommand");
+            WithBinding(applyFix, Button.CommandProperty, "ApplySuggestedFixCommand");
             WithBinding(applyFix, IsVisibleProperty, "SelectedSheet.HasWarning");
             setup.Children.Add(applyFix);
 
@@ -220,13 +215,13 @@ namespace Pelritor.App.Views
             var printArea = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 6 };
             var printAreaBox = new TextBox();
             Grid.SetColumn(printAreaBox, 0);
-            WithBinding(printAreaBox, TextBox.TextProperty, "SelectedSheet.PrintArea");
+            WithBinding(printAreaBox, TextBox.TextProperty, "SelectedSheet.Range");
             WithResource(printAreaBox, AutomationProperties.NameProperty, "sheet_studio.print_area");
             printArea.Children.Add(printAreaBox);
             var useContent = new Button();
             Grid.SetColumn(useContent, 1);
             WithResource(useContent, ContentControl.ContentProperty, "sheet_studio.use_content");
-            WithBinding(useContent, Button.CommandProperty, "UseContentAreaCommand");
+            WithBinding(useContent, Button.CommandProperty, "UseContentRangeCommand");
             printArea.Children.Add(useContent);
             setup.Children.Add(printArea);
 
@@ -234,7 +229,7 @@ namespace Pelritor.App.Views
             var paper = new StackPanel { Spacing = 5 };
             Grid.SetColumn(paper, 0);
             paper.Children.Add(WithResource(new TextBlock(), TextBlock.TextProperty, "sheet_studio.paper"));
-            paper.Children.Add(CreateOptionBox("PaperSizes", "SelectedSheet.PaperSize", "sheet_studio.paper", BuildPaperSizeItem));
+            paper.Children.Add(CreateOptionBox("Papers", "SelectedSheet.Paper", "sheet_studio.paper", BuildPaperSizeItem));
             paperAndOrientation.Children.Add(paper);
             var orientation = new StackPanel { Spacing = 5 };
             Grid.SetColumn(orientation, 1);
@@ -244,7 +239,7 @@ namespace Pelritor.App.Views
             setup.Children.Add(paperAndOrientation);
 
             setup.Children.Add(WithResource(new TextBlock(), TextBlock.TextProperty, "sheet_studio.scaling"));
-            setup.Children.Add(CreateOptionBox("ScalingModes", "SelectedSheet.ScalingMode", "sheet_studio.scaling", BuildScalingItem));
+            setup.Children.Add(CreateOptionBox("ScaleModes", "SelectedSheet.ScaleMode", "sheet_studio.scaling", BuildScalingItem));
 
             var scaling = new Grid
             {
@@ -257,11 +252,11 @@ namespace Pelritor.App.Views
             Grid.SetRow(percent, 0);
             Grid.SetColumnSpan(percent, 2);
             scaling.Children.Add(percent);
-            var pagesWide = CreateNumberField("sheet_studio.pages_wide", "SelectedSheet.FitPagesWide", 1, 100, wrapLabel: true);
+            var pagesWide = CreateNumberField("sheet_studio.pages_wide", "SelectedSheet.FitWidth", 1, 100, wrapLabel: true);
             Grid.SetRow(pagesWide, 1);
             Grid.SetColumn(pagesWide, 0);
             scaling.Children.Add(pagesWide);
-            var pagesTall = CreateNumberField("sheet_studio.pages_tall", "SelectedSheet.FitPagesTall", 0, 100, wrapLabel: true);
+            var pagesTall = CreateNumberField("sheet_studio.pages_tall", "SelectedSheet.FitHeight", 0, 100, wrapLabel: true);
             Grid.SetRow(pagesTall, 1);
             Grid.SetColumn(pagesTall, 1);
             scaling.Children.Add(pagesTall);
@@ -276,33 +271,33 @@ namespace Pelritor.App.Views
                 ColumnSpacing = 8,
                 RowSpacing = 8,
             };
-            var top = CreateNumberField("sheet_studio.margin_top", "SelectedSheet.MarginTop", 0, 100, 1, "0.# mm");
+            var top = CreateNumberField("sheet_studio.margin_top", "SelectedSheet.MarginTopMm", 0, 100, 1, "0.# mm");
             Grid.SetRow(top, 0);
             Grid.SetColumn(top, 0);
             margins.Children.Add(top);
-            var bottom = CreateNumberField("sheet_studio.margin_bottom", "SelectedSheet.MarginBottom", 0, 100, 1, "0.# mm");
+            var bottom = CreateNumberField("sheet_studio.margin_bottom", "SelectedSheet.MarginBottomMm", 0, 100, 1, "0.# mm");
             Grid.SetRow(bottom, 0);
             Grid.SetColumn(bottom, 1);
             margins.Children.Add(bottom);
-            var left = CreateNumberField("sheet_studio.margin_left", "SelectedSheet.MarginLeft", 0, 100, 1, "0.# mm");
+            var left = CreateNumberField("sheet_studio.margin_left", "SelectedSheet.MarginLeftMm", 0, 100, 1, "0.# mm");
             Grid.SetRow(left, 1);
             Grid.SetColumn(left, 0);
             margins.Children.Add(left);
-            var right = CreateNumberField("sheet_studio.margin_right", "SelectedSheet.MarginRight", 0, 100, 1, "0.# mm");
+            var right = CreateNumberField("sheet_studio.margin_right", "SelectedSheet.MarginRightMm", 0, 100, 1, "0.# mm");
             Grid.SetRow(right, 1);
             Grid.SetColumn(right, 1);
             margins.Children.Add(right);
             setup.Children.Add(margins);
 
             setup.Children.Add(WithResource(new TextBlock(), TextBlock.TextProperty, "sheet_studio.page_order"));
-            setup.Children.Add(CreateOptionBox("PageOrders", "SelectedSheet.PageOrder", "sheet_studio.page_order", BuildPageOrderItem));
+            setup.Children.Add(CreateOptionBox("PageOrders", "SelectedSheet.Order", "sheet_studio.page_order", BuildPageOrderItem));
 
             var includeHidden = WithResource(new CheckBox(), ContentControl.ContentProperty, "sheet_studio.include_hidden");
             WithBinding(includeHidden, ToggleButton.IsCheckedProperty, "SelectedSheet.IncludeHidden");
             setup.Children.Add(includeHidden);
 
             var keepBreaks = WithResource(new CheckBox(), ContentControl.ContentProperty, "sheet_studio.keep_breaks");
-            WithBinding(keepBreaks, ToggleButton.IsCheckedProperty, "SelectedSheet.KeepPageBreaks");
+            WithBinding(keepBreaks, ToggleButton.IsCheckedProperty, "SelectedSheet.KeepManualBreaks");
             setup.Children.Add(keepBreaks);
 
             var reset = new Button { HorizontalAlignment = HorizontalAlignment.Left };
@@ -335,7 +330,7 @@ namespace Pelritor.App.Views
             var layout = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 
             var status = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 3 };
-            var statusText = WithBinding(new TextBlock(), TextBlock.TextProperty, "StatusText");
+            var statusText = WithBinding(new TextBlock(), TextBlock.TextProperty, "Status");
             statusText.TextTrimming = TextTrimming.CharacterEllipsis;
             status.Children.Add(statusText);
             var progress = new ProgressBar { Height = 3, Maximum = 100 };
@@ -427,26 +422,45 @@ namespace Pelritor.App.Views
             return control;
         }
 
-        private void OnClose(object? sender, RoutedEventArgs e) => Close();
-
-        private void OnExport(object? sender, RoutedEventArgs e)
+        private static Control BuildSheetPlanItem()
         {
-            if (DataContext is not SpreadsheetPrintStudioViewModel viewModel || viewModel.ExportPdf is null)
-                return;
-
-            viewModel.ErrorMessage = null;
-            try
-            {
-                string destination = Path.Combine(
-                    viewModel.SourceDirectory,
-                    Path.GetFileNameWithoutExtension(viewModel.SourcePath) + "-print.pdf");
-                viewModel.ExportPdf(destination);
-                Close(destination);
-            }
-            catch (Exception exception)
-            {
-                viewModel.ErrorMessage = exception.Message;
-            }
+            var item = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
+            var included = WithBinding(new CheckBox { VerticalAlignment = VerticalAlignment.Center }, ToggleButton.IsCheckedProperty, "Included");
+            WithBinding(included, AutomationProperties.NameProperty, "Name");
+            item.Children.Add(included);
+            var text = new StackPanel { Margin = new Thickness(8, 0, 0, 0), Spacing = 2 };
+            Grid.SetColumn(text, 1);
+            text.Children.Add(WithBinding(new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis }, TextBlock.TextProperty, "Name"));
+            text.Children.Add(WithBinding(new TextBlock { Classes = { "caption" }, TextTrimming = TextTrimming.CharacterEllipsis }, TextBlock.TextProperty, "SourceSummary"));
+            item.Children.Add(text);
+            return item;
         }
+
+        private static Panel BuildPreviewItemsPanel() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+
+        private static Control BuildPreviewPageItem()
+        {
+            var page = new StackPanel { Spacing = 3 };
+            page.Children.Add(new Border
+            {
+                Width = 70,
+                Height = 92,
+                Background = Brushes.White,
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(2),
+                Child = WithBinding(new Image { Stretch = Stretch.Uniform }, Image.SourceProperty, "Thumbnail"),
+            });
+            WithResource((Border)page.Children[0], Border.BorderBrushProperty, "SubtleBorderBrush");
+            page.Children.Add(WithBinding(new TextBlock { Classes = { "caption" }, HorizontalAlignment = HorizontalAlignment.Center }, TextBlock.TextProperty, "Number"));
+            return page;
+        }
+
+        private static Control BuildPaperSizeItem() => WithBinding(new TextBlock(), TextBlock.TextProperty, "Label");
+
+        private static Control BuildOrientationItem() => WithBinding(new TextBlock(), TextBlock.TextProperty, "Label");
+
+        private static Control BuildScalingItem() => WithBinding(new TextBlock(), TextBlock.TextProperty, "Label");
+
+        private static Control BuildPageOrderItem() => WithBinding(new TextBlock(), TextBlock.TextProperty, "Label");
     }
 }

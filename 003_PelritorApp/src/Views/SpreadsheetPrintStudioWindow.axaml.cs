@@ -23,7 +23,7 @@ public partial class SpreadsheetPrintStudioWindow : Window
                         + (vm.OnePdfPerSheet ? ".pdf" : "_prepared.pdf");
         var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
         {
-            Title = TryFindResource("sheet_studio.export_pdf", out var r) ? r?.ToString() : "PDF",
+            Title = this.TryFindResource("sheet_studio.export_pdf", out var r) ? r?.ToString() : "PDF",
             SuggestedFileName = suggested,
             DefaultExtension = "pdf",
             FileTypeChoices = new[] { new Avalonia.Platform.Storage.FilePickerFileType("PDF") { Patterns = new[] { "*.pdf" } } }
