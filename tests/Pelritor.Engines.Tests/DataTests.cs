@@ -184,11 +184,4 @@ public sealed class DataTests : IDisposable
         var outputs = await converter.ConvertAsync(step, new Progress<double>(), CancellationToken.None);
         return Assert.Single(outputs);
     }
-
-    /// <summary>Outputs beside each other in one folder, named after the source with the suffix asked for.</summary>
-    private sealed class FolderOutput(string folder, string name) : IOutputAllocator
-    {
-        public string? Allocate(string extension, string? suffix = null) =>
-            Path.Combine(folder, name + suffix + (extension.Length > 0 ? "." + extension : ""));
-    }
 }

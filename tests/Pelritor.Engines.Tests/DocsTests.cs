@@ -271,10 +271,4 @@ public sealed class DocsTests : IDisposable, IClassFixture<OllamaStandIn>
         var outputs = await converter.ConvertAsync(step, new Progress<double>(), CancellationToken.None);
         return Assert.Single(outputs);
     }
-
-    private sealed class FolderOutput(string folder, string name) : IOutputAllocator
-    {
-        public string? Allocate(string extension, string? suffix = null) =>
-            Path.Combine(folder, name + suffix + (extension.Length > 0 ? "." + extension : ""));
-    }
 }

@@ -283,11 +283,4 @@ public sealed class DocumentTests : IDisposable
         using var writer = new StreamWriter(zip.CreateEntry(name).Open());
         writer.Write(text);
     }
-
-    /// <summary>Outputs beside each other in one folder, named after the source with the suffix asked for.</summary>
-    private sealed class FolderOutput(string folder, string name) : IOutputAllocator
-    {
-        public string? Allocate(string extension, string? suffix = null) =>
-            Path.Combine(folder, name + suffix + (extension.Length > 0 ? "." + extension : ""));
-    }
 }

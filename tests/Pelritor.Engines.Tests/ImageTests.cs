@@ -121,10 +121,4 @@ public sealed class ImageTests : IDisposable
         var outputs = await _magick.ConvertAsync(step, new Progress<double>(), CancellationToken.None);
         return Assert.Single(outputs);
     }
-
-    private sealed class FolderOutput(string folder, string name) : IOutputAllocator
-    {
-        public string? Allocate(string extension, string? suffix = null) =>
-            Path.Combine(folder, name + suffix + "." + extension);
-    }
 }

@@ -174,11 +174,4 @@ public sealed class MediaTests : IDisposable
         Assert.True(process.ExitCode == 0, error);
         return output;
     }
-
-    /// <summary>Outputs beside each other in one folder, named after the source with the suffix asked for.</summary>
-    private sealed class FolderOutput(string folder, string name) : IOutputAllocator
-    {
-        public string? Allocate(string extension, string? suffix = null) =>
-            Path.Combine(folder, name + suffix + (extension.Length > 0 ? "." + extension : ""));
-    }
 }

@@ -117,10 +117,4 @@ public sealed class VectorTests : IDisposable
             new FolderOutput(_folder, Path.GetFileNameWithoutExtension(input)), _folder);
         return Assert.Single(await converter.ConvertAsync(step, null, CancellationToken.None));
     }
-
-    private sealed class FolderOutput(string folder, string name) : IOutputAllocator
-    {
-        public string? Allocate(string extension, string? suffix = null) =>
-            Path.Combine(folder, name + suffix + "." + extension);
-    }
 }
