@@ -301,7 +301,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
     }
 
     /// <summary>Paths in the work folder between two steps.</summary>
-    private sealed class FolderOutput(string folder, string name) : IOutputAllocator
+    internal sealed class FolderOutput(string folder, string name) : IOutputAllocator
     {
         private int _count;
 

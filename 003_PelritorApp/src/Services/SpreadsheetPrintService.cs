@@ -94,14 +94,9 @@ public sealed class SpreadsheetPrintService(ConverterCatalog converters)
         var copy = Path.Combine(folder, $"region-{index}.{from}");
         await Task.Run(() => SpreadsheetPrintPackage.Create(workbook.Path, copy, workbook, region), cancellationToken);
         var office = converters.All.First(converter => converter.Id == "libreoffice");
-        var pdf = Path.Combine(folder, $"region-{index}.pdf");
-        var step = new ConversionStep(copy, from, "pdf", new Preset { TargetFormat = "pdf" }, new OnePath(pdf), folder,
+        var step = new ConversionStep(copy, from, "pdf", new Preset { TargetFormat = "pdf" },
+            new ConversionJobExecutor.FolderOutput(folder, $"region-{index}"), folder,
             OriginalSourcePath: workbook.Path);
         return (await office.ConvertAsync(step, null, cancellationToken)).Single();
-    }
-
-    private sealed class OnePath(string path) : IOutputAllocator
-    {
-        public string? Allocate(string extension, string? suffix = null) => path;
     }
 }

@@ -71,7 +71,7 @@ public sealed partial class RadialViewModel(UserDataStore store, ILocalizer loc)
     {
         Id = p.Id, Label = loc.DonutName(p), Caption = p.IsGroup ? null : p.TargetFormat.ToUpperInvariant(), FullName = p.Name,
         // A preset that names no icon shows its kind's; "none" shows none.
-        IconKey = p.Icon == "none" ? null : SliceIcons.Exists(p.Icon) ? p.Icon : SliceIcons.DefaultFor(p),
+        IconKey = p.Icon == Preset.NoIcon ? null : SliceIcons.Exists(p.Icon) ? p.Icon : SliceIcons.DefaultFor(p),
         Show = p.Show, Direction = p.Direction,
         Children = p.IsGroup ? p.SubPresetIds.Select(store.FindPreset).OfType<Preset>().Select(Slice).ToList() : null,
     };
