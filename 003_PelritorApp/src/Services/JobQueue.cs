@@ -3,6 +3,7 @@
  */
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Presets;
+using Pelritor.Engines.Infrastructure;
 using Pelritor.Engines.Watermarks;
 
 namespace Pelritor.App.Services;
@@ -104,7 +105,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
     private async Task RunFileAsync(ConversionJob job, FileResult file, int index, DateTime started, string workFolder, Action<FileResult>? changed, CancellationToken cancellationToken)
     {
         var preset = job.Preset;
-        var from = Core.Formats.FormatRegistry.ExtensionOf(file.SourcePath);
+        var from = file.IsFolder ? "folder" : FormatOf(file.SourcePath);
         // "*" keeps each file's own format.
         var to = preset.TargetFormat == "*" ? from : preset.TargetFormat;
         var request = new RouteRequest(from, to, preset.SavesFramesOf(from), false, preset.ExtractsMotionOf(from),
@@ -143,7 +144,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
 
         file.State = FileState.Running;
         changed?.Invoke(file);
-        var tokens = new OutputPathResolver.Tokens(file.SourcePath, job.PresetDisplayName, index + 1, started);
+        var tokens = new OutputPathResolver.Tokens(file.SourcePath, job.PresetDisplayName, index + 1, started, file.IsFolder);
         var final = new RuleOutput(this, preset.Output, tokens, Path.Combine(workFolder, "out"));
         try
         {
@@ -180,8 +181,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
                     foreach (var post in postProcessors)
                         await post.ProcessAsync(staged, to, watermark, cancellationToken);
                 var target = final.TargetOf(staged);
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Move(staged, target, true);
+                Move(staged, target);
                 if (keepDates || preset.Output.KeepDates)
                     File.SetLastWriteTime(target, File.GetLastWriteTime(file.SourcePath));
                 file.Outputs.Add(target);
@@ -206,6 +206,22 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
         changed?.Invoke(file);
     }
 
+    // The format id of a file (.jpeg is "jpg"); an unknown one goes by its extension.
+    private static string FormatOf(string path) =>
+        Core.Formats.FormatRegistry.Detect(path)?.Id ?? Core.Formats.FormatRegistry.ExtensionOf(path);
+
+    // A staged file, or a staged folder (an unpacked archive, a video's frames), to its place.
+    private static void Move(string staged, string target)
+    {
+        if (Directory.Exists(staged))
+        {
+            ArchiveFiles.MoveFolder(staged, target);
+            return;
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        File.Move(staged, target, true);
+    }
+
     private static bool Joins(Preset preset) =>
         preset.JoinsImages || preset.JoinsIntoOneMedia || preset.TargetFormat == "pdf" && preset.Pdf.MergeIntoSingle;
 
@@ -215,7 +231,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
     {
         var preset = job.Preset;
         var first = job.Files[0];
-        var to = preset.TargetFormat == "*" ? Core.Formats.FormatRegistry.ExtensionOf(first.SourcePath) : preset.TargetFormat;
+        var to = preset.TargetFormat == "*" ? FormatOf(first.SourcePath) : preset.TargetFormat;
         var final = new RuleOutput(this, preset.Output, new OutputPathResolver.Tokens(first.SourcePath, job.PresetDisplayName, 1, started), Path.Combine(workFolder, "out"));
         var progress = new Progress<double>(p =>
         {
@@ -231,7 +247,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
             {
                 var all = converters ?? [];
                 if (preset.JoinsImages)
-                    await (all.OfType<IImageJoiner>().FirstOrDefault(j => j.CanWrite(to) && inputs.All(i => j.CanRead(Core.Formats.FormatRegistry.ExtensionOf(i))))
+                    await (all.OfType<IImageJoiner>().FirstOrDefault(j => j.CanWrite(to) && inputs.All(i => j.CanRead(FormatOf(i))))
                         ?? throw new ConversionRefusedException("NoRoute", to))
                         .JoinAsync([.. inputs.Select(i => (Path.GetFileName(i), i))], staged, to, preset.Image, progress, cancellationToken);
                 else if (preset.JoinsIntoOneMedia)
@@ -241,8 +257,7 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
                     await (all.OfType<IFileCombiner>().FirstOrDefault(c => c.CanCombineInto(to)) ?? throw new ConversionRefusedException("NoRoute", to))
                         .CombineAsync(inputs, staged, to, preset, workFolder, progress, cancellationToken);
                 var target = final.TargetOf(staged);
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Move(staged, target, true);
+                Move(staged, target);
                 first.Outputs.Add(target);
             }
             foreach (var file in job.Files)
@@ -342,6 +357,9 @@ public sealed class ConversionJobExecutor(RoutePlanner planner, string workRoot,
             return staged;
         }
 
-        public string TargetOf(string staged) => _targets[staged];
+        // A companion the converter made beside an allocated path (a shapefile's .dbf, a live photo's
+        // .mov: the same name, another extension) goes beside that path's target.
+        public string TargetOf(string staged) => _targets.TryGetValue(staged, out var target) ? target
+            : Path.ChangeExtension(_targets.Single(t => Path.ChangeExtension(t.Key, Path.GetExtension(staged)) == staged).Value, Path.GetExtension(staged));
     }
 }
