@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using ImageMagick;
 using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
@@ -84,5 +85,60 @@ public class ConversionTests
         var stored = Assert.Single(journal.ReadRecent());
         Assert.Equal(job.Id, stored.Id);
         Assert.Contains(job.Id, File.ReadAllText(Path.Combine(data, "history.json")));
+    }
+
+    [Fact]
+    public async Task A_file_whose_extension_is_not_its_format_id_converts()
+    {
+        var (service, _, files) = Start();
+        var source = Path.Combine(files, "a.jpeg");
+        File.Move(Png(files, "a"), source);
+
+        var job = await service.RunAsync(new Preset { Name = "PNG", TargetFormat = "png" }, [source]);
+
+        Assert.Equal(JobState.Completed, job.State);
+        Assert.Equal(MagickFormat.Png, new MagickImageInfo(Assert.Single(job.Outputs)).Format);
+    }
+
+    [Fact]
+    public async Task A_folder_is_packed_into_a_zip_named_after_it()
+    {
+        var (service, _, files) = Start();
+        var folder = Directory.CreateDirectory(Path.Combine(files, "pack.d")).FullName;
+        File.WriteAllText(Path.Combine(folder, "note.txt"), "hi");
+
+        var job = await service.RunAsync(new Preset { Name = "ZIP", TargetFormat = "zip" }, [folder]);
+
+        Assert.Equal([Path.Combine(files, "pack.d.zip")], job.Outputs);
+        using var zip = ZipFile.OpenRead(Path.Combine(files, "pack.d.zip"));
+        Assert.Equal("note.txt", Assert.Single(zip.Entries).FullName);
+    }
+
+    [Fact]
+    public async Task A_zip_is_unpacked_into_a_folder()
+    {
+        var (service, _, files) = Start();
+        var content = Directory.CreateDirectory(Path.Combine(files, "content")).FullName;
+        File.WriteAllText(Path.Combine(content, "note.txt"), "hi");
+        ZipFile.CreateFromDirectory(content, Path.Combine(files, "a.zip"));
+
+        var job = await service.RunAsync(new Preset { Name = "Unpack", TargetFormat = "folder" }, [Path.Combine(files, "a.zip")]);
+
+        Assert.Equal(JobState.Completed, job.State);
+        Assert.Equal("hi", File.ReadAllText(Path.Combine(Assert.Single(job.Outputs), "note.txt")));
+    }
+
+    [Fact]
+    public async Task A_shapefiles_companion_files_land_beside_it()
+    {
+        var (service, _, files) = Start();
+        var source = Path.Combine(files, "spot.geojson");
+        File.WriteAllText(source, """{"type":"Feature","properties":{"name":"x"},"geometry":{"type":"Point","coordinates":[1,2]}}""");
+
+        var job = await service.RunAsync(new Preset { Name = "Shapefile", TargetFormat = "shp" }, [source]);
+
+        Assert.Equal(JobState.Completed, job.State);
+        Assert.Equal(["cpg", "dbf", "prj", "shp", "shx"], job.Outputs.Select(o => Path.GetExtension(o)[1..]).Order());
+        Assert.All(job.Outputs, o => Assert.Equal(Path.Combine(files, "spot"), Path.ChangeExtension(o, null)));
     }
 }
