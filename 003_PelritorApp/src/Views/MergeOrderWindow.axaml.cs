@@ -14,6 +14,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Pelritor.App.Services;
 using Pelritor.App.ViewModels;
+using Pelritor.Core.Formats;
 using Pelritor.Core.Localization;
 using Pelritor.Core.Presets;
 
@@ -37,7 +38,7 @@ public partial class MergeOrderWindow : Window
     public static async Task<(Preset Preset, IReadOnlyList<string> Files)?> AskAsync(Preset preset, IReadOnlyList<string> paths)
     {
         var images = preset.JoinsImages ? preset.Image : null;
-        var videos = preset.JoinsIntoOneMedia ? preset.Media : null;
+        var videos = preset.JoinsIntoOneMedia && FormatRegistry.FindById(preset.TargetFormat)?.Category != FormatCategory.Audio ? preset.Media : null;
         using var vm = new MergeOrderViewModel(paths, images, loc: AppHost.Get<ILocalizer>(), videos: videos);
         var window = new MergeOrderWindow { DataContext = vm };
         var closed = new TaskCompletionSource();

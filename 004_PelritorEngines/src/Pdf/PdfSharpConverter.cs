@@ -4,6 +4,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using Pelritor.Core.Conversion;
+using Pelritor.Core.Formats;
 using Pelritor.Core.Presets;
 using Pelritor.Engines.Infrastructure;
 
@@ -12,7 +13,7 @@ namespace Pelritor.Engines.Pdf;
 /// <summary>
 /// The built-in PDF engine on PDFsharp: a PDF to a PDF (page range, rotation, split into
 /// groups, pages per sheet, compression, finishing), pictures to a PDF, and many PDFs
-/// merged into one.
+/// and pictures merged into one.
 /// </summary>
 public sealed class PdfSharpConverter : IConverter, IFileCombiner
 {
@@ -85,7 +86,15 @@ public sealed class PdfSharpConverter : IConverter, IFileCombiner
     public Task CombineAsync(IReadOnlyList<string> inputPaths, string outputPath, string format, Preset preset,
         string workDirectory, IProgress<double>? progress, CancellationToken cancellationToken) => Task.Run(async () =>
     {
-        var inputs = inputPaths.Select(p => new PdfMergeInput(p, Path.GetFileNameWithoutExtension(p))).ToList();
+        var inputs = new List<PdfMergeInput>();
+        foreach (var path in inputPaths)
+        {
+            // A picture joins as the pages it is written to.
+            var pdf = path;
+            if (FormatRegistry.Detect(path)?.Category == FormatCategory.Image)
+                WritePictures(path, pdf = Path.Combine(workDirectory, $"picture-{Guid.NewGuid():N}.pdf"), preset.Pdf, preset.Image.Quality, cancellationToken);
+            inputs.Add(new PdfMergeInput(pdf, Path.GetFileNameWithoutExtension(path)));
+        }
         var merged = Path.Combine(workDirectory, $"merged-{Guid.NewGuid():N}.pdf");
         Merge(inputs, merged, preset.Pdf, progress, cancellationToken);
         await Finish(merged, preset.Pdf, workDirectory, cancellationToken);
