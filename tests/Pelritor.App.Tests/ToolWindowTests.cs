@@ -37,6 +37,55 @@ public class ToolWindowTests
             new[] { 5, 25, 45 }.Select(x => pixels.GetPixel(x, 5).ToColor()!.ToHexString()));
     }
 
+    /// <summary>Shows the merge window as the donut does, lets <paramref name="order"/> arrange it, presses Merge and runs what it hands back.</summary>
+    private static async Task<Pelritor.Core.Conversion.ConversionJob> MergeAsync(IServiceProvider services, Preset preset, string[] paths, Action<MergeOrderViewModel>? order = null)
+    {
+        Views.MergeOrderWindow? window = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<Views.MergeOrderWindow>((shown, _) => window = shown);
+        var asked = Views.MergeOrderWindow.AskAsync(preset, paths);
+        order?.Invoke((MergeOrderViewModel)window!.DataContext!);
+        var merge = window!.FindControl<Button>("StartMerge")!;
+        Assert.True(merge.IsEnabled);
+        merge.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var (chosen, files) = (await asked)!.Value;
+        return await services.GetRequiredService<ConversionService>().RunAsync(chosen, files);
+    }
+
+    [AvaloniaFact]
+    public async Task A_pdf_merge_makes_a_picture_among_the_pdfs_a_page_in_the_order_chosen()
+    {
+        var (services, files) = TestApp.StartServices();
+        string[] paths = [Path.Combine(files, "a.pdf"), Path.Combine(files, "b.pdf"), Picture(files, "c", MagickColors.Red)];
+        foreach (var (pdf, width) in paths[..2].Zip([300, 400]))
+        {
+            using var document = new PdfSharp.Pdf.PdfDocument();
+            document.AddPage().Width = PdfSharp.Drawing.XUnit.FromPoint(width);
+            document.Save(pdf);
+        }
+        var preset = new Preset { Name = "One PDF", TargetFormat = "pdf", Pdf = { MergeIntoSingle = true } };
+
+        var job = await MergeAsync(services, preset, paths, order => order.MoveFile(2, 1));
+
+        using var merged = PdfSharp.Pdf.IO.PdfReader.Open(Assert.Single(job.Outputs), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        Assert.Equal([300.0, 15.0, 400.0], merged.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(page => page.Width.Point));
+    }
+
+    [AvaloniaFact]
+    public async Task Sounds_join_into_one_m4a_as_long_as_both()
+    {
+        var (services, files) = TestApp.StartServices();
+        string[] paths = [Path.Combine(files, "a.wav"), Path.Combine(files, "b.mp3")];
+        foreach (var (sound, seconds) in paths.Zip([1, 2]))
+            await System.Diagnostics.Process.Start(Pelritor.Engines.Media.FfmpegConverter.Locate()!.Value.Ffmpeg,
+                ["-loglevel", "error", "-f", "lavfi", "-i", $"sine=duration={seconds}", sound]).WaitForExitAsync(TestContext.Current.CancellationToken);
+        var preset = new Preset { Name = "One M4A", TargetFormat = "m4a", Media = { JoinIntoOne = true } };
+
+        var job = await MergeAsync(services, preset, paths);
+
+        var joined = await Pelritor.Engines.Media.VideoFrames.ProbeAsync(Assert.Single(job.Outputs), TestContext.Current.CancellationToken);
+        Assert.InRange(joined.Duration, 2.9, 3.1);
+    }
+
     [AvaloniaFact]
     public async Task Removing_the_location_writes_a_copy_without_the_gps_fields()
     {
