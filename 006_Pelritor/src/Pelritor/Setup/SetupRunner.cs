@@ -16,8 +16,17 @@ internal sealed class SetupRunner(SetupContext context, SetupPayload payload, Pr
     /// The payload null check sits here rather than in the constructor, so a runner built only for
     /// uninstalling can still be created without one.
     /// </summary>
-    public InstallResult Install(InstallChoices choices, IProgress<SetupProgress>? progress) =>
-        new Installer(context, payload ?? throw new InvalidOperationException("No payload.")).Run(choices, previous, progress);
+    public InstallResult Install(InstallChoices choices, IProgress<SetupProgress>? progress)
+    {
+        try
+        {
+            return new Installer(context, payload ?? throw new InvalidOperationException("No payload.")).Run(choices, previous, progress);
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            context.Log.Error($"Install failed: {e}"); return new InstallResult(null, [], e);
+        }
+    }
 
     public UninstallResult Uninstall(bool deleteSettings, IProgress<SetupProgress>? progress)
     {
