@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using Pelritor.Setup.Installation;
+using Pelritor.Setup.Payload;
+using Pelritor.Setup.Platform;
 
 namespace Pelritor.Setup.Tests;
 
@@ -70,6 +73,29 @@ public sealed class SandboxTests : IDisposable
         finally
         {
             File.Delete(first);
+        }
+    }
+
+    [Fact]
+    public void AnEmptiedFolderComesBackAsAFailedInstall()
+    {
+        var packed = Pack("1.0.0");
+        try
+        {
+            using var payload = SetupPayload.Open(packed);
+            var log = new SetupLog(Path.Combine(_work, "setup.log"));
+            var paths = SetupPaths.Sandbox(Sandbox);
+            var context = new SetupContext(new MemoryRegistry(Path.Combine(Sandbox, "registry.json")),
+                new SandboxSetupSystem(log, paths.SettingsFolder), paths, log, Sandbox: true);
+            // The wizard's runner, with the install folder field cleared.
+            var result = new SetupRunner(context, payload, null).Install(
+                new InstallChoices("", InstallScope.User, SetupTasks.Defaults, [], "en"), null);
+            Assert.IsType<ArgumentException>(result.Error);
+            Assert.False(Directory.Exists(Sandbox));
+        }
+        finally
+        {
+            File.Delete(packed);
         }
     }
 
