@@ -193,7 +193,7 @@ public sealed class WatchFolderService : IDisposable
     }
 
     // The path, or the first "name (n).ext" beside it that is free.
-    private static string FreePath(string path)
+    internal static string FreePath(string path)
     {
         var candidate = path;
         for (var n = 2; File.Exists(candidate) || Directory.Exists(candidate); n++)
