@@ -3,6 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Presets;
+using Pelritor.Core.Settings;
+using Pelritor.Core.Web;
 using Pelritor.Persistence;
 
 namespace Pelritor.App.Tests;
@@ -84,5 +86,30 @@ public class ConversionTests
         var stored = Assert.Single(journal.ReadRecent());
         Assert.Equal(job.Id, stored.Id);
         Assert.Contains(job.Id, File.ReadAllText(Path.Combine(data, "history.json")));
+    }
+
+    [Fact]
+    public async Task A_browser_drop_from_this_machine_is_refused_unless_allowed_then_kept_in_the_folder_set()
+    {
+        var (services, files) = TestApp.StartServices();
+        var service = services.GetRequiredService<ConversionService>();
+        var settings = services.GetRequiredService<UserDataStore>().Settings.BrowserDrop;
+        settings.Folder = files;
+        var asked = 0;
+        var (server, address) = TestApp.Serve(() => { asked++; return "text"u8.ToArray(); });
+        using var _ = server;
+        WebDrop Drop() => new([.. new[] { "a.txt", "b.txt" }.Select(name => WebDropItem.FromAddress(name, new Uri($"{address}/{name}")))],
+            WebDrop.DefaultWorkRoot);
+        var refused = new List<string>();
+
+        Assert.Empty(await service.SaveBrowserFilesAsync(Drop(), (path, _) => refused.Add(path)));
+        Assert.Equal(2, refused.Count);
+        Assert.Equal(0, asked);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(files));
+
+        settings.AllowLocalNetwork = true;
+        var saved = await service.SaveBrowserFilesAsync(Drop(), (_, ex) => throw ex);
+        Assert.Equal([Path.Combine(files, "a.txt"), Path.Combine(files, "b.txt")], saved);
+        Assert.All(saved, path => Assert.Equal("text", File.ReadAllText(path)));
     }
 }

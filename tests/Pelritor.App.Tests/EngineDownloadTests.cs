@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
@@ -19,25 +17,15 @@ public class EngineDownloadTests
         var package = File.ReadAllBytes(Path.Combine(stubs, "engine-server", "packages", "upscayl-bin.zip"));
         var wrong = true;
 
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
-        server.Start();
-        _ = Task.Run(async () =>
+        var (server, address) = TestApp.Serve(() =>
         {
-            while (server.IsListening)
-            {
-                var context = await server.GetContextAsync();
-                var body = package.ToArray();
-                if (wrong)
-                    body[^1] ^= 0xFF;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
+            var body = package.ToArray();
+            if (wrong)
+                body[^1] ^= 0xFF;
+            return body;
         });
-        Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, $"http://127.0.0.1:{port}");
+        using var _ = server;
+        Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, address);
         try
         {
             var services = AppHost.Build(data);

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Media;
@@ -32,5 +34,27 @@ public static class TestApp
         var root = Path.Combine(Path.GetTempPath(), "pelritor-tools-" + Guid.NewGuid().ToString("N"));
         var files = Directory.CreateDirectory(Path.Combine(root, "files")).FullName;
         return (Pelritor.App.Services.AppHost.Build(Path.Combine(root, "data")), files);
+    }
+
+    /// <summary>A web server on a free loopback port answering every request with <paramref name="body"/>,
+    /// and its address (http://127.0.0.1:port).</summary>
+    public static (HttpListener Server, string Address) Serve(Func<byte[]> body)
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(body());
+                context.Response.Close();
+            }
+        });
+        return (server, $"http://127.0.0.1:{port}");
     }
 }
