@@ -4,6 +4,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Presets;
+using Pelritor.Core.Settings;
+using Pelritor.Core.Web;
 using Pelritor.Persistence;
 
 namespace Pelritor.App.Tests;
@@ -140,5 +142,30 @@ public class ConversionTests
         Assert.Equal(JobState.Completed, job.State);
         Assert.Equal(["cpg", "dbf", "prj", "shp", "shx"], job.Outputs.Select(o => Path.GetExtension(o)[1..]).Order());
         Assert.All(job.Outputs, o => Assert.Equal(Path.Combine(files, "spot"), Path.ChangeExtension(o, null)));
+    }
+
+    [Fact]
+    public async Task A_browser_drop_from_this_machine_is_refused_unless_allowed_then_kept_in_the_folder_set()
+    {
+        var (services, files) = TestApp.StartServices();
+        var service = services.GetRequiredService<ConversionService>();
+        var settings = services.GetRequiredService<UserDataStore>().Settings.BrowserDrop;
+        settings.Folder = files;
+        var asked = 0;
+        var (server, address) = TestApp.Serve(() => { asked++; return "text"u8.ToArray(); });
+        using var _ = server;
+        WebDrop Drop() => new([.. new[] { "a.txt", "b.txt" }.Select(name => WebDropItem.FromAddress(name, new Uri($"{address}/{name}")))],
+            WebDrop.DefaultWorkRoot);
+        var refused = new List<string>();
+
+        Assert.Empty(await service.SaveBrowserFilesAsync(Drop(), (path, _) => refused.Add(path)));
+        Assert.Equal(2, refused.Count);
+        Assert.Equal(0, asked);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(files));
+
+        settings.AllowLocalNetwork = true;
+        var saved = await service.SaveBrowserFilesAsync(Drop(), (_, ex) => throw ex);
+        Assert.Equal([Path.Combine(files, "a.txt"), Path.Combine(files, "b.txt")], saved);
+        Assert.All(saved, path => Assert.Equal("text", File.ReadAllText(path)));
     }
 }
