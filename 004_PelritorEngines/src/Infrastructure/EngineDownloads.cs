@@ -27,6 +27,12 @@ public static class EngineDownloads
     public static string? Server =>
         Environment.GetEnvironmentVariable(ServerSetting) is { Length: > 0 } server ? server.TrimEnd('/') + "/" : null;
 
+    /// <summary>Data files a catalogue lists at its own <c>url</c>, taken by their file name from the server set
+    /// now when one is.</summary>
+    internal static IReadOnlyDictionary<string, EngineComponent> OnServer(IReadOnlyDictionary<string, EngineComponent> components) =>
+        Server is not { } server ? components : components.ToDictionary(c => c.Key,
+            c => c.Value with { Url = server + Path.GetFileName(new Uri(c.Value.Url).LocalPath) });
+
     /// <summary>The package's name and what it is for.</summary>
     public static (string Name, string Description) Describe(EnginePackage package) =>
         List.Value.Texts.TryGetValue(package.Id, out var text) ? text : (package.Id, "");

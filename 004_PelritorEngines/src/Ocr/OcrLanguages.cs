@@ -46,7 +46,7 @@ public static class OcrLanguages
     /// <summary>Every language Pelritor can read with.</summary>
     public static IReadOnlyList<OcrLanguage>All=>List.All;
 
-    internal static IReadOnlyDictionary<string,EngineComponent>Components=>List.Components;
+    internal static IReadOnlyDictionary<string,EngineComponent>Components=>EngineDownloads.OnServer(List.Components);
 
     public static string Root=>Path.Combine(EngineEnvironment.DownloadRoot,"ocr-languages");
 

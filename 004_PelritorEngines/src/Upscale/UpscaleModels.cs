@@ -12,7 +12,7 @@ namespace Pelritor.Engines.Upscale;
 /// The AI image models upscayl-bin can apply. Each model is downloaded into its own folder under
 /// the download root the first time it is asked for. Each is one ncnn <c>.param</c> + <c>.bin</c>
 /// pair. The embedded <c>upscale-models.json</c> maps model names to their download URLs, sizes
-/// and hashes.
+/// and hashes; the engine server, when one is set, serves the same files.
 /// </summary>
 public static class UpscaleModels
 {
@@ -23,7 +23,7 @@ public static class UpscaleModels
     public static IReadOnlyList<UpscaleModel> All => List.Models;
 
     /// <summary>The download entries for the models in <see cref="All"/>, keyed by component id.</summary>
-    internal static IReadOnlyDictionary<string, EngineComponent> Components => List.Components;
+    internal static IReadOnlyDictionary<string, EngineComponent> Components => EngineDownloads.OnServer(List.Components);
 
     /// <summary>The folder under the download root the models sit in (one subfolder per model).</summary>
     public static string Root => Path.Combine(EngineEnvironment.DownloadRoot, "upscale-models");
