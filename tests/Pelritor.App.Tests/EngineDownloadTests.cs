@@ -3,9 +3,13 @@ using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
+using Pelritor.App.ViewModels;
 using Pelritor.App.ViewModels.Pages;
+using Pelritor.Core.Localization;
+using Pelritor.Core.Presets;
 using Pelritor.Core.Settings;
 using Pelritor.Engines.Infrastructure;
+using Pelritor.Engines.Upscale;
 
 namespace Pelritor.App.Tests;
 
@@ -19,25 +23,13 @@ public class EngineDownloadTests
         var package = File.ReadAllBytes(Path.Combine(stubs, "engine-server", "packages", "upscayl-bin.zip"));
         var wrong = true;
 
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
-        server.Start();
-        _ = Task.Run(async () =>
+        using var server = Serve(_ =>
         {
-            while (server.IsListening)
-            {
-                var context = await server.GetContextAsync();
-                var body = package.ToArray();
-                if (wrong)
-                    body[^1] ^= 0xFF;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
+            var body = package.ToArray();
+            if (wrong)
+                body[^1] ^= 0xFF;
+            return body;
         });
-        Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, $"http://127.0.0.1:{port}");
         try
         {
             var services = AppHost.Build(data);
@@ -62,6 +54,56 @@ public class EngineDownloadTests
         {
             Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, null);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task The_upscale_window_downloads_its_model_from_the_engine_server()
+    {
+        var (services, files) = TestApp.StartServices();
+        services.GetRequiredService<EngineEnvironment>(); // the engines look in this data folder, as in the running program
+        var upscayl = Path.Combine(TestApp.Stubs(), "upscayl-bin");
+        var store = services.GetRequiredService<UserDataStore>();
+        store.Settings.EngineOwnCopies["upscayl-bin"] = upscayl;
+        store.SaveSettings();
+        Preset? started = null;
+        var window = new UpscaleViewModel([Path.Combine(files, "a.png")], new Preset(), services.GetRequiredService<ILocalizer>(),
+            store, _ => (8, 6), (_, conversion) => started = conversion);
+
+        using var server = Serve(name => File.ReadAllBytes(Path.Combine(upscayl, "models", name)));
+        try
+        {
+            await window.StartUpscaleAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, null);
+        }
+
+        Assert.True(window.IsSelectedModelInstalled, window.StatusMessage);
+        Assert.Equal(UpscaleModels.Default, started?.Upscale.Model);
+    }
+
+    /// <summary>Serves each file asked for, by its name, with what <paramref name="file"/> gives, on a free loopback
+    /// port that PELRITOR_ENGINE_SERVER then names.</summary>
+    private static HttpListener Serve(Func<string, byte[]> file)
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(file(Path.GetFileName(context.Request.Url!.LocalPath)));
+                context.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, $"http://127.0.0.1:{port}");
+        return server;
     }
 
     [AvaloniaFact]

@@ -112,7 +112,7 @@ public sealed class DocsTests : IDisposable, IClassFixture<OllamaStandIn>
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "upscayl-bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         EngineEnvironment.ForgetSystemCopies();
         var png = Path.Combine(_folder, "small.png");
-        using (var image = new MagickImage(MagickColors.Orange, 8, 6)) image.Write(png, MagickFormat.Png24);
+        using (var image = new MagickImage(MagickColors.Orange, 8, 6)) image.Write(png, MagickFormat.Png48);
 
         var output = await Convert(new UpscalerConverter(), png, "png", "png", preset => preset.Upscale = new UpscaleOptions { Enabled = true, Scale = 2 });
 
