@@ -152,7 +152,7 @@ public class ConversionTests
         var settings = services.GetRequiredService<UserDataStore>().Settings.BrowserDrop;
         settings.Folder = files;
         var asked = 0;
-        var (server, address) = TestApp.Serve(() => { asked++; return "text"u8.ToArray(); });
+        var (server, address) = TestApp.Serve(_ => { asked++; return "text"u8.ToArray(); });
         using var _ = server;
         WebDrop Drop() => new([.. new[] { "a.txt", "b.txt" }.Select(name => WebDropItem.FromAddress(name, new Uri($"{address}/{name}")))],
             WebDrop.DefaultWorkRoot);

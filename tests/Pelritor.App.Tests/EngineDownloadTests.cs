@@ -1,9 +1,13 @@
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
+using Pelritor.App.ViewModels;
 using Pelritor.App.ViewModels.Pages;
+using Pelritor.Core.Localization;
+using Pelritor.Core.Presets;
 using Pelritor.Core.Settings;
 using Pelritor.Engines.Infrastructure;
+using Pelritor.Engines.Upscale;
 
 namespace Pelritor.App.Tests;
 
@@ -17,7 +21,7 @@ public class EngineDownloadTests
         var package = File.ReadAllBytes(Path.Combine(stubs, "engine-server", "packages", "upscayl-bin.zip"));
         var wrong = true;
 
-        var (server, address) = TestApp.Serve(() =>
+        var (server, address) = TestApp.Serve(_ =>
         {
             var body = package.ToArray();
             if (wrong)
@@ -50,6 +54,35 @@ public class EngineDownloadTests
         {
             Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, null);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task The_upscale_window_downloads_its_model_from_the_engine_server()
+    {
+        var (services, files) = TestApp.StartServices();
+        services.GetRequiredService<EngineEnvironment>(); // the engines look in this data folder, as in the running program
+        var upscayl = Path.Combine(TestApp.Stubs(), "upscayl-bin");
+        var store = services.GetRequiredService<UserDataStore>();
+        store.Settings.EngineOwnCopies["upscayl-bin"] = upscayl;
+        store.SaveSettings();
+        Preset? started = null;
+        var window = new UpscaleViewModel([Path.Combine(files, "a.png")], new Preset(), services.GetRequiredService<ILocalizer>(),
+            store, _ => (8, 6), (_, conversion) => started = conversion);
+
+        var (server, address) = TestApp.Serve(name => File.ReadAllBytes(Path.Combine(upscayl, "models", name)));
+        using var _ = server;
+        Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, address);
+        try
+        {
+            await window.StartUpscaleAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(EngineDownloads.ServerSetting, null);
+        }
+
+        Assert.True(window.IsSelectedModelInstalled, window.StatusMessage);
+        Assert.Equal(UpscaleModels.Default, started?.Upscale.Model);
     }
 
     [AvaloniaFact]

@@ -36,9 +36,9 @@ public static class TestApp
         return (Pelritor.App.Services.AppHost.Build(Path.Combine(root, "data")), files);
     }
 
-    /// <summary>A web server on a free loopback port answering every request with <paramref name="body"/>,
-    /// and its address (http://127.0.0.1:port).</summary>
-    public static (HttpListener Server, string Address) Serve(Func<byte[]> body)
+    /// <summary>A web server on a free loopback port answering each request with what <paramref name="body"/>
+    /// gives for the file name asked, and its address (http://127.0.0.1:port).</summary>
+    public static (HttpListener Server, string Address) Serve(Func<string, byte[]> body)
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
@@ -51,7 +51,7 @@ public static class TestApp
             while (server.IsListening)
             {
                 var context = await server.GetContextAsync();
-                await context.Response.OutputStream.WriteAsync(body());
+                await context.Response.OutputStream.WriteAsync(body(Path.GetFileName(context.Request.Url!.LocalPath)));
                 context.Response.Close();
             }
         });
