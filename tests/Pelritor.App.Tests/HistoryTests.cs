@@ -33,4 +33,17 @@ public class HistoryTests
         Assert.False(card.CanUndo);
         Assert.True(Assert.Single(new UserDataStore(Path.Combine(root, "data"), NullLogger<UserDataStore>.Instance).History).Undone);
     }
+
+    [AvaloniaFact]
+    public async Task A_refused_file_shows_its_reason_in_words_in_the_history()
+    {
+        var (services, files) = TestApp.StartServices();
+        var source = Path.Combine(files, "ride.fit");
+        File.WriteAllText(source, "not a ride");
+        await services.GetRequiredService<ConversionService>().RunAsync(new Preset { Name = "GPX", TargetFormat = "gpx" }, [source]);
+
+        var page = ActivatorUtilities.CreateInstance<HomePageViewModel>(services);
+        var card = Assert.IsType<HistoryItemViewModel>(Assert.Single(page.Results));
+        Assert.Equal(new("ride.fit", "This file is not a FIT file"), Assert.Single(card.Failures));
+    }
 }

@@ -2,8 +2,11 @@ using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
 using Pelritor.App.Services;
+using Pelritor.App.ViewModels.Pages;
 using Pelritor.App.Views.Pages;
+using Pelritor.Core.Localization;
 using Pelritor.Core.Settings;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -65,5 +68,15 @@ public class StartTests
         Assert.Equal("Remove photo.png", loc.Format("home.queue_remove_file", "photo.png"));
         Assert.Equal("Drop files here", resources["home.drop_title"]);
         Assert.Equal("no.such_key", loc["no.such_key"]);
+    }
+
+    [Fact]
+    public void The_fields_page_names_each_field_in_words()
+    {
+        var services = AppHost.Build(TempFolder());
+        var page = new FieldsPageViewModel(services.GetRequiredService<UserDataStore>(), services.GetRequiredService<ILocalizer>());
+
+        Assert.NotEmpty(page.Fields);
+        Assert.All(page.Fields, field => Assert.DoesNotContain("fields.name.", field.Name));
     }
 }
