@@ -14,7 +14,7 @@ public sealed class LibreOfficeConverter : IConverter
     internal static readonly TimeSpan MaxDuration = TimeSpan.FromMinutes(20);
     internal static readonly TimeSpan StallTimeout = TimeSpan.FromMinutes(5);
 
-    internal static readonly string[] Documents = ["docx", "docm", "dotx", "dotm", "doc", "odt", "ott", "rtf", "wps", "abw", "fodt", "html"];
+    internal static readonly string[] Documents = ["docx", "docm", "dotx", "dotm", "doc", "odt", "ott", "rtf", "wps", "abw", "fodt", "html", "txt"];
     internal static readonly string[] Sheets = ["xlsx", "xlsm", "xltx", "xls", "ods", "ots", "csv", "tsv", "et", "fods"];
     internal static readonly string[] Slides = ["pptx", "pptm", "potx", "potm", "ppsx", "ppt", "odp", "otp", "dps", "fodp"];
 
