@@ -1,5 +1,6 @@
 using System.Text;
 using Pelritor.Core.Conversion;
+using Pelritor.Core.Presets;
 using Pelritor.Engines.Hwp.Hwpx;
 using Pelritor.Engines.Hwp.Hwpx.Docx;
 using Pelritor.Engines.Infrastructure;
@@ -8,7 +9,7 @@ namespace Pelritor.Engines.Hwp;
 
 /// <summary>
 /// HWP and HWPX routes. Documents the model reads (DOCX, HTML, MHTML, Markdown, text) become HWPX, and HWPX becomes
-/// DOCX, HTML, Markdown or text, through the document model. HWP/HWPX pages become PDF through the <c>rhwp</c>
+/// DOCX, HTML, Markdown or text, through the document model; so does a PDF's text to the formats OCR offers. HWP/HWPX pages become PDF through the <c>rhwp</c>
 /// renderer (HWPX prepared by <see cref="RhwpInput"/>); HWP, and HWPX where <c>unhwp</c> is installed, become Markdown
 /// or text through <c>unhwp</c>, an HWPX's line breaks kept by <see cref="UnhwpLineBreaks"/>.
 /// </summary>
@@ -26,6 +27,8 @@ public sealed class HwpxConverter : IConverter
     [
         .. Readable.Select(from => new ConversionEdge(from, "hwpx", 20)),
         .. Writable.Select(to => new ConversionEdge("hwpx", to, 20)),
+        // A picture's PDF holds text only when OCR read it, and that route starts at the PDF.
+        .. PdfOptions.OcrTargets.Except(["pdf"]).Select(to => new ConversionEdge("pdf", to, 20) { NotForImageSources = true }),
         new ConversionEdge("hwp", "pdf", 15),
         new ConversionEdge("hwpx", "pdf", 15),
         new ConversionEdge("hwp", "md", 15),
