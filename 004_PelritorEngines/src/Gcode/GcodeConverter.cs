@@ -93,12 +93,7 @@ public sealed class GcodeConverter(ILogger? logger = null) : IConverter, IImageT
 
         float scale = Pelritor.Engines.Vector.SvgRenderer.RasterScale(bounds, step.Preset.Image, step.Preset.Pdf);
         using MagickImage image = Pelritor.Engines.Vector.SvgRenderer.Rasterize(picture, bounds, scale);
-        ImageOptions options = step.Preset.Image.Clone();
-        options.Resize = ResizeMode.Original;
-        // the picture is already this size: the floor it exists to lift has to be gone before the settings are applied, or the encoder scales it straight back up.
-        options.MinShortEdge = null;
-        ImageEncoder.ApplyOptions(image, options, step.To);
-        return ImageEncoder.Write([image], step.To, step.Output, options, null, false);
+        return Pelritor.Engines.Vector.SvgRenderer.WritePicture(image, step);
     }
 
     /// <summary>The thumbnail a program carries, read straight through ImageMagick. <see langword="null"/> when it carries none, or one it can't read: the caller then

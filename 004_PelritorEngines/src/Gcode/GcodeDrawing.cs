@@ -217,30 +217,12 @@ internal static class GcodeDrawing
         return new SKColor((byte)c.X, (byte)c.Y, (byte)c.Z);
     }
 
-    internal static void WritePdf(Scene scene, string output, string title, bool pdfA)
-    {
-        var metadata = SKDocumentPdfMetadata.Default;
-        metadata.Title = title;
-        metadata.Creator = "Pelritor";
-        metadata.Producer = "Pelritor (Skia PDF)";
-        metadata.Creation = metadata.Modified = DateTime.Now;
-        metadata.PdfA = pdfA;
-
-        using (var stream = File.Create(output))
-        using (var document = SKDocument.CreatePdf(stream, metadata))
+    internal static void WritePdf(Scene scene, string output, string title, bool pdfA) =>
+        Vector.SvgRenderer.WritePdf(scene.Width * InMm, scene.Height * InMm, canvas =>
         {
-            var canvas = document.BeginPage(scene.Width * InMm, scene.Height * InMm);
             canvas.Scale(InMm);
             Draw(scene, canvas);
-            document.EndPage();
-            document.Close();
-        }
-
-        if (new FileInfo(output).Length == 0)
-        {
-            throw new InvalidOperationException("Skia could not write the PDF.");
-        }
-    }
+        }, output, title, pdfA);
 
     /// <summary>Writes the scene to <paramref name="writer"/> as SVG, one millimetre per
     /// user unit.</summary>

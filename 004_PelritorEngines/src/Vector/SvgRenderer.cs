@@ -1,5 +1,7 @@
 using ImageMagick;
+using Pelritor.Core.Conversion;
 using Pelritor.Core.Presets;
+using Pelritor.Engines.Magick;
 using SkiaSharp;
 using Svg.Skia;
 
@@ -55,6 +57,41 @@ internal static class SvgRenderer
 
     public static MagickImage Rasterize(SKPicture picture, SKRect bounds, float scale) =>
         Rasterize(bounds, scale, canvas => canvas.DrawPicture(picture));
+
+    /// <summary>A raster drawn at <see cref="RasterScale"/> written to the step's picture target.</summary>
+    public static IReadOnlyList<string> WritePicture(MagickImage image, ConversionStep step)
+    {
+        ImageOptions options = step.Preset.Image.Clone();
+        options.Resize = ResizeMode.Original;
+        // the picture is already this size: the floor it exists to lift has to be gone before the settings are applied, or the encoder scales it straight back up.
+        options.MinShortEdge = null;
+        ImageEncoder.ApplyOptions(image, options, step.To);
+        return ImageEncoder.Write([image], step.To, step.Output, options, null, false);
+    }
+
+    /// <summary>A one-page PDF of <paramref name="width"/> by <paramref name="height"/> points, drawn by <paramref name="draw"/>.</summary>
+    public static void WritePdf(float width, float height, Action<SKCanvas> draw, string output, string title, bool pdfA)
+    {
+        var metadata = SKDocumentPdfMetadata.Default;
+        metadata.Title = title;
+        metadata.Creator = "Pelritor";
+        metadata.Producer = "Pelritor (Skia PDF)";
+        metadata.Creation = metadata.Modified = DateTime.Now;
+        metadata.PdfA = pdfA;
+
+        using (var stream = File.Create(output))
+        using (var document = SKDocument.CreatePdf(stream, metadata))
+        {
+            draw(document.BeginPage(width, height));
+            document.EndPage();
+            document.Close();
+        }
+
+        if (new FileInfo(output).Length == 0)
+        {
+            throw new InvalidOperationException("Skia could not write the PDF.");
+        }
+    }
 
     private static MagickImage Rasterize(SKRect bounds, float scale, Action<SKCanvas> draw)
     {
