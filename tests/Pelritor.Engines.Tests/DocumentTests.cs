@@ -152,6 +152,40 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public async Task PlainTextBecomesAPdfHoldingItsText()
+    {
+        var input = Path.Combine(_folder, "notes.txt");
+        File.WriteAllText(input, "Ferry leaves at nine\nBring the tickets\n");
+
+        var pdf = await PlannedRoute.ConvertAsync(input, "txt", new Preset { TargetFormat = "pdf" }, _folder);
+
+        Assert.Contains("Bring the tickets", PdfText(pdf));
+    }
+
+    [Fact]
+    public async Task APictureOfWordsReadWithOcrBecomesText()
+    {
+        // English data where a download would have left it: Debian's, recorded as installed.
+        var languages = Directory.CreateDirectory(Path.Combine(_folder, "engines", "ocr-languages", "eng")).Parent!.FullName;
+        File.Copy("/usr/share/tesseract-ocr/5/tessdata/eng.traineddata", Path.Combine(languages, "eng", "eng.traineddata"));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(languages, ".installed")).FullName, "eng"), "4.1.0");
+        var scan = Path.Combine(_folder, "scan.png");
+        using (var image = new MagickImage(MagickColors.White, 1400, 300))
+        {
+            new ImageMagick.Drawing.Drawables().FontPointSize(96).FillColor(MagickColors.Black).Text(60, 190, "QUIET HARBOR").Draw(image);
+            image.Density = new Density(300);
+            image.Write(scan);
+        }
+        var preset = new Preset { TargetFormat = "txt" };
+        preset.Pdf.Ocr = true;
+        preset.Pdf.OcrLanguage = "eng";
+
+        var text = await PlannedRoute.ConvertAsync(scan, "png", preset, _folder, ocr: true);
+
+        Assert.Contains("HARBOR", File.ReadAllText(text).ToUpperInvariant());
+    }
+
+    [Fact]
     public async Task AFolderBecomesAnIso()
     {
         var folder = Directory.CreateDirectory(Path.Combine(_folder, "disc")).FullName;

@@ -102,6 +102,26 @@ public sealed class VectorTests : IDisposable
         Assert.Contains("<path fill=\"#ffffff\"", svg);
     }
 
+    [Fact]
+    public async Task SvgWithTextBecomesAPngOfItsDrawnSize()
+    {
+        var svg = Write("label.svg", """
+            <svg xmlns="http://www.w3.org/2000/svg" width="160" height="60">
+              <rect width="40" height="60" fill="#0000FF"/>
+              <text x="50" y="40" font-family="Noto Sans" font-size="30">Tag</text>
+            </svg>
+            """);
+        var preset = new Preset { TargetFormat = "png" };
+        preset.Image.Dpi = 72;
+
+        using var png = new MagickImage(await PlannedRoute.ConvertAsync(svg, "svg", preset, _folder));
+        using var pixels = png.GetPixels();
+
+        Assert.Equal((160u, 60u), (png.Width, png.Height));
+        Assert.Equal(MagickColors.Blue, pixels.GetPixel(20, 30).ToColor());
+        Assert.Contains(Enumerable.Range(50, 100), x => pixels.GetPixel(x, 30).ToColor()!.A > 128);
+    }
+
     private string Write(string name, string text)
     {
         var path = Path.Combine(_folder, name);
