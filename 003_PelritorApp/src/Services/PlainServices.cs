@@ -26,9 +26,9 @@ namespace Pelritor.App.Services
                     path = WatchFolderService.FreePath(Path.Combine(drop.Folder, Path.GetFileName(path)));
                 try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                     if (item.Address is { } asked && !drop.AllowLocalNetwork && SettingsWebProxy.IsLocal(asked))
                         throw new UnauthorizedAccessException($"{asked} is on this machine or its local network (browserDrop.allowLocalNetwork is off)");
+                    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                     await using var source = item.Address is { } address && WebDownloader.IsWebAddress(address)
                         ? await http.GetStreamAsync(address)
                         : await item.OpenAsync(CancellationToken.None);
