@@ -150,22 +150,28 @@ public class ConversionTests
         var (services, files) = TestApp.StartServices();
         var service = services.GetRequiredService<ConversionService>();
         var settings = services.GetRequiredService<UserDataStore>().Settings.BrowserDrop;
-        settings.Folder = files;
         var asked = 0;
         var (server, address) = TestApp.Serve(_ => { asked++; return "text"u8.ToArray(); });
         using var _ = server;
-        WebDrop Drop() => new([.. new[] { "a.txt", "b.txt" }.Select(name => WebDropItem.FromAddress(name, new Uri($"{address}/{name}")))],
-            WebDrop.DefaultWorkRoot);
+        var picture = File.ReadAllBytes(Png(files, "picture"));
+        WebDrop Drop() => new([.. new[] { "a.txt", "b.txt" }.Select(name => WebDropItem.FromAddress(name, new Uri($"{address}/{name}"))),
+            WebDropItem.FromBytes("c.png", picture)], WebDrop.DefaultWorkRoot);
         var refused = new List<string>();
 
-        Assert.Empty(await service.SaveBrowserFilesAsync(Drop(), (path, _) => refused.Add(path)));
+        // The addresses are reported and skipped; the picture after them is still saved and converts.
+        var kept = Assert.Single(await service.SaveBrowserFilesAsync(Drop(), (path, _) => refused.Add(path)));
         Assert.Equal(2, refused.Count);
         Assert.Equal(0, asked);
-        Assert.Empty(Directory.EnumerateFileSystemEntries(files));
+        Assert.DoesNotContain(refused, File.Exists);
+        Assert.Equal(JobState.Completed, (await service.RunAsync(ToJpeg(), [kept])).State);
+
+        settings.Folder = Path.Combine(files, "drops");
+        Assert.Equal(Path.Combine(settings.Folder, "c.png"), Assert.Single(await service.SaveBrowserFilesAsync(Drop(), (path, _) => refused.Add(path))));
+        Assert.Equal(4, refused.Count);
 
         settings.AllowLocalNetwork = true;
         var saved = await service.SaveBrowserFilesAsync(Drop(), (_, ex) => throw ex);
-        Assert.Equal([Path.Combine(files, "a.txt"), Path.Combine(files, "b.txt")], saved);
-        Assert.All(saved, path => Assert.Equal("text", File.ReadAllText(path)));
+        Assert.Equal([Path.Combine(settings.Folder, "a.txt"), Path.Combine(settings.Folder, "b.txt")], saved.Take(2));
+        Assert.All(saved.Take(2), path => Assert.Equal("text", File.ReadAllText(path)));
     }
 }

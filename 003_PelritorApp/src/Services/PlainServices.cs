@@ -38,8 +38,9 @@ namespace Pelritor.App.Services
                 }
                 catch (Exception ex) when (ex is IOException or HttpRequestException or UnauthorizedAccessException or InvalidOperationException)
                 {
-                    // A half-written file would pass for a saved one.
-                    File.Delete(path);
+                    // A half-written file would pass for a saved one; a refused item has neither file nor folder.
+                    if (File.Exists(path))
+                        File.Delete(path);
                     failed(path, ex);
                 }
                 finally
