@@ -61,8 +61,8 @@ public sealed class AnnotationSet
     public void Begin()
     {
         // A second Begin inside an open gesture keeps the snapshot from the first one.
+        _gestureChanged &= _gesture is not null;
         _gesture ??= Take();
-        _gestureChanged = false;
     }
 
     public void End()
