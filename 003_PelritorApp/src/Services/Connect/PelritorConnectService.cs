@@ -112,7 +112,18 @@ public sealed class PelritorConnectService : IAsyncDisposable, IDisposable
             GenerateQrCode(_mobileUrl);
 
             _server = new LocalWebServer(_lanIp, _port, _log);
-            await _server.StartAsync(ConfigureRoutes);
+            try
+            {
+                await _server.StartAsync(ConfigureRoutes);
+            }
+            catch
+            {
+                _pinTimer?.Dispose();
+                _pinTimer = null;
+                await _server.DisposeAsync();
+                _server = null;
+                throw;
+            }
             _isRunning = true;
             _log.LogInformation("PelritorConnect session started at {Url}", _mobileUrl);
         }
@@ -413,7 +424,7 @@ public sealed class PelritorConnectService : IAsyncDisposable, IDisposable
         app.MapGet("/api/history", (HttpContext context) =>
         {
             if (!TryValidateDeviceToken(context, out _)) return Results.Unauthorized();
-            lock (_history) return Results.Json(_history);
+            lock (_history) return Results.Json(_history.ToArray());
         });
 
         app.MapPost("/api/send", async (HttpContext context) =>
