@@ -1472,13 +1472,24 @@ public sealed partial class ClipWindowViewModel : ObservableObject, IDisposable
             // slices and frames at 10.5, 11.5 and so on up to 23.5 s. A frame that fails leaves
             // null in its slot.
             var span = (end - start) / DetailCount;
-            for (var i = 0; i < DetailCount; i++)
+            IReadOnlyList<float> levels;
+            try
             {
-                var output = Path.Combine(folder, $"d_{i:00}.jpg");
-                if (await _frames.WriteFrameAsync(path, start + span * (i + .5), output, ThumbnailHeight, ct))
-                    pictures[i] = Load(output);
+                for (var i = 0; i < DetailCount; i++)
+                {
+                    var output = Path.Combine(folder, $"d_{i:00}.jpg");
+                    if (await _frames.WriteFrameAsync(path, start + span * (i + .5), output, ThumbnailHeight, ct))
+                        pictures[i] = Load(output);
+                }
+                levels = await loudness;
             }
-            var levels = await loudness;
+            catch
+            {
+                // A run that stops partway disposes the pictures it already took.
+                foreach (var picture in pictures)
+                    picture?.Dispose();
+                throw;
+            }
             // A cancelled run disposes what it took, so nothing is left on screen from an outdated
             // range.
             if (ct.IsCancellationRequested || _closed)
