@@ -83,7 +83,7 @@ public sealed partial class GroupEditorViewModel : ObservableObject
     private void Add()
     {
         Preset? p = ToAdd == null ? null : _store.FindPreset(ToAdd.Value);
-        if (p == null || (_folderInput && !BuiltInData.AcceptsFolders(p))) return;
+        if (p == null || (_folderInput && !BuiltInData.AcceptsFolders(p) && !p.IsCopyToFolder)) return;
         Members.Add(MemberOf(p));
         ToAdd = null;
     }
