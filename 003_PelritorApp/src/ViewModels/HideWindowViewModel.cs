@@ -164,11 +164,11 @@ public sealed partial class HideWindowViewModel : ObservableObject, IDisposable
     /// A false value is ignored, so the radio button that is being unchecked cannot change the
     /// style; only the one that is checked sets it.
     /// </summary>
-    public bool IsPixelate { get => Style == HideStyle.Pixelate; set { if (value) Style = HideStyle.Pixelate; } }
+    public bool IsPixelate { get => Style == HideStyle.Pixelate; set { if (value) SetStyle(HideStyle.Pixelate); } }
 
-    public bool IsBlur { get => Style == HideStyle.Blur; set { if (value) Style = HideStyle.Blur; } }
+    public bool IsBlur { get => Style == HideStyle.Blur; set { if (value) SetStyle(HideStyle.Blur); } }
 
-    public bool IsBox { get => Style == HideStyle.Box; set { if (value) Style = HideStyle.Box; } }
+    public bool IsBox { get => Style == HideStyle.Box; set { if (value) SetStyle(HideStyle.Box); } }
 
     /// <summary>A plain box has nothing to adjust – the slider would do nothing visible.</summary>
     public bool CanChangeStrength => Style != HideStyle.Box;
@@ -293,7 +293,16 @@ public sealed partial class HideWindowViewModel : ObservableObject, IDisposable
         {
             var (preview, width, height) = await HideService.LoadPreviewAsync(path, _tool);
             // The conversion to a bitmap also runs off the UI thread.
-            var bitmap = await Task.Run(() => HideService.ToBitmap(preview));
+            Bitmap bitmap;
+            try
+            {
+                bitmap = await Task.Run(() => HideService.ToBitmap(preview));
+            }
+            catch
+            {
+                preview.Dispose();
+                throw;
+            }
             // The window closed while loading, so nothing else owns the new preview and bitmap;
             // they are disposed here.
             if (_closed)
