@@ -133,7 +133,7 @@ public sealed partial class UpdateService : ObservableObject
             var path = await DownloadAsync(_download.Token);
             Step = UpdateStep.Installing;
             _log.LogInformation("Update saved to {Path}; starting it", path);
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
         }
         catch (OperationCanceledException)
         {

@@ -301,7 +301,7 @@ public sealed partial class PelritorConnectViewModel : ObservableObject, IDispos
             try
             {
                 System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true });
+                    new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true })?.Dispose();
             }
             catch
             {

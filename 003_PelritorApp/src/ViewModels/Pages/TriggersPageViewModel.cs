@@ -66,7 +66,7 @@ public sealed partial class TriggersPageViewModel : ObservableObject
 
     [RelayCommand]
     private static void OpenAccessibilitySettings() =>
-        Process.Start(new ProcessStartInfo("x-apple.systempreferences:com.apple.preference.security?Privacy_Accessibility") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("x-apple.systempreferences:com.apple.preference.security?Privacy_Accessibility") { UseShellExecute = true })?.Dispose();
 
     private void Save()
     {
