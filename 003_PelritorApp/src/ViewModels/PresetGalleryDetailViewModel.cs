@@ -173,8 +173,10 @@ public sealed partial class PresetGalleryDetailViewModel : ObservableObject, IDi
     /// <summary>Builds the details: first the checks of the preset, then the images.</summary>
     public async Task LoadAsync()
     {
+        CancellationToken token = _cancel.Token;
         SummaryNote = _loc["gallery.loading_details"];
-        await LoadSummaryAsync(_cancel.Token);
+        await LoadSummaryAsync(token);
+        if (token.IsCancellationRequested) return;
         await LoadImagesAsync();
     }
 
