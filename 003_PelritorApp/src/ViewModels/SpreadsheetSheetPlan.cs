@@ -137,7 +137,7 @@ public sealed partial class SpreadsheetSheetPlan : ObservableObject
             MarginBottomMm = seed.MarginBottomMm;
             IncludeHidden = seed.IncludeHidden;
             KeepManualBreaks = seed.KeepManualBreaks;
-            _writePrintArea = seed.WritePrintArea;
+            _writePrintArea = IsAddedRegion || seed.WritePrintArea;
         }
         finally { _suppressChanges = false; }
         _changed();
