@@ -8,9 +8,8 @@ namespace Pelritor.App.Views;
 
 public partial class MetadataWindow : Window
 {
-    public MetadataWindow(ImageMetadata metadata)
+    public MetadataWindow(ImageMetadata metadata) : this()
     {
-        InitializeComponent();
         DataContext = new MetadataViewModel(metadata, ProcessRunner.Default, StopsticksLogger.Instance.Report);
     }
 }
