@@ -145,7 +145,7 @@ public partial class MetadataWindow : Window {
 	private void FocusValueOf(Control editor) {
 		Grid row = editor.FindAncestorOfType<Grid>();
 		Dispatcher.UIThread.Post(() => {
-			if (row.IsVisible) row.GetVisualsAt(row.Bounds.Center).OfType<TextBox>().FirstOrDefault(t => !t.IsReadOnly)?.Focus(NavigationMethod.Unspecified);
+			if (row.IsVisible) row.GetVisualsAt(row.Bounds.Center).OfType<TextBox>().FirstOrDefault(t => t.IsReadOnly)?.Focus(NavigationMethod.Unspecified);
 		}, DispatcherPriority.Input);
 	}
 
