@@ -250,7 +250,7 @@ public partial class HomePage : UserControl
 
             if (isCardClick) return;
 
-            if (vm.IsLocalDirectory)
+            if (vm.IsLocalDirectory && e.ClickCount == 2)
             {
                 _ = vm.OpenCurrentDirectoryInExplorerAsync();
             }
@@ -350,7 +350,7 @@ public partial class HomePage : UserControl
 
     private void OnScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
-        if (e.ExtentDelta == default && e.ViewportDelta == default) return;
+        if (e.ExtentDelta == default && e.ViewportDelta == default && e.OffsetDelta == default) return;
 
         if (sender is ScrollViewer sv && DataContext is BaseViewModel vm)
         {
