@@ -120,7 +120,7 @@ namespace Pelritor.App.Views
             IEnumerable<string> files;
             try
             {
-                files = Directory.EnumerateFiles(folderPath, "*", SearchOption.AllDirectories);
+                files = new List<string>(Directory.EnumerateFiles(folderPath, "*", SearchOption.AllDirectories));
             }
             catch (Exception ex)
             {
