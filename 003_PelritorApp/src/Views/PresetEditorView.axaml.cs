@@ -42,7 +42,7 @@ public partial class PresetEditorView : UserControl
             ("et","Estonian"),("fo","Faroese"),("fi","Finnish"),("fr","French"),("ff","Fulah"),("gl","Galician"),
             ("ka","Georgian"),("de","German"),("el","Greek"),("gn","Guarani"),("gu","Gujarati"),("ht","Haitian Creole"),
             ("ha","Hausa"),("haw","Hawaiian"),("he","Hebrew"),("hi","Hindi"),("hu","Hungarian"),("is","Icelandic"),
-            ("ig","Igbo"),("ms","Indonesian"),("ga","Irish"),("it","Italian"),("ja","Japanese"),("jv","Javanese"),
+            ("ig","Igbo"),("id","Indonesian"),("ga","Irish"),("it","Italian"),("ja","Japanese"),("jv","Javanese"),
             ("kea","Kabuverdianu"),("kab","Kabyle"),("kac","Kachin"),("kl","Kalaallisut"),("kan","Kannada"),
             ("kr","Kanuri"),("kaa","Kara-Kalpak"),("kk","Kazakh"),("km","Khmer"),("rw","Kinyarwanda"),("ky","Kirghiz"),
             ("ko","Korean"),("kmr","Kurdish"),("lo","Lao"),("lv","Lavian"),("ln","Lingala"),("lt","Lithuanian"),
