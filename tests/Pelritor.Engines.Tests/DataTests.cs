@@ -55,6 +55,8 @@ public sealed class DataTests : IDisposable
         Assert.StartsWith("Ada Lovelace,", contacts[1]);
         Assert.Contains("ada@example.org", contacts[1]);
         Assert.StartsWith("event,Standup,2024-05-01T10:00:00Z,", events[1]);
+        var day = Write("day.ics", "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:2@test\r\nDTSTART:20240502\r\nSUMMARY:Off\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+        Assert.StartsWith("event,Off,2024-05-02,,true,", File.ReadAllLines(await Convert(new DataConverter(), day, "ics", "csv"))[1]);
     }
 
     [Fact]

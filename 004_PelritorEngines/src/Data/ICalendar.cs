@@ -261,7 +261,7 @@ internal static class ICalendar
                 component.Type == "VTODO" ? "todo" : "event",
                 Unescape(component.First("SUMMARY")?.Value ?? ""),
                 DateCell(start, component.Zones), endCell,
-                start?.Parameter("VALUE").Equals("DATE", StringComparison.OrdinalIgnoreCase) == true ? "true" : "false",
+                start != null && (start.Parameter("VALUE").Equals("DATE", StringComparison.OrdinalIgnoreCase) || start.Value.Length == 8) ? "true" : "false",
                 start != null && start.Parameter("VALUE") != "DATE" && start.Value.Length != 8 ? start.Parameter("TZID") : "",
                 Unescape(component.First("LOCATION")?.Value ?? ""),
                 Unescape(component.First("DESCRIPTION")?.Value ?? ""),
