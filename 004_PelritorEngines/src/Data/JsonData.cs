@@ -130,7 +130,8 @@ static class JsonData
     private static void WriteNumber(Utf8JsonWriter writer, string text, bool isFloat)
     {
         if (decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)
-            && (number != 0 || !text.Contains('e', StringComparison.OrdinalIgnoreCase)))
+            && (number != 0 || !text.Contains('e', StringComparison.OrdinalIgnoreCase))
+            && number.Scale < 28)
         {
             // A whole number written as a number gains the decimal point it was read without.
             writer.WriteNumberValue(isFloat && number.Scale == 0 ? number * 1.0m : number);
