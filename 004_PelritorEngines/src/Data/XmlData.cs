@@ -265,7 +265,7 @@ internal static class XmlData
     /// <summary>The text that XML can hold: everything but the control characters it rejects.</summary>
     private static string Clean(string text)
     {
-        if (XmlConvert.VerifyXmlChars(text) is null)
+        if (text.All(XmlConvert.IsXmlChar))
             return text;
 
         var result = new StringBuilder(text.Length);
