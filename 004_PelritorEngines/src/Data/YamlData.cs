@@ -295,5 +295,5 @@ internal static partial class YamlData
     }
 
     private static bool NeedsQuotes(string text) =>
-        Resolve(text) is not string || YamlOneOne().IsMatch(text) || text.Trim() != text;
+        Resolve(text) is not string || YamlOneOne().IsMatch(text) || text.Trim() != text || text == "<<";
 }
