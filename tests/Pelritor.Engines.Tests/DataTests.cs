@@ -3,6 +3,7 @@ using System.Text.Json;
 using Pelritor.Core.Conversion;
 using Pelritor.Core.Presets;
 using Pelritor.Engines.Data;
+using Pelritor.Engines.Email;
 using Pelritor.Engines.Fonts;
 using Pelritor.Engines.Gcode;
 using Pelritor.Engines.Geo;
@@ -57,6 +58,17 @@ public sealed class DataTests : IDisposable
         Assert.StartsWith("event,Standup,2024-05-01T10:00:00Z,", events[1]);
         var day = Write("day.ics", "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:2@test\r\nDTSTART:20240502\r\nSUMMARY:Off\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
         Assert.StartsWith("event,Off,2024-05-02,,true,", File.ReadAllLines(await Convert(new DataConverter(), day, "ics", "csv"))[1]);
+    }
+
+    [Fact]
+    public async Task AWebArchivePictureListedWithCommasIsEmbedded()
+    {
+        var mht = Write("page.mht", "MIME-Version: 1.0\r\nContent-Type: multipart/related; boundary=\"b\"; type=\"text/html\"\r\n\r\n--b\r\n"
+            + "Content-Type: text/html\r\n\r\n<img srcset=\"data:image/gif;base64,R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7 1x\">\r\n--b--\r\n");
+
+        var html = File.ReadAllText(await Convert(new EmlConverter(), mht, "mhtml", "html"));
+
+        Assert.Contains("src=\"data:image/gif;base64,R0lGOD", html);
     }
 
     [Fact]

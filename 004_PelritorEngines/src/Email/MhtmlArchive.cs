@@ -182,9 +182,32 @@ internal static partial class MhtmlArchive
     /// versions, so they read first.</summary>
     private static IEnumerable<string> SourceSet(string? srcset)
         => string.IsNullOrWhiteSpace(srcset)
-            ? [] : srcset.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                         .Select(candidate => candidate.Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries)[0])
-                         .Reverse();
+            ? [] : SourceCandidates(srcset).AsEnumerable().Reverse();
+
+    /// <summary>The URL of each candidate in a source list: a URL runs to white space,
+    /// so commas inside it (as in a data URI) do not split it.</summary>
+    private static List<string> SourceCandidates(string srcset)
+    {
+        var urls = new List<string>();
+        var i = 0;
+        while (i < srcset.Length)
+        {
+            while (i < srcset.Length && (char.IsWhiteSpace(srcset[i]) || srcset[i] == ',')) i++;
+            var start = i;
+            while (i < srcset.Length && !char.IsWhiteSpace(srcset[i])) i++;
+            var url = srcset[start..i];
+            if (url.EndsWith(',')) url = url.TrimEnd(',');
+            else
+                for (var depth = 0; i < srcset.Length; i++)
+                {
+                    if (srcset[i] == '(') depth++;
+                    else if (srcset[i] == ')' && depth > 0) depth--;
+                    else if (srcset[i] == ',' && depth == 0) { i++; break; }
+                }
+            if (url.Length > 0) urls.Add(url);
+        }
+        return urls;
+    }
 
     /// <summary>A reference resolved against a base — `Content-Location` may be a
     /// relative address. A relative reference without a base resolves to `null`.</summary>
