@@ -102,7 +102,7 @@ internal static class FonOutlineBuilder
         int maxAdvance = outlines.Length == 0 ? 0 : outlines.Max(g => g.Points.Length);
         int maxContours = outlines.Length == 0 ? 0 : outlines.Max(g => g.NumberOfContours);
 
-        bool bold = strike.Weight >= 700;
+        bool bold = strike.Weight == 700;
         string subfamily = resourceCount == 1
             ? strike.Face
             : $"{strike.Face} {strike.PixelHeight}px{(sameHeightOrdinal > 1 ? $"-{sameHeightOrdinal}" : "")}";
