@@ -34,6 +34,23 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
+    public async Task ValuesKeepWhatTheyAreBetweenTreeFormats()
+    {
+        var yaml = Write("values.yaml", "tiny: 1.2345678901234567e-20\nhex: 0x1F\n\"<<\": kept\nbell: \"a\\x01b\"\n");
+        var data = new DataConverter();
+
+        var json = await Convert(data, yaml, "yaml", "json");
+        var again = await Convert(data, await Convert(data, json, "json", "yaml"), "yaml", "json");
+        var toml = File.ReadAllText(await Convert(data, yaml, "yaml", "toml"));
+        var xml = File.ReadAllText(await Convert(data, yaml, "yaml", "xml"));
+
+        Assert.Contains("1.2345678901234567E-20", File.ReadAllText(json));
+        Assert.Contains("\"<<\": \"kept\"", File.ReadAllText(again));
+        Assert.Contains("hex = 31", toml);
+        Assert.Contains(">ab<", xml);
+    }
+
+    [Fact]
     public async Task SemicolonCsvIsReadAsATable()
     {
         var csv = Write("table.csv", "name;note\r\nAda;\"one; two\"\r\n");

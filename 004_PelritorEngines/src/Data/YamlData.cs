@@ -116,7 +116,7 @@ internal static partial class YamlData
     };
 
     private static object Small(BigInteger value) =>
-        value >= long.MinValue && value <= long.MaxValue ? (long)value : value;
+        value >= long.MinValue && value <= long.MaxValue ? (object)(long)value : value;
 
     private sealed class Reader
     {

@@ -92,7 +92,7 @@ internal static class DbfFormat
                 if (number.Length == 0 || number[0] == '*') return null;
                 if (field.Decimals == 0 && long.TryParse(number, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var integer)) return integer;
                 if (!double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) || !double.IsFinite(parsed)) return null;
-                return parsed == Math.Floor(parsed) && Math.Abs(parsed) < 1e15 && field.Decimals == 0 ? (long)parsed : parsed;
+                return parsed == Math.Floor(parsed) && Math.Abs(parsed) < 1e15 && field.Decimals == 0 ? (object)(long)parsed : parsed;
             case 'L':
                 return cell.Length > 0 ? (char)cell[0] switch { 'T' or 'Y' or 't' or 'y' => true, 'F' or 'N' or 'f' or 'n' => false, _ => null } : null;
             case 'D':
