@@ -112,7 +112,11 @@ internal abstract partial class GeoCrs {
             case "albersequalareaconic":
             case "albers":
                 result = new AlbersCrs(
-                    name, ellipsoid, latitudeOrigin, centralMeridian,
+                    name, ellipsoid,
+                    parameters.ContainsKey("latitudeofcenter")
+                        ? Parameter("latitudeofcenter", 0d) / Degrees : latitudeOrigin,
+                    parameters.ContainsKey("longitudeofcenter")
+                        ? Parameter("longitudeofcenter", 0d) / Degrees : centralMeridian,
                     Parameter("standardparallel1", 0d) / Degrees,
                     Parameter("standardparallel2", 0d) / Degrees,
                     easting, northing, unit);
