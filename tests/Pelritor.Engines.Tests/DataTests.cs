@@ -119,6 +119,27 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
+    public async Task PointsKeepTheirPlaceAndHeight()
+    {
+        var geojson = Write("spot.geojson", """{"type": "FeatureCollection", "features": [{"type": "Feature", "properties": {"elevation": 5}, "geometry": {"type": "Point", "coordinates": [1, 2, 30]}}]}""");
+        var geo = new GeoConverter();
+
+        var csv = await Convert(geo, geojson, "geojson", "csv");
+        var back = await Convert(geo, csv, "csv", "geojson");
+        var shp = (await geo.ConvertAsync(new ConversionStep(geojson, "geojson", "shp", new Preset { TargetFormat = "shp" },
+            new FolderOutput(_folder, "spot"), _folder), new Progress<double>(), CancellationToken.None))[0];
+        File.WriteAllText(Path.ChangeExtension(shp, "prj"), """PROJCS["Albers",GEOGCS["GCS_WGS_1984",DATUM["D_WGS_1984",SPHEROID["WGS_1984",6378137,298.257223563]],PRIMEM["Greenwich",0],UNIT["Degree",0.0174532925199433]],PROJECTION["Albers_Conic_Equal_Area"],PARAMETER["standard_parallel_1",29.5],PARAMETER["standard_parallel_2",45.5],PARAMETER["latitude_of_center",23],PARAMETER["longitude_of_center",-96],PARAMETER["false_easting",0],PARAMETER["false_northing",0],UNIT["metre",1]]""");
+        var placed = await Convert(geo, shp, "shp", "geojson");
+
+        using var document = JsonDocument.Parse(File.ReadAllText(back));
+        Assert.Equal(30, document.RootElement.GetProperty("features")[0].GetProperty("geometry").GetProperty("coordinates")[2].GetDouble());
+        using var albers = JsonDocument.Parse(File.ReadAllText(placed));
+        var at = albers.RootElement.GetProperty("features")[0].GetProperty("geometry").GetProperty("coordinates");
+        Assert.Equal(-96, at[0].GetDouble(), 3);
+        Assert.Equal(23, at[1].GetDouble(), 3);
+    }
+
+    [Fact]
     public async Task ObjCubeGoesToStlAndGlb()
     {
         var obj = Write("cube.obj", "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nv 0 0 1\nv 1 0 1\nv 1 1 1\nv 0 1 1\n"

@@ -197,7 +197,7 @@ internal static class GeoCsvFormat
             var candidate = name;
             // Appending "_" to wkt_geo keeps its key "wktgeo". "_geo" turns "wkt" into "wkt_geo",
             // so a property named "wkt" pushes the location into the top alias.
-            var suffix = Key(name) == WktNames[0] ? "_" : "_geo";
+            var suffix = Key(name) == WktNames[0] || Key(name) == HeightNames[0] ? "_" : "_geo";
             // An original name steps the same way a regenerated column does: no "wkt" to "wkt__geo".
             while (!taken.Add(candidate))
                 candidate += suffix;
