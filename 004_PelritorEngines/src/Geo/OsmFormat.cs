@@ -80,7 +80,7 @@ internal static class OsmFormat {
         int maxTags = MaxTags) {
         using FileStream stream = File.OpenRead(path);
         if (stream.Length > maxBytes) {
-            throw new ConversionRefusedException("error.osm_too_large", (MaxFileBytes >> 20) + " MB");
+            throw new ConversionRefusedException("error.osm_too_large", (maxBytes >> 20) + " MB");
         }
         if (IsPbf(stream)) {
             throw new InvalidDataException("This is an OpenStreetMap PBF file (the binary download); only the XML .osm is supported.");
@@ -481,7 +481,7 @@ internal static class OsmFormat {
                             break;
                         }
                         if (++_tags > _maxTags) {
-                            throw new ConversionRefusedException("error.osm_too_large", MaxTags.ToString(CultureInfo.InvariantCulture) + " tags");
+                            throw new ConversionRefusedException("error.osm_too_large", _maxTags.ToString(CultureInfo.InvariantCulture) + " tags");
                         }
                         Tags.Add(new KeyValuePair<string, object?>(Shared(key), Shared(xml.GetAttribute("v") ?? "")));
                         break;
