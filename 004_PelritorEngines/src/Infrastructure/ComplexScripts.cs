@@ -165,6 +165,7 @@ internal static partial class ComplexScripts
             if (char.IsHighSurrogate(text[i]) && i + 1 < text.Length
                 && char.IsLowSurrogate(text[i + 1]))
                 c = char.ConvertToUtf32(text[i], text[++i]);
+            if (c is >= 0xD800 and <= 0xDFFF) continue;
             if (IsRightToLeft(c))
             {
                 if (c is (>= 0x0660 and <= 0x0669) or (>= 0x06F0 and <= 0x06F9))
