@@ -268,7 +268,12 @@ public static class Apng
                     filled.Extent(width, height, Gravity.Northwest);
                 }
 
-                var pixels = filled.GetPixels().ToByteArray(PixelMapping.RGBA)!;
+                byte[] pixels;
+                using (var pixelCollection = filled.GetPixels())
+                {
+                    pixels = pixelCollection.ToByteArray(PixelMapping.RGBA)!;
+                }
+
                 var ticksPerSecond = (uint)(source.AnimationTicksPerSecond > 0
                     ? source.AnimationTicksPerSecond
                     : TicksPerSecond);

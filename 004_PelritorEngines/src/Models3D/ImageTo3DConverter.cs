@@ -89,7 +89,8 @@ public sealed class ImageTo3DConverter : IConverter
         if (rgba.Width > MaxGrid || rgba.Height > MaxGrid) rgba.Resize(new MagickGeometry(MaxGrid, MaxGrid));
         int w = (int)rgba.Width, h = (int)rgba.Height;
         if (w < 2 || h < 2) throw new InvalidDataException("The picture is too small for a relief: it needs at least 2 × 2 pixels.");
-        byte[] pixels = rgba.GetPixels().ToByteArray(PixelMapping.RGBA)
+        using var view = rgba.GetPixels();
+        byte[] pixels = view.ToByteArray(PixelMapping.RGBA)
                         ?? throw new InvalidDataException("The picture's pixels could not be read.");
         return Build(pixels, w, h, texture, cancellationToken);
     }
