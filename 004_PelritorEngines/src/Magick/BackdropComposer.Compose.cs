@@ -20,7 +20,11 @@ public static partial class BackdropComposer
             image.Resize(new MagickGeometry((uint)width, (uint)height) { IgnoreAspectRatio = true });
         }
         var layout = LayoutOf(width, height, look);
-        var pixels = image.GetPixels().ToByteArray(PixelMapping.RGBA) ?? throw new InvalidOperationException("The picture could not be read.");
+        byte[] pixels;
+        using (var collection = image.GetPixels())
+        {
+            pixels = collection.ToByteArray(PixelMapping.RGBA) ?? throw new InvalidOperationException("The picture could not be read.");
+        }
         CutCorners(pixels, width, height, layout.Radius);
 
         using var picture = Pinned.Of(pixels, width, height);

@@ -253,7 +253,8 @@ public static partial class BackdropComposer
         }
         var width = right - left;
         var height = bottom - top;
-        var pixels = picture.GetPixels().ToByteArray(PixelMapping.RGBA) ?? throw new InvalidOperationException("The picture behind could not be read.");
+        using var collection = picture.GetPixels();
+        var pixels = collection.ToByteArray(PixelMapping.RGBA) ?? throw new InvalidOperationException("The picture behind could not be read.");
         return new Cover(Pinned.Of(pixels, width, height), fullWidth, fullHeight, left, top);
     }
 
