@@ -52,7 +52,11 @@ public static class DdsChannelOrder
 
         PixelMapping input = image.HasAlpha ? PixelMapping.BGRA : PixelMapping.BGR;
         PixelMapping output = image.HasAlpha ? PixelMapping.RGBA : PixelMapping.RGB;
-        byte[] pixels = image.GetPixels().ToByteArray(input);
+        byte[] pixels;
+        using (IPixelCollection<byte> source = image.GetPixels())
+        {
+            pixels = source.ToByteArray(input);
+        }
         image.ImportPixels(pixels, new PixelImportSettings(image.Width, image.Height, StorageType.Char, output));
     }
 
@@ -154,7 +158,8 @@ public static class DdsChannelOrder
         try
         {
             using MagickImage probe = new(header, new MagickReadSettings { Format = MagickFormat.Dds });
-            IMagickColor<byte> pixel = probe.GetPixels().GetPixel(0, 0).ToColor();
+            using IPixelCollection<byte> pixels = probe.GetPixels();
+            IMagickColor<byte> pixel = pixels.GetPixel(0, 0).ToColor();
             return pixel.B > pixel.R;
         }
         catch (MagickException)
