@@ -82,7 +82,9 @@ public static class ImageReader
             {
                 // The pixels are taken while the frame is still a palette image, then imported
                 // again as RGBA bytes at the same size.
-                var pixels = frame.GetPixels().ToByteArray(PixelMapping.RGBA)!;
+                byte[] pixels;
+                using (var view = frame.GetPixels())
+                    pixels = view.ToByteArray(PixelMapping.RGBA)!;
                 frame.ClassType = ClassType.Direct;
                 frame.ImportPixels(pixels, new PixelImportSettings(
                     frame.Width, frame.Height, StorageType.Char, PixelMapping.RGBA));

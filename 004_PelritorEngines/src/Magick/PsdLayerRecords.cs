@@ -182,7 +182,12 @@ internal static class RawTone
     private static void ToSrgb(IMagickImage<byte> image)
     {
         var table = Table.Value;
-        var pixels = image.GetPixels().ToByteArray(PixelMapping.RGBA);
+        byte[]? pixels;
+        using (var collection = image.GetPixels())
+        {
+            pixels = collection.ToByteArray(PixelMapping.RGBA);
+        }
+
         if (pixels is null)
         {
             return;
