@@ -58,6 +58,36 @@ public sealed class MediaTests : IDisposable
     }
 
     [Fact]
+    public async Task TwoClipsAtAnAddressJoinIntoOne()
+    {
+        var clip = File.ReadAllBytes(Clip("served.mp4", 1));
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var server = new System.Net.HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                context.Response.ContentLength64 = clip.Length;
+                await context.Response.OutputStream.WriteAsync(clip);
+                context.Response.Close();
+            }
+        });
+        var joined = Path.Combine(_folder, "joined-url.mp4");
+        var preset = new Preset { TargetFormat = "mp4" };
+        preset.Media.Quality = MediaQuality.Source;
+
+        await new FfmpegConverter().JoinAsync([$"http://127.0.0.1:{port}/a.mp4", $"http://127.0.0.1:{port}/b.mp4"],
+            joined, "mp4", preset, Work(), null, CancellationToken.None);
+
+        Assert.Equal(2, Seconds(joined), 1);
+    }
+
+    [Fact]
     public async Task EveryFrameOfAClipIsSaved()
     {
         var mp4 = Clip("frames.mp4", 1);

@@ -82,7 +82,7 @@ internal static class MediaJoining {
 
     public static List<string> CopyVideos(string listFile, string output, MediaInfo first,
         JoinMusic? music = null, MediaOptions? options = null, string workDirectory = "") {
-        List<string> result = [..MediaEncoding.Common, "-protocol_whitelist", "file,crypto,data,subfile,concat",
+        List<string> result = [..MediaEncoding.Common, "-protocol_whitelist", "file,crypto,data,subfile,concat,http,https,tcp,tls",
             "-f", "concat", "-safe", "0", "-i", listFile];
         if (music != null) {
             // A music output takes its audio from the graph, so the clips' own soundtrack joins the mix
