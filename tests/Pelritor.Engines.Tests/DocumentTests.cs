@@ -219,6 +219,21 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public async Task AnIptcCaptionBeyondLatin1IsWrittenWhenAllElseGoes()
+    {
+        var input = Path.Combine(_folder, "harbour.jpg");
+        using (var picture = new MagickImage(MagickColors.SteelBlue, 32, 32))
+            picture.Write(input, MagickFormat.Jpeg);
+        var preset = new Preset { TargetFormat = "jpg", Metadata = new MetadataEdits { RemoveAll = true } };
+        preset.Metadata.Set["IPTC:Caption-Abstract"] = ["Ōsaka harbour"];
+
+        var outputs = await Convert(new ExifToolConverter(), input, "jpg", "jpg", preset);
+
+        var fields = await ExifTool.ReadAsync(ExifTool.Locate()!, outputs.Single());
+        Assert.Equal("Ōsaka harbour", fields.Single(f => f.Key == "IPTC:Caption-Abstract").Value);
+    }
+
+    [Fact]
     public async Task APdfOpenedOnlyByPasswordIsRefused()
     {
         var preset = new Preset { TargetFormat = "pdf" };

@@ -522,7 +522,12 @@ public static partial class ExifTool
         var written = read.GroupBy(f => f.Key, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var ignored = read
-            .Where(f => f.Editable && !edits.Set.ContainsKey(f.Key) && (edits.RemoveLocation && IsLocation(f) || edits.RemoveAll && !KeptByRemoveAll(f)))
+            .Where(f => f.Editable && !edits.Set.ContainsKey(f.Key) && (edits.RemoveLocation && IsLocation(f) || edits.RemoveAll && !KeptByRemoveAll(f))
+                // ExifTool adds a record's version to the IPTC it writes, and the character set is added for UTF-8.
+                && !(f.Group == "IPTC" && edits.Set.Any(e => IsIptc(e.Key) && e.Value.Count > 0)
+                    && (f.Tag is "EnvelopeRecordVersion" or "ApplicationRecordVersion"
+                        || f.Tag == "CodedCharacterSet" && f.Value.Contains("UTF8", StringComparison.OrdinalIgnoreCase)
+                            && edits.Set.Where(e => IsIptc(e.Key)).SelectMany(e => e.Value).Any(NeedsUtf8))))
             .ToList();
         var lost = edits.Set.Where(e => e.Value.Count > 0 && (written.TryGetValue(e.Key, out var got)
                 ? IsIptc(e.Key) && e.Value.Any(item => !item.All(char.IsAscii)) && !got.Items.SequenceEqual(e.Value)
