@@ -406,8 +406,8 @@ internal static class ThreeMfFormat
     private static void AddMesh(Model3D model, ModelFile file, ObjectDef definition, Matrix4x4 transform, Dictionary<(ModelFile, int, int), int> instances, CancellationToken cancellationToken)
     {
         var vertexCount = definition.Vertices.Count / 3;
-        // One part per material, each mapping (vertex, colour) → part vertex; colour is -1 without per-vertex colours.
-        var parts = new Dictionary<int, (MeshPart Part, Dictionary<(int Vertex, int Color), int> Vertices)>();
+        // One part per material, each mapping (vertex, colour group, colour) → part vertex; group and colour are -1 without per-vertex colours.
+        var parts = new Dictionary<int, (MeshPart Part, Dictionary<(int Vertex, int Group, int Color), int> Vertices)>();
         var triangles = definition.Triangles;
         Span<int> corners = stackalloc int[3];
         // Only complete seven-int records are read.
@@ -441,7 +441,7 @@ internal static class ThreeMfFormat
                 // before emitting a colour group.
                 if (material == -2)
                     created.Colors = new List<float>();
-                entry = (created, new Dictionary<(int, int), int>());
+                entry = (created, new Dictionary<(int, int, int), int>());
                 parts[material] = entry;
                 model.Parts.Add(created);
             }
@@ -464,10 +464,11 @@ internal static class ThreeMfFormat
                     color = ci < colorGroup.Count ? ci : -1;
                 }
 
-                // Part vertices are shared per pair of source vertex and colour: corners with the
-                // same vertex and colour reuse one, while the same vertex in two colours is split
+                // Part vertices are shared per source vertex, colour group and colour: corners with
+                // the same vertex and colour reuse one, while the same vertex in two colours is split
                 // into two.
-                if (!entry.Vertices.TryGetValue((vertex, color), out var index))
+                var key = (vertex, colorGroup is not null ? pid : -1, color);
+                if (!entry.Vertices.TryGetValue(key, out var index))
                 {
                     var position = Vector3.Transform(new Vector3(
                         definition.Vertices[vertex * 3],
@@ -476,7 +477,7 @@ internal static class ThreeMfFormat
                     // No normal or texture coordinate is supplied; the colour is white when the
                     // part has no per-vertex colours or the index was out of range.
                     index = entry.Part.AddVertex(position, null, null, color >= 0 ? colorGroup![color] : Vector4.One);
-                    entry.Vertices[(vertex, color)] = index;
+                    entry.Vertices[key] = index;
                 }
 
                 corners[i] = index;
