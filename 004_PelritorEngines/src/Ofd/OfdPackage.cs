@@ -66,7 +66,18 @@ internal sealed class OfdPackage : IDisposable
             // ZIP magic with a truncated or damaged central directory - a damaged file, not an internal error.
             throw new InvalidDataException("The file is not an OFD document (it is not a ZIP package). It may be damaged.", ex);
         }
-        if (_zip.Entries.Count > MaxEntries)
+        int count;
+        try
+        {
+            count = _zip.Entries.Count;
+        }
+        catch
+        {
+            // Reading the central directory failed after the archive was opened; release it here.
+            _zip.Dispose();
+            throw;
+        }
+        if (count > MaxEntries)
         {
             // The constructor throws here, so the caller never holds the object and could not
             // dispose the archive itself.
