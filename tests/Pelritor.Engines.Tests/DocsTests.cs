@@ -220,6 +220,30 @@ public sealed class DocsTests : IDisposable, IClassFixture<OllamaStandIn>
         Assert.Matches("Harbour</w:t>.*</w:p>.*dues</w:t>", body);
     }
 
+    [Fact]
+    public async Task OfdSealInsideASignatureIsKept()
+    {
+        const string ns = "xmlns:ofd=\"http://www.ofdspec.org/2016\"";
+        using var red = new MagickImage(MagickColors.Red, 8, 8);
+        static byte[] Der(byte tag, byte[] body) => [tag, 0x82, (byte)(body.Length >> 8), (byte)body.Length, .. body];
+        var ofd = Path.Combine(_folder, "sealed.ofd");
+        using (var zip = ZipFile.Open(ofd, ZipArchiveMode.Create))
+        {
+            Add(zip, "OFD.xml", $"<ofd:OFD {ns}><ofd:DocBody><ofd:DocRoot>Doc_0/Document.xml</ofd:DocRoot><ofd:Signatures>Doc_0/Signs/Signatures.xml</ofd:Signatures></ofd:DocBody></ofd:OFD>");
+            Add(zip, "Doc_0/Document.xml", $"<ofd:Document {ns}><ofd:CommonData><ofd:PageArea><ofd:PhysicalBox>0 0 210 297</ofd:PhysicalBox></ofd:PageArea></ofd:CommonData><ofd:Pages><ofd:Page ID=\"1\" BaseLoc=\"Pages/Page_0/Content.xml\"/></ofd:Pages></ofd:Document>");
+            Add(zip, "Doc_0/Pages/Page_0/Content.xml", $"<ofd:Page {ns}><ofd:Content/></ofd:Page>");
+            Add(zip, "Doc_0/Signs/Signatures.xml", $"<ofd:Signatures {ns}><ofd:Signature ID=\"1\" BaseLoc=\"Sign_0/Signature.xml\"/></ofd:Signatures>");
+            Add(zip, "Doc_0/Signs/Sign_0/Signature.xml", $"<ofd:Signature {ns}><ofd:SignedInfo><ofd:StampAnnot ID=\"1\" PageRef=\"1\" Boundary=\"100 100 40 40\"/></ofd:SignedInfo><ofd:SignedValue>SignedValue.dat</ofd:SignedValue></ofd:Signature>");
+            using var value = zip.CreateEntry("Doc_0/Signs/Sign_0/SignedValue.dat").Open();
+            value.Write(Der(0x30, Der(0xA0, Der(0x04, red.ToByteArray(MagickFormat.Png)))));
+        }
+
+        var docx = await Convert(new OfdConverter(), ofd, "ofd", "docx");
+
+        using var archive = ZipFile.OpenRead(docx);
+        Assert.Contains(archive.Entries, entry => entry.FullName.StartsWith("word/media/", StringComparison.Ordinal));
+    }
+
     private static void Spanish(Preset preset) => preset.Translate = new TranslateOptions { Enabled = true, TargetLanguage = "es" };
 
     private string UseDataFolder()

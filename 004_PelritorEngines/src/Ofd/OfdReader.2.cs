@@ -401,7 +401,7 @@ internal sealed partial class OfdReader
                     Take(der[(element.Content + 1)..element.End]);
                 }
 
-                if (found == null && depth <= 30 && element.Tag is 48 or 49)
+                if (found == null && depth <= 30 && element.Tag is 48 or 49 or (>= 160 and <= 191))
                 {
                     Take(FindEmbeddedImage(element.Content, element.End, depth + 1) ?? []);
                 }
