@@ -150,7 +150,14 @@ internal static partial class LinkedContent
                 if (key == "style")
                 {
                     var rewritten = CssUrls(value);
-                    return rewritten == value ? attribute.Value : attribute.Groups["space"].Value + "style=\"" + WebUtility.HtmlEncode(rewritten) + "\"";
+                    if (rewritten == value) return attribute.Value;
+                    var quoted = attribute.Groups["value"].Value;
+                    var raw = CssUrls(quoted.Trim('"', '\''));
+                    var quote = quoted.StartsWith('\'') ? "'" : "\"";
+                    var decoded = WebUtility.HtmlDecode(raw);
+                    return CssUrls(decoded) == decoded
+                        ? attribute.Groups["space"].Value + "style=" + quote + raw + quote
+                        : attribute.Groups["space"].Value + "style=\"" + WebUtility.HtmlEncode(rewritten) + "\"";
                 }
                 if (key is not ("src" or "srcset" or "lowsrc" or "dynsrc" or "poster" or "data" or "background" or "xlink:href" or "codebase" or "longdesc")
                     && !(key == "href" && name is "link" or "base" or "image" or "use")
