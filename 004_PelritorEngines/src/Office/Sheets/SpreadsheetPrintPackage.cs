@@ -11,6 +11,7 @@ public static partial class SpreadsheetPrintPackage
 {
     private const double MillimetresPerInch = 25.4;
     private static readonly XNamespace S = XNamespace.Get("http://schemas.openxmlformats.org/spreadsheetml/2006/main");
+    private static readonly string[] AfterPageSetup = ["headerFooter", "rowBreaks", "colBreaks", "customProperties", "cellWatches", "ignoredErrors", "smartTags", "drawing", "legacyDrawing", "legacyDrawingHF", "drawingHF", "picture", "oleObjects", "controls", "webPublishItems", "tableParts", "extLst"];
 
     public static void Create(string source, string destination, SpreadsheetWorkbookInfo workbook, SpreadsheetPrintRegion region,
         CompressionLevel compressionLevel = CompressionLevel.Fastest)
@@ -142,7 +143,12 @@ public static partial class SpreadsheetPrintPackage
         var previousName = localName == "pageMargins" ? "printOptions" : "pageMargins";
         var previous = root.Element(S + previousName);
         if (previous != null) previous.AddAfterSelf(element);
-        else root.Add(element);
+        else
+        {
+            var next = root.Elements().FirstOrDefault(child => child.Name.Namespace == S && AfterPageSetup.Contains(child.Name.LocalName));
+            if (next != null) next.AddBeforeSelf(element);
+            else root.Add(element);
+        }
         return element;
     }
 
