@@ -74,6 +74,6 @@ internal static class PdfBlankPages
         OpCodeName.Tj, OpCodeName.TJ, OpCodeName.QuoteSingle, OpCodeName.QuoteDouble,
         OpCodeName.S, OpCodeName.s, OpCodeName.f, OpCodeName.F, OpCodeName.fx,
         OpCodeName.B, OpCodeName.b, OpCodeName.Bx, OpCodeName.bx,
-        OpCodeName.Do, OpCodeName.BI, OpCodeName.sh, OpCodeName.Tx,
+        OpCodeName.Do, OpCodeName.BI, OpCodeName.sh,
     ];
 }
