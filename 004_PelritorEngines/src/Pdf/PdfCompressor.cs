@@ -44,7 +44,8 @@ internal static partial class PdfCompressor
             page.Elements.Remove("/PieceInfo");
         }
         document.Internals.Catalog.Elements.Remove("/PieceInfo");
-        document.Internals.Catalog.Elements.Remove("/Metadata");
+        if (!keepMetadata)
+            document.Internals.Catalog.Elements.Remove("/Metadata");
 
         foreach (var item in document.Internals.GetAllObjects())
         {
