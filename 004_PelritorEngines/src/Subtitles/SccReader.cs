@@ -245,7 +245,7 @@ internal static partial class SccReader
         /// A row that opened italics gets a closing tag at its end.
         /// </remarks>
         public string Text =>
-            string.Join('\n', _rows.Values.Select(r => r + (r.ToString().Contains("<i>") ? "</i>" : "")));
+            string.Join('\n', _rows.Values.Select(r => r + (r.ToString().LastIndexOf("<i>", StringComparison.Ordinal) > r.ToString().LastIndexOf("</i>", StringComparison.Ordinal) ? "</i>" : "")));
 
         private StringBuilder Row => _rows.TryGetValue(_row, out var row) ? row : _rows[_row] = new();
 
