@@ -87,6 +87,18 @@ public sealed class VectorTests : IDisposable
     }
 
     [Fact]
+    public async Task CanvasCodeKeepsItsIndentation()
+    {
+        var canvas = Write("code.canvas", """
+            {"nodes": [{"id": "a", "type": "text", "x": 0, "y": 0, "width": 300, "height": 120, "text": "```\nif x:\n    y  = 1\n```"}]}
+            """);
+
+        var svg = File.ReadAllText(await Convert(canvas, "canvas", "svg"));
+
+        Assert.Contains(">    y  = 1</text>", svg);
+    }
+
+    [Fact]
     public async Task TwoColourPictureIsTracedToSvg()
     {
         var png = Path.Combine(_folder, "mark.png");

@@ -391,7 +391,11 @@ internal sealed partial class CanvasText
             foreach (var token in Tokens(text))
             {
                 if (owner.Full) return;
-                if (char.IsWhiteSpace(token[0]))
+                if (style.Code && char.IsWhiteSpace(token[0]))
+                {
+                    Place(token, style);
+                }
+                else if (char.IsWhiteSpace(token[0]))
                 {
                     if (_pieces.Count > 0)
                     {
