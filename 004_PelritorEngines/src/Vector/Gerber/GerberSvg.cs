@@ -281,6 +281,7 @@ internal static class GerberSvg
         }
 
         var drawn = new List<GerberObject>(objects.Count);
+        var cutPaths = new List<SKPath>();
         try
         {
             foreach (int index in dark)
@@ -304,10 +305,13 @@ internal static class GerberSvg
                     builder.Add(other!, SKPathOp.Difference);
 
                 var result = new SKPath();
+                cutPaths.Add(result);
                 if (!builder.Resolve(result))
                 {
                     // Pathops could not evaluate the geometry: the drawing is
                     // returned uncut.
+                    foreach (var path in cutPaths)
+                        path.Dispose();
                     return objects;
                 }
                 // An empty result means the clear objects cover this one entirely.
