@@ -44,6 +44,11 @@ public sealed class VectorTests : IDisposable
         var svg = File.ReadAllText(await Convert(plt, "plt", "svg"));
 
         Assert.Contains("<polyline points=\"80,480 480,480 480,80\"", svg);
+
+        // A width set mid-line applies from there on; pen 0 draws no polygon.
+        var widths = File.ReadAllText(await Convert(Write("widths.plt", "IN;SP1;PU0,0;PD400,0;PW1;PD400,400;PU;SP0;PM0;PD100,0,100,100;PM2;FP;"), "plt", "svg"));
+        Assert.Contains("<polyline points=\"80,480 480,480\" fill=\"none\" stroke=\"#000000\" stroke-width=\"14\"", widths);
+        Assert.DoesNotContain("<polygon", widths);
     }
 
     [Fact]

@@ -198,13 +198,14 @@ internal static class HpglPlot
                     _pen = Numbers(args) is [var n, ..] ? (int)n : 0;
                     break;
                 case "PC":
+                    EndLine();
                     if (Numbers(args) is [var pen, var red, var green, var blue, ..])
                         _colors[(int)pen] = "#" + Channel(red) + Channel(green) + Channel(blue);
                     break;
                 case "PW":
+                    EndLine();
                     if (Numbers(args) is [var thickness, var penW, ..]) _widths[(int)penW] = Math.Max(0.05, thickness) * UnitsPerMm;
                     else if (Numbers(args) is [var size]) foreach (var p in Enumerable.Range(0, 256)) _widths[p] = Math.Max(0.05, size) * UnitsPerMm;
-                    EndLine();
                     break;
                 case "PU": case "PD":
                     EndLine(true);
@@ -234,7 +235,7 @@ internal static class HpglPlot
                 case "EP" or "FP":
                     EndLine();
                     foreach (var loop in _polygon ?? [])
-                        if (loop.Count > 1) Strokes.Add(new Stroke(Color, Width, loop, name == "FP"));
+                        if (loop.Count > 1 && _pen != 0) Strokes.Add(new Stroke(Color, Width, loop, name == "FP"));
                     break;
             }
         }
