@@ -37,6 +37,20 @@ public sealed class VectorTests : IDisposable
     }
 
     [Fact]
+    public async Task SvgWithAnEntityNamedOnlyInACommentIsRepaired()
+    {
+        var svg = Write("named.svg", """
+            <svg xmlns="http://www.w3.org/2000/svg" width="100" height="50"><!-- <!ENTITY copy "c"> -->
+              <desc>&copy;</desc><rect x="10" y="10" width="30" height="20"/>
+            </svg>
+            """);
+
+        var document = DxfReader.Read(await Convert(svg, "svg", "dxf"));
+
+        Assert.Single(document.Entities.OfType<LwPolyline>());
+    }
+
+    [Fact]
     public async Task HpglPlotBecomesSvg()
     {
         var plt = Write("plot.plt", "IN;SP1;PU0,0;PD400,0,400,400;PU;");

@@ -1,6 +1,6 @@
 /*
  * Rewrites ampersands in UTF-8 SVG bytes so that the markup parses as XML. FixAmpersands decodes
- * the bytes strictly and collects the entity names declared anywhere in the text. It then walks
+ * the bytes strictly and collects the entity names declared in the DOCTYPE. It then walks
  * the comment, CDATA and DOCTYPE constructs from left to right, copying each one verbatim and
  * passing the gaps between them to Repair. Repair appends every gap to one shared StringBuilder,
  * so the gaps must be handed over in document order, and it reports whether it changed anything.
@@ -70,7 +70,9 @@ internal static partial class SvgXmlRepair
             return null; //not UTF-8: the bytes are not repairable text
         }
 
-        var declared = DeclaredEntity().Matches(text).Select(m => m.Groups[1].Value)
+        var declared = Untouched().Matches(text)
+            .Where(m => m.Value.StartsWith("<!DOCTYPE", StringComparison.Ordinal))
+            .SelectMany(m => DeclaredEntity().Matches(m.Value)).Select(m => m.Groups[1].Value)
             .ToHashSet(StringComparer.Ordinal);
         var result = new StringBuilder(text.Length + 64);
         bool repaired = false;
