@@ -134,6 +134,20 @@ public sealed class VectorTests : IDisposable
     }
 
     [Fact]
+    public async Task BlankPictureIsTracedInBlackAndWhite()
+    {
+        var png = Path.Combine(_folder, "blank.png");
+        using (var image = new MagickImage(MagickColors.White, 16, 16))
+            image.Write(png);
+        var preset = new Preset { TargetFormat = "svg" };
+        preset.Trace.Mode = TracingMode.BlackAndWhite;
+
+        var svg = File.ReadAllText(await Convert(png, "png", "svg", preset));
+
+        Assert.DoesNotContain("<path", svg);
+    }
+
+    [Fact]
     public async Task SvgWithTextBecomesAPngOfItsDrawnSize()
     {
         var svg = Write("label.svg", """
@@ -160,11 +174,11 @@ public sealed class VectorTests : IDisposable
         return path;
     }
 
-    private async Task<string> Convert(string input, string from, string to)
+    private async Task<string> Convert(string input, string from, string to, Preset? preset = null)
     {
         var converter = new VectorConverter();
         Assert.Contains(converter.Edges, e => e.From == from && e.To == to);
-        var step = new ConversionStep(input, from, to, new Preset { TargetFormat = to },
+        var step = new ConversionStep(input, from, to, preset ?? new Preset { TargetFormat = to },
             new FolderOutput(_folder, Path.GetFileNameWithoutExtension(input)), _folder);
         return Assert.Single(await converter.ConvertAsync(step, null, CancellationToken.None));
     }

@@ -193,6 +193,7 @@ internal static class ImageTracer
         CancellationToken ct)
     {
         // Written by index, so the paths keep the order of the outlines.
+        if (outlines.Count == 0) return [];
         var paths = new TracedPath[outlines.Count];
         Parallel.ForEach(Partitioner.Create(0, outlines.Count),
             new ParallelOptions { CancellationToken = ct },
@@ -216,7 +217,7 @@ internal static class ImageTracer
         w.Write(string.Create(CultureInfo.InvariantCulture,
             $"<svg xmlns=\"http://www.w3.org/2000/svg\" version=\"1.1\" width=\"{outputWidth}\" height=\"{outputHeight}\" viewBox=\"0 0 {outputWidth} {outputHeight}\">\n"));
         if (!string.IsNullOrEmpty(comment))
-            w.Write("<!-- " + comment.Replace("--", "- -", StringComparison.Ordinal) + " -->\n");
+            w.Write("<!-- " + comment.Replace("--", "- -", StringComparison.Ordinal).Replace("--", "- -", StringComparison.Ordinal) + " -->\n");
 
         var data = new StringBuilder();
         foreach (var layer in result.Layers)
