@@ -148,6 +148,21 @@ public sealed class VectorTests : IDisposable
     }
 
     [Fact]
+    public async Task LinearRgbPictureIsTracedInItsColour()
+    {
+        var png = Path.Combine(_folder, "linear.png");
+        using (var image = new MagickImage(new MagickColor("#808080"), 16, 16))
+        {
+            image.ColorSpace = ColorSpace.RGB;
+            image.Write(png);
+        }
+
+        var svg = File.ReadAllText(await Convert(png, "png", "svg"));
+
+        Assert.Contains("<path fill=\"#808080\"", svg);
+    }
+
+    [Fact]
     public async Task SvgWithTextBecomesAPngOfItsDrawnSize()
     {
         var svg = Write("label.svg", """

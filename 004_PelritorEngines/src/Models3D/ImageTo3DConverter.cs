@@ -85,7 +85,7 @@ public sealed class ImageTo3DConverter : IConverter
     {
         using var rgba = picture.Clone();
         rgba.AutoOrient();
-        if (rgba.ColorSpace is not (ColorSpace.sRGB or ColorSpace.RGB)) rgba.ColorSpace = ColorSpace.sRGB;
+        if (rgba.ColorSpace is not ColorSpace.sRGB) rgba.ColorSpace = ColorSpace.sRGB;
         if (rgba.Width > MaxGrid || rgba.Height > MaxGrid) rgba.Resize(new MagickGeometry(MaxGrid, MaxGrid));
         int w = (int)rgba.Width, h = (int)rgba.Height;
         if (w < 2 || h < 2) throw new InvalidDataException("The picture is too small for a relief: it needs at least 2 × 2 pixels.");

@@ -42,7 +42,7 @@ internal static class RasterTracing
             }
 
             // Other colour spaces are converted to sRGB before the pixels are read as RGBA.
-            if (image.ColorSpace is not (ColorSpace.sRGB or ColorSpace.Gray or ColorSpace.RGB or ColorSpace.LinearGray))
+            if (image.ColorSpace is not (ColorSpace.sRGB or ColorSpace.Gray))
                 image.ColorSpace = ColorSpace.sRGB;
 
             using var pixels = image.GetPixels();
