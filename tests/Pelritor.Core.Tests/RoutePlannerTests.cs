@@ -52,5 +52,6 @@ public class RoutePlannerTests
 		Assert.Equal(["magick", "tesseract"], route.Steps.Select(s => s.Converter.Id));
 		// A plain conversion never takes the recognizer's edge.
 		Assert.Null(planner.Plan("png", "pdf"));
+		Assert.Null(planner.PlanThrough("png", "pdf", "pdf"));
 	}
 }

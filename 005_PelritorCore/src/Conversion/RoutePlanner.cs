@@ -174,8 +174,16 @@ public sealed class RoutePlanner
         through = through.ToLowerInvariant();
         to = to.ToLowerInvariant();
 
+        var sourceIsImage = FormatRegistry.FindById(from)?.Category == FormatCategory.Image;
         var first = EdgesFrom(from)
-            .Where(e => e.Edge.To == through && e.Edge.To != from)
+            .Where(e => e.Edge.To == through && e.Edge.To != from
+                && !e.Edge.FrameSequence && !e.Edge.MotionPhoto && !e.Edge.LivePhoto && !e.Edge.Ocr
+                && !e.Edge.Caption && !e.Edge.Translate && !e.Edge.Metadata && !e.Edge.Upscale
+                && !(e.Edge.ImageSourcesOnly && !sourceIsImage)
+                && !(e.Edge.NotForImageSources && sourceIsImage)
+                && !(e.Edge.Unshaped && shaping)
+                && !(e.Edge.Sources is { } sources && !sources.Contains(from))
+                && !(e.Edge.DirectOnly && through != to))
             .OrderBy(e => e.Cost)
             .FirstOrDefault();
         if (first.Converter is null)
