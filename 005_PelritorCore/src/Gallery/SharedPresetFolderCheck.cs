@@ -138,7 +138,11 @@ public static partial class SharedPresetFolderCheck
 
         var meta = new FileInfo(Path.Combine(directory.FullName, MetaName));
 
-        if (meta.Exists && !meta.Attributes.HasFlag(FileAttributes.ReparsePoint) && CheckMeta(meta, result.Derived, result) is { } langs && result.Derived is { } derivedM)
+        if (!meta.Exists || meta.Attributes.HasFlag(FileAttributes.ReparsePoint))
+        {
+            result.Add("folder.no_meta", MetaName, "", "is missing");
+        }
+        else if (CheckMeta(meta, result.Derived, result) is { } langs && result.Derived is { } derivedM)
         {
             result.Derived = derivedM with { Languages = langs };
         }
