@@ -158,7 +158,7 @@ public sealed class HistoryFailure
 }
 
 /// <summary>A failure together with the preset of the job it came from.</summary>
-public sealed record WatchFailure(HistoryFailure Failure, Preset Preset);
+public sealed record WatchFailure(HistoryFailure Failure, Preset? Preset);
 
 /// <summary>
 /// What one watching rule has done, drawn from the conversion log.
@@ -181,7 +181,7 @@ public sealed record WatchResults(int Converted, IReadOnlyList<WatchFailure> Fai
 				{
 					// A file with no failure recorded counts as converted.
 					if (entry.Failures.FirstOrDefault(f => FileSystemPaths.Comparer.Equals(f.Source, source)) is { } failure)
-						failures.Add(new WatchFailure(failure, entry.Preset!));
+						failures.Add(new WatchFailure(failure, entry.Preset));
 					else
 						converted++;
 				}
