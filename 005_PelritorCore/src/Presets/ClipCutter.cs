@@ -102,7 +102,7 @@ public sealed class ClipCutter
         if (!double.IsFinite(seconds) || seconds <= 0) return;
         var length = Math.Clamp(seconds, MinLength, Duration);
         var start = Math.Min(Start, Duration - length);
-        Change(() => Bound(start, start + length));
+        Change(() => Bound(start, start + length), start != Start || start + length != End);
     }
 
     /// <summary>Cuts the piece holding the moment at that moment.</summary>
@@ -183,8 +183,9 @@ public sealed class ClipCutter
             if (from != Start) Change(() => Bound(from, End), join: join);
             return Start;
         }
+        var count = _pieces.Count;
         Change(() => MoveCut(index - 1, seconds, false), join: join);
-        return _pieces[Math.Min(index, _pieces.Count - 1)].Start;
+        return _pieces[Math.Min(index + _pieces.Count - count, _pieces.Count - 1)].Start;
     }
 
     /// <summary>The volume of a piece, still when the index is off.</summary>
