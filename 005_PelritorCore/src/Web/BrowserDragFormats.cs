@@ -116,15 +116,15 @@ public static partial class BrowserDragFormats
 
     /// <summary>
     /// Trailing zero bytes are ignored, and then up to 64 odd-position bytes are sampled; at least
-    /// half being zero means UTF-16. For 48 00 69 00 the length trims to 3 and the sample is 2.
-    /// Position 1 is zero, and position 3 lies past the end and also counts as zero, so 2 * 2 &gt;=
-    /// 2 gives true.
+    /// half being zero means UTF-16. Only positions inside the trimmed length are sampled. For
+    /// 48 00 69 00 the length trims to 3 and the sample is 1. Position 1 is zero, so 1 * 2 &gt;=
+    /// 1 gives true.
     /// </summary>
     private static bool LooksLikeUtf16(byte[] data)
     {
         var length = data.Length;
         while (length > 0 && data[length - 1] == 0) length--;
-        var sample = Math.Min((length + 1) / 2, 64);
+        var sample = Math.Min(length / 2, 64);
         if (sample == 0) return false;
         var zeros = 0;
         for (var index = 0; index < sample; index++)
