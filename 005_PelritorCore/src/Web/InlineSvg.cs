@@ -91,13 +91,14 @@ public static partial class InlineSvg
     {
         try
         {
-            // Escapes are decoded first so that forms such as \75rl( or @\69mport cannot hide a
-            // keyword. A hex escape of up to six digits, with one optional whitespace after it,
-            // becomes its code point; any other escaped character becomes itself.
+            // Comments are removed first, skipping escaped characters, and escapes are decoded
+            // next so that forms such as \75rl( or @\69mport cannot hide a keyword. A hex escape of
+            // up to six digits, with one optional whitespace after it, becomes its code point; any
+            // other escaped character becomes itself.
+            css = CssComments().Replace(css, match => match.Value.StartsWith('\\') ? match.Value : "");
             css = CssEscapes().Replace(css, match => match.Groups[1].Success
                 ? new System.Text.Rune(Convert.ToInt32(match.Groups[1].Value, 16)).ToString()
                 : match.Groups[2].Value);
-            css = CssComments().Replace(css, "");
             if (css.Contains("@import", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The selected SVG requires an external stylesheet. Include its styles in the SVG.");
             // Each url() argument is trimmed and stripped of quotes before it is checked.
@@ -117,7 +118,7 @@ public static partial class InlineSvg
     /// </summary>
     [System.Text.RegularExpressions.GeneratedRegex(@"\\([0-9a-fA-F]{1,6})\s?|\\([^\r\n])", System.Text.RegularExpressions.RegexOptions.CultureInvariant, 100)]
     private static partial System.Text.RegularExpressions.Regex CssEscapes();
-    [System.Text.RegularExpressions.GeneratedRegex(@"/\*.*?\*/", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.CultureInvariant, 100)]
+    [System.Text.RegularExpressions.GeneratedRegex(@"\\[^\r\n]|/\*.*?\*/", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.CultureInvariant, 100)]
     private static partial System.Text.RegularExpressions.Regex CssComments();
     [System.Text.RegularExpressions.GeneratedRegex(@"url\s*\(([^)]*)\)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant, 100)]
     private static partial System.Text.RegularExpressions.Regex CssUrls();
