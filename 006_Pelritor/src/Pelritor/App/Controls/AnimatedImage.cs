@@ -179,7 +179,11 @@ namespace Pelritor.App.Controls
                     tl.Reset();
                     // A playing control restarts at frame 0. A stopped one shows the clamped
                     // poster frame.
-                    ShowFrame(AutoPlay ? 0 : Poster);
+                    ShowFrame(0, fresh: true);
+                    if (!AutoPlay && Poster > 0)
+                    {
+                        ShowFrame(Poster);
+                    }
                     // Rebaselines the clock so the time before the change is not charged to the
                     // first tick after it.
                     _lastTick = Clock();
