@@ -82,8 +82,8 @@ public static partial class RuntimeCheck
                 var s = sectionTable + i * 40;
                 var virtualSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(s + 8));
                 var va = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(s + 12));
-                var raw = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(s + 16));
-                var rawSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(s + 20));
+                var raw = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(s + 20));
+                var rawSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(s + 16));
                 // The larger of virtual and raw size is used, so an RVA in either part of a
                 // section still maps to a file offset.
                 sectionList.Add((va, Math.Max(virtualSize, rawSize), raw));
