@@ -49,7 +49,7 @@ public sealed record PayloadManifest(
             if (files.Any(f => f.Filter is not "" and not "x86"))
                 throw new InvalidDataException("Unknown filter in the payload.");
 
-            string lzmaProperties = root.GetProperty("lzmaProperties").GetString();
+            string lzmaProperties = root.GetProperty("lzmaProperties").GetString() ?? "";
             // Raw LZMA streams carry no header, so the 5 property bytes the decoder needs must
             // come from here.
             if (Convert.FromBase64String(lzmaProperties).Length != 5)
