@@ -84,7 +84,7 @@ public sealed partial class MergeOrderViewModel : ObservableObject, IDisposable 
 	public void ApplyTo(ImageOptions image) {
 		image.JoinDirection = SideBySide ? ImageJoinDirection.SideBySide : ImageJoinDirection.TopToBottom;
 		image.JoinFit = SameSize ? ImageJoinFit.ToFill : ImageJoinFit.None;
-		image.JoinGap = Math.Clamp(Gap, 0, 1000);
+		image.JoinGap = Math.Clamp(Gap, 0, ImageOptions.MaxJoinGap);
 		image.JoinBackground = Transparent ? "transparent" : Hex(BackgroundColor);
 	}
 
