@@ -145,6 +145,23 @@ public class ConversionTests
     }
 
     [Fact]
+    public async Task A_live_photos_movie_passes_over_the_source_it_is_made_from()
+    {
+        var (service, _, files) = Start();
+        var source = Path.Combine(files, "clip.mov");
+        await System.Diagnostics.Process.Start(Pelritor.Engines.Media.FfmpegConverter.Locate()!.Value.Ffmpeg,
+            ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=2", "-pix_fmt", "yuv420p", source])
+            .WaitForExitAsync(TestContext.Current.CancellationToken);
+        var original = File.ReadAllBytes(source);
+
+        var job = await service.RunAsync(new Preset { Name = "Live Photo", TargetFormat = "jpg", Media = { LivePhoto = LivePhotoKind.Apple } }, [source]);
+
+        Assert.Equal(JobState.Completed, job.State);
+        Assert.Equal(original, File.ReadAllBytes(source));
+        Assert.Equal([Path.Combine(files, "clip (2).jpg"), Path.Combine(files, "clip (2).mov")], job.Outputs.Order());
+    }
+
+    [Fact]
     public async Task A_browser_drop_from_this_machine_is_refused_unless_allowed_then_kept_in_the_folder_set()
     {
         var (services, files) = TestApp.StartServices();

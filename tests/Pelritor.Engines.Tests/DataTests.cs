@@ -202,6 +202,17 @@ public sealed class DataTests : IDisposable
     }
 
     [Fact]
+    public async Task SccCaptionBecomesSrt()
+    {
+        // A pop-on caption whose row ends with delete-to-end-of-row, then is shown and cleared.
+        var scc = Write("news.scc", "Scenarist_SCC V1.0\n\n00:00:01:00\t1420 1420 142e 1470 4845 4c4c 4f21 1424 142f\n\n00:00:04:00\t142c\n");
+
+        var srt = await Convert(new SubtitleConverter(), scc, "scc", "srt");
+
+        Assert.Matches(@"00:00:01,\d{3} --> 00:00:0[34],\d{3}\r?\nHELLO!", File.ReadAllText(srt));
+    }
+
+    [Fact]
     public async Task GcodeBecomesSvg()
     {
         var gcode = Write("square.gcode", "G21\nG90\nG0 X0 Y0\nG1 X10 Y0 F600\nG1 X10 Y10\nG1 X0 Y10\nG1 X0 Y0\n");

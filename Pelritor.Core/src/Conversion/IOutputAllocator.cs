@@ -8,4 +8,7 @@ public interface IOutputAllocator
 	/// null when the output is to be skipped (the name is taken and the preset says skip).
 	/// </summary>
 	string? Allocate(string extension, string? suffix = null);
+
+	/// <summary>Where an allocated path is published in the end; the path itself unless it is staged.</summary>
+	string TargetOf(string allocated) => allocated;
 }

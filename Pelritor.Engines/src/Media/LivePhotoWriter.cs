@@ -225,8 +225,8 @@ internal static class LivePhotoWriter
     /// <summary>
     /// The names a Live Photo pair writes: the photo from the output allocator and its
     /// <c>.mov</c> on the same base. It returns null to skip when the allocator gives no name.
-    /// A name whose movie is the source itself or a directory is passed over. So is a new photo
-    /// name whose movie already exists.
+    /// A name whose movie, where it is published, is the source itself or a directory is passed
+    /// over. So is a new photo name whose movie already exists.
     /// </summary>
     internal static string[]? AllocatePair(IOutputAllocator output, string photoExtension, string input)
     {
@@ -235,9 +235,9 @@ internal static class LivePhotoWriter
             string? photo = output.Allocate(photoExtension, index == 1 ? null : $" ({index})");
             if (photo is null)
                 return null;
-            string movie = Path.ChangeExtension(photo, "mov");
-            if (!SamePath(movie, input) && !Directory.Exists(movie) && (File.Exists(photo) || !File.Exists(movie)))
-                return [photo, movie];
+            string target = output.TargetOf(photo), movie = Path.ChangeExtension(target, "mov");
+            if (!SamePath(movie, input) && !Directory.Exists(movie) && (File.Exists(target) || !File.Exists(movie)))
+                return [photo, Path.ChangeExtension(photo, "mov")];
         }
         throw new IOException("No free name for the Live Photo's photo and video.");
     }

@@ -236,6 +236,8 @@ internal static partial class SccReader
         private readonly SortedDictionary<int, StringBuilder> _rows = [];
         private int _row = 15;
         private bool _italic;
+        // The cursor stands at the row's start until a character is written after a preamble.
+        private bool _atRowStart;
 
         public TimeSpan? FirstWrite { get; private set; }
 
@@ -253,6 +255,7 @@ internal static partial class SccReader
         {
             if (_italic) Row.Append("</i>");
             _row = row;
+            _atRowStart = true;
             _italic = false;
             SetItalic(italic);
         }
@@ -266,6 +269,7 @@ internal static partial class SccReader
         public void Append(TimeSpan time, string text)
         {
             FirstWrite ??= time;
+            _atRowStart = false;
             Row.Append(text);
         }
 
@@ -276,7 +280,11 @@ internal static partial class SccReader
             if (row.Length > 0 && row[^1] != '>') row.Length--;
         }
 
-        public void ClearRow() => _rows.Remove(_row);
+        // Delete to end of row: what follows the cursor, which stands after what was written.
+        public void ClearRow()
+        {
+            if (_atRowStart) _rows.Remove(_row);
+        }
 
         /// <remarks>
         /// Scrolls a roll-up caption: the last non-empty rows move up to end just above
